@@ -1,0 +1,14 @@
+using System.Data.SqlClient;
+
+namespace CensusCore
+{
+    public class RecordManager
+    {
+        private CensusSessionCore _CensusSessionCore;
+        public RecordManager(CensusSessionCore censusSessionCore)
+        {
+            this._CensusSessionCore = censusSessionCore;
+        }
+
+    }
+}

@@ -1,0 +1,22 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace RalmeVik
+{
+    [RunInstaller(true)]
+    public partial class ProjectInstaller : System.Configuration.Install.Installer
+    {
+        /// <summary>
+        /// Installs the service to run as LocalSystem and start automatically.
+        /// </summary>
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        private void serviceProcessInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        {
+        }
+    }
+}

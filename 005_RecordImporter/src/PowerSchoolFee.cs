@@ -1,0 +1,20 @@
+namespace RecordImporter
+{
+    class PowerSchoolFee
+    {
+        public int ID;
+        public int SchoolID;
+        public int StudentID;
+
+        /// <summary>
+        /// Always returns 1 and creates nothing.
+        /// </summary>
+        public int CreateInPS()
+        {
+            return 1;
+        }
+
+
+
+    }
+}

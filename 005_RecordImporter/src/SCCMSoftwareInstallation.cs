@@ -1,0 +1,9 @@
+namespace RecordImporter
+{
+    public class SCCMSoftwareInstallation
+    {
+        public SCCMSoftwareInstallation()
+        {
+        }
+    }
+}
