@@ -124,7 +124,7 @@ namespace CensusCore
 
         public void OpenSession(string UserName, string Signature, HttpRequest Request, string CenSessionFileLocation)
         {
-            if (!SignatureManager.VerifySignature(Signature, Request, true, true))
+            if (!SignatureManager.VerifySignature(Signature, Request, true, true, UserName))
             {
                 throw new System.Exception("Signature invalid");
             }
@@ -161,7 +161,10 @@ namespace CensusCore
             try
             {
                 _bStateless = Stateless;
-                OpenSession(UserName, Password, CenSessionFileLocation, 0);
+                if (!OpenSession(UserName, Password, CenSessionFileLocation, 0))
+                {
+                    throw new UnauthorizedAccessException("The session could not be opened for " + UserName);
+                }
                 if (!_bStateless)
                 {
                     // put it in session cache
@@ -171,6 +174,7 @@ namespace CensusCore
             catch (Exception e)
             {
                 MqEventLog.LogError(e);
+                throw;
             }
         }
 
@@ -268,7 +272,7 @@ namespace CensusCore
         {
             string _sPath = System.Web.HttpContext.Current.Server.MapPath(".");
             MqEventLog.LogInformation("GetCenSessionFileLocation - Current location " + _sPath, MqEventLog.EventLogLevel.DebugHigh);
-            _sPath = _sPath.Substring(0, _sPath.LastIndexOf(@"\"));
+            _sPath = _sPath.Substring(0, _sPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
             MqEventLog.LogInformation("GetCenSessionFileLocation - Current VD " + _sPath, MqEventLog.EventLogLevel.DebugHigh);
 
             return GetCenSessionPath(_sPath);

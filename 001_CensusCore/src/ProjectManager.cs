@@ -1,7 +1,6 @@
 using MqCenInt;
 using MqCenX20;
 using MqDBTools404;
-using MqSysUtilsClasses;
 using VNDBUtils;
 
 namespace CensusCore

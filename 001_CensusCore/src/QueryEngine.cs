@@ -5,7 +5,6 @@ using VNDBUtils;
 using System.Data;
 using System.Web;
 using System.Xml.Linq;
-using MqSQLRuleEngine404;
 using MqSQL10;
 using CensusCore.Common;
 using MqCenUtilsNET;

@@ -1,5 +1,4 @@
 using MqCenInt;
-using MqSysUtilsClasses;
 using ADODB;
 using VNDBUtils;
 using MqUtilsNET;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MqSysUtilsClasses;
 using System.Runtime.InteropServices;
 using MqUtilsNET;
 using MqCenX20;

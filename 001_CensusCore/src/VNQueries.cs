@@ -65,7 +65,7 @@ namespace CensusCore
                 string sSQL = "SELECT * FROM [tblSystemCustomQueries]";
                 cenDSConnectionReturnEnum rc = cenDSConnectionReturnEnum.cenDSEnsureOpenConnection;
                 object a;
-                Recordset rs = dsDef.GetConnection(out rc).Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                Recordset rs = dsDef.GetConnection(ref rc).Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
 
                 while (!rs.EOF)
                 {

@@ -1,7 +1,6 @@
 using System;
 
 using ASPTypeLibrary;
-using MqSysUtilsClasses;
 using ADODB;
 using System.Windows;
 using System.Runtime.InteropServices;

@@ -1,0 +1,4 @@
+-- The licences and settings store (cenLicenses): the projects of the census and its settings.
+CREATE TABLE tblProjects (nID INT PRIMARY KEY, tName TEXT NOT NULL, nTemplateID INT, nBaseProjectID INT DEFAULT -1);
+CREATE TABLE tblSettings (nID INT PRIMARY KEY, tValue TEXT);
+CREATE TABLE tblMailTemplates (nID INT PRIMARY KEY, tName TEXT NOT NULL, tSubject TEXT, tBody TEXT, tCC TEXT, bHTMLBody INT DEFAULT 0);

@@ -1,0 +1,7 @@
+namespace CensusCore
+{
+    public partial class Attachment
+    {
+        private VNDBUtils.VNFieldCollection m_oFlds;
+    }
+}

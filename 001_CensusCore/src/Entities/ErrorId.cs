@@ -1,0 +1,8 @@
+namespace Entities.Common
+{
+    public enum ErrorId
+    {
+        CensusSessionFailure,
+        ProjectManager
+    }
+}

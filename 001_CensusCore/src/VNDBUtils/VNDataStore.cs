@@ -1,0 +1,68 @@
+using System;
+using System.Data;
+using Mono.Data.Sqlite;
+using MqDBTools404;
+
+namespace VNDBUtils
+{
+    /// <summary>
+    /// .NET access to one of the engine's data stores, through the store's own connection string.
+    /// </summary>
+    public class VNDataStore
+    {
+        private readonly CMqDataStore m_oDataStore;
+
+        public VNDataStore(CMqDataStore oDataStore)
+        {
+            m_oDataStore = oDataStore;
+        }
+
+        public CMqDataStore MQDataStore
+        {
+            get { return m_oDataStore; }
+        }
+
+        public string MainDataTable
+        {
+            get { return m_oDataStore.MainDataTable; }
+        }
+
+        /// <summary>Runs the SQL, its values bound to its ? marks; rows it returns come back as the first table of the DataSet.</summary>
+        public DataSet ExecuteQuery(string sSQL, params object[] aValues)
+        {
+            using (var oConn = new SqliteConnection(m_oDataStore.ConnectionString))
+            using (var oAdapter = new SqliteDataAdapter(Command(sSQL, oConn, aValues)))
+            {
+                var oDS = new DataSet();
+                oAdapter.Fill(oDS);
+                if (oDS.Tables.Count == 0)
+                {
+                    oDS.Tables.Add();
+                }
+                return oDS;
+            }
+        }
+
+        /// <summary>The first column of the first row, or null when there is no row.</summary>
+        public object ExecuteScalar(string sSQL, params object[] aValues)
+        {
+            using (var oConn = new SqliteConnection(m_oDataStore.ConnectionString))
+            using (var oCmd = Command(sSQL, oConn, aValues))
+            {
+                oConn.Open();
+                object oValue = oCmd.ExecuteScalar();
+                return oValue == DBNull.Value ? null : oValue;
+            }
+        }
+
+        private static SqliteCommand Command(string sSQL, SqliteConnection oConn, object[] aValues)
+        {
+            var oCmd = new SqliteCommand(sSQL, oConn);
+            foreach (object oValue in aValues)
+            {
+                oCmd.Parameters.Add(new SqliteParameter { Value = oValue ?? DBNull.Value });
+            }
+            return oCmd;
+        }
+    }
+}
