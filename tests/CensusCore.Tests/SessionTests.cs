@@ -49,6 +49,11 @@ namespace CensusCore.Tests
                 Assert.True(oSession.DoesSessionExist());
                 Assert.Same(oSession.ActualSession, oContext.Session["MqSession"]);
 
+                var oNextPage = new CensusSessionCore();
+                oNextPage.UseActiveSession();
+                Assert.Equal("admin", oNextPage.GetUserName());
+                oNextPage.CloseAllConnections();
+
                 Assert.False(new CensusSessionCore().OpenSession("admin", Convert.ToBase64String(Encoding.UTF8.GetBytes("bad")), true).Result);
                 Assert.Throws<InvalidOperationException>(() => new CensusSessionCore("admin", "bad"));
             }
