@@ -2,3 +2,6 @@
 CREATE TABLE tblProjects (nID INT PRIMARY KEY, tName TEXT NOT NULL, nTemplateID INT, nBaseProjectID INT DEFAULT -1);
 CREATE TABLE tblSettings (nID INT PRIMARY KEY, tValue TEXT);
 CREATE TABLE tblMailTemplates (nID INT PRIMARY KEY, tName TEXT NOT NULL, tSubject TEXT, tBody TEXT, tCC TEXT, bHTMLBody INT DEFAULT 0);
+-- The features each project has (VNProject.ProjectFeature names) and the projects' properties.
+CREATE TABLE tblProjectFeatures (nProjectID INT, tFeature TEXT);
+CREATE TABLE tblProperties (nPropertyID INT, nProjectID INT, tValue TEXT);

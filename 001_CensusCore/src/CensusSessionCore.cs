@@ -9,6 +9,7 @@ using MqCenX20;
 using CensusCore.Interfaces;
 using System.Data.OleDb;
 using MqCenUtilsNET;
+using MqCenUtils = MqCenUtilsNET.MqCenUtils;
 using Entities;
 using Entities.Common;
 using ADODB;

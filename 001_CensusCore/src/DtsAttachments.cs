@@ -2,6 +2,7 @@ using ADODB;
 using CensusCore.Interfaces;
 using MqCenInt;
 using MqCenUtilsNET;
+using MqCenUtils = MqCenUtilsNET.MqCenUtils;
 using MqCenX20;
 using MqDBTools404;
 using MqSQL10;

@@ -4,6 +4,7 @@ using Entities.Request;
 using Entities.Response;
 using MqCenInt;
 using MqCenUtilsNET;
+using MqCenUtils = MqCenUtilsNET.MqCenUtils;
 using MqDBTools404;
 using MqUtilsNET;
 using System;

@@ -7,6 +7,7 @@ using MqCenX20;
 using VNDBUtils;
 using System.IO;
 using MqCenUtilsNET;
+using MqCenUtils = MqCenUtilsNET.MqCenUtils;
 using System.Data;
 using System.Runtime.CompilerServices;
 using MqRulesNET;

@@ -1,6 +1,7 @@
 using ADODB;
 using CensusCore.Interfaces;
 using MqCenUtilsNET;
+using MqCenUtils = MqCenUtilsNET.MqCenUtils;
 using MqDBTools404;
 using MqUtilsNET;
 using Scripting;

@@ -9,7 +9,6 @@ using System.Net.Mail;
 
 using MqRulesNET;
 using MqCenCore;
-using MqPop;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -24,7 +23,7 @@ namespace MqMailCheck
     {
         #region -----Private-----
         //Set the ServiceFrequency to 2 minutes
-        private TimeSpan serviceFrequency = new TimeSpan(0,2,0);
+        internal TimeSpan serviceFrequency = new TimeSpan(0,2,0);
         #endregion
 
 

@@ -9,7 +9,7 @@ using MqUtilsNET;
 namespace MqRulesNET
 {
     /// <summary>Reads mail templates and sends mail through the SMTP server named in the census settings.</summary>
-    public class MqMailIntegrationManager
+    public partial class MqMailIntegrationManager
     {
         private const int DEFAULT_SMTP_PORT = 25;
 
