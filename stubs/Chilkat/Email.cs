@@ -45,6 +45,9 @@ namespace Chilkat
             return LastMethodSuccess ? new CkDateTime(date) : null;
         }
 
+        /// <summary>The message's UID on the IMAP server it was fetched from by UID; 0 otherwise.</summary>
+        public uint ImapUid { get; internal set; }
+
         /// <summary>The decoded subject; empty when there is none.</summary>
         public string Subject => _message.Subject ?? "";
 

@@ -235,7 +235,7 @@ namespace Chilkat
                     if (!PeekMode)
                         folder.Store(SequenceIndex(id), seen);
                 }
-                return new Email(message, null);
+                return new Email(message, null) { ImapUid = bUid ? id : 0 };
             });
         }
 
