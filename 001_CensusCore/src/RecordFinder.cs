@@ -275,9 +275,9 @@ namespace CensusCore
                     };
                             RESULT.Data.ValueCollection.Add(record);
                             if (idsForValidation.Contains(record.SerialNumber))
-                            { idsForValidation.Remove(record.SerialNumber); }
+                            { idsForValidation.RemoveAll(v => v == record.SerialNumber); }
                             if (idsForValidation.Contains(record.Tag))
-                            { idsForValidation.Remove(record.Tag); }
+                            { idsForValidation.RemoveAll(v => v == record.Tag); }
                         }
                     }
                     }

@@ -18,10 +18,10 @@ namespace Entities.Response
         /// <summary>The records found, with their unique values.</summary>
         public List<Asset> ValueCollection { get; set; }
 
-        /// <summary>The values that no record has.</summary>
+        /// <summary>The values whose records are not in the location asked for.</summary>
         public List<string> NotFoundCollection { get; set; }
 
-        /// <summary>The values whose records are not in the location asked for.</summary>
+        /// <summary>The values that no record has, or only records that the WhereFilter leaves out.</summary>
         public List<string> NotAvaliableCollection { get; set; }
     }
 }

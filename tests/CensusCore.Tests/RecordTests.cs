@@ -1,0 +1,65 @@
+using System.Linq;
+using Entities.Request;
+using MqDBTools404;
+using Xunit;
+
+namespace CensusCore.Tests
+{
+    public class RecordTests
+    {
+        /// <summary>Adds records of tblDts: nID, serial number, asset tag, location.</summary>
+        private static void AddRecords(ProjectManager oProject, params object[][] aRecords)
+        {
+            foreach (object[] aRec in aRecords)
+            {
+                oProject.ExecuteQuery("INSERT INTO [tblDts] ([nID], [tTitle], [Serial_Number], [Asset_Tag], [Asset_Location]) VALUES (?, ?, ?, ?, ?)", cenDataStoreType.cenDat, aRec[0], "Record " + aRec[0], aRec[1], aRec[2], aRec[3]);
+            }
+        }
+
+        // J6
+        [Fact]
+        public void FindIDsSplitsFoundMissingAndFilteredOutValues()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                AddRecords(oSession.OpenProject("Assets"), new object[] { 1, "SN-1", "T-1", 2 }, new object[] { 2, "SN-2", "T-2", 3 }, new object[] { 3, "SN-1", "T-3", 2 });
+                var oFinder = new RecordFinder();
+                oFinder.Initialize(oSession.CenSessionApp);
+
+                Assert.Equal("1;2;3*|*SN-1;T-2;SN-1*|*NOPE*|*", oFinder.FindIDs("Serial_Number;Asset_Tag", "SN-1;T-2;NOPE"));
+                Assert.Equal("1*|*T-1*|*NOPE*|*T-2", oFinder.FindIDs("Asset_Tag", "T-1;T-2;NOPE", ";", ";", "[Asset_Location] = 2"));
+            }
+        }
+
+        // J6: a value given twice that a record has is found, not also "not found".
+        [Fact]
+        public void FindRecordByLocationSplitsValuesByLocationAndFilter()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                ProjectManager oProject = oSession.OpenProject("Assets");
+                oProject.ExecuteQuery("INSERT INTO [Location] ([nID], [tName]) VALUES (1, 'District'), (2, 'District\\School A'), (3, 'District\\School A\\Room 1'), (4, 'District\\School B')", cenDataStoreType.cenUsers);
+                AddRecords(oProject, new object[] { 1, "SN-1", "T-1", 2 }, new object[] { 2, "SN-2", "T-2", 3 }, new object[] { 3, "SN-3", "T-3", 4 }, new object[] { 4, "SN-4", "T-4", 2 });
+                var oFinder = new RecordFinder();
+                oFinder.Initialize(oSession.CenSessionApp);
+
+                var oResult = oFinder.FindRecordByLocation(new FindIdRequest
+                {
+                    UniqueFieldNames = new[] { "Serial_Number", "Asset_Tag" },
+                    UniqueFieldValues = new[] { "SN-1", "SN-1", "t-2", "SN-3", "SN-4", "NOPE" },
+                    WhereFilter = "[nID] = 4",
+                    Location = 2,
+                    LocationLevel = 2
+                });
+
+                Assert.True(oResult.Result);
+                Assert.Equal(new object[] { 1, 2 }, oResult.Data.IdCollection.ToArray());
+                Assert.Equal("T-2", oResult.Data.ValueCollection[1].Tag);
+                Assert.Equal(new[] { "SN-3" }, oResult.Data.NotFoundCollection);
+                Assert.Equal(new[] { "SN-4", "NOPE" }, oResult.Data.NotAvaliableCollection);
+            }
+        }
+    }
+}
