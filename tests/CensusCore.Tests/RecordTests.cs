@@ -61,5 +61,24 @@ namespace CensusCore.Tests
                 Assert.Equal(new[] { "SN-4", "NOPE" }, oResult.Data.NotAvaliableCollection);
             }
         }
+
+        // J7
+        [Fact]
+        public void SubRecMgrCopiesTheBaseRecordsSubRecords()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                ProjectManager oProject = oSession.OpenProject("Assets");
+                oProject.ExecuteQuery("INSERT INTO [tblAttachments] ([nCompositeID], [nID], [tAttachments], [nSource]) VALUES (1, 1, 'a.pdf', 1), (2, 2, 'b.pdf', 1), (3, 1, 'c.pdf', 0)", cenDataStoreType.cenDat);
+                var oMgr = new SubRecMgr();
+                oMgr.Initialize(oSession.CenSessionApp, oProject.MqProject.Fields.Item(20));
+
+                Assert.True(oMgr.Copy(1, 7));
+
+                var oRows = oProject.ExecuteQuery("SELECT [nID], [tAttachments], [nSource] FROM [tblAttachments] ORDER BY [nCompositeID]").Tables[0].Rows;
+                Assert.Equal(new[] { "1 a.pdf 1", "2 b.pdf 1", "1 c.pdf 0", "7 a.pdf 1", "7 c.pdf 0" }, oRows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+            }
+        }
     }
 }
