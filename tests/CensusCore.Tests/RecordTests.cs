@@ -80,5 +80,22 @@ namespace CensusCore.Tests
                 Assert.Equal(new[] { "1 a.pdf 1", "2 b.pdf 1", "1 c.pdf 0", "7 a.pdf 1", "7 c.pdf 0" }, oRows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray)));
             }
         }
+
+        // J8
+        [Fact]
+        public void DtsRecordsCopiesTheMatchingRecordsWithDefaults()
+        {
+            using (var oCensus = new Census())
+            {
+                ProjectManager oProject = oCensus.Open().OpenProject("Assets");
+                AddRecords(oProject, new object[] { 1, "SN-1", "T-1", 2 }, new object[] { 2, "SN-2", "T-2", 3 }, new object[] { 3, "SN-3", "T-3", 2 });
+
+                Assert.Equal(new[] { 1, 3 }, oProject.DtsRecords.GetIDs("[Asset_Location] = 2"));
+                Assert.True(oProject.DtsRecords.Copy("[Asset_Location] = 2", "2=Copy;5=4"));
+
+                var oRows = oProject.ExecuteQuery("SELECT * FROM [tblDts] ORDER BY [nID]").Tables[0].Rows;
+                Assert.Equal(new[] { "1 Record 1 SN-1 T-1 2 ", "2 Record 2 SN-2 T-2 3 ", "3 Record 3 SN-3 T-3 2 ", "4 Copy SN-1 T-1 4 ", "5 Copy SN-3 T-3 4 " }, oRows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+            }
+        }
     }
 }
