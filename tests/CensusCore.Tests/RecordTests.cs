@@ -1,4 +1,7 @@
+using System.Data;
+using System.IO;
 using System.Linq;
+using CensusCore.Common;
 using Entities.Request;
 using MqDBTools404;
 using Xunit;
@@ -77,7 +80,7 @@ namespace CensusCore.Tests
                 Assert.True(oMgr.Copy(1, 7));
 
                 var oRows = oProject.ExecuteQuery("SELECT [nID], [tAttachments], [nSource] FROM [tblAttachments] ORDER BY [nCompositeID]").Tables[0].Rows;
-                Assert.Equal(new[] { "1 a.pdf 1", "2 b.pdf 1", "1 c.pdf 0", "7 a.pdf 1", "7 c.pdf 0" }, oRows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+                Assert.Equal(new[] { "1 a.pdf 1", "2 b.pdf 1", "1 c.pdf 0", "7 a.pdf 1", "7 c.pdf 0" }, oRows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
             }
         }
 
@@ -94,7 +97,41 @@ namespace CensusCore.Tests
                 Assert.True(oProject.DtsRecords.Copy("[Asset_Location] = 2", "2=Copy;5=4"));
 
                 var oRows = oProject.ExecuteQuery("SELECT * FROM [tblDts] ORDER BY [nID]").Tables[0].Rows;
-                Assert.Equal(new[] { "1 Record 1 SN-1 T-1 2 ", "2 Record 2 SN-2 T-2 3 ", "3 Record 3 SN-3 T-3 2 ", "4 Copy SN-1 T-1 4 ", "5 Copy SN-3 T-3 4 " }, oRows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+                Assert.Equal(new[] { "1 Record 1 SN-1 T-1 2 ", "2 Record 2 SN-2 T-2 3 ", "3 Record 3 SN-3 T-3 2 ", "4 Copy SN-1 T-1 4 ", "5 Copy SN-3 T-3 4 " }, oRows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+            }
+        }
+
+        // J9
+        [Fact]
+        public void DtsAttachmentsAddListAndRemoveAnAttachment()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                ProjectManager oProject = oSession.OpenProject("Assets");
+                oProject.ExecuteQuery("INSERT INTO [tblAttachments] ([nCompositeID], [nID], [tAttachments], [nSource], [nCategory]) VALUES (1, 2, 'other.pdf', 0, 0)", cenDataStoreType.cenDat);
+                string sTemplate = Path.Combine(oCensus.Folder, "attachments.xml");
+                File.WriteAllText(sTemplate, "<row id=\"<Mq:FieldVal>Attachments List</Mq:FieldVal>\"><Mq:FieldVal>Attachments</Mq:FieldVal>|<Mq:FieldVal>Attachment - URL</Mq:FieldVal>|<Mq:FieldVal>Attachment - Source</Mq:FieldVal>|<Mq:FieldVal>Attachment - ID</Mq:FieldVal></row>");
+
+                var oAttachments = new DtsAttachments();
+                oAttachments.InitCOM(oSession.CenSessionApp, oProject.MqProject, oProject.MqProject.Fields.Item(20));
+                oAttachments.ParentID = 1;
+                oAttachments.UploadedFilesRoot = "/uploads";
+                var oAttachment = new Attachment();
+                oAttachment.InitCOM(oProject.MqProject.Fields);
+                oAttachment.ID = 9;
+                oAttachment.Name = "report <1>;a=b.pdf";
+                oAttachment.URL = "http://host/f?a=1&b=2";
+                oAttachment.Source = AttachmentSource.Uploaded;
+
+                Assert.False(oAttachments.Exists(oAttachment));
+                Assert.True(oAttachments.Add(oAttachment));
+                Assert.True(oAttachments.Exists(oAttachment));
+                Assert.Equal("<rows>\r\n<row id=\"2\">report &lt;1&gt;;a=b.pdf|http://host/f?a=1&amp;b=2|1|9</row>\r\n</rows>\r\n", oAttachments.GetListXML(sTemplate));
+                Assert.Equal(Path.Combine("/uploads", "Attachments List\\1"), oAttachments.UploadPath);
+
+                Assert.True(oAttachments.Remove(2));
+                Assert.False(oAttachments.Exists(oAttachment));
             }
         }
     }
