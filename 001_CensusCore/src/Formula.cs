@@ -235,7 +235,7 @@ namespace CensusCore
                 {
 
                     //devolvido del resultado del conjunto de caracteres(<pattern>)
-                    Regex match = new Regex(pattern.Pattern);
+                    Regex match = new Regex(pattern.Pattern, RegexOptions.IgnoreCase);
                     //パターンの置換部分(<patternReplace>)から出力されたデフォルト文字列
                     newInfo = match.Replace(strInfo, pattern.PatternReplace).ToLower();
                     //Ya se encontró una coincidencia, grabamos lo que proceso.

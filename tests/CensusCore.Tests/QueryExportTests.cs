@@ -1,5 +1,8 @@
 using System.Text;
+using CensusExample;
+using MqCenUtilsNET;
 using MqDBTools404;
+using VNDBUtils;
 using Xunit;
 
 namespace CensusCore.Tests
@@ -23,6 +26,62 @@ namespace CensusCore.Tests
                 Assert.Empty(oExporter.Export(SQL, "NoSuchFormat"));
                 Assert.Equal("<rows><row id=\"1\"><cell>1</cell><cell>Laptop, 14&quot;</cell></row><row id=\"2\"><cell>2</cell><cell>&lt;Dock&gt;</cell></row></rows>", oExporter.ExportXML(SQL, "nID"));
             }
+        }
+
+        [Fact]
+        public void FormulaTakesTheConditionsPatternThenWidensAndNumbersAClash()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                var oUsers = new VNDataStore(MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenUsers));
+                oUsers.ExecuteQuery("CREATE TABLE [tblFormula] ([tPattern] TEXT, [tReplace] TEXT, [tRole] TEXT)");
+                oUsers.ExecuteQuery("INSERT INTO [tblFormula] VALUES (?, ?, ?)", @"^(\w{1})\w*\s(\w+)$", "$1$2", "Staff");
+                Formula oFormula = NewFormula(oSession, "Staff", "tUserName", false);
+
+                Assert.Equal("jsmith", oFormula.ResolveFormula("John Smith"));
+                CensusFolder.AddUser(oCensus.Folder, "jsmith", "x", "");
+                Assert.Equal("josmith", oFormula.ResolveFormula("John Smith"));
+                foreach (string sUser in new[] { "josmith", "johsmith", "johnsmith" })
+                {
+                    CensusFolder.AddUser(oCensus.Folder, sUser, "x", "");
+                }
+                Assert.Equal("johnsmith1", oFormula.ResolveFormula("John Smith"));
+            }
+        }
+
+        [Fact]
+        public void FormulaWithoutConditionTakesTheSettingsPatternAndNumbersBeforeTheAt()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                var oLicenses = new VNDataStore(MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenLicenses));
+                // Lower-case classes on a capitalised name: the first try matches regardless of case, as the retries do.
+                oLicenses.ExecuteQuery("INSERT INTO [tblSettings] ([nID], [tValue]) VALUES (50, ?), (51, ?)", @"^([a-z]+)\s([a-z]+)$", "$1.$2@school.org");
+                CensusFolder.AddUser(oCensus.Folder, "js", "x", "john.smith@school.org");
+
+                Assert.Equal("john.smith1@school.org", NewFormula(oSession, "", "tEmailName", true).ResolveFormula("John Smith"));
+            }
+        }
+
+        private static Formula NewFormula(CensusSessionCore oSession, string sCondition, string sUniquenessField, bool bEmail)
+        {
+            var oFormula = new Formula
+            {
+                PatternTable = "tblFormula",
+                TablePatternField = "tPattern",
+                TablePatternReplaceField = "tReplace",
+                TableConditionField = "tRole",
+                ConditionValue = sCondition,
+                DefaultFormulaID = 50,
+                DefaultFormulaReplaceID = 51,
+                UniquenessTable = "tblUser",
+                UniquenessField = sUniquenessField,
+                IsEmail = bEmail
+            };
+            oFormula.Initialize(MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenUsers), MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenLicenses));
+            return oFormula;
         }
 
         [Fact]
