@@ -139,12 +139,22 @@ namespace MqCenX20
             }
             return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(sSessionInfoFile)), oNode.InnerText.Trim());
         }
+
+        /// <summary>The provider of the census's project stores: a cenProviderType name in the Provider attribute of CensusFolder, Jet when there is none.</summary>
+        internal static cenProviderType GetProvider(string sSessionInfoFile)
+        {
+            var oDoc = new XmlDocument();
+            oDoc.Load(sSessionInfoFile);
+            XmlNode oAttr = oDoc.SelectSingleNode("/CenSessionInfo/CensusFolder/@Provider");
+            return oAttr == null ? cenProviderType.cenJetDataStore : (cenProviderType)Enum.Parse(typeof(cenProviderType), oAttr.Value);
+        }
     }
 
     public class CMqCensusSessionClass : CMqCensusSession, IMqSecurityContext
     {
         private string m_sUser = "";
         private string m_sCensusFolder;
+        private cenProviderType m_eProvider;
         private CMqDataStoreCollection m_oStores;
         private CMqProjectClass m_oProject;
 
@@ -178,6 +188,7 @@ namespace MqCenX20
                 }
             }
             m_sCensusFolder = sFolder;
+            m_eProvider = CMqSessionInfoClass.GetProvider(Convert.ToString(SessionInfoFile));
             m_sUser = User;
             UserID = Convert.ToInt32(oRows.Rows[0]["nID"]);
             m_oStores = new CMqDataStoreCollection(new[]
@@ -219,7 +230,7 @@ namespace MqCenX20
                 throw new ArgumentException("The project " + ProjectName + " does not exist.");
             }
             int iID = Convert.ToInt32(oRows.Rows[0]["nID"]);
-            var oDat = new CMqDataStore(cenDataStoreType.cenDat, Path.Combine(m_sCensusFolder, "Project_" + iID + ".db"));
+            var oDat = new CMqDataStore(cenDataStoreType.cenDat, Path.Combine(m_sCensusFolder, "Project_" + iID + ".db"), m_eProvider);
             m_oProject = new CMqProjectClass(this, iID, Convert.ToString(oRows.Rows[0]["tName"]), new CMqDataStoreCollection(new[] { oDat }.Concat(m_oStores.Cast<CMqDataStore>())));
             return m_oProject;
         }

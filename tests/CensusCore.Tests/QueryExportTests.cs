@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using CensusExample;
 using MqCenUtilsNET;
@@ -82,6 +83,43 @@ namespace CensusCore.Tests
             };
             oFormula.Initialize(MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenUsers), MqCenUtils.GetDataStore(oSession.CenSessionApp.DataStores, cenDataStoreType.cenLicenses));
             return oFormula;
+        }
+
+        [Fact]
+        public void QueryCollectionLoadsTheProjectsStoredQueries()
+        {
+            using (var oCensus = new Census())
+            {
+                ProjectManager oProject = oCensus.Open().OpenProject("Assets");
+                oProject.ExecuteQuery("INSERT INTO [tblSystemCustomQueries] ([nID], [tCaption], [nDefaultSort], [nDefaultLayout]) VALUES (?, ?, ?, ?), (?, ?, NULL, NULL)", cenDataStoreType.cenDat, 1, "Laptops", 3, 4, 2, "All");
+
+                var oQueries = new QueryCollection();
+                Assert.True(oQueries.Load(MqCenUtils.GetDataStore(oProject.DataStores, cenDataStoreType.cenDat)));
+                Query oQuery = oQueries.Item(1);
+                Assert.Equal(new object[] { 1, "Laptops", 3, 4 }, new object[] { oQuery.ID, oQuery.Caption, oQuery.DefaultSortID, oQuery.DefaultLayoutID });
+                Assert.Equal(0, oQueries.Item(2).DefaultSortID);
+                Assert.False(oQueries.Exists(3));
+                Assert.Null(oQueries.Item(3));
+                Assert.False(new QueryCollection().Load(MqCenUtils.GetDataStore(oProject.DataStores, cenDataStoreType.cenUsers)));
+            }
+        }
+
+        [Fact]
+        public void CustomQuerySqlIsTheTextForTheDatStoresProvider()
+        {
+            using (var oCensus = new Census())
+            {
+                var oContext = oCensus.WebRequest();
+                File.WriteAllText(oContext.Server.MapPath("CustomQueries.xml"), "<Queries><Query><ID>1</ID><JetSQL>SELECT TOP 5 * FROM [tblDts]</JetSQL><SQLServerSQL>SELECT TOP (5) * FROM [tblDts]</SQLServerSQL></Query></Queries>");
+                CensusSessionCore oJet = oCensus.Open();
+                File.WriteAllText(oCensus.SessionFile, "<CenSessionInfo><CensusFolder Provider=\"cenSQLServerDataStore\">.</CensusFolder></CenSessionInfo>");
+                CensusSessionCore oSQLServer = oCensus.Open();
+
+                Assert.Equal("SELECT TOP 5 * FROM [tblDts]", new QueryEngine(oJet, oJet.OpenProject("Assets")).GetCustomQuerySQL(1));
+                var oEngine = new QueryEngine(oSQLServer, oSQLServer.OpenProject("Assets"));
+                Assert.Equal("SELECT TOP (5) * FROM [tblDts]", oEngine.GetCustomQuerySQL(1));
+                Assert.Null(oEngine.GetCustomQuerySQL(2));
+            }
         }
 
         [Fact]
