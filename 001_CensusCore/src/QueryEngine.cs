@@ -64,7 +64,7 @@ namespace CensusCore
         private static string GetFieldFromStatement(string sSelectStatement)
         {
             //Returns the first Column name from select statement
-            int asIndex = sSelectStatement.LastIndexOf("AS");
+            int asIndex = sSelectStatement.IndexOf("AS");
             var result = sSelectStatement.Substring(0, asIndex).Trim();
             return result;
         }

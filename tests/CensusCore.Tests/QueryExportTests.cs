@@ -1,5 +1,8 @@
+using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
+using CensusCore.Common;
 using CensusExample;
 using MqCenUtilsNET;
 using MqDBTools404;
@@ -119,6 +122,27 @@ namespace CensusCore.Tests
                 var oEngine = new QueryEngine(oSQLServer, oSQLServer.OpenProject("Assets"));
                 Assert.Equal("SELECT TOP (5) * FROM [tblDts]", oEngine.GetCustomQuerySQL(1));
                 Assert.Null(oEngine.GetCustomQuerySQL(2));
+            }
+        }
+
+        [Fact]
+        public void QueryDataSetInEachStyle()
+        {
+            using (var oCensus = new Census())
+            {
+                CensusSessionCore oSession = oCensus.Open();
+                ProjectManager oProject = oSession.OpenProject("Assets");
+                oProject.ExecuteQuery("INSERT INTO [tblDts] ([nID], [tTitle], [Serial_Number]) VALUES (1, 'Laptop', 'SN-1'), (2, 'Laptop', 'SN-2'), (3, 'Dock', 'SN-3')");
+                oProject.ExecuteQuery("INSERT INTO [tblSystemCustomQueries] ([nID], [tCaption], [tWhere]) VALUES (1, 'Laptops', ?), (2, 'All', NULL)", cenDataStoreType.cenDat, "[tTitle] = 'Laptop'");
+                var oEngine = new QueryEngine(oSession, oProject);
+
+                DataTable oFlat = oEngine.GetQueryDataSet(1, new[] { 2, 3 }, QueryStyle.FlatData).Tables[0];
+                Assert.Equal(new[] { "Title", "Serial Number" }, oFlat.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(new[] { "SN-1", "SN-2" }, oFlat.Rows.Cast<DataRow>().Select(r => r[1]));
+                Assert.Equal(2L, oEngine.GetQueryDataSet(1, new[] { 2 }, QueryStyle.Total).Tables[0].Rows[0][0]);
+                // Counted and grouped by the first field, also when the query has more.
+                DataTable oCount = oEngine.GetQueryDataSet(2, new[] { 2, 3 }, QueryStyle.FieldCount).Tables[0];
+                Assert.Equal(new[] { "Dock=1", "Laptop=2" }, oCount.Rows.Cast<DataRow>().Select(r => r["Title"] + "=" + r[2]).OrderBy(s => s));
             }
         }
 
