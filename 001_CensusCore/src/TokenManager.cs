@@ -56,7 +56,7 @@ namespace CensusCore
                     DateTime dt = DateTime.Now;
                     dt = dt.AddHours(iHourDiff);
 
-                    sString += dt.ToString("yyyyMMddhh");
+                    sString += dt.ToString("yyyyMMddHH");
 
                     //Hash the string to create the token
                     sToken = CensusCore.Cryptography.CalculateMD5Hash(sString);
