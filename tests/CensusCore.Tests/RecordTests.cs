@@ -96,7 +96,7 @@ namespace CensusCore.Tests
                 Assert.Equal(new[] { 1, 3 }, oProject.DtsRecords.GetIDs("[Asset_Location] = 2"));
                 Assert.True(oProject.DtsRecords.Copy("[Asset_Location] = 2", "2=Copy;5=4"));
 
-                var oRows = oProject.ExecuteQuery("SELECT * FROM [tblDts] ORDER BY [nID]").Tables[0].Rows;
+                var oRows = oProject.ExecuteQuery("SELECT [nID], [tTitle], [Serial_Number], [Asset_Tag], [Asset_Location], [tDescription] FROM [tblDts] ORDER BY [nID]").Tables[0].Rows;
                 Assert.Equal(new[] { "1 Record 1 SN-1 T-1 2 ", "2 Record 2 SN-2 T-2 3 ", "3 Record 3 SN-3 T-3 2 ", "4 Copy SN-1 T-1 4 ", "5 Copy SN-3 T-3 4 " }, oRows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
             }
         }
