@@ -40,7 +40,7 @@ namespace CensusCore
                             MqEventLog.LogInformation( "GetAuthorizedSession sProjectName=" + sProjectName, MqEventLog.EventLogLevel.GetAuthorizedSession );
                             object oProjectName = sProjectName;
                             bool bOpenASSoft = false;
-                            cenApp.OpenProject(ref oProjectName, ref bOpenASSoft);
+                            censusSessionCore.CurrentProject = new ProjectManager(cenApp.OpenProject(ref oProjectName, ref bOpenASSoft), censusSessionCore);
                         }
                     }
 
@@ -66,8 +66,8 @@ namespace CensusCore
             {
                 // Get the cen session core from the ASP session if present, otherwise create new & open.
                 CensusSessionCore oCensusSessionCore;
-                // An existing core in the ASP session is reused; a new one is not stored back into
-                // the session here.
+                // An existing core in the ASP session is reused; a new one is kept in the session
+                // for the next requests.
                 if (oSession["CensusSessionCore"] != null)
                 {
                     oCensusSessionCore = (CensusSessionCore)oSession["CensusSessionCore"];
@@ -80,6 +80,7 @@ namespace CensusCore
                     {
                         oCensusSessionCore = null;
                     }
+                    oSession["CensusSessionCore"] = oCensusSessionCore;
                 }
 
                 return oCensusSessionCore;

@@ -19,6 +19,56 @@ namespace CensusCore.Tests
         private const string AUTH_URL = "https://auth.example/login";
 
         [Fact]
+        public void TokenCookiesGiveASessionWithTheProjectOfThePathKeptInTheAspSession()
+        {
+            using (var oCensus = new Census())
+            {
+                var dctServer = ServerVariables(oCensus, "10.0.0.5");
+                string sToken = new TokenMgr().Generate(new AspRequest(dctServer));
+                var oSession = new AspSession();
+                var oResponse = new AspResponse();
+                var oRequest = new AspRequest(dctServer, null, new Dictionary<string, string> { { "UserAccessName", "admin" }, { "UserAccessToken", sToken } });
+
+                CensusSessionCore oCore = new VNCenSessCoreMgr().GetAuthorizedSession(AUTH_URL, "", true, oSession, oResponse, oRequest);
+
+                Assert.Equal("admin", oCore.GetUserName());
+                Assert.Equal("Assets", oCore.CurrentProject.MqProject.Name);
+                Assert.Null(oResponse.RedirectedTo);
+                // The next request of the same ASP session needs no token.
+                Assert.Same(oCore, new VNCenSessCoreMgr().GetAuthorizedSession(AUTH_URL, "", false, oSession, oResponse, new AspRequest(dctServer)));
+            }
+        }
+
+        [Fact]
+        public void QueryStringTokenAuthorizesNoTokenRedirectsAForeignTokenGivesNull()
+        {
+            using (var oCensus = new Census())
+            {
+                var dctServer = ServerVariables(oCensus, "10.0.0.5");
+                var dctQuery = new Dictionary<string, string> { { "UserAccessName", "admin" }, { "UserAccessToken", new TokenMgr().Generate(new AspRequest(dctServer)) } };
+                var oResponse = new AspResponse();
+
+                Assert.Equal("admin", new VNCenSessCoreMgr().GetAuthorizedSession(AUTH_URL, "", false, new AspSession(), oResponse, new AspRequest(dctServer, dctQuery)).GetUserName());
+
+                Assert.Null(new VNCenSessCoreMgr().GetAuthorizedSession(AUTH_URL, "", false, new AspSession(), oResponse, new AspRequest(dctServer)));
+                Assert.Equal(AUTH_URL + "?rd=http%3A%2F%2Fcensus.example%3A8080%2Fcensus%2FAssets_Main%2FHTML%2Fcensusmain.asp%3FView%3DAssets%252FMain", oResponse.RedirectedTo);
+
+                Assert.Null(new VNCenSessCoreMgr().GetAuthorizedSession(AUTH_URL, "", false, new AspSession(), new AspResponse(), new AspRequest(ServerVariables(oCensus, "10.0.0.6"), dctQuery)));
+            }
+        }
+
+        /// <summary>What IIS gives a classic ASP page of the census web view "Assets_Main", with the census folder as the application's folder.</summary>
+        private static Dictionary<string, string> ServerVariables(Census oCensus, string sRemoteAddr)
+        {
+            return new Dictionary<string, string>
+            {
+                { "REMOTE_ADDR", sRemoteAddr }, { "APPL_PHYSICAL_PATH", oCensus.Folder }, { "HTTPS", "off" },
+                { "SERVER_NAME", "census.example" }, { "SERVER_PORT", "8080" },
+                { "SCRIPT_NAME", "/census/Assets_Main/HTML/censusmain.asp" }, { "QUERY_STRING", "View=Assets%2FMain" }
+            };
+        }
+
+        [Fact]
         public void TokenMatchesA24HourClockAndHoldsFiveMinutes()
         {
             using (new AfternoonTimeZone())
