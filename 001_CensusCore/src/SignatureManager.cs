@@ -84,7 +84,7 @@ namespace CensusCore
                 ret = Request.ServerVariables["HTTP_HOST"] + Request.ServerVariables["REMOTE_ADDR"] + Request.ServerVariables["APPL_PHYSICAL_PATH"];
 
             //Get params values concat as one string
-            ret += string.Join("", SignatureParams);
+            ret += string.Join("", SignatureParams as object[] ?? new[] { SignatureParams });
 
             //TIME!
 

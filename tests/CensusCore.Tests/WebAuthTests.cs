@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
+using System.Web.Hosting;
 using ASP;
 using Xunit;
 
@@ -80,6 +83,66 @@ namespace CensusCore.Tests
                 Assert.True(TokenMgr.Validate(Token("10.0.0.5", dtNow.AddMinutes(-4)), oRequest));
                 Assert.False(TokenMgr.Validate(Token("10.0.0.5", dtNow.AddMinutes(-6)), oRequest));
                 Assert.False(TokenMgr.Validate(Token("10.0.0.5", dtNow.AddHours(-12)), oRequest));
+            }
+        }
+
+        [Fact]
+        public void SignatureHashedOrNotHoldsForItsMinutes()
+        {
+            HttpRequest oRequest = SignedRequest();
+            string sSigned = "census.example10.0.0.5/srv/census/admin";
+
+            Assert.True(SignatureManager.VerifySignature(sSigned + DateTime.Now.ToString("yyyyMMddHHmm"), oRequest, false, false, "admin"));
+            Assert.True(SignatureManager.VerifySignature(Md5(sSigned + DateTime.Now.ToString("yyyyMMddHHmm")), oRequest, false, true, "admin"));
+            Assert.False(SignatureManager.VerifySignature(Md5(sSigned + DateTime.Now.AddMinutes(-2).ToString("yyyyMMddHHmm")), oRequest, false, true, "admin"));
+        }
+
+        [Fact]
+        public void SignatureCoversEachValueOfAnArrayOfParams()
+        {
+            HttpRequest oRequest = SignedRequest();
+            string sSigned = "census.example10.0.0.5/srv/census/adminAssets" + DateTime.Now.ToString("yyyyMMddHHmm");
+
+            Assert.True(SignatureManager.VerifySignature(sSigned, oRequest, false, false, new[] { "admin", "Assets" }));
+            Assert.False(SignatureManager.VerifySignature(sSigned, oRequest, false, false, new[] { "bob", "Other" }));
+        }
+
+        private static string Md5(string s)
+        {
+            var oHash = new StringBuilder();
+            foreach (byte b in MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s)))
+            {
+                oHash.Append(b.ToString("x2"));
+            }
+            return oHash.ToString();
+        }
+
+        /// <summary>An ASP.NET request from 10.0.0.5 for census.example, of an application in /srv/census/.</summary>
+        private static HttpRequest SignedRequest()
+        {
+            return new HttpContext(new SignedWorkerRequest()).Request;
+        }
+
+        /// <summary>Gives the host header, client address and application folder that IIS gives (Mono's SimpleWorkerRequest gives none).</summary>
+        private sealed class SignedWorkerRequest : SimpleWorkerRequest
+        {
+            public SignedWorkerRequest() : base("/census", "/srv/census/", "page.aspx", "", new StringWriter())
+            {
+            }
+
+            public override string GetKnownRequestHeader(int iIndex)
+            {
+                return iIndex == HeaderHost ? "census.example" : base.GetKnownRequestHeader(iIndex);
+            }
+
+            public override string GetRemoteAddress()
+            {
+                return "10.0.0.5";
+            }
+
+            public override string GetServerVariable(string sName)
+            {
+                return sName == "APPL_PHYSICAL_PATH" ? GetAppPathTranslated() : base.GetServerVariable(sName);
             }
         }
 
