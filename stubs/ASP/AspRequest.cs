@@ -2,8 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using ASPTypeLibrary;
 
 namespace ASP
@@ -51,7 +49,7 @@ namespace ASP
         }
     }
 
-    /// <summary>The values of one name, indexed from 1; without an index, all of them joined by ", ".</summary>
+    /// <summary>The values of one name, indexed from 1.</summary>
     internal class StringList : IStringList
     {
         private readonly List<string> m_lstValues = new List<string>();
@@ -68,10 +66,6 @@ namespace ASP
         {
             get
             {
-                if (i == null || i is Missing)
-                {
-                    return string.Join(", ", m_lstValues);
-                }
                 int iIndex = Convert.ToInt32(i);
                 if (iIndex < 1 || iIndex > m_lstValues.Count)
                 {
@@ -92,7 +86,7 @@ namespace ASP
         }
     }
 
-    /// <summary>A cookie: without a key, its whole value; with one, that sub-key of a "key=value&amp;..." value.</summary>
+    /// <summary>A cookie.</summary>
     internal class ReadCookie : IReadCookie
     {
         private readonly string m_sValue;
@@ -102,29 +96,15 @@ namespace ASP
             m_sValue = sValue;
         }
 
+        /// <summary>The whole cookie: the callers leave out the sub-key (Missing).</summary>
         public object this[object Var]
         {
-            get
-            {
-                if (Var == null || Var is Missing)
-                {
-                    return m_sValue;
-                }
-                string sKey = Convert.ToString(Var);
-                string sPair = SubKeys().FirstOrDefault(p => string.Equals(p.Substring(0, p.IndexOf('=')), sKey, StringComparison.OrdinalIgnoreCase));
-                return sPair == null ? "" : sPair.Substring(sPair.IndexOf('=') + 1);
-            }
+            get { return m_sValue; }
         }
 
-        /// <summary>Enumerates the sub-key names.</summary>
         public IEnumerator GetEnumerator()
         {
-            return SubKeys().Select(p => p.Substring(0, p.IndexOf('='))).GetEnumerator();
-        }
-
-        private IEnumerable<string> SubKeys()
-        {
-            return m_sValue.Split('&').Where(p => p.IndexOf('=') > 0);
+            return new[] { m_sValue }.GetEnumerator();
         }
     }
 }

@@ -36,8 +36,8 @@ namespace Chilkat
         /// <summary>Kept for the caller; this stand-in writes no log.</summary>
         public bool VerboseLogging { get; set; }
 
-        /// <summary>When true, Connect on port 993 uses implicit SSL and on port 143 does not, whatever Ssl says.</summary>
-        public bool AutoFix { get; set; } = true;
+        /// <summary>Kept for the caller, which turns it off; Connect follows Ssl and StartTls.</summary>
+        public bool AutoFix { get; set; }
 
         /// <summary>Connect with implicit TLS (IMAPS).</summary>
         public bool Ssl { get; set; }
@@ -312,12 +312,7 @@ namespace Chilkat
 
         private SecureSocketOptions SocketOptions()
         {
-            bool ssl = Ssl;
-            if (AutoFix && Port == 993)
-                ssl = true;
-            else if (AutoFix && Port == 143)
-                ssl = false;
-            if (ssl)
+            if (Ssl)
                 return SecureSocketOptions.SslOnConnect;
             return StartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.None;
         }

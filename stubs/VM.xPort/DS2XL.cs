@@ -1,10 +1,9 @@
-// Stand-in for the third-party VM.xPort DS2XL exporter: writes a DataSet as CSV, SpreadsheetML 2003 XML or an HTML table.
+// Stand-in for the third-party VM.xPort DS2XL exporter: writes a DataSet as CSV or SpreadsheetML 2003 XML.
 using System;
 using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml;
 
@@ -13,8 +12,7 @@ namespace VM.xPort
     public enum xpOutputFormat
     {
         CSV,
-        Excel2003Xml,
-        HTML
+        Excel2003Xml
     }
 
     public class DS2XL
@@ -37,10 +35,8 @@ namespace VM.xPort
                 using (StreamWriter sw = new StreamWriter(ms, enc, 4096, true))
                 {
                     DataTable dt = ds.Tables.Count > 0 ? ds.Tables[0] : null;
-                    if (dt != null && format == xpOutputFormat.CSV)
+                    if (dt != null)
                         WriteCsv(sw, dt, includeHeaders);
-                    else if (dt != null)
-                        WriteHtml(sw, dt, includeHeaders);
                 }
             }
             ms.Position = 0;
@@ -60,16 +56,6 @@ namespace VM.xPort
             if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
                 return s;
             return "\"" + s.Replace("\"", "\"\"") + "\"";
-        }
-
-        private static void WriteHtml(TextWriter tw, DataTable dt, bool includeHeaders)
-        {
-            tw.Write("<table>\r\n");
-            if (includeHeaders)
-                tw.Write("<tr>" + string.Concat(dt.Columns.Cast<DataColumn>().Select(c => "<th>" + WebUtility.HtmlEncode(c.ColumnName) + "</th>")) + "</tr>\r\n");
-            foreach (DataRow r in dt.Rows)
-                tw.Write("<tr>" + string.Concat(r.ItemArray.Select(o => "<td>" + WebUtility.HtmlEncode(Text(o)) + "</td>")) + "</tr>\r\n");
-            tw.Write("</table>\r\n");
         }
 
         private static void WriteWorkbook(XmlWriter xw, DataSet ds, bool includeHeaders)
