@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using Mono.Data.Sqlite;
+using System.Data;
+using VNDBUtils;
 using MqDBTools404;
 
 namespace MqRulesNET
@@ -70,20 +71,12 @@ namespace MqRulesNET
                 throw new InvalidOperationException("The session has no users data store.");
             }
 
-            using (var oConn = new SqliteConnection(oStore.ConnectionString))
-            using (var oCmd = new SqliteCommand("SELECT * FROM [tblUser] WHERE [nID] = ?", oConn))
+            DataTable oRows = new VNDataStore(oStore).ExecuteQuery("SELECT * FROM [tblUser] WHERE [nID] = ?", iUserID).Tables[0];
+            if (oRows.Rows.Count > 0)
             {
-                oCmd.Parameters.Add(new SqliteParameter { Value = iUserID });
-                oConn.Open();
-                using (SqliteDataReader oReader = oCmd.ExecuteReader())
+                foreach (DataColumn oCol in oRows.Columns)
                 {
-                    if (oReader.Read())
-                    {
-                        for (int i = 0; i < oReader.FieldCount; i++)
-                        {
-                            dctValues[oReader.GetName(i)] = oReader.GetValue(i);
-                        }
-                    }
+                    dctValues[oCol.ColumnName] = oRows.Rows[0][oCol];
                 }
             }
             return dctValues;

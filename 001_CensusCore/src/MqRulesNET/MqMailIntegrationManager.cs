@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mail;
-using Mono.Data.Sqlite;
+using System.Data;
 using MqDBTools404;
 using MqUtilsNET;
+using VNDBUtils;
 
 namespace MqRulesNET
 {
@@ -29,27 +30,20 @@ namespace MqRulesNET
         /// <summary>The MqMailTemplate named sName, or null when there is none.</summary>
         public object GetMailTemplateByName(string sName)
         {
-            using (var oConn = new SqliteConnection(LicensesStore().ConnectionString))
-            using (var oCmd = new SqliteCommand("SELECT [tSubject], [tBody], [tCC], [bHTMLBody] FROM [tblMailTemplates] WHERE [tName] = ?", oConn))
+            DataTable oRows = new VNDataStore(LicensesStore()).ExecuteQuery("SELECT [tSubject], [tBody], [tCC], [bHTMLBody] FROM [tblMailTemplates] WHERE [tName] = ?", sName).Tables[0];
+            if (oRows.Rows.Count == 0)
             {
-                oCmd.Parameters.Add(new SqliteParameter { Value = sName });
-                oConn.Open();
-                using (SqliteDataReader oReader = oCmd.ExecuteReader())
-                {
-                    if (!oReader.Read())
-                    {
-                        MqEventLog.LogWarning("The mail template " + sName + " was not found.");
-                        return null;
-                    }
-                    return new MqMailTemplate
-                    {
-                        Subject = MqCenUtilsNET.MqCenUtils.IfNull(oReader[0]),
-                        BodyText = MqCenUtilsNET.MqCenUtils.IfNull(oReader[1]),
-                        CC = MqCenUtilsNET.MqCenUtils.IfNull(oReader[2]),
-                        HTMLBody = MqCenUtilsNET.MqCenUtils.IfNullL(oReader[3]) != 0
-                    };
-                }
+                MqEventLog.LogWarning("The mail template " + sName + " was not found.");
+                return null;
             }
+            DataRow oRow = oRows.Rows[0];
+            return new MqMailTemplate
+            {
+                Subject = MqCenUtilsNET.MqCenUtils.IfNull(oRow[0]),
+                BodyText = MqCenUtilsNET.MqCenUtils.IfNull(oRow[1]),
+                CC = MqCenUtilsNET.MqCenUtils.IfNull(oRow[2]),
+                HTMLBody = MqCenUtilsNET.MqCenUtils.IfNullL(oRow[3]) != 0
+            };
         }
 
         /// <summary>
@@ -120,13 +114,7 @@ namespace MqRulesNET
         /// <summary>The setting's value from tblSettings, trimmed; "" when it is not set.</summary>
         private string GetSetting(MqCenX20.cenSetting eSetting)
         {
-            using (var oConn = new SqliteConnection(LicensesStore().ConnectionString))
-            using (var oCmd = new SqliteCommand("SELECT [tValue] FROM [tblSettings] WHERE [nID] = ?", oConn))
-            {
-                oCmd.Parameters.Add(new SqliteParameter { Value = (int)eSetting });
-                oConn.Open();
-                return MqCenUtilsNET.MqCenUtils.IfNull(oCmd.ExecuteScalar()).Trim();
-            }
+            return MqCenUtilsNET.MqCenUtils.IfNull(new VNDataStore(LicensesStore()).ExecuteScalar("SELECT [tValue] FROM [tblSettings] WHERE [nID] = ?", (int)eSetting)).Trim();
         }
 
         /// <summary>Addresses separated by ";" or "," as the comma-separated list MailAddressCollection.Add takes.</summary>
