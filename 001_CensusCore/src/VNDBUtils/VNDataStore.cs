@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Mono.Data.Sqlite;
 using MqDBTools404;
 
@@ -53,6 +55,19 @@ namespace VNDBUtils
                 object oValue = oCmd.ExecuteScalar();
                 return oValue == DBNull.Value ? null : oValue;
             }
+        }
+
+        /// <summary>The rows of the SQL; the values that SQLStatementBuilder.GetSQL kept for this text are bound to its ? marks.</summary>
+        public IEnumerable<VNDataRow> ExecuteQuery_GetRows(string sSQL)
+        {
+            return ExecuteQuery(sSQL, SQLStatementBuilder.ValuesOf(sSQL)).Tables[0].Rows.Cast<DataRow>().Select(r => new VNDataRow(r)).ToList();
+        }
+
+        /// <summary>The first column of the first row as an int, -5555 when there is no row (values bound as in ExecuteQuery_GetRows).</summary>
+        public int Execute_GetID(string sSQL)
+        {
+            object oValue = ExecuteScalar(sSQL, SQLStatementBuilder.ValuesOf(sSQL));
+            return oValue == null ? -5555 : Convert.ToInt32(oValue);
         }
 
         private static SqliteCommand Command(string sSQL, SqliteConnection oConn, object[] aValues)

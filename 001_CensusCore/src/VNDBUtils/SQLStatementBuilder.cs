@@ -1,0 +1,88 @@
+using System.Runtime.CompilerServices;
+
+namespace VNDBUtils
+{
+    /// <summary>
+    /// Builds a SELECT with [bracketed] names and its values as ? parameters. GetSQL gives a new string
+    /// instance each time and keeps the values with that instance, so VNDataStore binds them when handed the
+    /// string alone.
+    /// </summary>
+    public class SQLStatementBuilder
+    {
+        private static readonly ConditionalWeakTable<string, object[]> s_oValues = new ConditionalWeakTable<string, object[]>();
+        private readonly SQLWhereCondition m_oWhere = new SQLWhereCondition();
+        private string m_sSelect = "";
+
+        public SQLStatementBuilder()
+        {
+        }
+
+        /// <summary>The condition text (values as ? marks), e.g. for logs.</summary>
+        public string Where
+        {
+            get { return m_oWhere.Text; }
+        }
+
+        public SQLWhereCondition WhereCondition
+        {
+            get { return m_oWhere; }
+        }
+
+        /// <summary>The values of the ? marks of Where, in order.</summary>
+        internal object[] Values
+        {
+            get { return m_oWhere.Values; }
+        }
+
+        public void SelectAll(string sTable)
+        {
+            m_sSelect = "SELECT * FROM [" + sTable + "]";
+        }
+
+        public void Select(string sField, string sTable)
+        {
+            m_sSelect = "SELECT [" + sField + "] FROM [" + sTable + "]";
+        }
+
+        public void AddEqualCondition(string sColumn, object oValue)
+        {
+            m_oWhere.Add("[" + sColumn + "] = ?", oValue);
+        }
+
+        public void AddEqualCondition(DeclaredDtsField oField, object oValue)
+        {
+            AddEqualCondition(oField.Name, oValue);
+        }
+
+        public void AddCondition_IsNull(string sColumn)
+        {
+            m_oWhere.Add("[" + sColumn + "] IS NULL");
+        }
+
+        /// <summary>Adds the conditions of another builder (its WhereCondition), with their values.</summary>
+        public void AndToAllWhere(SQLWhereCondition oCondition)
+        {
+            m_oWhere.And(oCondition);
+        }
+
+        public string GetSQL()
+        {
+            string sWhere = Where;
+            string sSQL = (m_sSelect + (sWhere == "" ? "" : " WHERE " + sWhere)).Trim();
+            if (sSQL == "")
+            {
+                return sSQL;
+            }
+            sSQL = new string(sSQL.ToCharArray());
+            s_oValues.Add(sSQL, Values);
+            return sSQL;
+        }
+
+        /// <summary>The values kept for an SQL text that GetSQL gave; none for any other text.</summary>
+        internal static object[] ValuesOf(string sSQL)
+        {
+            object[] aValues;
+            return sSQL != null && s_oValues.TryGetValue(sSQL, out aValues) ? aValues : new object[0];
+        }
+    }
+}
