@@ -25,7 +25,8 @@ namespace ADODB
         adCmdText = 1,
         adCmdTable = 2,
         adCmdStoredProc = 4,
-        adCmdUnknown = 8
+        adCmdUnknown = 8,
+        adCmdFile = 256
     }
 
     public enum DataTypeEnum

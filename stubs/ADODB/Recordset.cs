@@ -1,9 +1,11 @@
-// Stand-in for Microsoft's ADODB interop library (ADO): a recordset held in memory, written back to SQLite.
+// Stand-in for Microsoft's ADODB interop library (ADO): a recordset held in memory, written back to SQLite,
+// or read from a file that ADO persisted as XML (adPersistXML).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Mono.Data.Sqlite;
 
 namespace ADODB
@@ -48,6 +50,11 @@ namespace ADODB
 
         public void Open(object Source, object ActiveConnection, CursorTypeEnum CursorType = CursorTypeEnum.adOpenUnspecified, LockTypeEnum LockType = LockTypeEnum.adLockUnspecified, int Options = -1)
         {
+            if (Options != -1 && (Options & (int)CommandTypeEnum.adCmdFile) != 0)
+            {
+                LoadXml(Convert.ToString(Source));
+                return;
+            }
             Connection oConn = ActiveConnection as Connection;
             if (oConn == null)
                 throw new ArgumentException("ActiveConnection must be an ADODB.Connection.");
@@ -84,6 +91,31 @@ namespace ADODB
                 m_iPos = m_lstRows.Count > 0 ? 0 : -1;
                 return oReader.FieldCount > 0 ? -1 : oReader.RecordsAffected;
             }
+        }
+
+        // Reads a persisted XML rowset: the columns are the schema's s:AttributeType elements (rs:name when the
+        // column name is not a valid XML name), the rows are z:row elements with one attribute per non-null value.
+        private void LoadXml(string sPath)
+        {
+            Close();
+            XNamespace s = "uuid:BDC6E3F0-6DA3-11d1-A2A3-00C04FB6DB08", rs = "urn:schemas-microsoft-com:rowset", z = "#RowsetSchema";
+            XDocument oDoc = XDocument.Load(sPath);
+            List<string> lstAttributes = oDoc.Descendants(s + "AttributeType").Select(e => (string)e.Attribute("name")).ToList();
+            foreach (XElement oRow in oDoc.Descendants(z + "row"))
+                lstAttributes.AddRange(oRow.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => a.Name.LocalName).Where(n => !lstAttributes.Contains(n)).ToList());
+            foreach (string sAttribute in lstAttributes)
+            {
+                XElement oType = oDoc.Descendants(s + "AttributeType").FirstOrDefault(e => (string)e.Attribute("name") == sAttribute);
+                m_lstNames.Add((oType == null ? null : (string)oType.Attribute(rs + "name")) ?? sAttribute);
+            }
+            foreach (XElement oRow in oDoc.Descendants(z + "row"))
+            {
+                object[] arrValues = lstAttributes.Select(a => (object)(string)oRow.Attribute(a) ?? DBNull.Value).ToArray();
+                m_lstRows.Add(arrValues);
+                m_lstOriginals.Add((object[])arrValues.Clone());
+                m_lstChanged.Add(new bool[arrValues.Length]);
+            }
+            m_iPos = m_lstRows.Count > 0 ? 0 : -1;
         }
 
         public void MoveNext()

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace MqUtilsNET
 {
     public class VNString
@@ -17,6 +19,21 @@ namespace MqUtilsNET
                 return "";
             }
             return s.Replace("%", "%25").Replace(";", "%3B").Replace("=", "%3D");
+        }
+
+        /// <summary>The object as JSON text (Newtonsoft.Json, default settings).</summary>
+        public static string JSON_Serialize(object oValue)
+        {
+            return JsonConvert.SerializeObject(oValue);
+        }
+
+        /// <summary>
+        /// The text in single quotes for a Google search query (name='x'); a backslash or single quote inside is
+        /// escaped with a backslash, as that query syntax needs.
+        /// </summary>
+        public static string SurroundSingleQuote(string s)
+        {
+            return "'" + (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'") + "'";
         }
     }
 }
