@@ -1,9 +1,20 @@
 -- A project's data store (cenDat): its records, their sub-records, its field definitions and stored queries.
 CREATE TABLE tblDts (nID INT PRIMARY KEY, tTitle TEXT, Serial_Number TEXT, Asset_Tag TEXT, Asset_Location INT, tDescription TEXT, tSender TEXT, dReceived TEXT,
- AccessToken TEXT, RefreshToken TEXT, TokenURL TEXT, ClientID TEXT, ClientSecret TEXT, Method TEXT, Domain TEXT, HostName TEXT, Port INT, Username TEXT, Password TEXT);
+ AccessToken TEXT, RefreshToken TEXT, TokenURL TEXT, ClientID TEXT, ClientSecret TEXT, Method TEXT, Domain TEXT, HostName TEXT, Port INT, Username TEXT, Password TEXT,
+ AssetType INT, ExternalID TEXT, ExternalID_Excel TEXT, ExternalID_VecDiscovery TEXT, Source_Type INT, Source_Name TEXT, Last_Imported_Date TEXT, Last_Imported_Time TEXT,
+ IntegrationSource INT, Organization TEXT, Notes TEXT, Organizational_Unit TEXT, State INT,
+ First_Name TEXT, Last_Name TEXT, Email TEXT, LogonName TEXT, Location TEXT, Department TEXT, JobTitle TEXT, Category INT, ExternalID_PowerSchool TEXT, Homeroom_Teacher TEXT, Groups TEXT,
+ SourceSystem INT, EntityType INT, Enabled INT, TenantID TEXT, SecretKey TEXT, ServiceURL TEXT, Source_Filter_1 TEXT, Source_Filter_2 TEXT, MaxToProcess INT, UniqueFields TEXT,
+ ImportNewItemsAndSync INT, Log TEXT, EntitiesToSynchronize TEXT, Planned_End_Date TEXT, Total_Processed INT, Total_Added INT, Total_Synchronized INT, Total_Errors INT,
+ Total_Processed2 INT, Total_Added2 INT, Total_Synchronized2 INT, LastImportedItem TEXT, LastRun TEXT, Interval INT, MaximumItems INT, TypesToImport_PowerSchool TEXT, TypesToImport_OneRoster TEXT);
+-- Each change of a record's field (a row per field written by DtsRecord.Update).
+CREATE TABLE tblHistory (nID INTEGER PRIMARY KEY, nRecordID INT, nFieldID INT, tValue TEXT, tNotes TEXT, dTimeStamp TEXT);
 CREATE TABLE tblAttachments (nCompositeID INT PRIMARY KEY, nID INT, nAttachmentID INT, tAttachments TEXT, tURL TEXT, nSource INT, dAddedDate TEXT, nCategory INT);
 -- The field definitions the engine serves as CMqField; nDataStoreType is a cenDataStoreType (1 = this store).
-CREATE TABLE tblFields (nID INT PRIMARY KEY, tFieldName TEXT, tCaption TEXT, tGlobalID TEXT, tTableName TEXT, nDataStoreType INT DEFAULT 1, tWhere TEXT DEFAULT '');
+-- nDataType is a VNDBUtils.DataType (0 Text, 1 Number, 2 Date, 3 Choice, 4 MultiChoice); a choice field's
+-- tChoices lists its values, each "ID|Name|alias|alias", separated by ";".
+CREATE TABLE tblFields (nID INT PRIMARY KEY, tFieldName TEXT, tCaption TEXT, tGlobalID TEXT, tTableName TEXT, nDataStoreType INT DEFAULT 1, tWhere TEXT DEFAULT '',
+ nDataType INT DEFAULT 0, tChoices TEXT);
 CREATE TABLE tblSystemCustomQueries (nID INT PRIMARY KEY, tCaption TEXT, nDefaultSort INT, nDefaultLayout INT, tWhere TEXT);
 INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName) VALUES
  (1, 'nID', 'ID', 'ID', 'tblDts'),
@@ -32,6 +43,63 @@ INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName) VALUES
  (48, 'Port', 'Port', 'Port', 'tblDts'),
  (49, 'Username', 'Username', 'Username', 'tblDts'),
  (50, 'Password', 'Password', 'Password', 'tblDts');
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES
+ (60, 'AssetType', 'Asset Type', 'AssetType', 'tblDts', 1),
+ (61, 'ExternalID', 'External ID', 'ExternalID', 'tblDts', 0),
+ (62, 'ExternalID_Excel', 'External ID (Excel)', 'ExternalID_Excel', 'tblDts', 0),
+ (63, 'ExternalID_VecDiscovery', 'External ID (Discovery)', 'ExternalID_VecDiscovery', 'tblDts', 0),
+ (64, 'Source_Type', 'Source Type', 'Source_Type', 'tblDts', 1),
+ (65, 'Source_Name', 'Source Name', 'Source_Name', 'tblDts', 0),
+ (66, 'Last_Imported_Date', 'Last Imported Date', 'Last_Imported_Date', 'tblDts', 2),
+ (67, 'Last_Imported_Time', 'Last Imported Time', 'Last_Imported_Time', 'tblDts', 2),
+ (68, 'IntegrationSource', 'Integration Source', 'IntegrationSource', 'tblDts', 1),
+ (69, 'Organization', 'Organization', 'Organization', 'tblDts', 1),
+ (70, 'Notes', 'Notes', 'Notes', 'tblDts', 0),
+ (71, 'Organizational_Unit', 'Organizational Unit', 'Organizational_Unit', 'tblDts', 0),
+ (72, 'State', 'State', 'State', 'tblDts', 1),
+ (80, 'First_Name', 'First Name', 'First_Name', 'tblDts', 0),
+ (81, 'Last_Name', 'Last Name', 'Last_Name', 'tblDts', 0),
+ (82, 'Email', 'E-mail', 'Email', 'tblDts', 0),
+ (83, 'LogonName', 'Logon Name', 'LogonName', 'tblDts', 0),
+ (84, 'Location', 'Location', 'Location', 'tblDts', 1),
+ (85, 'Department', 'Department', 'Department', 'tblDts', 0),
+ (86, 'JobTitle', 'Job Title', 'JobTitle', 'tblDts', 0),
+ (87, 'Category', 'Category', 'Category', 'tblDts', 1),
+ (88, 'ExternalID_PowerSchool', 'External ID (PowerSchool)', 'ExternalID_PowerSchool', 'tblDts', 0),
+ (89, 'Homeroom_Teacher', 'Homeroom Teacher', 'Homeroom_Teacher', 'tblDts', 0),
+ (90, 'Groups', 'Groups', 'Groups', 'tblDts', 4),
+ (100, 'SourceSystem', 'Source System', 'SourceSystem', 'tblDts', 1),
+ (101, 'EntityType', 'Entity Type', 'EntityType', 'tblDts', 1),
+ (102, 'Enabled', 'Enabled', 'Enabled', 'tblDts', 1),
+ (103, 'TenantID', 'Tenant ID', 'TenantID', 'tblDts', 0),
+ (104, 'SecretKey', 'Secret Key', 'SecretKey', 'tblDts', 0),
+ (105, 'ServiceURL', 'Service URL', 'ServiceURL', 'tblDts', 0),
+ (106, 'Source_Filter_1', 'Source Filter 1', 'Source_Filter_1', 'tblDts', 0),
+ (107, 'Source_Filter_2', 'Source Filter 2', 'Source_Filter_2', 'tblDts', 0),
+ (108, 'MaxToProcess', 'Max To Process', 'MaxToProcess', 'tblDts', 1),
+ (109, 'UniqueFields', 'Unique Fields', 'UniqueFields', 'tblDts', 0),
+ (110, 'ImportNewItemsAndSync', 'Import New Items And Sync', 'ImportNewItemsAndSync', 'tblDts', 1),
+ (111, 'Log', 'Log', 'Log', 'tblDts', 0),
+ (112, 'EntitiesToSynchronize', 'Entities To Synchronize', 'EntitiesToSynchronize', 'tblDts', 4),
+ (114, 'Planned_End_Date', 'Planned End Date', 'Planned_End_Date', 'tblDts', 2),
+ (115, 'Total_Processed', 'Total Processed', 'Total_Processed', 'tblDts', 1),
+ (116, 'Total_Added', 'Total Added', 'Total_Added', 'tblDts', 1),
+ (117, 'Total_Synchronized', 'Total Synchronized', 'Total_Synchronized', 'tblDts', 1),
+ (118, 'Total_Errors', 'Total Errors', 'Total_Errors', 'tblDts', 1),
+ (119, 'Total_Processed2', 'Total Processed 2', 'Total_Processed2', 'tblDts', 1),
+ (120, 'Total_Added2', 'Total Added 2', 'Total_Added2', 'tblDts', 1),
+ (121, 'Total_Synchronized2', 'Total Synchronized 2', 'Total_Synchronized2', 'tblDts', 1),
+ (122, 'LastImportedItem', 'Last Imported Item', 'LastImportedItem', 'tblDts', 0),
+ (123, 'LastRun', 'Last Run', 'LastRun', 'tblDts', 2),
+ (124, 'Interval', 'Interval', 'Interval', 'tblDts', 1),
+ (125, 'MaximumItems', 'Maximum Items', 'MaximumItems', 'tblDts', 1),
+ (126, 'TypesToImport_PowerSchool', 'Types To Import (PowerSchool)', 'TypesToImport_PowerSchool', 'tblDts', 4),
+ (127, 'TypesToImport_OneRoster', 'Types To Import (OneRoster)', 'TypesToImport_OneRoster', 'tblDts', 4);
+-- The rule's import files: attachments kept in the folder of the field's global ID.
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName) VALUES (113, 'nCompositeID', 'Import Files', 'ImportFiles', 'tblAttachments');
+UPDATE tblFields SET tChoices = '1|Students|student|pupil;2|Teachers|teacher' WHERE nID = 90;
+UPDATE tblFields SET tChoices = '1|Computers;8|Users;99|EntraComputers' WHERE nID = 112;
+UPDATE tblFields SET tChoices = '1|Students;2|Staff' WHERE nID IN (126, 127);
 -- The project's mailboxes: tPassword as this build keeps encrypted values (base64 of its text); the UID of the last mail made a record.
 CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, tName TEXT, tEMailAddress TEXT, tMailbox TEXT, tPassword TEXT, tHostname TEXT, nPort INT, bEnabled INT DEFAULT 1,
  nConfigurationItemID INT DEFAULT 0, nLastProcessedEmailUID INT DEFAULT 0, dTimeStamp TEXT);

@@ -5,3 +5,6 @@ CREATE TABLE tblMailTemplates (nID INT PRIMARY KEY, tName TEXT NOT NULL, tSubjec
 -- The features each project has (VNProject.ProjectFeature names) and the projects' properties.
 CREATE TABLE tblProjectFeatures (nProjectID INT, tFeature TEXT);
 CREATE TABLE tblProperties (nPropertyID INT, nProjectID INT, tValue TEXT);
+-- The column mapping of each import rule (nID is the rule's record ID): the source column and the field it fills.
+CREATE TABLE tblFieldMap_ImpRule (nID INT, nFieldID INT, tExternalFieldName TEXT, tInternalFieldName TEXT, tInternalTableName TEXT DEFAULT 'tblDts', nInternalDSID INT DEFAULT 1,
+ bDisabled INT DEFAULT 0, bCreateChoiceValIfMissing INT DEFAULT 0);

@@ -310,7 +310,7 @@ namespace RecordImporter
             VNAttachmentCollection filesFound = null;
             try
             {
-                string pathToScan = System.IO.Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
+                string pathToScan = System.IO.Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), rule.ID.ToString());
                 filesFound = GetFolderFiles(project, rule, pathToScan);
             }
             catch (Exception e)

@@ -113,14 +113,14 @@ namespace RecordImporter
                         {
                         
                             var orgsColl = new OrganizationCollection(session);
-                            // An existing organization keeps its name as the cell value. Only a
-                            // newly created one is replaced by the ID returned from Create.
+                            // The cell value becomes the organization's ID, a new one's from Create.
                             if (!orgsColl.Exists(val))
                             {
                                 UserAccountBase user = new UserAccountBase();
                                 user.Name = val;
                                 val = orgsColl.Create(user).ToString();
                             }
+                            else val = orgsColl.Get(val).ID.ToString();
 
                         }
 

@@ -255,6 +255,7 @@ namespace RecordImporter
         #region Private members
 
         private ImportRule _importRule = null;
+        private VNProject _projectImportedTo;
         private string _lastImportedItem = null;
         private DateTime _lastImportedTimestamp;
         private DateTime _lastFullRun = DateTime.MinValue;

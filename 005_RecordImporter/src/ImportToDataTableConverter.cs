@@ -25,11 +25,13 @@ namespace RecordImporter
 
         public bool ConvertPropertiesInLowerLevels;
 
+        private DataTable _dataTable;
+
         #endregion
 
         #region Constructors
 
-        public ImportToDataTableConverter(IImportRecordConverter converter)
+        public ImportToDataTableConverter(IImportRecordConverter converter = null)
         {
             this._dataTable = new DataTable();
 

@@ -312,7 +312,9 @@ namespace MqCenX20
                         OriginalFieldCaption = Convert.ToString(r["tGlobalID"]),
                         TableName = Convert.ToString(r["tTableName"]),
                         TableDSType = (cenDataStoreType)Convert.ToInt32(r["nDataStoreType"]),
-                        Where = Convert.ToString(r["tWhere"])
+                        Where = Convert.ToString(r["tWhere"]),
+                        DataType = r.Table.Columns.Contains("nDataType") && r["nDataType"] != DBNull.Value ? Convert.ToInt32(r["nDataType"]) : 0,
+                        Choices = r.Table.Columns.Contains("tChoices") ? Convert.ToString(r["tChoices"]) : ""
                     }));
                 }
                 return m_oFields;

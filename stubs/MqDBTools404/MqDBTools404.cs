@@ -153,6 +153,9 @@ namespace MqDBTools404
         public string TableName { get; set; }
         public cenDataStoreType TableDSType { get; set; }
         public string Where { get; set; }
+        /// <summary>The field's nDataType and the tChoices of a choice field.</summary>
+        public int DataType { get; set; }
+        public string Choices { get; set; }
     }
 
     public class CMqFieldCollection : IEnumerable

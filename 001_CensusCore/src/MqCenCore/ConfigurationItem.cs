@@ -21,6 +21,34 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Port = new DeclaredDtsField(48, "Port");
             public static readonly DeclaredDtsField Username = new DeclaredDtsField(49, "Username");
             public static readonly DeclaredDtsField Password = new DeclaredDtsField(50, "Password");
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(2, "tTitle");
+            public static readonly DeclaredDtsField Organization = new DeclaredDtsField(69, "Organization");
+            public static readonly DeclaredDtsField SourceSystem = new DeclaredDtsField(100, "SourceSystem");
+            public static readonly DeclaredDtsField EntityType = new DeclaredDtsField(101, "EntityType");
+            public static readonly DeclaredDtsField Enabled = new DeclaredDtsField(102, "Enabled");
+            public static readonly DeclaredDtsField TenantID = new DeclaredDtsField(103, "TenantID");
+            public static readonly DeclaredDtsField SecretKey = new DeclaredDtsField(104, "SecretKey");
+            public static readonly DeclaredDtsField ServiceURL = new DeclaredDtsField(105, "ServiceURL");
+            public static readonly DeclaredDtsField Source_Filter_1 = new DeclaredDtsField(106, "Source_Filter_1");
+            public static readonly DeclaredDtsField Source_Filter_2 = new DeclaredDtsField(107, "Source_Filter_2");
+            public static readonly DeclaredDtsField MaxToProcess = new DeclaredDtsField(108, "MaxToProcess");
+            public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(109, "UniqueFields");
+            public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(110, "ImportNewItemsAndSync");
+            public static readonly DeclaredDtsField Log = new DeclaredDtsField(111, "Log");
+            public static readonly DeclaredDtsField EntitiesToSynchronize = new DeclaredDtsField(112, "EntitiesToSynchronize");
+            public static readonly DeclaredDtsField ImportFiles = new DeclaredDtsField(113, "nCompositeID", "ImportFiles");
+            public static readonly DeclaredDtsField Planned_End_Date = new DeclaredDtsField(114, "Planned_End_Date");
+            public static readonly DeclaredDtsField Total_Processed = new DeclaredDtsField(115, "Total_Processed");
+            public static readonly DeclaredDtsField Total_Added = new DeclaredDtsField(116, "Total_Added");
+            public static readonly DeclaredDtsField Total_Synchronized = new DeclaredDtsField(117, "Total_Synchronized");
+            public static readonly DeclaredDtsField Total_Errors = new DeclaredDtsField(118, "Total_Errors");
+            public static readonly DeclaredDtsField Total_Processed2 = new DeclaredDtsField(119, "Total_Processed2");
+            public static readonly DeclaredDtsField Total_Added2 = new DeclaredDtsField(120, "Total_Added2");
+            public static readonly DeclaredDtsField Total_Synchronized2 = new DeclaredDtsField(121, "Total_Synchronized2");
+            public static readonly DeclaredDtsField LastImportedItem = new DeclaredDtsField(122, "LastImportedItem");
+            public static readonly DeclaredDtsField LastRun = new DeclaredDtsField(123, "LastRun");
+            public static readonly DeclaredDtsField Interval = new DeclaredDtsField(124, "Interval");
+            public static readonly DeclaredDtsField MaximumItems = new DeclaredDtsField(125, "MaximumItems");
         }
     }
 
@@ -34,7 +62,8 @@ namespace MqCenCore
         public enum Setting
         {
             HTMLContentBodyHashing = 101,
-            Trigger_holdAttachments = 102
+            Trigger_holdAttachments = 102,
+            ImportUniqueFields = 103
         }
 
         /// <summary>The value is the property's nPropertyID in tblProperties.</summary>
@@ -60,6 +89,11 @@ namespace MqCenCore
         public object GetSettingValue(Setting eSetting)
         {
             return m_oSession.LicensesDataStore.ExecuteScalar("SELECT [tValue] FROM [tblSettings] WHERE [nID] = ?", (int)eSetting);
+        }
+
+        public int GetSettingValueL(Setting eSetting)
+        {
+            return MqCenUtilsNET.MqCenUtils.IfNullL(GetSettingValue(eSetting));
         }
 
         public YesNo.Values GetSettingValueYN(Setting eSetting)

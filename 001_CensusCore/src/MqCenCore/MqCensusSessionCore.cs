@@ -56,6 +56,40 @@ namespace MqCenCore
             get { return new ConfigurationItemManager(this); }
         }
 
+        public ImportRuleManager ImportRules
+        {
+            get { return new ImportRuleManager(this); }
+        }
+
+        public VNLocationCollection Locations
+        {
+            get { return new VNLocationCollection(this); }
+        }
+
+        public OrganizationCollection Organizations
+        {
+            get { return new OrganizationCollection(this); }
+        }
+
+        /// <summary>The census's configuration store (tCAR); records are kept in their projects' stores.</summary>
+        public VNDataStore DataStore(VNDataStore.DataStoreType eType)
+        {
+            return LicensesDataStore;
+        }
+
+        /// <summary>Nothing is pending: every change is written to its store as it is made.</summary>
+        public void Save()
+        {
+        }
+
+        /// <summary>Opens the census's project made from the template (null when it has none) as the current project.</summary>
+        public VNProject OpenProject(VNProject.ProjTemplate eTemplate)
+        {
+            VNProject oProject = Projects.Get(eTemplate);
+            CurrentProject = oProject ?? CurrentProject;
+            return oProject;
+        }
+
         public VNProject OpenProject(int iProjectID)
         {
             VNProject oProject = OpenVNProject(iProjectID);
@@ -93,6 +127,11 @@ namespace MqCenCore
         {
             DataRow oRow = m_lstRows.FirstOrDefault(r => Convert.ToInt32(r["nTemplateID"]) == (int)eTemplate);
             return oRow == null ? null : m_oSession.OpenVNProject(Convert.ToInt32(oRow["nID"]));
+        }
+
+        public VNProject GetUsersProject()
+        {
+            return Get(VNProject.ProjTemplate.Users);
         }
 
         public IEnumerator GetEnumerator()

@@ -4,6 +4,7 @@ using System.IO;
 using CensusCore;
 using MqCenX20;
 using MqDBTools404;
+using VNDBUtils;
 
 namespace MqCenCore
 {
@@ -12,11 +13,21 @@ namespace MqCenCore
     /// </summary>
     public class VNProject : ProjectManager
     {
-        /// <summary>The template a project is made from; the value is its nTemplateID in tblProjects.</summary>
+        /// <summary>
+        /// The template a project is made from; the value is its nTemplateID in tblProjects. Names with the same
+        /// value are the one project under the names the parts use: the assets project, the users (accounts)
+        /// project, and the configuration-items project that holds the import rules.
+        /// </summary>
         public enum ProjTemplate
         {
+            Assets = 2,
+            tAssets = 2,
+            AdmAllTypes = 2,
+            ComputerAsset = 2,
             dts = 4,
-            Users = 8
+            ImportRules = 4,
+            Users = 8,
+            AdmAccounts = 8
         }
 
         /// <summary>A feature a project has when tblProjectFeatures names it for the project.</summary>
@@ -52,6 +63,22 @@ namespace MqCenCore
             get { return new VNRecordManager(this); }
         }
 
+        public ProjTemplate TemplateID
+        {
+            get { return (ProjTemplate)MqCenUtilsNET.MqCenUtils.IfNullL(m_oSession.LicensesDataStore.ExecuteScalar("SELECT [nTemplateID] FROM [tblProjects] WHERE [nID] = ?", ID)); }
+        }
+
+        public FieldValueCollection FieldValuesToSave()
+        {
+            return new FieldValueCollection(this);
+        }
+
+        /// <summary>The project's own data store (tAssets) or the census's configuration store (tCAR).</summary>
+        public VNDataStore DataStore(VNDataStore.DataStoreType eType)
+        {
+            return eType == VNDataStore.DataStoreType.tCAR ? m_oSession.DataStore(eType) : new VNDataStore(DataStores.Item(cenDataStoreType.cenDat));
+        }
+
         public bool SupportsFeature(ProjectFeature eFeature)
         {
             return m_oSession.LicensesDataStore.ExecuteScalar("SELECT 1 FROM [tblProjectFeatures] WHERE [nProjectID] = ? AND [tFeature] = ?", ID, eFeature.ToString()) != null;
@@ -81,8 +108,39 @@ namespace MqCenCore
         /// <summary>The record, or null when the project has none with that ID. All its fields are read either way.</summary>
         public DtsRecord GetRecord(int id, bool autoGetNonSysFields = true)
         {
-            DataTable oRows = m_oProject.ExecuteQuery("SELECT * FROM [tblDts] WHERE [nID] = ?", cenDataStoreType.cenDat, id).Tables[0];
-            return oRows.Rows.Count == 0 ? null : new DtsRecord(m_oProject, oRows.Rows[0]);
+            return First("[nID] = ?", id);
+        }
+
+        /// <summary>The first record whose field has this value, or null.</summary>
+        public DtsRecord GetRecord(DeclaredDtsField oField, string sValue)
+        {
+            return First("[" + oField.Name + "] = ?", sValue);
+        }
+
+        /// <summary>Adds a record with these values; its new ID.</summary>
+        public int Create(FieldValueCollection oValues)
+        {
+            int iID = MqCenUtilsNET.MqCenUtils.IfNullL(m_oProject.ExecuteQuery("SELECT IFNULL(MAX([nID]), 0) + 1 FROM [tblDts]").Tables[0].Rows[0][0]);
+            m_oProject.ExecuteQuery("INSERT INTO [tblDts] ([nID]) VALUES (?)", cenDataStoreType.cenDat, iID);
+            GetRecord(iID).Update(oValues, false);
+            return iID;
+        }
+
+        private DtsRecord First(string sWhere, object oValue)
+        {
+            DataTable oRows = m_oProject.ExecuteQuery("SELECT * FROM [tblDts] WHERE " + sWhere + " ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat, oValue).Tables[0];
+            if (oRows.Rows.Count == 0)
+            {
+                return null;
+            }
+            // The row's columns hold any value, as the record's fields may be written with values of another type.
+            DataTable oRecord = oRows.Clone();
+            foreach (DataColumn oColumn in oRecord.Columns)
+            {
+                oColumn.DataType = typeof(object);
+            }
+            oRecord.ImportRow(oRows.Rows[0]);
+            return new DtsRecord(m_oProject, oRecord.Rows[0]);
         }
     }
 }

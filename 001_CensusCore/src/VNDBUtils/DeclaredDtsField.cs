@@ -5,13 +5,16 @@ namespace VNDBUtils
     /// </summary>
     public class DeclaredDtsField
     {
-        public DeclaredDtsField(int iID, string sName)
+        public DeclaredDtsField(int iID, string sName, string sGID = null)
         {
             ID = iID;
             Name = sName;
+            GID = sGID ?? sName;
         }
 
         public int ID { get; private set; }
         public string Name { get; private set; }
+        /// <summary>The field's global ID (tblFields.tGlobalID).</summary>
+        public string GID { get; private set; }
     }
 }

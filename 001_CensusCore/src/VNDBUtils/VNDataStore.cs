@@ -12,6 +12,13 @@ namespace VNDBUtils
     /// </summary>
     public class VNDataStore
     {
+        /// <summary>tCAR: the census's configuration store (the licences store); tAssets: a project's own data store.</summary>
+        public enum DataStoreType
+        {
+            tCAR,
+            tAssets
+        }
+
         private readonly CMqDataStore m_oDataStore;
 
         public VNDataStore(CMqDataStore oDataStore)

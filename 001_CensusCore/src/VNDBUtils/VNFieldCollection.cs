@@ -41,6 +41,31 @@ namespace VNDBUtils
         {
             return m_oFields.Item(iFieldID);
         }
+
+        public bool Exists(int iFieldID)
+        {
+            return m_oFields.Item(iFieldID) != null;
+        }
+
+        /// <summary>The field with this ID, or null.</summary>
+        public Field GetField(int iFieldID)
+        {
+            CMqField oField = m_oFields.Item(iFieldID);
+            return oField == null ? null : new DtsFieldDef(oField);
+        }
+
+        public Field GetField(DeclaredDtsField oField)
+        {
+            return GetField(oField.ID);
+        }
+
+        /// <summary>The first field with this column name in this table and data store, or null.</summary>
+        public Field GetFirstField(string sName, string sTable, int iDataStoreID)
+        {
+            CMqField oField = m_oFields.Cast<CMqField>().FirstOrDefault(f => string.Equals(f.FieldName, sName, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(f.TableName, sTable, StringComparison.OrdinalIgnoreCase) && (int)f.TableDSType == iDataStoreID);
+            return oField == null ? null : new DtsFieldDef(oField);
+        }
     }
 
     /// <summary>

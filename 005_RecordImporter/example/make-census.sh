@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Makes a census for trying the imports: project 1 "Import Rules" (the configuration items), 2 "Assets" and
+# 3 "Users"; the service user "service"; the locations USA and USA\Springfield; rule 1 "Excel users" and rule 2 "Excel assets" (both from Excel
+# files, due every 60 minutes) with their column mappings, and the fixed mapping 46 of the Chrome device files.
+#
+#   make-census.sh CENSUSDIR     (after dotnet build Census.slnx)
+set -euo pipefail
+here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
+root="$(cd "$here/../.." && pwd)"
+[ $# -eq 1 ] || { echo "usage: $0 CENSUSDIR" >&2; exit 2; }
+
+mono "$root/001_CensusCore/example/bin/Debug/CensusExample.exe" --new-census "$1" service unused "Import Rules"
+census="$(cd "$1" && pwd)"
+sqlite3 "$census/Licenses.db" <<SQL
+UPDATE tblProjects SET nTemplateID = 4 WHERE nID = 1;
+INSERT INTO tblProjects (nID, tName, nTemplateID) VALUES (2, 'Assets', 2), (3, 'Users', 8);
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, bCreateChoiceValIfMissing) VALUES
+ (1, 61, 'Employee ID', 0), (1, 80, 'First Name', 0), (1, 81, 'Last Name', 0), (1, 82, 'Email', 0), (1, 84, 'Location', 0),
+ (1, 69, 'Company', 1), (1, 85, 'Department', 1), (1, 86, 'Job Title', 1), (1, 90, 'Group', 0),
+ (2, 61, 'Asset ID', 0), (2, 3, 'Serial', 0), (2, 2, 'Name', 0), (2, 60, 'Type', 0), (2, 4, 'Tag', 0);
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName) VALUES
+ (46, 2, 'name', 'tTitle'), (46, 71, 'orgUnitPath', 'Organizational_Unit'), (46, 70, 'notes', 'Notes');
+SQL
+sqlite3 "$census/Users.db" "INSERT INTO Location (nID, tName, tShortName, nLevel, nParentID, nStatus, tCountry, tCity) VALUES (1, 'USA', 'USA', 1, 0, 1, 'USA', ''), (2, 'USA\\Springfield', 'Springfield', 3, 1, 1, 'USA', 'Springfield');"
+for p in 1 2 3; do [ -s "$census/Project_$p.db" ] || sqlite3 "$census/Project_$p.db" < "$root/001_CensusCore/db/Dat.sql"; done
+sqlite3 "$census/Project_1.db" <<SQL
+INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval) VALUES (1, 'Excel users', 1, 1, 1, 60), (2, 'Excel assets', 1, 0, 1, 60);
+SQL
+echo "Census ready in $census; rule 1 reads the files in $census/Files_1/ImportFiles/1, rule 2 those in $census/Files_1/ImportFiles/2"
