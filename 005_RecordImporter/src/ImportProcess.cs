@@ -114,6 +114,47 @@ namespace RecordImporter
             return ImportTables(files.Select(f => getData(f.Name, true)).Where(t => t != null), row => processRow(row, this), null);
         }
 
+        /// <summary>
+        /// Imports a paged source from its first page: the items are the page's list of S; after each page the converter's
+        /// AfterPageImport fetches the next one into page and says whether there is one.
+        /// </summary>
+        public bool Import(object request, ref U page, IExternalEntityConverter<S, T, U> converter)
+        {
+            Converter = converter;
+            bool result = false;
+            try
+            {
+                if (Parameters.ResetCountersOnStart)
+                {
+                    RuleDefinition.InitializeImport(Parameters.EraseLogOnStart);
+                }
+                if (!Converter.BeforeStartImport(this))
+                {
+                    return false;
+                }
+                do
+                {
+                    U current = page;
+                    IEnumerable<S> items = current.GetType().GetProperties().Select(p => p.GetValue(current)).OfType<IEnumerable<S>>().FirstOrDefault() ?? new S[0];
+                    foreach (S item in items.Where(i => Converter.ValidateAdd(i, this)))
+                    {
+                        Converter.ImportOne(item, this);
+                        RuleDefinition.TotalProcessed++;
+                    }
+                    Progress.TotalProcessed = RuleDefinition.TotalProcessed;
+                    Progress.OnPageComplete();
+                }
+                while (Converter.AfterPageImport(request, ref page));
+                RuleDefinition.CommitLog(Parameters.LogNumber, Parameters.FirstLogHeader);
+                result = true;
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            return result;
+        }
+
         private bool ImportTables(IEnumerable<DataTable> tables, Func<DataRow, T> importRow, Func<DataTable, ImportProcess<S, T, U>, bool> initConverter)
         {
             bool result = false;
