@@ -107,8 +107,7 @@ namespace GoogleServer
                     return Error(400, "badRequest", "Bad Request", out oBody);
                 }
                 var aUsers = Search(Items("users").Where(u => sDomain == null || ((string)u["primaryEmail"]).EndsWith("@" + sDomain, StringComparison.OrdinalIgnoreCase)), oQuery, UserFields);
-                var oOrder = new Dictionary<string, string> { { "givenName", "name.givenName" }, { "familyName", "name.familyName" }, { "email", "primaryEmail" } };
-                oBody = aUsers == null ? null : Page("users", Sort(aUsers, oQuery, oOrder), oQuery);
+                oBody = aUsers == null ? null : Page("users", Sort(aUsers, oQuery), oQuery);
             }
             else if (sRoute == "PUT users/2")
             {
@@ -183,7 +182,7 @@ namespace GoogleServer
                 {
                     return Error(400, "invalid", "Invalid Input: query", out oBody);
                 }
-                var aSorted = Sort(aDevices, oQuery, new Dictionary<string, string>());
+                var aSorted = Sort(aDevices, oQuery);
                 oBody = Page("chromeosdevices", sProjection == "BASIC" ? aSorted.Select(d => (JToken)new JObject(((JObject)d).Properties().Where(p => !(p.Value is JContainer)))).ToList() : aSorted, oQuery);
                 return 200;
             }
@@ -307,21 +306,16 @@ namespace GoogleServer
             return DateTime.TryParse(sText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out oAt) ? oAt : (DateTime?)null;
         }
 
-        /// <summary>Orders by the "orderBy" parameter (through oNames when given there) and "sortOrder" DESCENDING.</summary>
-        private static List<JToken> Sort(List<JToken> aItems, Dictionary<string, string> oQuery, Dictionary<string, string> oNames)
+        /// <summary>Orders by the "orderBy" parameter: a field of the item, or "givenName" of a user.</summary>
+        private static List<JToken> Sort(List<JToken> aItems, Dictionary<string, string> oQuery)
         {
-            string sOrder, sPath, sDirection;
+            string sOrder;
             if (!oQuery.TryGetValue("orderBy", out sOrder))
             {
                 return aItems;
             }
-            sPath = oNames.ContainsKey(sOrder) ? oNames[sOrder] : sOrder;
-            var aSorted = aItems.OrderBy(o => (string)o.SelectToken(sPath) ?? "", StringComparer.OrdinalIgnoreCase).ToList();
-            if (oQuery.TryGetValue("sortOrder", out sDirection) && sDirection == "DESCENDING")
-            {
-                aSorted.Reverse();
-            }
-            return aSorted;
+            string sPath = sOrder == "givenName" ? "name.givenName" : sOrder;
+            return aItems.OrderBy(o => (string)o.SelectToken(sPath) ?? "", StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>{"key":[...page...],"nextPageToken":"offset"}, the key left out on an empty page.</summary>
