@@ -8,9 +8,9 @@ using VNDBUtils;
 namespace MqCenCore
 {
     /// <summary>A user account: a record of the users project.</summary>
-    public class UserAccount
+    public partial class UserAccount
     {
-        public static class DtsFields
+        public static partial class DtsFields
         {
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(2, "tTitle");
             public static readonly DeclaredDtsField ExternalID = new DeclaredDtsField(61, "ExternalID");
@@ -68,7 +68,7 @@ namespace MqCenCore
     }
 
     /// <summary>The census's organizations: the accounts of category Organization.</summary>
-    public class OrganizationCollection
+    public partial class OrganizationCollection
     {
         private readonly MqCensusSessionCore m_oSession;
 
@@ -235,7 +235,7 @@ namespace MqCenCore
         }
     }
 
-    public class VNLocationCollection
+    public partial class VNLocationCollection
     {
         private readonly MqCensusSessionCore m_oSession;
 

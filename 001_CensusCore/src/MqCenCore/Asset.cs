@@ -9,7 +9,7 @@ using VNDBUtils;
 namespace MqCenCore
 {
     /// <summary>An asset to import: its external ID and the field values to save.</summary>
-    public class AssetBase
+    public partial class AssetBase
     {
         public AssetBase(VNProject oProject)
         {
@@ -42,9 +42,9 @@ namespace MqCenCore
     }
 
     /// <summary>An asset: a record of the assets project.</summary>
-    public class Asset : AssetBase
+    public partial class Asset : AssetBase
     {
-        public static class DtsFields
+        public static partial class DtsFields
         {
             public static readonly DeclaredDtsField ID = new DeclaredDtsField(1, "nID");
             public static readonly DeclaredDtsField Name = new DeclaredDtsField(2, "tTitle");

@@ -6,9 +6,9 @@ namespace MqCenCore
     /// <summary>
     /// A configuration item: a record of the census's configuration-items project (template dts).
     /// </summary>
-    public class ConfigurationItem
+    public partial class ConfigurationItem
     {
-        public static class DtsFields
+        public static partial class DtsFields
         {
             public static readonly DeclaredDtsField AccessToken = new DeclaredDtsField(40, "AccessToken");
             public static readonly DeclaredDtsField RefreshToken = new DeclaredDtsField(41, "RefreshToken");
@@ -56,7 +56,7 @@ namespace MqCenCore
     /// The census's settings (rows of tblSettings), the projects' properties (rows of tblProperties) and its
     /// configuration items.
     /// </summary>
-    public class ConfigurationItemManager
+    public partial class ConfigurationItemManager
     {
         /// <summary>The value is the setting's nID in tblSettings.</summary>
         public enum Setting

@@ -11,7 +11,7 @@ namespace MqCenCore
     /// <summary>
     /// One record of a project, read with all its fields.
     /// </summary>
-    public class DtsRecord
+    public partial class DtsRecord
     {
         private readonly VNProject m_oProject;
         private readonly DataRow m_oRow;
@@ -162,7 +162,7 @@ namespace MqCenCore
     }
 
     /// <summary>Field values to save; a later value of a field replaces the earlier one.</summary>
-    public class FieldValueCollection : IEnumerable<FieldValue>
+    public partial class FieldValueCollection : IEnumerable<FieldValue>
     {
         private readonly List<FieldValue> m_lstValues = new List<FieldValue>();
 

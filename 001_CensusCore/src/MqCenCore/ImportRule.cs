@@ -22,7 +22,7 @@ namespace MqCenCore
     /// An import rule: a record of the configuration-items project whose SourceSystem is set. It holds where the
     /// import reads from, its schedule, its column mapping (tblFieldMap_ImpRule), its counters and its log.
     /// </summary>
-    public class ImportRule
+    public partial class ImportRule
     {
         public enum ImportNewItemsAndSyncEnum
         {

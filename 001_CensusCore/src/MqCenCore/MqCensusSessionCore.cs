@@ -15,7 +15,7 @@ namespace MqCenCore
     /// The census session as the services and the web app use it: the core session with trusted logon, the
     /// census's projects and its settings.
     /// </summary>
-    public class MqCensusSessionCore : CensusSessionCore
+    public partial class MqCensusSessionCore : CensusSessionCore
     {
         /// <summary>Opens a session without the user's password: the user must exist in the users store.</summary>
         public bool OpenTrustedSession(string sUser, string sCenSessionFile, string sTrustedKey)

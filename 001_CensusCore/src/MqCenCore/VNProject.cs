@@ -11,7 +11,7 @@ namespace MqCenCore
     /// <summary>
     /// An opened project, as the services and the web app use it.
     /// </summary>
-    public class VNProject : ProjectManager
+    public partial class VNProject : ProjectManager
     {
         /// <summary>
         /// The template a project is made from; the value is its nTemplateID in tblProjects. Names with the same
@@ -96,7 +96,7 @@ namespace MqCenCore
     }
 
     /// <summary>The records of a project (its tblDts rows).</summary>
-    public class VNRecordManager
+    public partial class VNRecordManager
     {
         private readonly VNProject m_oProject;
 
