@@ -105,3 +105,49 @@ CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, tName TEXT, tEMailAddress
  nConfigurationItemID INT DEFAULT 0, nLastProcessedEmailUID INT DEFAULT 0, dTimeStamp TEXT);
 -- One row for each mail a mailbox's pass has seen: tStatus 'Processed' (nRecordID is the record made) or 'Failed'.
 CREATE TABLE tblMailHistory (nID INT PRIMARY KEY, nIntegrationID INT, nUID INT, tStatus TEXT, nRecordID INT, dProcessed TEXT);
+-- The web app's record API (fields 150-175): asset status (1 checked in, 2 checked out, 3 in repair; a new asset is
+-- checked in), allocation, audits, containers, locations of devices; user details; mail and token fields of configuration items.
+ALTER TABLE tblDts ADD COLUMN Status INT DEFAULT 1;
+ALTER TABLE tblDts ADD COLUMN Allocated_To_Person INT;
+ALTER TABLE tblDts ADD COLUMN LastAudit TEXT;
+ALTER TABLE tblDts ADD COLUMN User_Confirmation TEXT;
+ALTER TABLE tblDts ADD COLUMN UIDAcceptAsset TEXT;
+ALTER TABLE tblDts ADD COLUMN ToDoActions TEXT;
+ALTER TABLE tblDts ADD COLUMN ActionOnAssignmentLimit INT;
+ALTER TABLE tblDts ADD COLUMN Send_For_Repair INT;
+ALTER TABLE tblDts ADD COLUMN Track_As INT;
+ALTER TABLE tblDts ADD COLUMN Location_Latitude REAL;
+ALTER TABLE tblDts ADD COLUMN Location_Longitude REAL;
+ALTER TABLE tblDts ADD COLUMN Primary_User TEXT;
+ALTER TABLE tblDts ADD COLUMN Model TEXT;
+ALTER TABLE tblDts ADD COLUMN Manufacturer TEXT;
+ALTER TABLE tblDts ADD COLUMN Container INT;
+ALTER TABLE tblDts ADD COLUMN Asset_Class_ID INT;
+ALTER TABLE tblDts ADD COLUMN Lunch_ID TEXT;
+ALTER TABLE tblDts ADD COLUMN Grade_Level TEXT;
+ALTER TABLE tblDts ADD COLUMN DisplayPic TEXT;
+ALTER TABLE tblDts ADD COLUMN NumberOfRepairs INT;
+ALTER TABLE tblDts ADD COLUMN MailClientID TEXT;
+ALTER TABLE tblDts ADD COLUMN MailSecret TEXT;
+ALTER TABLE tblDts ADD COLUMN Scope TEXT;
+ALTER TABLE tblDts ADD COLUMN Configuration TEXT;
+ALTER TABLE tblDts ADD COLUMN ExpirationDate TEXT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES
+ (150, 'Status', 'Status', 'Status', 'tblDts', 3), (151, 'Allocated_To_Person', 'Allocated To', 'Allocated_To_Person', 'tblDts', 1),
+ (152, 'LastAudit', 'Last Audit', 'LastAudit', 'tblDts', 2), (153, 'User_Confirmation', 'User Confirmation', 'User_Confirmation', 'tblDts', 2),
+ (154, 'UIDAcceptAsset', 'Accept Asset UID', 'UIDAcceptAsset', 'tblDts', 0), (155, 'ToDoActions', 'To Do Actions', 'ToDoActions', 'tblDts', 0),
+ (156, 'ActionOnAssignmentLimit', 'Action On Assignment Limit', 'ActionOnAssignmentLimit', 'tblDts', 1), (157, 'Send_For_Repair', 'Send For Repair', 'Send_For_Repair', 'tblDts', 1),
+ (158, 'Track_As', 'Track As', 'Track_As', 'tblDts', 1), (159, 'Location_Latitude', 'Latitude', 'Location_Latitude', 'tblDts', 1),
+ (160, 'Location_Longitude', 'Longitude', 'Location_Longitude', 'tblDts', 1), (161, 'Primary_User', 'Primary User', 'Primary_User', 'tblDts', 0),
+ (162, 'Model', 'Model', 'Model', 'tblDts', 0), (163, 'Manufacturer', 'Manufacturer', 'Manufacturer', 'tblDts', 0),
+ (164, 'Container', 'Container', 'Container', 'tblDts', 1), (165, 'Asset_Class_ID', 'Asset Class', 'Asset_Class_ID', 'tblDts', 1),
+ (167, 'Lunch_ID', 'Lunch ID', 'Lunch_ID', 'tblDts', 0), (168, 'Grade_Level', 'Grade Level', 'Grade_Level', 'tblDts', 0),
+ (169, 'DisplayPic', 'Picture', 'DisplayPic', 'tblDts', 0), (170, 'NumberOfRepairs', 'Number Of Repairs', 'NumberOfRepairs', 'tblDts', 1),
+ (171, 'MailClientID', 'Mail Client ID', 'MailClientID', 'tblDts', 0), (172, 'MailSecret', 'Mail Secret', 'MailSecret', 'tblDts', 0),
+ (173, 'Scope', 'Scope', 'Scope', 'tblDts', 0), (174, 'Configuration', 'Configuration', 'Configuration', 'tblDts', 0),
+ (175, 'ExpirationDate', 'Expiration Date', 'ExpirationDate', 'tblDts', 2);
+UPDATE tblFields SET tChoices = '1|Checked In;2|Checked Out;3|In Repair' WHERE nID = 150;
+-- The columns of the lists' layouts, the fields of their sorts, and the actions of the rules (each sets a field's value).
+CREATE TABLE tblListLayouts (nLayoutID INT, nOrder INT, nFieldID INT, tTitle TEXT, nWidth INT, nAlign INT DEFAULT 0);
+CREATE TABLE tblListSorts (nSortID INT, nOrder INT, nFieldID INT, bDescending INT DEFAULT 0);
+CREATE TABLE tblRuleActions (nRuleID INT, nOrder INT, nFieldID INT, tValue TEXT);

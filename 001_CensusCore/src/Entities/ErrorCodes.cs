@@ -1,16 +1,26 @@
+using System.Collections.Generic;
 using Entities.Common;
 
 namespace Entities
 {
     /// <summary>What went wrong in an operation: which kind of failure, and a text for people.</summary>
-    public class ErrorCodes
+    public class ErrorCode
     {
-        public ErrorId Id { get; set; }
-        public string Message { get; set; }
+        public ErrorId ErrorId { get; set; }
+        public string ErrorMessage { get; set; }
 
         public override string ToString()
         {
-            return Id + ": " + Message;
+            return ErrorId + ": " + ErrorMessage;
+        }
+    }
+
+    /// <summary>The errors of an operation; as text, one per line.</summary>
+    public class ErrorCodes : List<ErrorCode>
+    {
+        public override string ToString()
+        {
+            return string.Join("\n", this);
         }
     }
 }

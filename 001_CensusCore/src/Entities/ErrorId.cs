@@ -3,6 +3,8 @@ namespace Entities.Common
     public enum ErrorId
     {
         CensusSessionFailure,
-        ProjectManager
+        ProjectManager,
+        Json,
+        DtsRecord
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CensusCore;
 
 namespace Entities.Response
 {
@@ -23,5 +24,20 @@ namespace Entities.Response
 
         /// <summary>The values that no record has, or only records that the WhereFilter leaves out.</summary>
         public List<string> NotAvaliableCollection { get; set; }
+    }
+}
+
+namespace Entities.Response
+{
+    /// <summary>The values that could not be added, each with the reason.</summary>
+    public class AddAssetsResponse
+    {
+        public List<AddAssetResult> Errors { get; set; }
+
+        public class AddAssetResult
+        {
+            public string ErrorMsg { get; set; }
+            public string FailedVals { get; set; }
+        }
     }
 }

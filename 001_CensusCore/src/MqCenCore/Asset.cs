@@ -37,7 +37,7 @@ namespace MqCenCore
 
         public int AssetType
         {
-            get { return AdditionalData.Get(Asset.DtsFields.AssetType).ValueL; }
+            get { return MqCenUtilsNET.MqCenUtils.IfNullL(AdditionalData.GetValueS(Asset.DtsFields.AssetType)); }
         }
     }
 

@@ -63,7 +63,10 @@ namespace MqCenCore
         {
             HTMLContentBodyHashing = 101,
             Trigger_holdAttachments = 102,
-            ImportUniqueFields = 103
+            ImportUniqueFields = 103,
+            AzureEnabled = 150,
+            CensusUserNamePolicy = 151,
+            PublicURL = 152
         }
 
         /// <summary>The value is the property's nPropertyID in tblProperties.</summary>
@@ -85,10 +88,10 @@ namespace MqCenCore
             m_oSession = oSession;
         }
 
-        /// <summary>The setting's value, or null when the census doesn't set it.</summary>
-        public object GetSettingValue(Setting eSetting)
+        /// <summary>The setting's value, or "" when the census doesn't set it.</summary>
+        public string GetSettingValue(Setting eSetting)
         {
-            return m_oSession.LicensesDataStore.ExecuteScalar("SELECT [tValue] FROM [tblSettings] WHERE [nID] = ?", (int)eSetting);
+            return MqCenUtils.IfNull(m_oSession.LicensesDataStore.ExecuteScalar("SELECT [tValue] FROM [tblSettings] WHERE [nID] = ?", (int)eSetting));
         }
 
         public int GetSettingValueL(Setting eSetting)

@@ -70,7 +70,7 @@ namespace MqCenCore
                 CMqField oField = m_oProject.MqProject.Fields.Item(iFieldID);
                 if (oField != null)
                 {
-                    oValues.Add(new FieldValue(iFieldID, Value(oField.FieldName)));
+                    oValues.Add(new FieldValue(iFieldID, OutputValue(oField, Value(oField.FieldName))));
                 }
             }
             return oValues;
@@ -214,15 +214,17 @@ namespace MqCenCore
             m_lstValues.RemoveAll(v => v.ID == oField.ID);
         }
 
-        /// <summary>The field's value; an empty one when the collection doesn't hold the field.</summary>
+        /// <summary>The field's value, or null when the collection doesn't hold the field.</summary>
         public FieldValue Get(DeclaredDtsField oField)
         {
-            return m_lstValues.FirstOrDefault(v => v.ID == oField.ID) ?? new FieldValue(oField.ID, null);
+            return m_lstValues.FirstOrDefault(v => v.ID == oField.ID);
         }
 
+        /// <summary>The field's value as text; "" when the collection doesn't hold the field.</summary>
         public string GetValueS(DeclaredDtsField oField)
         {
-            return Get(oField).ValueS;
+            FieldValue oValue = Get(oField);
+            return oValue == null ? "" : oValue.ValueS;
         }
 
         public object GetValue(Field oField, out bool bSpecified)

@@ -111,7 +111,7 @@ namespace MqCenCore
     }
 
     /// <summary>The census's projects, as listed in the licences store when it is read.</summary>
-    public class VNProjectCollection : IEnumerable
+    public partial class VNProjectCollection : IEnumerable
     {
         private readonly MqCensusSessionCore m_oSession;
         private readonly List<DataRow> m_lstRows;

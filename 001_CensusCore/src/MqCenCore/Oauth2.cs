@@ -16,10 +16,24 @@ namespace MqCenCore
     {
         public Oauth2(int iConfigItemID, MqCensusSessionCore oSession)
         {
+            DtsRecord oItem = oSession.Settings.GetRecord(ConfigurationItemManager.ConfigurationItemType.ConfigurationItem_dts, iConfigItemID);
+            if (oItem != null)
+            {
+                RefreshToken(oItem, true);
+            }
+        }
+
+        public Oauth2()
+        {
+        }
+
+        /// <summary>Refreshes the item's access token when it has a refresh token and, unless bForce, its ExpirationDate has passed.</summary>
+        public void RefreshToken(DtsRecord oItem, bool bForce)
+        {
             try
             {
-                DtsRecord oItem = oSession.Settings.GetRecord(ConfigurationItemManager.ConfigurationItemType.ConfigurationItem_dts, iConfigItemID);
-                if (oItem == null || oItem.GetFieldValueS(ConfigurationItem.DtsFields.RefreshToken) == "")
+                if (oItem.GetFieldValueS(ConfigurationItem.DtsFields.RefreshToken) == ""
+                    || (!bForce && oItem.GetFieldValueD(ConfigurationItem.DtsFields.ExpirationDate) > DateTime.Now))
                 {
                     return;
                 }

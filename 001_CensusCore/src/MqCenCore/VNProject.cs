@@ -26,6 +26,7 @@ namespace MqCenCore
             ComputerAsset = 2,
             dts = 4,
             ImportRules = 4,
+            ConfigurationItem = 4,
             Users = 8,
             AdmAccounts = 8
         }

@@ -6,7 +6,7 @@ namespace MqUtilsNET
 {
     /// <summary>
     /// The product's log. Each line (time, level, text) goes to the console and, when the appSettings key
-    /// "MqEventLogFolder" names a folder, is appended to MqEventLog.log in it. Information messages more
+    /// "MqEventLogFolder" names a folder (a relative one is taken from the program's folder), is appended to MqEventLog.log in it. Information messages more
     /// detailed than the level named by the appSettings key "MqEventLogLevel" (default Information) are
     /// dropped; errors and warnings always pass. Logging never throws.
     /// </summary>
@@ -145,6 +145,7 @@ namespace MqUtilsNET
                     string sFolder = Setting(SETTING_FOLDER);
                     if (!string.IsNullOrWhiteSpace(sFolder))
                     {
+                        sFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sFolder);
                         Directory.CreateDirectory(sFolder);
                         File.AppendAllText(Path.Combine(sFolder, LOG_FILE_NAME), sLine + Environment.NewLine);
                     }

@@ -21,6 +21,12 @@ namespace MqUtilsNET
             return s.Replace("%", "%25").Replace(";", "%3B").Replace("=", "%3D");
         }
 
+        /// <summary>The text as the content of a data grid's XML cell (&amp;, &lt;, &gt;, quotes escaped).</summary>
+        public static string EncodeXMLValueForDataGrid(string s)
+        {
+            return System.Security.SecurityElement.Escape(s ?? "");
+        }
+
         /// <summary>The object as JSON text (Newtonsoft.Json, default settings).</summary>
         public static string JSON_Serialize(object oValue)
         {

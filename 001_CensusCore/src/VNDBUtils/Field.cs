@@ -10,7 +10,11 @@ namespace VNDBUtils
         Number,
         Date,
         Choice,
-        MultiChoice
+        MultiChoice,
+        Int,
+        Boolean,
+        DateTime,
+        Time
     }
 
     /// <summary>
@@ -38,6 +42,12 @@ namespace VNDBUtils
 
     public class DtsFieldDef : Field
     {
+        /// <summary>What names the properties of a record's JSON: the fields' IDs.</summary>
+        public enum JSONPropertyMapping
+        {
+            ID
+        }
+
         public DtsFieldDef(CMqField oField) : base(oField)
         {
         }
@@ -61,6 +71,13 @@ namespace VNDBUtils
             string[] aChoice = m_aChoices.FirstOrDefault(c => c.Skip(1).Any(a => string.Equals(a.Trim(), sAlias.Trim(), StringComparison.OrdinalIgnoreCase)));
             status = aChoice == null ? -5555 : 1;
             return aChoice == null ? "" : aChoice[1];
+        }
+
+        /// <summary>The name of the value with this ID, or null.</summary>
+        public string NameFromID(int iID)
+        {
+            string[] aChoice = m_aChoices.FirstOrDefault(c => c.Length > 1 && c[0].Trim() == iID.ToString());
+            return aChoice == null ? null : aChoice[1];
         }
 
         /// <summary>The ID of the value named sName, or -5555.</summary>

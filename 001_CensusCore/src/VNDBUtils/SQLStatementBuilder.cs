@@ -1,9 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace VNDBUtils
 {
     /// <summary>
-    /// Builds a SELECT with [bracketed] names and its values as ? parameters. GetSQL gives a new string
+    /// Builds a SELECT (or an UPDATE) with [bracketed] names and its values as ? parameters. GetSQL gives a new string
     /// instance each time and keeps the values with that instance, so VNDataStore binds them when handed the
     /// string alone.
     /// </summary>
@@ -12,6 +15,8 @@ namespace VNDBUtils
         private static readonly ConditionalWeakTable<string, object[]> s_oValues = new ConditionalWeakTable<string, object[]>();
         private readonly SQLWhereCondition m_oWhere = new SQLWhereCondition();
         private string m_sSelect = "";
+        private readonly List<string> m_lstSets = new List<string>();
+        private readonly List<object> m_lstSetValues = new List<object>();
 
         public SQLStatementBuilder()
         {
@@ -28,10 +33,10 @@ namespace VNDBUtils
             get { return m_oWhere; }
         }
 
-        /// <summary>The values of the ? marks of Where, in order.</summary>
+        /// <summary>The values of the ? marks of the SET list and of Where, in order.</summary>
         internal object[] Values
         {
-            get { return m_oWhere.Values; }
+            get { return m_lstSetValues.Concat(m_oWhere.Values).ToArray(); }
         }
 
         public void SelectAll(string sTable)
@@ -42,6 +47,23 @@ namespace VNDBUtils
         public void Select(string sField, string sTable)
         {
             m_sSelect = "SELECT [" + sField + "] FROM [" + sTable + "]";
+        }
+
+        /// <summary>Starts an UPDATE of the table; its columns are set by AddUpdateSet and AddUpdateSetToNull.</summary>
+        public void Start_Update(string sTable)
+        {
+            m_sSelect = "UPDATE [" + sTable + "] SET ";
+        }
+
+        public void AddUpdateSet(string sColumn, object oValue)
+        {
+            m_lstSets.Add("[" + sColumn + "] = ?");
+            m_lstSetValues.Add(oValue is DateTime ? ((DateTime)oValue).ToString("yyyy-MM-dd HH:mm:ss") : oValue);
+        }
+
+        public void AddUpdateSetToNull(string sColumn)
+        {
+            m_lstSets.Add("[" + sColumn + "] = NULL");
         }
 
         public void AddEqualCondition(string sColumn, object oValue)
@@ -68,7 +90,7 @@ namespace VNDBUtils
         public string GetSQL()
         {
             string sWhere = Where;
-            string sSQL = (m_sSelect + (sWhere == "" ? "" : " WHERE " + sWhere)).Trim();
+            string sSQL = (m_sSelect + string.Join(", ", m_lstSets) + (sWhere == "" ? "" : " WHERE " + sWhere)).Trim();
             if (sSQL == "")
             {
                 return sSQL;

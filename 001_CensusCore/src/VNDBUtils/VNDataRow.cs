@@ -21,7 +21,13 @@ namespace VNDBUtils
 
         public int GetL(string sColumn)
         {
-            return ColumnExists(DataRow, sColumn) ? MqCenUtilsNET.MqCenUtils.IfNullL(DataRow[sColumn]) : 0;
+            return GetL(DataRow, sColumn);
+        }
+
+        /// <summary>The row's value of the column as an int; 0 for DBNull or a missing column.</summary>
+        public static int GetL(DataRow oRow, string sColumn)
+        {
+            return ColumnExists(oRow, sColumn) ? MqCenUtilsNET.MqCenUtils.IfNullL(oRow[sColumn]) : 0;
         }
 
         /// <summary>The row's value of the column as text; "" for DBNull or a missing column.</summary>

@@ -16,7 +16,9 @@ namespace VNDBUtils
         public enum DataStoreType
         {
             tCAR,
-            tAssets
+            tAssets,
+            DB,
+            NameValueCache
         }
 
         private readonly CMqDataStore m_oDataStore;
@@ -49,6 +51,23 @@ namespace VNDBUtils
                     oDS.Tables.Add();
                 }
                 return oDS;
+            }
+        }
+
+        /// <summary>Runs the builder's statement with its values.</summary>
+        public DataSet ExecuteQuery(SQLStatementBuilder oSQL)
+        {
+            return ExecuteQuery(oSQL.GetSQL(), oSQL.Values);
+        }
+
+        /// <summary>Runs the builder's statement (an UPDATE) with its values; the number of rows it changed.</summary>
+        public int ExecuteNonQuery(SQLStatementBuilder oSQL)
+        {
+            using (var oConn = new SqliteConnection(m_oDataStore.ConnectionString))
+            using (var oCmd = Command(oSQL.GetSQL(), oConn, oSQL.Values))
+            {
+                oConn.Open();
+                return oCmd.ExecuteNonQuery();
             }
         }
 

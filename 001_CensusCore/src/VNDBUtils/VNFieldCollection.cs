@@ -59,6 +59,13 @@ namespace VNDBUtils
             return GetField(oField.ID);
         }
 
+        /// <summary>The ID of the field's choice value named sName, or -5555 (also when the project has no such field).</summary>
+        public int ConvertToChoiceID(DeclaredDtsField oField, string sName)
+        {
+            Field oDef = GetField(oField);
+            return oDef == null ? -5555 : oDef.ChoiceValues.IDFromName(sName ?? "");
+        }
+
         /// <summary>The first field with this column name in this table and data store, or null.</summary>
         public Field GetFirstField(string sName, string sTable, int iDataStoreID)
         {

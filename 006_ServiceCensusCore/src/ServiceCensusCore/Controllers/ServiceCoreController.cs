@@ -128,6 +128,8 @@ namespace ServiceCensusCore.Controllers
 
                 MqEventLog.LogInformation("ControllerContext.RequestContext.HttpContext.User.Identity.Name:" + ControllerContext.RequestContext.HttpContext.User.Identity.Name,MqEventLog.EventLogLevel.UserActivity);
                 MqEventLog.LogInformation("HttpContext.User.Identity.Name:" + HttpContext.User.Identity.Name, MqEventLog.EventLogLevel.UserActivity);
+                try // only logged: Mono has no Windows logon identity (NotImplementedException), and it may have no Name claim
+                {
                 MqEventLog.LogInformation("LogonUserIdentity.Name:" + Request.LogonUserIdentity.Name, MqEventLog.EventLogLevel.UserActivity);
                 MqEventLog.LogInformation("LogonUserIdentity.User.Value:" + Request.LogonUserIdentity.User.Value, MqEventLog.EventLogLevel.UserActivity);
 
@@ -141,6 +143,8 @@ namespace ServiceCensusCore.Controllers
                     MqEventLog.LogInformation("ClaimTypes.Name n:" + c.Value, MqEventLog.EventLogLevel.UserActivity);
                 }
                 MqEventLog.LogInformation("ClaimTypes.Name:" + Request.LogonUserIdentity.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Name).Value, MqEventLog.EventLogLevel.UserActivity);
+                }
+                catch (Exception exIdentity) { MqEventLog.LogWarning("ServiceCore.Add: no logon identity to log: " + exIdentity.Message); }
                 MqEventLog.LogInformation("User.Identity.Name :" + User.Identity.Name, MqEventLog.EventLogLevel.UserActivity);
 
                 //Open Session
@@ -459,7 +463,7 @@ namespace ServiceCensusCore.Controllers
 
                     DataSet ds = p.VNDataStores.Get(VNDataStore.DataStoreType.DB).ExecuteQuery(sb);
                     int result = 0;
-                    if (ds != null && ds.Tables.Count == 0)
+                    if (ds != null && ds.Tables[0].Rows.Count > 0)
                     {
                         DataRow row = ds.Tables[0].Rows[0];
                         int ID = row.GetL(DtsFields.ID.Name);
@@ -470,6 +474,7 @@ namespace ServiceCensusCore.Controllers
                             sb.Start_Update("tblDts");
                             sb.AddUpdateSet(Asset.DtsFields.User_Confirmation.Name, DateTime.Now);
                             sb.AddUpdateSetToNull(Asset.DtsFields.UIDAcceptAsset.Name);
+                            sb.AddEqualCondition(DtsFields.ID, ID);
 
                             result = p.DataStore(VNDataStore.DataStoreType.DB).ExecuteNonQuery(sb);
                         }
@@ -499,7 +504,7 @@ namespace ServiceCensusCore.Controllers
                 // Error occured - html will be error prompted
             }
 
-            return actionResult;
+            return Redirect(res.Redirect);
         }
 
 
