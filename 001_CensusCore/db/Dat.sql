@@ -105,3 +105,11 @@ CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, tName TEXT, tEMailAddress
  nConfigurationItemID INT DEFAULT 0, nLastProcessedEmailUID INT DEFAULT 0, dTimeStamp TEXT);
 -- One row for each mail a mailbox's pass has seen: tStatus 'Processed' (nRecordID is the record made) or 'Failed'.
 CREATE TABLE tblMailHistory (nID INT PRIMARY KEY, nIntegrationID INT, nUID INT, tStatus TEXT, nRecordID INT, dProcessed TEXT);
+-- An MS-Graph import rule's app-only token (stored by the web app's MSAuth/SetupAuthentication) and when it expires.
+ALTER TABLE tblDts ADD COLUMN Configuration TEXT;
+ALTER TABLE tblDts ADD COLUMN ExpirationDate TEXT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (130, 'Configuration', 'Configuration', 'Configuration', 'tblDts', 0);
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (131, 'ExpirationDate', 'Expiration Date', 'ExpirationDate', 'tblDts', 2);
+-- The user account (its ID) an asset is assigned to.
+ALTER TABLE tblDts ADD COLUMN AssignedUser INT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (132, 'AssignedUser', 'Assigned User', 'AssignedUser', 'tblDts', 1);

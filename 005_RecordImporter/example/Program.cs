@@ -6,8 +6,8 @@ namespace RecordImporterExample
 {
     /// <summary>
     /// Opens a trusted session on a census as the service's pass does and runs one import:
-    ///   RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files
-    /// then prints the totals of each Excel rule.
+    ///   RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files | azure-sync-all
+    /// then prints the totals of each Excel rule (of each MS-Graph rule after azure-sync-all, users then devices).
     /// </summary>
     public static class Program
     {
@@ -15,7 +15,7 @@ namespace RecordImporterExample
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("Usage: RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files");
+                Console.Error.WriteLine("Usage: RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files | azure-sync-all");
                 return 2;
             }
             var session = new MqCensusSessionCore();
@@ -36,6 +36,18 @@ namespace RecordImporterExample
                 case "chrome-files":
                     AssetConverter<object, object>.ImportFromFile(session, 0, 0);
                     break;
+                case "azure-sync-all":
+                    new AzureImporter(session).SyncAll();
+                    foreach (ImportRule rule in ImportRuleCollection.Load(ImportRule.ImportEntityType.Builtin, ImportRule.SourceSystemType.MSGraph, session))
+                    {
+                        Console.WriteLine(string.Format("Rule {0}: users processed {1}, added {2}, synchronized {3}; devices processed {4}, added {5}, synchronized {6}; errors {7}", rule.Name,
+                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added),
+                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed2),
+                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added2), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized2),
+                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Errors)));
+                    }
+                    session.CloseSession();
+                    return 0;
                 default:
                     Console.Error.WriteLine("Unknown import " + args[2]);
                     return 2;

@@ -27,3 +27,16 @@ sqlite3 "$census/Project_1.db" <<SQL
 INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval) VALUES (1, 'Excel users', 1, 1, 1, 60), (2, 'Excel assets', 1, 0, 1, 60);
 SQL
 echo "Census ready in $census; rule 1 reads the files in $census/Files_1/ImportFiles/1, rule 2 those in $census/Files_1/ImportFiles/2"
+# Rule 3 "Azure": an MS-Graph rule (users, then Intune and Entra ID computers) reading the stand-in Graph server on port
+# 8089 (stubs/GraphServer/sample.json) with the app-only token MSAuth/SetupAuthentication would store, valid for a year;
+# its user mapping (the Graph user's properties, rows of table tblUser) and device mapping, and its groups: two that the
+# sample has and one that it does not.
+sqlite3 "$census/Licenses.db" <<SQL
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalTableName) VALUES
+ (3, 61, 'Id', 'tblUser'), (3, 80, 'GivenName', 'tblUser'), (3, 81, 'Surname', 'tblUser'), (3, 82, 'Mail', 'tblUser'),
+ (3, 83, 'UserPrincipalName', 'tblUser'), (3, 86, 'JobTitle', 'tblUser'), (3, 6, 'Model', 'tblDts');
+INSERT INTO tblGroupMap_ImpRule (nID, tExternalGroup, tInternalGroup) VALUES
+ (3, 'Springfield Staff', 'Teachers'), (3, 'Springfield Pupils', 'Students'), (3, 'Former Staff', 'Teachers');
+SQL
+sqlite3 "$census/Project_1.db" "INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval, EntitiesToSynchronize, ServiceURL, Configuration, ExpirationDate)
+ VALUES (3, 'Azure', 2, 0, 1, 60, 'Users;Computers;EntraComputers', 'http://127.0.0.1:8089/v1.0', 'stand-in-graph-token', datetime('now', 'localtime', '+1 year'));"

@@ -353,6 +353,7 @@ namespace RecordImporter
                             "Starting getting Users from group " + group.DisplayName + " at: " +
                             DateTime.Now.ToString(), MqEventLog.EventLogLevel.Debug);
                         var groupUsers = adGroupImporter.ImportUsers(group, mappedUserGroup.InternalName);
+                        connector.WaitForTask(groupUsers);
                         if (groupUsers.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                         {
 

@@ -135,7 +135,7 @@ namespace RecordImporter
                 do
                 {
                     U current = page;
-                    IEnumerable<S> items = current.GetType().GetProperties().Select(p => p.GetValue(current)).OfType<IEnumerable<S>>().FirstOrDefault() ?? new S[0];
+                    IEnumerable<S> items = current.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0).Select(p => p.GetValue(current)).OfType<IEnumerable<S>>().FirstOrDefault() ?? new S[0];
                     foreach (S item in items.Where(i => Converter.ValidateAdd(i, this)))
                     {
                         Converter.ImportOne(item, this);

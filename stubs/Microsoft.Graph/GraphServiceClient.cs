@@ -71,10 +71,10 @@ namespace Microsoft.Graph
         {
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             {
-                await AuthenticationProvider.AuthenticateRequestAsync(request);
-                using (HttpResponseMessage response = await Http.SendAsync(request))
+                await AuthenticationProvider.AuthenticateRequestAsync(request).ConfigureAwait(false);
+                using (HttpResponseMessage response = await Http.SendAsync(request).ConfigureAwait(false))
                 {
-                    string body = await response.Content.ReadAsStringAsync();
+                    string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
                     {
                         JToken error = body.TrimStart().StartsWith("{") ? JObject.Parse(body)["error"] : null;
@@ -169,7 +169,7 @@ namespace Microsoft.Graph
 
         public async Task<CollectionPage<T>> GetAsync()
         {
-            JObject answer = await _client.GetAsync(_url);
+            JObject answer = await _client.GetAsync(_url).ConfigureAwait(false);
             var page = new CollectionPage<T>();
             foreach (JObject item in answer["value"] ?? new JArray())
             {

@@ -1,0 +1,52 @@
+using System.Linq;
+using MqDBTools404;
+using VNDBUtils;
+
+namespace MqCenCore
+{
+    /// <summary>The census's user accounts (the users project's records that are not organizations), found by a key.</summary>
+    public class UserAccountCollection
+    {
+        private readonly MqCensusSessionCore m_oSession;
+
+        public UserAccountCollection(MqCensusSessionCore oSession)
+        {
+            m_oSession = oSession;
+        }
+
+        public UserAccount FirstWithExternalID(string sKey)
+        {
+            return First(sKey, UserAccount.DtsFields.ExternalID);
+        }
+
+        public UserAccount FirstWithEmail(string sKey)
+        {
+            return First(sKey, UserAccount.DtsFields.Email);
+        }
+
+        public UserAccount FirstWithLogonName(string sKey)
+        {
+            return First(sKey, UserAccount.DtsFields.LogonName);
+        }
+
+        /// <summary>The first account whose external ID, PowerSchool ID, e-mail or logon name is the key, or null.</summary>
+        public UserAccount FirstWithAnyKey(string sKey)
+        {
+            return First(sKey, UserAccount.DtsFields.ExternalID, UserAccount.DtsFields.ExternalID_PowerSchool, UserAccount.DtsFields.Email, UserAccount.DtsFields.LogonName);
+        }
+
+        /// <summary>The first account whose value of one of the fields is the key (ignoring case), or null; null for an empty key.</summary>
+        private UserAccount First(string sKey, params DeclaredDtsField[] aFields)
+        {
+            if (string.IsNullOrEmpty(sKey))
+            {
+                return null;
+            }
+            string sWhere = string.Join(" OR ", aFields.Select(f => "[" + f.Name + "] = ? COLLATE NOCASE"));
+            VNProject oUsers = m_oSession.Projects.GetUsersProject();
+            object oID = oUsers.ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE IFNULL([Category], 0) <> ? AND (" + sWhere + ") ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat,
+                new object[] { (int)UserAccount.CategoryEnum.Organization }.Concat(aFields.Select(f => (object)sKey)).ToArray()).Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0]).FirstOrDefault();
+            return oID == null ? null : new UserAccount(m_oSession, System.Convert.ToInt32(oID));
+        }
+    }
+}
