@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using MqCenCore;
 using RecordImporter;
 
@@ -7,7 +9,8 @@ namespace RecordImporterExample
     /// <summary>
     /// Opens a trusted session on a census as the service's pass does and runs one import:
     ///   RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files
-    /// then prints the totals of each Excel rule.
+    ///     | powerschool | powerschool-count [QUERY] | powerschool-extensions | powerschool-charges | oneroster
+    /// then prints the totals of each rule the import ran (the count and the extension test close the session and only log).
     /// </summary>
     public static class Program
     {
@@ -25,8 +28,26 @@ namespace RecordImporterExample
                 return 1;
             }
             string file = args.Length > 3 ? args[3] : "";
+            ImportRule.SourceSystemType source = ImportRule.SourceSystemType.ExcelFile;
             switch (args[2])
             {
+                case "powerschool":
+                    new PowerSchoolConnector().ImportUsers(session);
+                    source = ImportRule.SourceSystemType.PowerSchool;
+                    break;
+                case "powerschool-count":
+                    AsyncVoid.Run(() => new PowerSchoolConnector().GetStudentsCount(session, file));
+                    return 0;
+                case "powerschool-extensions":
+                    AsyncVoid.Run(() => new PowerSchoolConnector().TestPowerSchoolExtensions(session));
+                    return 0;
+                case "powerschool-charges":
+                    new PowerSchoolConnector().SyncCharges(session);
+                    return 0;
+                case "oneroster":
+                    new OneRosterConnector().ImportUsers(session);
+                    source = ImportRule.SourceSystemType.OneRoster;
+                    break;
                 case "excel-users":
                     new ExcelImporter(session).ImportUsers(file);
                     break;
@@ -40,7 +61,7 @@ namespace RecordImporterExample
                     Console.Error.WriteLine("Unknown import " + args[2]);
                     return 2;
             }
-            foreach (ImportRule rule in session.ImportRules.GetTenantImportRules(MqCensus.SrcLibraryType.ExcelFile))
+            foreach (ImportRule rule in ImportRuleCollection.Load(ImportRule.ImportEntityType.Users, source, session).Concat(ImportRuleCollection.Load(ImportRule.ImportEntityType.Builtin, source, session)))
             {
                 Console.WriteLine(string.Format("Rule {0}: processed {1}, added {2}, synchronized {3}, errors {4}", rule.Name,
                     rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added),
@@ -48,6 +69,42 @@ namespace RecordImporterExample
             }
             session.CloseSession();
             return 0;
+        }
+    }
+
+    /// <summary>Runs an async void method and waits until it has finished, through the operations it reports to its synchronization context.</summary>
+    public class AsyncVoid : SynchronizationContext
+    {
+        private readonly ManualResetEventSlim _done = new ManualResetEventSlim();
+        private int _running;
+
+        public static void Run(Action start)
+        {
+            var context = new AsyncVoid();
+            SynchronizationContext previous = Current;
+            SetSynchronizationContext(context);
+            try
+            {
+                start();
+            }
+            finally
+            {
+                SetSynchronizationContext(previous);
+            }
+            context._done.Wait();
+        }
+
+        public override void OperationStarted()
+        {
+            Interlocked.Increment(ref _running);
+        }
+
+        public override void OperationCompleted()
+        {
+            if (Interlocked.Decrement(ref _running) == 0)
+            {
+                _done.Set();
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using CensusCore;
 using MqCenX20;
 using MqDBTools404;
@@ -58,9 +59,9 @@ namespace MqCenCore
             get { return m_oSession; }
         }
 
-        public VNRecordManager Records
+        public DtsRecordCollection Records
         {
-            get { return new VNRecordManager(this); }
+            get { return new DtsRecordCollection(this); }
         }
 
         public ProjTemplate TemplateID
@@ -96,11 +97,11 @@ namespace MqCenCore
     }
 
     /// <summary>The records of a project (its tblDts rows).</summary>
-    public partial class VNRecordManager
+    public partial class DtsRecordCollection
     {
         private readonly VNProject m_oProject;
 
-        internal VNRecordManager(VNProject oProject)
+        internal DtsRecordCollection(VNProject oProject)
         {
             m_oProject = oProject;
         }
@@ -115,6 +116,13 @@ namespace MqCenCore
         public DtsRecord GetRecord(DeclaredDtsField oField, string sValue)
         {
             return First("[" + oField.Name + "] = ?", sValue);
+        }
+
+        /// <summary>The IDs of the records that meet the builder's conditions.</summary>
+        public int[] GetIDs(SQLStatementBuilder oConditions)
+        {
+            DataTable oRows = m_oProject.ExecuteQuery("SELECT [nID] FROM [tblDts]" + (oConditions.Where == "" ? "" : " WHERE " + oConditions.Where) + " ORDER BY [nID]", cenDataStoreType.cenDat, oConditions.Values).Tables[0];
+            return oRows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray();
         }
 
         /// <summary>Adds a record with these values; its new ID.</summary>
