@@ -105,3 +105,11 @@ CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, tName TEXT, tEMailAddress
  nConfigurationItemID INT DEFAULT 0, nLastProcessedEmailUID INT DEFAULT 0, dTimeStamp TEXT);
 -- One row for each mail a mailbox's pass has seen: tStatus 'Processed' (nRecordID is the record made) or 'Failed'.
 CREATE TABLE tblMailHistory (nID INT PRIMARY KEY, nIntegrationID INT, nUID INT, tStatus TEXT, nRecordID INT, dProcessed TEXT);
+-- The service pass's schedules and user maintenance.
+ALTER TABLE tblDts ADD COLUMN UseLocalConnector INT;
+ALTER TABLE tblDts ADD COLUMN Change_the_Status_of_the_User_to INT;
+ALTER TABLE tblDts ADD COLUMN RunNow INT;
+ALTER TABLE tblDts ADD COLUMN Needs_Attention_Not_Seen_Recently INT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (180, 'UseLocalConnector', 'Use Local Connector', 'UseLocalConnector', 'tblDts', 1),
+ (181, 'Change_the_Status_of_the_User_to', 'Change the Status of the User to', 'Change_the_Status_of_the_User_to', 'tblDts', 1), (182, 'RunNow', 'Run Now', 'RunNow', 'tblDts', 1),
+ (183, 'Needs_Attention_Not_Seen_Recently', 'Needs Attention: Not Seen Recently', 'Needs_Attention_Not_Seen_Recently', 'tblDts', 1);

@@ -168,5 +168,11 @@ namespace MqCenCore
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ExternalImportsFolder"] ?? "ExternalImports");
         }
+
+        /// <summary>The folder of the exporters and their output: the appSettings key DataExportFolder, by default DataExport beside the program.</summary>
+        public static string DataExportFolder()
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DataExportFolder"] ?? "DataExport");
+        }
     }
 }

@@ -9,13 +9,25 @@ namespace MqCenCore
         public enum RecordIDs
         {
             MvWSISettings = 101,
-            Import = 102
+            Import = 102,
+            SCCM_Exporter = 103,
+            VAM_Exporter = 104,
+            NCM_SolarWinds_Integration = 105,
+            Software_Discovery_Scanner_Interval = 106,
+            Actions_Execution_Interval = 107,
+            Asset_Depreciation_Calculation = 108,
+            Users_Not_Seen_Recently_Action = 109,
+            Update_Installation_Numbers = 110,
+            DeleteSampleData = 111
         }
 
         public static partial class DtsFields
         {
             public static readonly DeclaredDtsField TypesToImport_PowerSchool = new DeclaredDtsField(126, "TypesToImport_PowerSchool");
             public static readonly DeclaredDtsField TypesToImport_OneRoster = new DeclaredDtsField(127, "TypesToImport_OneRoster");
+            public static readonly DeclaredDtsField UseLocalConnector = new DeclaredDtsField(180, "UseLocalConnector");
+            public static readonly DeclaredDtsField Change_the_Status_of_the_User_to = new DeclaredDtsField(181, "Change_the_Status_of_the_User_to");
+            public static readonly DeclaredDtsField RunNow = new DeclaredDtsField(182, "RunNow");
         }
 
         private readonly MqCensusSessionCore m_oSession;
@@ -50,6 +62,12 @@ namespace MqCenCore
         public ConfigurationItem GetRecord(ConfigurationItem.RecordIDs eRecord)
         {
             return new ConfigurationItem(m_oSession) { ID = (int)eRecord };
+        }
+
+        /// <summary>The schedule kept in the settings record.</summary>
+        public ScheduledTask GetScheduledTask(ConfigurationItem.RecordIDs eRecord)
+        {
+            return new ScheduledTask(m_oSession.Projects.Get(VNProject.ProjTemplate.Setup), eRecord);
         }
     }
 }

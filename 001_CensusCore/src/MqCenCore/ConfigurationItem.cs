@@ -63,7 +63,8 @@ namespace MqCenCore
         {
             HTMLContentBodyHashing = 101,
             Trigger_holdAttachments = 102,
-            ImportUniqueFields = 103
+            ImportUniqueFields = 103,
+            No_Users_Seen_After_this_Days = 104
         }
 
         /// <summary>The value is the property's nPropertyID in tblProperties.</summary>

@@ -211,6 +211,12 @@ namespace MqCenCore
             return Load(eEntity, eSource, oSession).Where(r => r.Enabled).ToList();
         }
 
+        /// <summary>The first rule of the entity type and source, or null.</summary>
+        public static ImportRule GetFirst(ImportRule.ImportEntityType eEntity, ImportRule.SourceSystemType eSource, MqCensusSessionCore oSession)
+        {
+            return Load(eEntity, eSource, oSession).FirstOrDefault();
+        }
+
         /// <summary>The rule with this ID, or null.</summary>
         public static ImportRule Get(int iID, MqCensusSessionCore oSession)
         {
@@ -245,7 +251,10 @@ namespace MqCenCore
         }
     }
 
-    /// <summary>The schedule of a rule: it is due when it never ran or when its Interval (minutes) has passed since its LastRun.</summary>
+    /// <summary>
+    /// A schedule kept in a record (an import rule or a settings record): it is due when its Interval (minutes) is
+    /// set and has passed since its LastRun, or when it never ran; RunNow asks for a run at once.
+    /// </summary>
     public class ScheduledTask
     {
         private readonly DtsRecord m_oRecord;
@@ -255,19 +264,63 @@ namespace MqCenCore
             m_oRecord = oRecord;
         }
 
+        /// <summary>The schedule of the settings record (none when the census lacks the record).</summary>
+        public ScheduledTask(VNProject oSetup, ConfigurationItem.RecordIDs eRecord) : this(oSetup == null ? null : oSetup.Records.GetRecord((int)eRecord))
+        {
+        }
+
+        public DtsRecord DtsRecord
+        {
+            get { return m_oRecord; }
+        }
+
         public DateTime LastRun
         {
-            get { return m_oRecord.GetFieldValueD(ConfigurationItem.DtsFields.LastRun); }
+            get { return m_oRecord == null ? DateTime.MinValue : m_oRecord.GetFieldValueD(ConfigurationItem.DtsFields.LastRun); }
+        }
+
+        public YesNo.Values Enabled
+        {
+            get { return m_oRecord != null && m_oRecord.GetFieldValueL(ConfigurationItem.DtsFields.Enabled) != 0 ? YesNo.Values.Yes : YesNo.Values.No; }
+        }
+
+        public bool RunNow
+        {
+            get { return m_oRecord != null && m_oRecord.GetFieldValueL(ConfigurationItem.DtsFields.RunNow) != 0; }
         }
 
         public bool IsTimeToRun()
         {
-            return LastRun.AddMinutes(m_oRecord.GetFieldValueL(ConfigurationItem.DtsFields.Interval)) <= DateTime.Now;
+            int iInterval = m_oRecord == null ? 0 : m_oRecord.GetFieldValueL(ConfigurationItem.DtsFields.Interval);
+            return RunNow || (iInterval > 0 && LastRun.AddMinutes(iInterval) <= DateTime.Now);
+        }
+
+        /// <summary>The schedule is enabled when it has an interval.</summary>
+        public void SetEnabledFromInterval()
+        {
+            if (m_oRecord != null)
+            {
+                m_oRecord.UpdateField(ConfigurationItem.DtsFields.Enabled.ID, m_oRecord.GetFieldValueL(ConfigurationItem.DtsFields.Interval) > 0 ? 1 : 0);
+            }
+        }
+
+        /// <summary>Runs the task with the record's session when the schedule is due, and records the run when the task says it was done.</summary>
+        public bool ExecuteIfTimeToRun(Func<MqCensusSessionCore, bool> fnTask)
+        {
+            if (Enabled != YesNo.Values.Yes || !IsTimeToRun() || !fnTask(m_oRecord.Project.Session))
+            {
+                return false;
+            }
+            FinishRun();
+            return true;
         }
 
         public void FinishRun()
         {
-            m_oRecord.UpdateField(ConfigurationItem.DtsFields.LastRun.ID, DateTime.Now);
+            var oValues = m_oRecord.FieldValuesToSave();
+            oValues.Add(ConfigurationItem.DtsFields.LastRun, DateTime.Now);
+            oValues.Add(ConfigurationItem.DtsFields.RunNow, 0);
+            m_oRecord.Update(oValues);
         }
     }
 

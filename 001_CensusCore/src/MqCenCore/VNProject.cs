@@ -27,8 +27,10 @@ namespace MqCenCore
             ComputerAsset = 2,
             dts = 4,
             ImportRules = 4,
+            Setup = 4,
             Users = 8,
-            AdmAccounts = 8
+            AdmAccounts = 8,
+            Software = 16
         }
 
         /// <summary>A feature a project has when tblProjectFeatures names it for the project.</summary>
@@ -123,6 +125,12 @@ namespace MqCenCore
         {
             DataTable oRows = m_oProject.ExecuteQuery("SELECT [nID] FROM [tblDts]" + (oConditions.Where == "" ? "" : " WHERE " + oConditions.Where) + " ORDER BY [nID]", cenDataStoreType.cenDat, oConditions.Values).Tables[0];
             return oRows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray();
+        }
+
+        /// <summary>The named columns of the records that meet the condition (SQL text without values).</summary>
+        public DataTable Get(string sWhere, string[] aFieldNames)
+        {
+            return m_oProject.ExecuteQuery("SELECT [" + string.Join("], [", aFieldNames) + "] FROM [tblDts]" + (sWhere == "" ? "" : " WHERE " + sWhere) + " ORDER BY [nID]").Tables[0];
         }
 
         /// <summary>Adds a record with these values; its new ID.</summary>

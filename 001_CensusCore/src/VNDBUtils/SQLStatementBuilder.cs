@@ -59,6 +59,27 @@ namespace VNDBUtils
             m_oWhere.Add("[" + sColumn + "] IS NULL");
         }
 
+        public void AddCondition_IsNull(DeclaredDtsField oField)
+        {
+            AddCondition_IsNull(oField.Name);
+        }
+
+        public void AddCondition_IsNotNull(string sColumn)
+        {
+            m_oWhere.Add("[" + sColumn + "] IS NOT NULL");
+        }
+
+        public void AddCondition_IsNotNull(DeclaredDtsField oField)
+        {
+            AddCondition_IsNotNull(oField.Name);
+        }
+
+        /// <summary>The column's date is before dValue (dates are kept as "yyyy-MM-dd HH:mm:ss" text).</summary>
+        public void AddLTCondition(string sColumn, System.DateTime dValue)
+        {
+            m_oWhere.Add("[" + sColumn + "] < ?", dValue.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+
         /// <summary>Adds the conditions of another builder (its WhereCondition), with their values.</summary>
         public void AndToAllWhere(SQLWhereCondition oCondition)
         {
