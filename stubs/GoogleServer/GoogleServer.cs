@@ -1,6 +1,7 @@
 // Stands in for the Google Admin SDK Directory API (admin/directory/v1: users, groups and members, org units,
 // Chrome OS devices with update, move, action and issueCommand, customers, domains) that the
 // Google.Apis.Admin.Directory stand-in calls for RecordImporter and ServiceCensusCore.
+// It also stands in for Google's OAuth2 token endpoint (POST /token) for a refresh-token grant.
 // Usage: mono GoogleServer.exe PORT DATAFILE; every answer comes from DATAFILE (see sample.json), and writes
 // change the data in memory only.
 using System;
@@ -73,9 +74,33 @@ namespace GoogleServer
             }
         }
 
+        /// <summary>
+        /// The OAuth2 token endpoint for a refresh: the form's client_id, client_secret and refresh_token must be those of
+        /// the data's "oauth"; the answer is a new access token, which the data calls take from then on.
+        /// </summary>
+        private static int RefreshToken(HttpListenerRequest oRequest, out JToken oBody)
+        {
+            Dictionary<string, string> oForm = ParseQuery("?" + new StreamReader(oRequest.InputStream, Encoding.UTF8).ReadToEnd());
+            JObject oOAuth = (JObject)_data["oauth"] ?? new JObject();
+            string sValue;
+            if (!oForm.TryGetValue("grant_type", out sValue) || sValue != "refresh_token"
+                || new[] { "client_id", "client_secret", "refresh_token" }.Any(k => !oForm.TryGetValue(k, out sValue) || sValue != (string)oOAuth[k]))
+            {
+                oBody = new JObject { ["error"] = "invalid_grant" };
+                return 400;
+            }
+            _data["token"] = Guid.NewGuid().ToString("N");
+            oBody = new JObject { ["access_token"] = _data["token"], ["expires_in"] = 3599, ["token_type"] = "Bearer" };
+            return 200;
+        }
+
         /// <summary>Routes one request; returns the HTTP status and sets the JSON body (null for an empty one).</summary>
         private static int Answer(HttpListenerRequest oRequest, out JToken oBody)
         {
+            if (oRequest.HttpMethod == "POST" && oRequest.Url.AbsolutePath == "/token")
+            {
+                return RefreshToken(oRequest, out oBody);
+            }
             if (oRequest.Headers["Authorization"] != "Bearer " + (string)_data["token"])
             {
                 return Error(401, "authError", "Request had invalid authentication credentials.", out oBody);
