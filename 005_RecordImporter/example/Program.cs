@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading;
 using MqCenCore;
 using RecordImporter;
 
@@ -6,8 +8,9 @@ namespace RecordImporterExample
 {
     /// <summary>
     /// Opens a trusted session on a census as the service's pass does and runs one import:
-    ///   RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files | azure-sync-all
-    /// then prints the totals of each Excel rule (of each MS-Graph rule after azure-sync-all, users then devices).
+    ///   RecordImporterExample.exe SESSIONFILE USER excel-users [FILE] | excel-assets [FILE] | chrome-files
+    ///     | powerschool | powerschool-count [QUERY] | powerschool-extensions | powerschool-charges | oneroster | azure-sync-all
+    /// then prints the totals of each rule the import ran (of an MS-Graph rule, users then devices; the count and the extension test close the session and only log).
     /// </summary>
     public static class Program
     {
@@ -25,8 +28,26 @@ namespace RecordImporterExample
                 return 1;
             }
             string file = args.Length > 3 ? args[3] : "";
+            ImportRule.SourceSystemType source = ImportRule.SourceSystemType.ExcelFile;
             switch (args[2])
             {
+                case "powerschool":
+                    new PowerSchoolConnector().ImportUsers(session);
+                    source = ImportRule.SourceSystemType.PowerSchool;
+                    break;
+                case "powerschool-count":
+                    AsyncVoid.Run(() => new PowerSchoolConnector().GetStudentsCount(session, file));
+                    return 0;
+                case "powerschool-extensions":
+                    AsyncVoid.Run(() => new PowerSchoolConnector().TestPowerSchoolExtensions(session));
+                    return 0;
+                case "powerschool-charges":
+                    new PowerSchoolConnector().SyncCharges(session);
+                    return 0;
+                case "oneroster":
+                    new OneRosterConnector().ImportUsers(session);
+                    source = ImportRule.SourceSystemType.OneRoster;
+                    break;
                 case "excel-users":
                     new ExcelImporter(session).ImportUsers(file);
                     break;
@@ -38,28 +59,58 @@ namespace RecordImporterExample
                     break;
                 case "azure-sync-all":
                     new AzureImporter(session).SyncAll();
-                    foreach (ImportRule rule in ImportRuleCollection.Load(ImportRule.ImportEntityType.Builtin, ImportRule.SourceSystemType.MSGraph, session))
-                    {
-                        Console.WriteLine(string.Format("Rule {0}: users processed {1}, added {2}, synchronized {3}; devices processed {4}, added {5}, synchronized {6}; errors {7}", rule.Name,
-                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added),
-                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed2),
-                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added2), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized2),
-                            rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Errors)));
-                    }
-                    session.CloseSession();
-                    return 0;
+                    source = ImportRule.SourceSystemType.MSGraph;
+                    break;
                 default:
                     Console.Error.WriteLine("Unknown import " + args[2]);
                     return 2;
             }
-            foreach (ImportRule rule in session.ImportRules.GetTenantImportRules(MqCensus.SrcLibraryType.ExcelFile))
+            foreach (ImportRule rule in ImportRuleCollection.Load(ImportRule.ImportEntityType.Users, source, session).Concat(ImportRuleCollection.Load(ImportRule.ImportEntityType.Builtin, source, session)))
             {
                 Console.WriteLine(string.Format("Rule {0}: processed {1}, added {2}, synchronized {3}, errors {4}", rule.Name,
                     rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added),
-                    rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Errors)));
+                    rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Errors))
+                    + (source != ImportRule.SourceSystemType.MSGraph ? "" : string.Format("; devices: processed {0}, added {1}, synchronized {2}", rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Processed2),
+                    rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Added2), rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Total_Synchronized2))));
             }
             session.CloseSession();
             return 0;
+        }
+    }
+
+    /// <summary>Runs an async void method and waits until it has finished, through the operations it reports to its synchronization context.</summary>
+    public class AsyncVoid : SynchronizationContext
+    {
+        private readonly ManualResetEventSlim _done = new ManualResetEventSlim();
+        private int _running;
+
+        public static void Run(Action start)
+        {
+            var context = new AsyncVoid();
+            SynchronizationContext previous = Current;
+            SetSynchronizationContext(context);
+            try
+            {
+                start();
+            }
+            finally
+            {
+                SetSynchronizationContext(previous);
+            }
+            context._done.Wait();
+        }
+
+        public override void OperationStarted()
+        {
+            Interlocked.Increment(ref _running);
+        }
+
+        public override void OperationCompleted()
+        {
+            if (Interlocked.Decrement(ref _running) == 0)
+            {
+                _done.Set();
+            }
         }
     }
 }

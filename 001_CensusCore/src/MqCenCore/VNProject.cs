@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using CensusCore;
 using MqCenX20;
 using MqDBTools404;
@@ -26,8 +27,10 @@ namespace MqCenCore
             ComputerAsset = 2,
             dts = 4,
             ImportRules = 4,
+            Setup = 4,
             Users = 8,
-            AdmAccounts = 8
+            AdmAccounts = 8,
+            Software = 16
         }
 
         /// <summary>A feature a project has when tblProjectFeatures names it for the project.</summary>
@@ -58,9 +61,9 @@ namespace MqCenCore
             get { return m_oSession; }
         }
 
-        public VNRecordManager Records
+        public DtsRecordCollection Records
         {
-            get { return new VNRecordManager(this); }
+            get { return new DtsRecordCollection(this); }
         }
 
         public ProjTemplate TemplateID
@@ -96,11 +99,11 @@ namespace MqCenCore
     }
 
     /// <summary>The records of a project (its tblDts rows).</summary>
-    public partial class VNRecordManager
+    public partial class DtsRecordCollection
     {
         private readonly VNProject m_oProject;
 
-        internal VNRecordManager(VNProject oProject)
+        internal DtsRecordCollection(VNProject oProject)
         {
             m_oProject = oProject;
         }
@@ -115,6 +118,19 @@ namespace MqCenCore
         public DtsRecord GetRecord(DeclaredDtsField oField, string sValue)
         {
             return First("[" + oField.Name + "] = ?", sValue);
+        }
+
+        /// <summary>The IDs of the records that meet the builder's conditions.</summary>
+        public int[] GetIDs(SQLStatementBuilder oConditions)
+        {
+            DataTable oRows = m_oProject.ExecuteQuery("SELECT [nID] FROM [tblDts]" + (oConditions.Where == "" ? "" : " WHERE " + oConditions.Where) + " ORDER BY [nID]", cenDataStoreType.cenDat, oConditions.Values).Tables[0];
+            return oRows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray();
+        }
+
+        /// <summary>The named columns of the records that meet the condition (SQL text without values).</summary>
+        public DataTable Get(string sWhere, string[] aFieldNames)
+        {
+            return m_oProject.ExecuteQuery("SELECT [" + string.Join("], [", aFieldNames) + "] FROM [tblDts]" + (sWhere == "" ? "" : " WHERE " + sWhere) + " ORDER BY [nID]").Tables[0];
         }
 
         /// <summary>Adds a record with these values; its new ID.</summary>

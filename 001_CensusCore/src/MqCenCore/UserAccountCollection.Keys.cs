@@ -5,15 +5,8 @@ using VNDBUtils;
 namespace MqCenCore
 {
     /// <summary>The census's user accounts (the users project's records that are not organizations), found by a key.</summary>
-    public class UserAccountCollection
+    public partial class UserAccountCollection
     {
-        private readonly MqCensusSessionCore m_oSession;
-
-        public UserAccountCollection(MqCensusSessionCore oSession)
-        {
-            m_oSession = oSession;
-        }
-
         public UserAccount FirstWithExternalID(string sKey)
         {
             return First(sKey, UserAccount.DtsFields.ExternalID);
