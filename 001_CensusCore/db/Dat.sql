@@ -105,8 +105,24 @@ CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, tName TEXT, tEMailAddress
  nConfigurationItemID INT DEFAULT 0, nLastProcessedEmailUID INT DEFAULT 0, dTimeStamp TEXT);
 -- One row for each mail a mailbox's pass has seen: tStatus 'Processed' (nRecordID is the record made) or 'Failed'.
 CREATE TABLE tblMailHistory (nID INT PRIMARY KEY, nIntegrationID INT, nUID INT, tStatus TEXT, nRecordID INT, dProcessed TEXT);
--- The web app's record API (fields 150-175): asset status (1 checked in, 2 checked out, 3 in repair; a new asset is
--- checked in), allocation, audits, containers, locations of devices; user details; mail and token fields of configuration items.
+-- The service pass's schedules and user maintenance.
+ALTER TABLE tblDts ADD COLUMN UseLocalConnector INT;
+ALTER TABLE tblDts ADD COLUMN Change_the_Status_of_the_User_to INT;
+ALTER TABLE tblDts ADD COLUMN RunNow INT;
+ALTER TABLE tblDts ADD COLUMN Needs_Attention_Not_Seen_Recently INT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (180, 'UseLocalConnector', 'Use Local Connector', 'UseLocalConnector', 'tblDts', 1),
+ (181, 'Change_the_Status_of_the_User_to', 'Change the Status of the User to', 'Change_the_Status_of_the_User_to', 'tblDts', 1), (182, 'RunNow', 'Run Now', 'RunNow', 'tblDts', 1),
+ (183, 'Needs_Attention_Not_Seen_Recently', 'Needs Attention: Not Seen Recently', 'Needs_Attention_Not_Seen_Recently', 'tblDts', 1);
+-- An MS-Graph import rule's app-only token (stored by the web app's MSAuth/SetupAuthentication) and when it expires.
+ALTER TABLE tblDts ADD COLUMN Configuration TEXT;
+ALTER TABLE tblDts ADD COLUMN ExpirationDate TEXT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (130, 'Configuration', 'Configuration', 'Configuration', 'tblDts', 0);
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (131, 'ExpirationDate', 'Expiration Date', 'ExpirationDate', 'tblDts', 2);
+-- The user account (its ID) an asset is assigned to.
+ALTER TABLE tblDts ADD COLUMN AssignedUser INT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES (132, 'AssignedUser', 'Assigned User', 'AssignedUser', 'tblDts', 1);
+-- The web app's record API (fields 150-173): asset status (1 checked in, 2 checked out, 3 in repair; a new asset is
+-- checked in), allocation, audits, containers, locations of devices; user details; mail fields of configuration items.
 ALTER TABLE tblDts ADD COLUMN Status INT DEFAULT 1;
 ALTER TABLE tblDts ADD COLUMN Allocated_To_Person INT;
 ALTER TABLE tblDts ADD COLUMN LastAudit TEXT;
@@ -130,8 +146,6 @@ ALTER TABLE tblDts ADD COLUMN NumberOfRepairs INT;
 ALTER TABLE tblDts ADD COLUMN MailClientID TEXT;
 ALTER TABLE tblDts ADD COLUMN MailSecret TEXT;
 ALTER TABLE tblDts ADD COLUMN Scope TEXT;
-ALTER TABLE tblDts ADD COLUMN Configuration TEXT;
-ALTER TABLE tblDts ADD COLUMN ExpirationDate TEXT;
 INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES
  (150, 'Status', 'Status', 'Status', 'tblDts', 3), (151, 'Allocated_To_Person', 'Allocated To', 'Allocated_To_Person', 'tblDts', 1),
  (152, 'LastAudit', 'Last Audit', 'LastAudit', 'tblDts', 2), (153, 'User_Confirmation', 'User Confirmation', 'User_Confirmation', 'tblDts', 2),
@@ -144,8 +158,7 @@ INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataTy
  (167, 'Lunch_ID', 'Lunch ID', 'Lunch_ID', 'tblDts', 0), (168, 'Grade_Level', 'Grade Level', 'Grade_Level', 'tblDts', 0),
  (169, 'DisplayPic', 'Picture', 'DisplayPic', 'tblDts', 0), (170, 'NumberOfRepairs', 'Number Of Repairs', 'NumberOfRepairs', 'tblDts', 1),
  (171, 'MailClientID', 'Mail Client ID', 'MailClientID', 'tblDts', 0), (172, 'MailSecret', 'Mail Secret', 'MailSecret', 'tblDts', 0),
- (173, 'Scope', 'Scope', 'Scope', 'tblDts', 0), (174, 'Configuration', 'Configuration', 'Configuration', 'tblDts', 0),
- (175, 'ExpirationDate', 'Expiration Date', 'ExpirationDate', 'tblDts', 2);
+ (173, 'Scope', 'Scope', 'Scope', 'tblDts', 0);
 UPDATE tblFields SET tChoices = '1|Checked In;2|Checked Out;3|In Repair' WHERE nID = 150;
 -- The columns of the lists' layouts, the fields of their sorts, and the actions of the rules (each sets a field's value).
 CREATE TABLE tblListLayouts (nLayoutID INT, nOrder INT, nFieldID INT, tTitle TEXT, nWidth INT, nAlign INT DEFAULT 0);

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Makes a census for trying the web app: 005's census (projects 1 "Import Rules" = the configuration items, 2 "Assets",
-# 3 "Users"; the service user "service"; the locations 1 USA and 2 USA\Springfield) with
+# 3 "Users"; the service user "service"; the locations 1 USA and 2 USA\Springfield; its import rules 1-5, rule 5 the
+# MS-Graph rule that reads the stand-in Graph server on port 8089) with
 #   census users admin (password admin) and ann (e-mail ann@example.org); user records 1 Ann Lee (student, lunch ID L-1001)
 #     and 2 Bob Ray (teacher) in Users;
 #   the asset types (choices of field 60) 100 Laptop, 101 Tablet, 7207 Container; assets 1 SN-1/TAG-1 and 2 SN-2/TAG-2
@@ -8,7 +9,7 @@
 #     and 4 SN-4/TAG-4 (a tablet in USA), all checked in (Status 1) but 3;
 #   stored query 1 "All assets" (layout 1: ID, title, serial number, tag, type, class; sort 1: serial number), web view 1
 #     of Assets (its FieldSQL and FieldSQLResult), rule 1 of Assets (sets Notes to "Checked by rule 1");
-#   configuration item 3 "Outlook mail" (a mail integration: MailClientID, MailSecret, TenantID);
+#   configuration item 6 "Outlook mail" (a mail integration: MailClientID, MailSecret, TenantID);
 #   the settings PublicURL (http://127.0.0.1:PORT/), AzureEnabled 1 and CensusUserNamePolicy "edu".
 #
 #   make-census.sh CENSUSDIR [PORT]     (after dotnet build Census.slnx; PORT is the web app's, default 8080)
@@ -22,7 +23,7 @@ sqlite3 "$census/Users.db" <<SQL
 INSERT INTO tblUser (nID, tUserName, tPassword, Accessible_To, tEmailName) VALUES (2, 'admin', 'YWRtaW4=', 'All', 'admin@example.org'), (3, 'ann', 'YW5u', 'All', 'ann@example.org');
 SQL
 sqlite3 "$census/Licenses.db" <<SQL
-INSERT INTO tblSettings (nID, tValue) VALUES (150, '1'), (151, 'edu'), (152, 'http://127.0.0.1:$port/');
+INSERT INTO tblSettings (nID, tValue) VALUES (130, 'http://127.0.0.1:$port/'), (150, '1'), (151, 'edu');
 SQL
 sqlite3 "$census/Project_3.db" <<SQL
 INSERT INTO tblDts (nID, tTitle, First_Name, Last_Name, Email, LogonName, ExternalID, Lunch_ID, Grade_Level, Category, Location) VALUES
@@ -39,7 +40,7 @@ INSERT INTO tblListSorts (nSortID, nOrder, nFieldID, bDescending) VALUES (1, 1, 
 INSERT INTO tblRuleActions (nRuleID, nOrder, nFieldID, tValue) VALUES (1, 1, 70, 'Checked by rule 1');
 SQL
 sqlite3 "$census/Project_1.db" <<SQL
-INSERT INTO tblDts (nID, tTitle, MailClientID, MailSecret, TenantID) VALUES (3, 'Outlook mail', 'mail-client-1', 'bWFpbC1zZWNyZXQ=', 'contoso.example');
+INSERT INTO tblDts (nID, tTitle, MailClientID, MailSecret, TenantID) VALUES (6, 'Outlook mail', 'mail-client-1', 'bWFpbC1zZWNyZXQ=', 'contoso.example');
 SQL
 sqlite3 "$census/CensusWeb.db" <<SQL
 INSERT INTO tblWebViews (nViewID, tViewName, nProjectID) VALUES (1, 'Asset card', 2);

@@ -241,7 +241,6 @@ namespace MqCenCore
     {
         public static partial class DtsFields
         {
-            public static readonly DeclaredDtsField ID = new DeclaredDtsField(1, "nID");
             public static readonly DeclaredDtsField Full_Name = new DeclaredDtsField(2, "tTitle");
             public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(61, "ExternalID");
             public static readonly DeclaredDtsField Email_1 = new DeclaredDtsField(82, "Email");
@@ -261,8 +260,6 @@ namespace MqCenCore
             public static readonly DeclaredDtsField MailClientID = new DeclaredDtsField(171, "MailClientID");
             public static readonly DeclaredDtsField MailSecret = new DeclaredDtsField(172, "MailSecret");
             public static readonly DeclaredDtsField Scope = new DeclaredDtsField(173, "Scope");
-            public static readonly DeclaredDtsField Configuration = new DeclaredDtsField(174, "Configuration");
-            public static readonly DeclaredDtsField ExpirationDate = new DeclaredDtsField(175, "ExpirationDate");
         }
     }
 }

@@ -64,9 +64,9 @@ namespace MqCenCore
             HTMLContentBodyHashing = 101,
             Trigger_holdAttachments = 102,
             ImportUniqueFields = 103,
+            No_Users_Seen_After_this_Days = 104,
             AzureEnabled = 150,
-            CensusUserNamePolicy = 151,
-            PublicURL = 152
+            CensusUserNamePolicy = 151
         }
 
         /// <summary>The value is the property's nPropertyID in tblProperties.</summary>

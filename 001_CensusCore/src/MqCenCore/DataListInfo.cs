@@ -20,9 +20,9 @@ namespace MqCenCore
         {
             m_oProject = oProject;
             QueryID = iQueryID;
-            Query oQuery = oProject.Queries.Item(iQueryID);
-            LayoutID = iLayoutID > 0 || oQuery == null ? iLayoutID : oQuery.DefaultLayoutID;
-            SortID = iSortID > 0 || oQuery == null ? iSortID : oQuery.DefaultSortID;
+            DataRow oQuery = oProject.ExecuteQuery("SELECT [nDefaultLayout], [nDefaultSort] FROM [tblSystemCustomQueries] WHERE [nID] = ?", cenDataStoreType.cenDat, iQueryID).Tables[0].Rows.Cast<DataRow>().FirstOrDefault();
+            LayoutID = iLayoutID > 0 || oQuery == null ? iLayoutID : MqCenUtilsNET.MqCenUtils.IfNullL(oQuery[0]);
+            SortID = iSortID > 0 || oQuery == null ? iSortID : MqCenUtilsNET.MqCenUtils.IfNullL(oQuery[1]);
             Layout = oProject.ListLayouts.Get(LayoutID) ?? new ListLayout();
             FieldColumnsTemplate = MqQueryEngine.FieldAliasTemplateEnum.Caption;
         }
@@ -85,11 +85,6 @@ namespace MqCenCore
 
     /// <summary>The record finder as the web app names it.</summary>
     public class VNIssueFinder : RecordFinder
-    {
-    }
-
-    /// <summary>The project's stored queries.</summary>
-    public partial class VNQueryCollection : QueryCollection
     {
     }
 
@@ -181,16 +176,6 @@ namespace MqCenCore
 
     public partial class VNProject
     {
-        public VNQueryCollection Queries
-        {
-            get
-            {
-                var oQueries = new VNQueryCollection();
-                oQueries.Load(DataStores.Item(cenDataStoreType.cenDat));
-                return oQueries;
-            }
-        }
-
         public ListLayoutCollection ListLayouts
         {
             get { return new ListLayoutCollection(this); }

@@ -121,7 +121,7 @@ namespace MqCenCore
         }
     }
 
-    public partial class VNRecordManager
+    public partial class DtsRecordCollection
     {
         /// <summary>Writes the values to each of the records; false when one of them does not exist or could not be written.</summary>
         public bool Update(int[] aIDs, FieldValueCollection oValues)

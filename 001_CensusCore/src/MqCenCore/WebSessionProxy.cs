@@ -63,12 +63,6 @@ namespace MqCenCore
             CurrentProject = oProject;
             return oProject;
         }
-
-        /// <summary>The product's public URL (setting PublicURL).</summary>
-        public string PublicURL()
-        {
-            return Settings.GetSettingValue(ConfigurationItemManager.Setting.PublicURL);
-        }
     }
 
     public partial class VNProjectCollection
