@@ -195,11 +195,14 @@ namespace MqCenCore
 
     public static class WebViewURL
     {
-        /// <summary>The URL of the record's page in the census web (under the PublicURL setting), with the record's class.</summary>
+        /// <summary>
+        /// The URL of the record's page in the census web: the public URL, then "&lt;project&gt;_Main/&lt;class ID&gt;/&lt;record ID&gt;"
+        /// (a path only, as grids write it into their XML as it is).
+        /// </summary>
         public static string GetBaseURLForDtsRecord(VNProject oProject, int iRecordID, int iClassID)
         {
             string sBase = oProject.Session.PublicURL();
-            return sBase + (sBase.EndsWith("/") || sBase == "" ? "" : "/") + oProject.Name + "_Main/HTML/censusmain.asp?ID=" + iRecordID + "&ClassID=" + iClassID;
+            return sBase + (sBase.EndsWith("/") || sBase == "" ? "" : "/") + Uri.EscapeDataString(oProject.Name) + "_Main/" + iClassID + "/" + iRecordID;
         }
     }
 }

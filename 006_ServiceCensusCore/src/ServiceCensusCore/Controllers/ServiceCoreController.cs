@@ -348,6 +348,7 @@ namespace ServiceCensusCore.Controllers
                     MqIssueManager issueMgr = new MqIssueManager(sessionCore);
                     fieldValues.Add(request.fieldValues);
                     oResult.Data = issueMgr.GetInfo(request.RecordId, fieldValues.ToStringIDs());
+                    oResult.Result = true;
                     //Close the session
 
                     MqCenCore.WebSessionProxy.OnEndRequest(Request);
@@ -382,7 +383,7 @@ namespace ServiceCensusCore.Controllers
                     oResult.Result = false;
                     foreach (string detail in errs)
                     {
-                        oResult.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.Json, detail);
+                        oResult.ErrorCodes = (oResult.ErrorCodes ?? new ErrorCode[0]).Concat(HelpersTools.GetErrorCode(ErrorId.Json, detail));
                     }
                 }
                 MqCenCore.WebSessionProxy.OnEndRequest(Request);
@@ -839,7 +840,7 @@ namespace ServiceCensusCore.Controllers
 
 
                 int contID = 0;
-                string serialNumber = $"Container {DateTime.Now.ToString("yyyy-MM-dd HH:ss")}";
+                string serialNumber = $"Container {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}";
                 AssetCreator creator = new AssetCreator(p);
                 FieldValueCollection vData = p.FieldValuesToSave();
                 vData.Add(DtsFields.Track_As, (int)Container.Track_As_Options.Container);
@@ -860,7 +861,7 @@ namespace ServiceCensusCore.Controllers
                         FieldValueCollection fields = p.FieldValuesToSave();
                         fields.Add(request.FieldValues);
                         c.ConvertTextListToContainedRecords(fields.GetValueS(GlobalDtsRecord.DtsFields.List_Text));
-                        vData.Add(DtsFields.ToDoActions, fields.GetValueS(DtsFields.ToDoActions));
+                        oCont.UpdateField(DtsFields.ToDoActions.ID, fields.GetValueS(DtsFields.ToDoActions));
                     }
                     else
                     {
