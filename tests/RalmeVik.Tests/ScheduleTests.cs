@@ -42,7 +42,7 @@ namespace RalmeVik.Tests
                 int runs = 0;
 
                 Assert.False(discovery.ExecuteIfTimeToRun(s => { runs++; return false; }));
-                Assert.Null(census.Sql("Project_1", "SELECT LastRun FROM tblDts WHERE nID = 106"));
+                Assert.Equal(DBNull.Value, census.Sql("Project_1", "SELECT LastRun FROM tblDts WHERE nID = 106"));
                 Assert.True(discovery.ExecuteIfTimeToRun(s => { runs++; return s != null; }));
                 Assert.False(Task(census, ConfigurationItem.RecordIDs.Software_Discovery_Scanner_Interval).ExecuteIfTimeToRun(s => { runs++; return true; }));
                 Assert.False(actions.ExecuteIfTimeToRun(s => { runs++; return true; }));

@@ -71,7 +71,7 @@ namespace RalmeVik.Tests
             using (var census = new PassCensus())
             {
                 string usersFolder = Directory.CreateDirectory(Path.Combine(census.Folder, "Files_1", "ImportFiles", "1")).FullName;
-                File.WriteAllText(Path.Combine(usersFolder, "users.csv"), "Employee ID,First Name,Last Name,Email\nE1,Ann,Lee,ann@x.org\n");
+                File.WriteAllText(Path.Combine(usersFolder, "users.csv"), "Employee ID,First Name,Last Name,Email,Location,Company,Department,Job Title,Group\nE1,Ann,Lee,ann@x.org,USA,,,,\n");
 
                 census.Pass();
 
