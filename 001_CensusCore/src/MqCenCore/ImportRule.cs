@@ -43,6 +43,8 @@ namespace MqCenCore
         {
             ExcelFile = 1,
             MSGraph = 2,
+            Google = 3,
+            GSuite = 3,
             OneRoster = 4,
             PowerSchool = 5
         }

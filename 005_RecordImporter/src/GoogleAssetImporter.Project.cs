@@ -1,0 +1,9 @@
+using MqCenCore;
+
+namespace RecordImporter
+{
+    public partial class GoogleAssetImporter
+    {
+        private VNProject _assetProject;
+    }
+}
