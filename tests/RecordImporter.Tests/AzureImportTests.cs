@@ -13,24 +13,30 @@ namespace RecordImporter.Tests
         private static readonly string GraphSample = Path.Combine(ImportCensus.Root, "stubs/GraphServer/sample.json");
 
         [Fact]
-        public void SyncAll_ImportsGroupUsersAndComputers_ThenUpdates()
+        public void SyncAll_ImportsTheEntitiesTheRuleNames_GroupUsersThenComputers_ThenUpdates()
         {
             using (var census = new ImportCensus())
             using (var graph = new StandInServer("GraphServer", GraphSample))
             {
-                census.Sql("Project_1", "UPDATE tblDts SET ServiceURL = ? WHERE nID = 5", graph.URL + "/v1.0");
+                census.Sql("Project_1", "UPDATE tblDts SET ServiceURL = ?, EntitiesToSynchronize = 'Users' WHERE nID = 5", graph.URL + "/v1.0");
 
                 new AzureImporter(census.Session).SyncAll();
 
                 Assert.Equal(4L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts"));
+                Assert.Equal(0L, census.Sql("Project_2", "SELECT COUNT(*) FROM tblDts"));
                 Assert.Equal("Cy Day|cday@springfield.example.org|Teachers;Students", census.Sql("Project_3", "SELECT tTitle || '|' || LogonName || '|' || Groups FROM tblDts WHERE ExternalID = '4782e723-f4f4-4af3-a76e-25e3bab0d896'"));
                 Assert.Equal("Students", census.Sql("Project_3", "SELECT Groups FROM tblDts WHERE Email = 'dee.fox@students.springfield.example.org'"));
+                Assert.Contains("Synchronizing with Azure group: Former Staff", (string)census.Sql("Project_1", "SELECT Log FROM tblDts WHERE nID = 5"));
+                census.Sql("Project_1", "UPDATE tblDts SET EntitiesToSynchronize = 'Computers;EntraComputers' WHERE nID = 5");
+
+                new AzureImporter(census.Session).SyncAll();
+
                 Assert.Equal(6L, census.Sql("Project_2", "SELECT COUNT(*) FROM tblDts WHERE AssetType = 1 AND IntegrationSource = 5"));
                 object annLaptopUser = census.Sql("Project_2", "SELECT AssignedUser FROM tblDts WHERE Serial_Number = 'PF2ABC01'");
                 Assert.Equal("Ann Lee", census.Sql("Project_3", "SELECT tTitle FROM tblDts WHERE nID = ?", annLaptopUser));
                 Assert.Equal(3L, census.Sql("Project_2", "SELECT COUNT(AssignedUser) FROM tblDts"));
                 Assert.Equal("SPR-DT-011|OptiPlex 7010|Library", census.Sql("Project_2", "SELECT tTitle || '|' || tDescription || '|' || Notes FROM tblDts WHERE ExternalID = '5d7e8f90-2222-4000-8000-000000000011'"));
-                Assert.Contains("Synchronizing with Azure group: Former Staff", (string)census.Sql("Project_1", "SELECT Log FROM tblDts WHERE nID = 5"));
+                census.Sql("Project_1", "UPDATE tblDts SET EntitiesToSynchronize = 'Users;Computers;EntraComputers' WHERE nID = 5");
 
                 new AzureImporter(census.Session).SyncAll();
 
