@@ -38,9 +38,17 @@ namespace Microsoft.Owin.Host.SystemWeb
         private static void Authenticate(HttpContextBase oContext)
         {
             HttpCookie oCookie = oContext.Request.Cookies[COOKIE_NAME];
-            if (oCookie != null && oCookie.Value != "")
+            string[] aValues = null;
+            try
             {
-                string[] aValues = Encoding.UTF8.GetString(Convert.FromBase64String(oCookie.Value)).Split('\n');
+                aValues = Encoding.UTF8.GetString(Convert.FromBase64String(oCookie == null ? "" : oCookie.Value)).Split('\n');
+            }
+            catch (FormatException)
+            {
+                // Not a sign-in cookie of this module: no user.
+            }
+            if (aValues != null && aValues.Length == 3)
+            {
                 var oIdentity = new ClaimsIdentity(COOKIES);
                 oIdentity.AddClaim(new Claim(ClaimTypes.Name, aValues[0]));
                 oIdentity.AddClaim(new Claim("name", aValues[1]));

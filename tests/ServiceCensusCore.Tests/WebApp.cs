@@ -29,7 +29,15 @@ namespace ServiceCensusCore.Tests
         public WebApp()
         {
             Run("make-census.sh", Census + " " + Port);
-            Run("start.sh", Path.Combine(Folder, "run") + " " + Port + " " + Census);
+            try
+            {
+                Run("start.sh", Path.Combine(Folder, "run") + " " + Port + " " + Census);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public string Census

@@ -83,11 +83,6 @@ namespace MqCenCore
         }
     }
 
-    /// <summary>The record finder as the web app names it.</summary>
-    public class VNIssueFinder : RecordFinder
-    {
-    }
-
     /// <summary>The columns of a list: rows of the project's tblListLayouts.</summary>
     public class ListLayout
     {
