@@ -26,7 +26,7 @@ namespace MqCenCore
 
         public bool Exists(int iID)
         {
-            return m_oProject.ExecuteQuery("SELECT [nID] FROM [tblSystemCustomQueries] WHERE [nID] = ?", cenDataStoreType.cenDat, iID).Tables[0].Rows.Count > 0;
+            return Get(iID) != null;
         }
 
         /// <summary>The stored query, or null when the project has none with that ID.</summary>
