@@ -1,6 +1,7 @@
 // Stands in for the Google Admin SDK Directory API (admin/directory/v1: users, groups and members, org units,
 // Chrome OS devices with update, move, action and issueCommand, customers, domains) that the
-// Google.Apis.Admin.Directory stand-in calls for RecordImporter and ServiceCensusCore.
+// Google.Apis.Admin.Directory stand-in calls for RecordImporter and ServiceCensusCore, and the Drive API v3 (files
+// list and resumable upload) that the Google.Apis.Drive.v3 stand-in calls.
 // It also stands in for Google's OAuth2 token endpoint (POST /token) for a refresh-token grant.
 // Usage: mono GoogleServer.exe PORT DATAFILE; every answer comes from DATAFILE (see sample.json), and writes
 // change the data in memory only.
@@ -36,8 +37,13 @@ namespace GoogleServer
         private static readonly Regex Term = new Regex(@"(?<field>\w+)(?<op>[=:])(?:'(?<value>[^']*)'|(?<value>\S*))");
         private static readonly string[] DeprovisionReasons = { "same_model_replacement", "different_model_replacement", "retiring_device", "upgrade_transfer" };
 
+        private const string FolderType = "application/vnd.google-apps.folder";
+
         private static JObject _data;
         private static long _lastCommandId;
+        /// <summary>Drive uploads in progress (upload_id = the new file's ID): the metadata, and the content of each file.</summary>
+        private static readonly Dictionary<string, JObject> _oUploads = new Dictionary<string, JObject>();
+        private static readonly Dictionary<string, MemoryStream> _oContents = new Dictionary<string, MemoryStream>();
 
         private static int Main(string[] args)
         {
@@ -59,7 +65,7 @@ namespace GoogleServer
                 int nStatus;
                 try
                 {
-                    nStatus = Answer(oContext.Request, out oBody);
+                    nStatus = Answer(oContext.Request, oContext.Response, out oBody);
                 }
                 catch (Exception oEx)
                 {
@@ -95,7 +101,7 @@ namespace GoogleServer
         }
 
         /// <summary>Routes one request; returns the HTTP status and sets the JSON body (null for an empty one).</summary>
-        private static int Answer(HttpListenerRequest oRequest, out JToken oBody)
+        private static int Answer(HttpListenerRequest oRequest, HttpListenerResponse oResponse, out JToken oBody)
         {
             if (oRequest.HttpMethod == "POST" && oRequest.Url.AbsolutePath == "/token")
             {
@@ -107,6 +113,10 @@ namespace GoogleServer
             }
             const string sRoot = "/admin/directory/v1/";
             string sPath = oRequest.Url.AbsolutePath;
+            if (sPath.StartsWith("/drive/v3/") || sPath.StartsWith("/upload/drive/v3/"))
+            {
+                return AnswerDrive(oRequest, oResponse, out oBody);
+            }
             if (!sPath.StartsWith(sRoot))
             {
                 return Error(404, "notFound", "Not Found", out oBody);
@@ -189,6 +199,74 @@ namespace GoogleServer
                 return AnswerDevices(oRequest.HttpMethod, aParts, oQuery, oInput, out oBody);
             }
             return oBody == null ? Error(404, "notFound", "Resource Not Found: " + string.Join("/", aParts), out oBody) : 200;
+        }
+
+        /// <summary>
+        /// Drive v3. GET drive/v3/files lists the data's "files" (paged by "pageToken" and "pageSize"). A resumable upload
+        /// is POST upload/drive/v3/files?uploadType=resumable with the metadata, whose parents must be folders of "files",
+        /// answered with the session URI in Location; then PUTs of the content to that URI with Content-Range: the one
+        /// that completes the size adds the file to "files" and answers it, an earlier one answers 308 with the Range kept.
+        /// </summary>
+        private static int AnswerDrive(HttpListenerRequest oRequest, HttpListenerResponse oResponse, out JToken oBody)
+        {
+            Dictionary<string, string> oQuery = ParseQuery(oRequest.Url.Query);
+            string sRoute = oRequest.HttpMethod + " " + oRequest.Url.AbsolutePath, sValue;
+            Stream oStream = oRequest.Headers["Content-Encoding"] == "gzip" ? new GZipStream(oRequest.InputStream, CompressionMode.Decompress) : oRequest.InputStream;
+            if (sRoute == "GET /drive/v3/files")
+            {
+                if (oQuery.TryGetValue("pageSize", out sValue))
+                {
+                    oQuery["maxResults"] = sValue;
+                }
+                oBody = Page("files", Items("files").ToList(), oQuery);
+                oBody["kind"] = "drive#fileList";
+                return 200;
+            }
+            if (sRoute == "POST /upload/drive/v3/files" && oQuery.TryGetValue("uploadType", out sValue) && sValue == "resumable")
+            {
+                JObject oFile = oRequest.HasEntityBody ? JObject.Parse(new StreamReader(oStream, Encoding.UTF8).ReadToEnd()) : new JObject();
+                string sMissing = Items(oFile, "parents").Select(p => (string)p).FirstOrDefault(p => !Items("files").Any(f => Same(f["id"], p) && (string)f["mimeType"] == FolderType));
+                if (sMissing != null)
+                {
+                    return Error(404, "notFound", "File not found: " + sMissing + ".", out oBody);
+                }
+                string sId = Guid.NewGuid().ToString("N");
+                string sType = oRequest.Headers["X-Upload-Content-Type"];
+                oFile["kind"] = "drive#file";
+                oFile["id"] = sId;
+                oFile["mimeType"] = string.IsNullOrEmpty(sType) ? "application/octet-stream" : sType;
+                _oUploads[sId] = oFile;
+                _oContents[sId] = new MemoryStream();
+                oResponse.RedirectLocation = new Uri(oRequest.Url, "/upload/drive/v3/files?uploadType=resumable&upload_id=" + sId).ToString();
+                oBody = null;
+                return 200;
+            }
+            if (sRoute == "PUT /upload/drive/v3/files" && oQuery.TryGetValue("upload_id", out sValue) && _oUploads.ContainsKey(sValue))
+            {
+                oStream.CopyTo(_oContents[sValue]);
+                long nReceived = _oContents[sValue].Length;
+                if ((oRequest.Headers["Content-Range"] ?? "").Split('/').Last() != nReceived.ToString())
+                {
+                    if (nReceived > 0)
+                    {
+                        oResponse.Headers["Range"] = "bytes=0-" + (nReceived - 1);
+                    }
+                    oBody = null;
+                    return 308;
+                }
+                JObject oFile = _oUploads[sValue];
+                _oUploads.Remove(sValue);
+                oFile["size"] = nReceived.ToString();
+                if (_data["files"] == null)
+                {
+                    _data["files"] = new JArray();
+                }
+                ((JArray)_data["files"]).Add(oFile);
+                Console.WriteLine("  file " + oFile["name"] + " (" + nReceived + " bytes) uploaded as " + sValue + " into " + string.Join(", ", Items(oFile, "parents")));
+                oBody = oFile;
+                return 200;
+            }
+            return Error(404, "notFound", "Not Found", out oBody);
         }
 
         /// <summary>customer/{id}/devices/chromeos[/{deviceId}[/action] | /moveDevicesToOu | /{deviceId}:issueCommand].</summary>
