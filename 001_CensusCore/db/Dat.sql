@@ -164,3 +164,11 @@ UPDATE tblFields SET tChoices = '1|Checked In;2|Checked Out;3|In Repair' WHERE n
 CREATE TABLE tblListLayouts (nLayoutID INT, nOrder INT, nFieldID INT, tTitle TEXT, nWidth INT, nAlign INT DEFAULT 0);
 CREATE TABLE tblListSorts (nSortID INT, nOrder INT, nFieldID INT, bDescending INT DEFAULT 0);
 CREATE TABLE tblRuleActions (nRuleID INT, nOrder INT, nFieldID INT, tValue TEXT);
+-- Google integrations (fields 200-202): what was done to an asset's device, an integration's user search terms and its
+-- OU of lost devices; and when a field's choices were last imported (the Google OUs of Organizational_Unit).
+ALTER TABLE tblDts ADD COLUMN ActivityLog TEXT;
+ALTER TABLE tblDts ADD COLUMN Filter TEXT;
+ALTER TABLE tblDts ADD COLUMN LostOU TEXT;
+ALTER TABLE tblFields ADD COLUMN dChoicesImported TEXT;
+INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES
+ (200, 'ActivityLog', 'Activity Log', 'ActivityLog', 'tblDts', 0), (201, 'Filter', 'Filter', 'Filter', 'tblDts', 0), (202, 'LostOU', 'Lost OU', 'LostOU', 'tblDts', 0);

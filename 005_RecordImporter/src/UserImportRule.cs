@@ -11,7 +11,7 @@ namespace RecordImporter
     /// external ID, PowerSchool ID, e-mail or logon name (in that order), or makes a new one, and puts it in the
     /// groups named.
     /// </summary>
-    public class UserImportRule
+    public partial class UserImportRule
     {
         private static readonly VNDBUtils.DeclaredDtsField[] KeyFields = { UserAccount.DtsFields.ExternalID, UserAccount.DtsFields.ExternalID_PowerSchool, UserAccount.DtsFields.Email, UserAccount.DtsFields.LogonName };
         private readonly MqCensusSessionCore _session;

@@ -10,7 +10,8 @@
 #   stored query 1 "All assets" (layout 1: ID, title, serial number, tag, type, class; sort 1: serial number), web view 1
 #     of Assets (its FieldSQL and FieldSQLResult), rule 1 of Assets (sets Notes to "Checked by rule 1");
 #   configuration item 6 "Outlook mail" (a mail integration: MailClientID, MailSecret, TenantID);
-#   the settings PublicURL (http://127.0.0.1:PORT/), AzureEnabled 1 and CensusUserNamePolicy "edu".
+#   the settings PublicURL (http://127.0.0.1:PORT/), AzureEnabled 1 and CensusUserNamePolicy "edu";
+#   the Google integration, rule 7 (below).
 #
 #   make-census.sh CENSUSDIR [PORT]     (after dotnet build Census.slnx; PORT is the web app's, default 8080)
 set -euo pipefail
@@ -47,4 +48,17 @@ INSERT INTO tblWebViews (nViewID, tViewName, nProjectID) VALUES (1, 'Asset card'
 INSERT INTO tblWebViewAttributes (nViewID, tAttribute, tValue) VALUES
  (1, 'FieldSQL', 'SELECT tTitle AS Name, Serial_Number AS Serial, Model FROM tblDts WHERE nID = %1'), (1, 'FieldSQLResult', '<asset name="[Name]" serial="[Serial]" model="[Model]"/>');
 SQL
+# The Google integration, rule 7 "Google Workspace" (users and Chromebooks of tenant my_customer; its devices' OU /Staff), with
+# the token of stubs/GoogleServer/sample.json stored as GSuiteDataStore keeps it (issued now, valid for a year), its device
+# mapping (AnnotatedAssetId to the tag, Notes, Model) and its groups (OU /Staff to Teachers, the Google group "Grade 3" to
+# Students); the Assets query 101 "System: Active Google Devices"; the setting AuthenticationViaGoogle Yes.
+token="{\"access_token\":\"ya29.stand-in-access-token\",\"token_type\":\"Bearer\",\"expires_in\":31536000,\"refresh_token\":\"refresh-1\",\"IssuedUtc\":\"$(date -u +%Y-%m-%dT%H:%M:%SZ)\"}"
+sqlite3 "$census/Project_1.db" "INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval, EntitiesToSynchronize, ClientID, SecretKey, TenantID, Source_Filter_1, Configuration)
+ VALUES (7, 'Google Workspace', 3, 1, 1, 60, 'Users;Computers', 'google-client-1.apps.googleusercontent.com', 'google-secret', 'my_customer', '/Staff', '$token');"
+sqlite3 "$census/Licenses.db" <<SQL
+INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName) VALUES (7, 4, 'AnnotatedAssetId'), (7, 70, 'Notes'), (7, 162, 'Model');
+INSERT INTO tblGroupMap_ImpRule (nID, tExternalGroup, tInternalGroup) VALUES (7, '/Staff', 'Teachers'), (7, 'Grade 3', 'Students');
+INSERT INTO tblSettings (nID, tValue) VALUES (200, 'Yes');
+SQL
+sqlite3 "$census/Project_2.db" "INSERT INTO tblSystemCustomQueries (nID, tCaption, tWhere) VALUES (101, 'System: Active Google Devices', '[Source_Type] = 3');"
 echo "Census ready in $census"

@@ -8,7 +8,7 @@
 #   nginx.conf, *.log, *.pid, tmp/
 # The FastCGI server listens on 127.0.0.1:PORT+1 (FCGI_PORT changes it). The script returns once the app answers.
 #
-#   start.sh RUNDIR PORT CENSUSDIR [SERVICEUSER]     (after dotnet build; stop.sh RUNDIR stops it)
+#   [GOOGLE_URL=URL] start.sh RUNDIR PORT CENSUSDIR [SERVICEUSER]     (after dotnet build; stop.sh RUNDIR stops it)
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 part="$(cd "$here/.." && pwd)"
@@ -20,6 +20,8 @@ app="$run/site/connect"
 rm -rf "$run/site" "$run/tmp"
 mkdir -p "$app/App_Data" "$run/tmp"
 cp -r "$part/web/." "$app/"
+# With GOOGLE_URL (the stand-in Google server's, e.g. http://127.0.0.1:8091/) the Google clients call it, not Google.
+[ -z "${GOOGLE_URL:-}" ] || sed -i "s|</appSettings>|  <add key=\"GoogleDirectoryBaseUri\" value=\"$GOOGLE_URL\" /><add key=\"GoogleDriveBaseUri\" value=\"$GOOGLE_URL\" />\n  </appSettings>|" "$app/Web.config"
 cp -r "$part/bin" "$app/bin"
 cp "$here/www/"* "$run/site/"
 hex() { printf %s "$1" | od -An -tx1 | tr -d ' \n'; }

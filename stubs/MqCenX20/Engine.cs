@@ -314,7 +314,8 @@ namespace MqCenX20
                         TableDSType = (cenDataStoreType)Convert.ToInt32(r["nDataStoreType"]),
                         Where = Convert.ToString(r["tWhere"]),
                         DataType = r.Table.Columns.Contains("nDataType") && r["nDataType"] != DBNull.Value ? Convert.ToInt32(r["nDataType"]) : 0,
-                        Choices = r.Table.Columns.Contains("tChoices") ? Convert.ToString(r["tChoices"]) : ""
+                        Choices = r.Table.Columns.Contains("tChoices") ? Convert.ToString(r["tChoices"]) : "",
+                        DataStore = m_oStores.Item(cenDataStoreType.cenDat)
                     }));
                 }
                 return m_oFields;

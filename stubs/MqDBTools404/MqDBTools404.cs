@@ -156,6 +156,8 @@ namespace MqDBTools404
         /// <summary>The field's nDataType and the tChoices of a choice field.</summary>
         public int DataType { get; set; }
         public string Choices { get; set; }
+        /// <summary>The store whose tblFields holds the definition.</summary>
+        public CMqDataStore DataStore { get; set; }
     }
 
     public class CMqFieldCollection : IEnumerable

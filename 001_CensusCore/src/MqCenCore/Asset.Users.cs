@@ -12,11 +12,12 @@ namespace MqCenCore
 
         private readonly VNProject m_oProject;
 
-        /// <summary>The asset that is the project's record with this ID.</summary>
+        /// <summary>The asset that is the project's record with this ID, with its serial number.</summary>
         public Asset(VNProject oProject, int iID) : base(oProject)
         {
             m_oProject = oProject;
             ID = iID;
+            SerialNumber = oProject.Records.GetRecord(iID)?.GetFieldValueS(DtsFields.SerialNumber);
         }
 
         /// <summary>The key (logon name, e-mail or external ID) of the user the source names as the asset's primary user.</summary>

@@ -23,6 +23,7 @@ namespace MqCenCore
         public string SerialNumber
         {
             get { return AdditionalData.GetValueS(Asset.DtsFields.SerialNumber); }
+            set { AdditionalData.Add(Asset.DtsFields.SerialNumber, value); }
         }
 
         public string AssetTag

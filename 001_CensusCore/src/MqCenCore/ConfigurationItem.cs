@@ -66,7 +66,8 @@ namespace MqCenCore
             ImportUniqueFields = 103,
             No_Users_Seen_After_this_Days = 104,
             AzureEnabled = 150,
-            CensusUserNamePolicy = 151
+            CensusUserNamePolicy = 151,
+            AuthenticationViaGoogle = 200
         }
 
         /// <summary>The value is the property's nPropertyID in tblProperties.</summary>

@@ -111,6 +111,8 @@ namespace MqCenCore
                         continue;
                     }
                     object oNew = oValue.Value is Enum ? Convert.ToInt32(oValue.Value) : oValue.Value is DateTime ? ((DateTime)oValue.Value).ToString("yyyy-MM-dd HH:mm:ss") : oValue.Value;
+                    // "<mqnull>" is the product's mark of a field to clear.
+                    oNew = "<mqnull>".Equals(oNew) ? DBNull.Value : oNew;
                     if (MqCenUtilsNET.MqCenUtils.IfNull(Value(oField.FieldName)) == MqCenUtilsNET.MqCenUtils.IfNull(oNew))
                     {
                         continue;

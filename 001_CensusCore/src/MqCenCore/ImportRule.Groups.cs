@@ -41,6 +41,18 @@ namespace MqCenCore
 
         public List<MappedEntity> List { get; private set; }
 
+        /// <summary>The mapped Google OUs (the external names that are paths).</summary>
+        public IEnumerable<string> GetExternalOUs()
+        {
+            return List.Where(g => g.ExternalName.StartsWith("/")).Select(g => g.ExternalName).Distinct().ToList();
+        }
+
+        /// <summary>The mapped source groups that are not OUs.</summary>
+        public IEnumerable<string> GetExternalGroups()
+        {
+            return List.Where(g => !g.ExternalName.StartsWith("/")).Select(g => g.ExternalName).Distinct().ToList();
+        }
+
         public bool AllExternalGroupsAreOUs()
         {
             return List.All(g => g.ExternalName.StartsWith("/"));

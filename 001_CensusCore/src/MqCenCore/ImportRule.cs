@@ -31,11 +31,21 @@ namespace MqCenCore
             Sync
         }
 
+        /// <summary>A Google integration is a users rule; it also keeps the integration's credentials (Stored_Credentials).</summary>
         public enum ImportEntityType
         {
             Builtin,
             Users,
-            User = Users
+            User = Users,
+            Stored_Credentials = Users,
+            Mobile = 2
+        }
+
+        /// <summary>What a sync imported: the number of the rule's log and counters it writes (Devices: log 2).</summary>
+        public enum SyncEntityType
+        {
+            Users = 1,
+            Devices = 2
         }
 
         /// <summary>The value is the rule's SourceSystem.</summary>
@@ -343,6 +353,11 @@ namespace MqCenCore
             {
                 m_oText.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + sMessage);
             }
+        }
+
+        public void LogInformation(string sMessage, EventLogSeverity eSeverity)
+        {
+            LogInformation(sMessage, eSeverity == EventLogSeverity.Critical ? MqEventLog.EventLogLevel.Critical : MqEventLog.EventLogLevel.Information);
         }
 
         public void Clear()

@@ -27,6 +27,18 @@ namespace MqCenCore
         {
         }
 
+        /// <summary>Saves the tokens to the integration's record (a refresh token only when there is one).</summary>
+        public void SaveToken(string sAccessToken, string sRefreshToken, DtsRecord oIntegration)
+        {
+            FieldValueCollection oValues = oIntegration.FieldValuesToSave();
+            oValues.Add(ConfigurationItem.DtsFields.AccessToken, sAccessToken);
+            if (!string.IsNullOrEmpty(sRefreshToken))
+            {
+                oValues.Add(ConfigurationItem.DtsFields.RefreshToken, sRefreshToken);
+            }
+            oIntegration.Update(oValues);
+        }
+
         /// <summary>Refreshes the item's access token when it has a refresh token and, unless bForce, its ExpirationDate has passed.</summary>
         public void RefreshToken(DtsRecord oItem, bool bForce)
         {

@@ -43,6 +43,7 @@ namespace MqCenCore
         {
             public static readonly UserGroup Students = new UserGroup { Name = "Students" };
             public static readonly UserGroup Teachers = new UserGroup { Name = "Teachers" };
+            public static readonly UserGroup Employees = new UserGroup { Name = "Employees" };
         }
     }
 

@@ -15,7 +15,7 @@ namespace MqCenCore
         }
     }
 
-    public class VNQueryCollection
+    public partial class VNQueryCollection
     {
         private readonly VNProject m_oProject;
 

@@ -22,6 +22,7 @@ namespace MqCenCore
         public enum ProjTemplate
         {
             Assets = 2,
+            Asset = 2,
             tAssets = 2,
             AdmAllTypes = 2,
             ComputerAsset = 2,

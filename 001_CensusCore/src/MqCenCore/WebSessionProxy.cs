@@ -151,6 +151,17 @@ namespace MqCenCore
             get { return s_oVariables; }
         }
 
+        /// <summary>The value as text, "" when it is not set.</summary>
+        public static string Get(string sName)
+        {
+            return MqCenUtils.IfNull(s_oVariables[sName]);
+        }
+
+        public static void Set(string sName, object oValue)
+        {
+            s_oVariables[sName] = oValue;
+        }
+
         /// <summary>Sets each setting's value (as text, "" when the census doesn't set it) under the setting's name.</summary>
         public static void Load(MqCensusSessionCore oSession)
         {

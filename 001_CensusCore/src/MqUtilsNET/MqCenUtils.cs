@@ -15,9 +15,11 @@ namespace MqUtilsNET
             return MqCenUtilsNET.MqCenUtils.Decrypt(s);
         }
 
+        /// <summary>The value as an int; 0 for null, DBNull and text that is not a whole number (an action's name).</summary>
         public static int IfNullL(object oValue)
         {
-            return MqCenUtilsNET.MqCenUtils.IfNullL(oValue);
+            int iValue;
+            return oValue is string && !int.TryParse(((string)oValue).Trim(), out iValue) ? 0 : MqCenUtilsNET.MqCenUtils.IfNullL(oValue);
         }
 
         /// <summary>The value as text; "" for null and DBNull.</summary>

@@ -4,6 +4,13 @@ using System.IO;
 
 namespace MqUtilsNET
 {
+    /// <summary>How much a message matters (the Google client's log lines).</summary>
+    public enum EventLogSeverity
+    {
+        Information,
+        Critical
+    }
+
     /// <summary>
     /// The product's log. Each line (time, level, text) goes to the console and, when the appSettings key
     /// "MqEventLogFolder" names a folder (a relative one is taken from the program's folder), is appended to MqEventLog.log in it. Information messages more
@@ -80,6 +87,12 @@ namespace MqUtilsNET
                 return;
             }
             Write(level.ToString(), sSource, sMessage);
+        }
+
+        /// <summary>A Critical message is always written; an Information one at the Information level.</summary>
+        public static void LogInformation(string sMessage, EventLogSeverity eSeverity)
+        {
+            LogInformation(sMessage, eSeverity == EventLogSeverity.Critical ? EventLogLevel.Critical : EventLogLevel.Information);
         }
 
         public static void LogWarning(string sMessage, EventLogLevel level = EventLogLevel.Warning)

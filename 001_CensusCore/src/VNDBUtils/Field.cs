@@ -29,7 +29,7 @@ namespace VNDBUtils
             Caption = oField.Caption;
             TableName = oField.TableName;
             DataType = (DataType)oField.DataType;
-            ChoiceValues = new ChoiceValueCollection(oField.Choices);
+            ChoiceValues = new ChoiceValueCollection(oField);
         }
 
         public int ID { get; private set; }
@@ -56,9 +56,14 @@ namespace VNDBUtils
     /// <summary>
     /// The values of a choice field, from its definition: "ID|Name|alias|alias;ID|Name".
     /// </summary>
-    public class ChoiceValueCollection
+    public class ChoiceValueCollection : ChoiceTable
     {
         private readonly string[][] m_aChoices;
+
+        public ChoiceValueCollection(CMqField oField) : this(oField.Choices)
+        {
+            Field = oField;
+        }
 
         public ChoiceValueCollection(string sChoices)
         {

@@ -9,7 +9,7 @@ namespace ServiceCensusCore
 {
     /// <summary>
     /// The web app (mounted at /connect/): the controllers' attribute routes and the conventional route, and the census's
-    /// settings loaded into GlobalVariables through the service logon.
+    /// settings loaded into GlobalVariables through the service logon, with the Google sign-in's client.
     /// </summary>
     public class MvcApplication : HttpApplication
     {
@@ -29,6 +29,7 @@ namespace ServiceCensusCore
                 if (oSession.OpenTrustedSession(oLogon.User, oLogon.CenSessionFile, "<trusted-session-key>"))
                 {
                     GlobalVariables.Load(oSession);
+                    new GSuiteAPI.GSuiteClient(oSession).ConfigureAuthentication();
                 }
                 oSession.CloseSession();
             }
