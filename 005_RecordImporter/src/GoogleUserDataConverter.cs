@@ -62,7 +62,7 @@ namespace RecordImporter
                     convertedRow["Location"] = GetLocationID(user);
                     return true;
                 case "OrgUnitPath":
-                    convertedRow["Groups"] = new GoogleUser().GetVZGroups(user.OrgUnitPath, user.Id, _importRule, GetDomain(user), _directoryService);
+                    convertedRow["Groups"] = new GoogleUser().GetVZGroups(user.OrgUnitPath, user.Id, _importRule, GetDomain(user), _directoryService).Trim(';');
                     return false;
             }
             return false;
