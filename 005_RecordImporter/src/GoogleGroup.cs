@@ -26,8 +26,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Callers pass null the first time, then hand back the same request with PageToken set to
-        /// fetch later pages; ref lets the created request reach the caller.
+        /// Callers pass null the first time, then hand back the same request, whose PageToken this sets
+        /// to the next page's (empty after the last page); ref lets the created request reach the caller.
         /// </summary>
         public List<string> GetMemberUsers_OnePage(ref MembersResource.ListRequest request){
             List<string> userList = new List<string>();
@@ -60,6 +60,7 @@ namespace RecordImporter
                 
                 if (members != null)
                 {
+                    request.PageToken = members.NextPageToken;
                     var items2 = members.MembersValue;
                     if (items2 != null && items2.Count > 0)
                     {

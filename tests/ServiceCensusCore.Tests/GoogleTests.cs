@@ -18,7 +18,8 @@ namespace ServiceCensusCore.Tests
 
     /// <summary>
     /// The web app (host/start.sh with GOOGLE_URL) on its census's Google integration, rule 7, and the stand-in Google
-    /// server on sample.json plus 150 staff in /Staff/School1, so that a user sync reads more than one page.
+    /// server on sample.json plus 150 staff in /Staff/School1 and 150 pupils of the group "Grade 3", so that a user sync
+    /// reads more than one page of the OU and of the group.
     /// </summary>
     public sealed class GoogleApp : IDisposable
     {
@@ -34,6 +35,9 @@ namespace ServiceCensusCore.Tests
             {
                 ((JArray)oData["users"]).Add(new JObject { ["id"] = (300000 + i).ToString(), ["primaryEmail"] = "staff" + i + "@springfield.example.org",
                     ["name"] = new JObject { ["givenName"] = "Staff", ["familyName"] = "Member " + i }, ["orgUnitPath"] = "/Staff/School1" });
+                ((JArray)oData["users"]).Add(new JObject { ["id"] = (400000 + i).ToString(), ["primaryEmail"] = "pupil" + i + "@students.springfield.example.org",
+                    ["name"] = new JObject { ["givenName"] = "Pupil", ["familyName"] = "No " + i }, ["orgUnitPath"] = "/Students/Grade3" });
+                ((JArray)oData["groups"][1]["members"]).Add(new JObject { ["id"] = (400000 + i).ToString(), ["email"] = "pupil" + i + "@students.springfield.example.org" });
             }
             string sData = Path.GetTempFileName();
             File.WriteAllText(sData, oData.ToString());
@@ -103,15 +107,16 @@ namespace ServiceCensusCore.Tests
         }
 
         [Fact]
-        public void SyncUsers_ImportsTheUsersOfTheMappedOUOverTwoPages_AndTheMembersOfTheMappedGroup()
+        public void SyncUsers_ImportsTheUsersOfTheMappedOU_AndTheMembersOfTheMappedGroup_OverTwoPagesEach()
         {
             Assert.Equal("{\"Result\":true,\"Redirect\":\"\",\"Message\":null}", m_oApp.NewClient().Get("GSuite/SyncUsers/7"));
 
             Assert.Equal(150L, m_oApp.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Email LIKE 'staff%' AND Groups = 'Teachers'"));
+            Assert.Equal(150L, m_oApp.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Email LIKE 'pupil%' AND Groups = 'Students'"));
             Assert.Equal("Ann Smith|Students;Teachers", m_oApp.Sql("Project_3", "SELECT tTitle || '|' || Groups FROM tblDts WHERE ExternalID = '100001'"));
             Assert.Equal("Jane Doe|Students", m_oApp.Sql("Project_3", "SELECT tTitle || '|' || Groups FROM tblDts WHERE Email = 'jdoe@students.springfield.example.org'"));
             Assert.Equal(0L, m_oApp.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Email LIKE 'cold@%'"));
-            Assert.Equal("154|153", m_oApp.Sql("Project_1", "SELECT Total_Processed || '|' || Total_Added FROM tblDts WHERE nID = 7"));
+            Assert.Equal("304|303", m_oApp.Sql("Project_1", "SELECT Total_Processed || '|' || Total_Added FROM tblDts WHERE nID = 7"));
         }
 
         [Fact]
