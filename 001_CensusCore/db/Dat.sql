@@ -171,4 +171,4 @@ ALTER TABLE tblDts ADD COLUMN Filter TEXT;
 ALTER TABLE tblDts ADD COLUMN LostOU TEXT;
 ALTER TABLE tblFields ADD COLUMN dChoicesImported TEXT;
 INSERT INTO tblFields (nID, tFieldName, tCaption, tGlobalID, tTableName, nDataType) VALUES
- (200, 'ActivityLog', 'Activity Log', 'ActivityLog', 'tblDts', 0), (201, 'Filter', 'Filter', 'Filter', 'tblDts', 0), (202, 'LostOU', 'Lost OU', 'LostOU', 'tblDts', 0);
+ (200, 'ActivityLog', 'Activity Log', 'ActivityLog', 'tblDts', 9), (201, 'Filter', 'Filter', 'Filter', 'tblDts', 0), (202, 'LostOU', 'Lost OU', 'LostOU', 'tblDts', 0);

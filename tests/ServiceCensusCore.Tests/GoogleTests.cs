@@ -148,6 +148,9 @@ namespace ServiceCensusCore.Tests
             Assert.Equal(0L, m_oApp.Sql("Project_2", "SELECT COUNT(*) FROM tblDts WHERE ToDoActions IS NOT NULL"));
             Assert.StartsWith("The action Disable was executed successfully on ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iDisable));
             Assert.StartsWith("The action Reboot was executed successfully on ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iReboot));
+            m_oApp.Sql("Project_2", "UPDATE tblDts SET ToDoActions = 'Enable' WHERE nID = ?", iDisable);
+            m_oApp.NewClient().Get("GSuite/ExecutePendingActions");
+            Assert.Matches("^The action Disable was executed .*\n.*The action Enable was executed ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iDisable));
         }
 
         [Fact]

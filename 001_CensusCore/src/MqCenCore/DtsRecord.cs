@@ -111,8 +111,8 @@ namespace MqCenCore
                         continue;
                     }
                     object oNew = oValue.Value is Enum ? Convert.ToInt32(oValue.Value) : oValue.Value is DateTime ? ((DateTime)oValue.Value).ToString("yyyy-MM-dd HH:mm:ss") : oValue.Value;
-                    // "<mqnull>" is the product's mark of a field to clear.
-                    oNew = "<mqnull>".Equals(oNew) ? DBNull.Value : oNew;
+                    // "<mqnull>" is the product's mark of a field to clear; a log field's new text is added to what it holds.
+                    oNew = "<mqnull>".Equals(oNew) ? DBNull.Value : oField.DataType == (int)DataType.Log ? MqCenUtilsNET.MqCenUtils.IfNull(Value(oField.FieldName)) + oNew : oNew;
                     if (MqCenUtilsNET.MqCenUtils.IfNull(Value(oField.FieldName)) == MqCenUtilsNET.MqCenUtils.IfNull(oNew))
                     {
                         continue;

@@ -14,7 +14,9 @@ namespace VNDBUtils
         Int,
         Boolean,
         DateTime,
-        Time
+        Time,
+        /// <summary>Text that each write adds to (an activity log).</summary>
+        Log
     }
 
     /// <summary>
