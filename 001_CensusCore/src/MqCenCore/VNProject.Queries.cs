@@ -24,6 +24,11 @@ namespace MqCenCore
             m_oProject = oProject;
         }
 
+        public bool Exists(int iID)
+        {
+            return Get(iID) != null;
+        }
+
         /// <summary>The stored query, or null when the project has none with that ID.</summary>
         public VNQuery Get(int iID)
         {

@@ -28,6 +28,7 @@ namespace MqCenCore
             dts = 4,
             ImportRules = 4,
             Setup = 4,
+            ConfigurationItem = 4,
             Users = 8,
             AdmAccounts = 8,
             Software = 16
