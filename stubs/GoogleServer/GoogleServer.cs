@@ -47,37 +47,13 @@ namespace GoogleServer
 
         private static int Main(string[] args)
         {
-            if (args.Length != 2)
+            _data = StandInHttpServer.Load(args, "GoogleServer.exe");
+            if (_data == null)
             {
-                Console.Error.WriteLine("usage: GoogleServer.exe PORT DATAFILE");
                 return 2;
             }
-            _data = JObject.Parse(File.ReadAllText(args[1]));
-            string sPrefix = "http://127.0.0.1:" + args[0] + "/";
-            var oListener = new HttpListener();
-            oListener.Prefixes.Add(sPrefix);
-            oListener.Start();
-            Console.WriteLine("listening on " + sPrefix);
-            while (true)
-            {
-                HttpListenerContext oContext = oListener.GetContext();
-                JToken oBody;
-                int nStatus;
-                try
-                {
-                    nStatus = Answer(oContext.Request, oContext.Response, out oBody);
-                }
-                catch (Exception oEx)
-                {
-                    nStatus = Error(500, "backendError", oEx.Message, out oBody);
-                }
-                Console.WriteLine(oContext.Request.HttpMethod + " " + oContext.Request.RawUrl + " -> " + nStatus);
-                byte[] aBytes = Encoding.UTF8.GetBytes(oBody == null ? "" : oBody.ToString());
-                oContext.Response.StatusCode = nStatus;
-                oContext.Response.ContentType = "application/json; charset=UTF-8";
-                oContext.Response.OutputStream.Write(aBytes, 0, aBytes.Length);
-                oContext.Response.Close();
-            }
+            StandInHttpServer.Serve(args[0], oContext => { JToken oBody; int nStatus = Answer(oContext.Request, oContext.Response, out oBody); return Tuple.Create(nStatus, oBody == null ? "" : oBody.ToString()); }, sMessage => { JToken oBody; Error(500, "backendError", sMessage, out oBody); return oBody.ToString(); });
+            return 0;
         }
 
         /// <summary>
@@ -86,7 +62,7 @@ namespace GoogleServer
         /// </summary>
         private static int RefreshToken(HttpListenerRequest oRequest, out JToken oBody)
         {
-            Dictionary<string, string> oForm = ParseQuery("?" + new StreamReader(oRequest.InputStream, Encoding.UTF8).ReadToEnd());
+            Dictionary<string, string> oForm = StandInHttpServer.ParseQuery("?" + new StreamReader(oRequest.InputStream, Encoding.UTF8).ReadToEnd());
             JObject oOAuth = (JObject)_data["oauth"] ?? new JObject();
             string sValue;
             if (!oForm.TryGetValue("grant_type", out sValue) || sValue != "refresh_token"
@@ -122,7 +98,7 @@ namespace GoogleServer
                 return Error(404, "notFound", "Not Found", out oBody);
             }
             string[] aParts = sPath.Substring(sRoot.Length).Split('/').Select(Uri.UnescapeDataString).ToArray();
-            Dictionary<string, string> oQuery = ParseQuery(oRequest.Url.Query);
+            Dictionary<string, string> oQuery = StandInHttpServer.ParseQuery(oRequest.Url.Query);
             Stream oStream = oRequest.Headers["Content-Encoding"] == "gzip" ? new GZipStream(oRequest.InputStream, CompressionMode.Decompress) : oRequest.InputStream;
             JObject oInput = oRequest.HasEntityBody ? JObject.Parse(new StreamReader(oStream, Encoding.UTF8).ReadToEnd()) : new JObject();
             string sRoute = oRequest.HttpMethod + " " + aParts[0] + "/" + aParts.Length;
@@ -209,7 +185,7 @@ namespace GoogleServer
         /// </summary>
         private static int AnswerDrive(HttpListenerRequest oRequest, HttpListenerResponse oResponse, out JToken oBody)
         {
-            Dictionary<string, string> oQuery = ParseQuery(oRequest.Url.Query);
+            Dictionary<string, string> oQuery = StandInHttpServer.ParseQuery(oRequest.Url.Query);
             string sRoute = oRequest.HttpMethod + " " + oRequest.Url.AbsolutePath, sValue;
             Stream oStream = oRequest.Headers["Content-Encoding"] == "gzip" ? new GZipStream(oRequest.InputStream, CompressionMode.Decompress) : oRequest.InputStream;
             if (sRoute == "GET /drive/v3/files")
@@ -477,17 +453,6 @@ namespace GoogleServer
         {
             oBody = new JObject { ["error"] = new JObject { ["code"] = nCode, ["message"] = sMessage, ["errors"] = new JArray(new JObject { ["message"] = sMessage, ["domain"] = "global", ["reason"] = sReason }) } };
             return nCode;
-        }
-
-        private static Dictionary<string, string> ParseQuery(string sQuery)
-        {
-            var oResult = new Dictionary<string, string>();
-            foreach (string sPair in sQuery.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int nAt = sPair.IndexOf('=');
-                oResult[WebUtility.UrlDecode(nAt < 0 ? sPair : sPair.Substring(0, nAt))] = nAt < 0 ? "" : WebUtility.UrlDecode(sPair.Substring(nAt + 1));
-            }
-            return oResult;
         }
     }
 }

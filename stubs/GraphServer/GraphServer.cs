@@ -3,10 +3,8 @@
 // Usage: mono GraphServer.exe PORT DATAFILE; every answer comes from DATAFILE (see sample.json).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -24,37 +22,13 @@ namespace GraphServer
 
         private static int Main(string[] args)
         {
-            if (args.Length != 2)
+            _data = StandInHttpServer.Load(args, "GraphServer.exe");
+            if (_data == null)
             {
-                Console.Error.WriteLine("usage: GraphServer.exe PORT DATAFILE");
                 return 2;
             }
-            _data = JObject.Parse(File.ReadAllText(args[1]));
-            string sPrefix = "http://127.0.0.1:" + args[0] + "/";
-            var oListener = new HttpListener();
-            oListener.Prefixes.Add(sPrefix);
-            oListener.Start();
-            Console.WriteLine("listening on " + sPrefix);
-            while (true)
-            {
-                HttpListenerContext oContext = oListener.GetContext();
-                JObject oBody;
-                int nStatus;
-                try
-                {
-                    nStatus = Answer(oContext.Request, out oBody);
-                }
-                catch (Exception oEx)
-                {
-                    nStatus = Error(500, "generalException", oEx.Message, out oBody);
-                }
-                Console.WriteLine(oContext.Request.HttpMethod + " " + oContext.Request.RawUrl + " -> " + nStatus);
-                byte[] aBytes = Encoding.UTF8.GetBytes(oBody.ToString());
-                oContext.Response.StatusCode = nStatus;
-                oContext.Response.ContentType = "application/json; charset=utf-8";
-                oContext.Response.OutputStream.Write(aBytes, 0, aBytes.Length);
-                oContext.Response.Close();
-            }
+            StandInHttpServer.Serve(args[0], oContext => { JObject oBody; int nStatus = Answer(oContext.Request, out oBody); return Tuple.Create(nStatus, oBody.ToString()); }, sMessage => { JObject oBody; Error(500, "generalException", sMessage, out oBody); return oBody.ToString(); });
+            return 0;
         }
 
         /// <summary>Routes one request (under an optional /v1.0); returns the HTTP status and sets the JSON body.</summary>

@@ -3,11 +3,8 @@
 // Usage: mono PowerSchoolServer.exe PORT DATAFILE; every answer comes from DATAFILE (see sample.json).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -24,52 +21,26 @@ namespace PowerSchoolServer
 
         private static int Main(string[] args)
         {
-            if (args.Length != 2)
+            _data = StandInHttpServer.Load(args, "PowerSchoolServer.exe");
+            if (_data == null)
             {
-                Console.Error.WriteLine("usage: PowerSchoolServer.exe PORT DATAFILE");
                 return 2;
             }
-            _data = JObject.Parse(File.ReadAllText(args[1]));
-            string sPrefix = "http://127.0.0.1:" + args[0] + "/";
-            var oListener = new HttpListener();
-            oListener.Prefixes.Add(sPrefix);
-            oListener.Start();
-            Console.WriteLine("listening on " + sPrefix);
-            while (true)
-            {
-                HttpListenerContext oContext = oListener.GetContext();
-                int nStatus;
-                string sBody;
-                try
-                {
-                    nStatus = Answer(oContext.Request, out sBody);
-                }
-                catch (Exception oEx)
-                {
-                    nStatus = 500;
-                    sBody = new JObject { ["error"] = oEx.Message }.ToString();
-                }
-                Console.WriteLine(oContext.Request.HttpMethod + " " + oContext.Request.RawUrl + " -> " + nStatus);
-                byte[] aBytes = Encoding.UTF8.GetBytes(sBody);
-                oContext.Response.StatusCode = nStatus;
-                oContext.Response.ContentType = "application/json";
-                oContext.Response.OutputStream.Write(aBytes, 0, aBytes.Length);
-                oContext.Response.Close();
-            }
+            StandInHttpServer.Serve(args[0], oContext => { string sBody; int nStatus = Answer(oContext.Request, out sBody); return Tuple.Create(nStatus, sBody); }, sMessage => new JObject { ["error"] = sMessage }.ToString());
+            return 0;
         }
 
         /// <summary>Routes one request; returns the HTTP status and sets the JSON body.</summary>
         private static int Answer(HttpListenerRequest oRequest, out string sBody)
         {
             string sPath = oRequest.Url.AbsolutePath.TrimEnd('/');
-            Dictionary<string, string> oQuery = ParseQuery(oRequest.Url.Query);
+            Dictionary<string, string> oQuery = StandInHttpServer.ParseQuery(oRequest.Url.Query);
             sBody = "{}";
             if (oRequest.HttpMethod == "POST" && sPath == "/oauth/access_token")
             {
-                return IssueToken(oRequest, out sBody);
+                return StandInHttpServer.IssueToken(oRequest, _data, _tokens, "Bearer", out sBody);
             }
-            string sAuth = oRequest.Headers["Authorization"] ?? "";
-            if (!sAuth.StartsWith("Bearer ") || !_tokens.Contains(sAuth.Substring(7)))
+            if (!StandInHttpServer.HasIssuedToken(oRequest, _tokens))
             {
                 sBody = "{\"error\":\"invalid_token\"}";
                 return 401;
@@ -118,34 +89,6 @@ namespace PowerSchoolServer
                 return 404;
             }
             sBody = oResult.ToString();
-            return 200;
-        }
-
-        /// <summary>Client-credentials grant: HTTP Basic client id and secret from the data file.</summary>
-        private static int IssueToken(HttpListenerRequest oRequest, out string sBody)
-        {
-            string sForm = new StreamReader(oRequest.InputStream, Encoding.UTF8).ReadToEnd();
-            string sGrant;
-            ParseQuery(sForm).TryGetValue("grant_type", out sGrant);
-            string sExpected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes((string)_data["client_id"] + ":" + (string)_data["client_secret"]));
-            if (oRequest.Headers["Authorization"] != sExpected)
-            {
-                sBody = "{\"error\":\"invalid_client\"}";
-                return 401;
-            }
-            if (sGrant != "client_credentials")
-            {
-                sBody = "{\"error\":\"unsupported_grant_type\"}";
-                return 400;
-            }
-            byte[] aRandom = new byte[24];
-            using (var oRng = new RNGCryptoServiceProvider())
-            {
-                oRng.GetBytes(aRandom);
-            }
-            string sToken = BitConverter.ToString(aRandom).Replace("-", "").ToLowerInvariant();
-            _tokens.Add(sToken);
-            sBody = new JObject { ["access_token"] = sToken, ["token_type"] = "Bearer", ["expires_in"] = "3600" }.ToString();
             return 200;
         }
 
@@ -201,19 +144,6 @@ namespace PowerSchoolServer
                 oInner[sKey] = new JArray(aAll.Skip(nStart).Take(nSize));
             }
             return new JObject { [sWrapper] = oInner };
-        }
-
-        /// <summary>Splits "a=1&amp;q=x==A" at the first "=" of each pair (q values hold "==").</summary>
-        private static Dictionary<string, string> ParseQuery(string sQuery)
-        {
-            var oResult = new Dictionary<string, string>();
-            foreach (string sPair in sQuery.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int nAt = sPair.IndexOf('=');
-                string sName = WebUtility.UrlDecode(nAt < 0 ? sPair : sPair.Substring(0, nAt));
-                oResult[sName] = nAt < 0 ? "" : WebUtility.UrlDecode(sPair.Substring(nAt + 1));
-            }
-            return oResult;
         }
     }
 }
