@@ -1,8 +1,5 @@
 using System;
-using System.Data;
 using System.Globalization;
-using System.Linq;
-using MqDBTools404;
 
 namespace MqCenCore
 {
@@ -29,9 +26,8 @@ namespace MqCenCore
         public OrganizationAccount FindFromMemberEmail(string sEmail)
         {
             string sDomain = sEmail.Substring(sEmail.IndexOf('@') + 1);
-            object oID = m_oSession.Projects.GetUsersProject().ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE [Category] = ? AND [Email] LIKE ? ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat,
-                (int)UserAccount.CategoryEnum.Organization, "%@" + sDomain).Tables[0].Rows.Cast<DataRow>().Select(r => r[0]).FirstOrDefault();
-            return oID == null ? null : new OrganizationAccount(m_oSession, Convert.ToInt32(oID));
+            int iID = m_oSession.Projects.GetUsersProject().Records.FirstID("[Category] = ? AND [Email] LIKE ?", (int)UserAccount.CategoryEnum.Organization, "%@" + sDomain);
+            return iID == 0 ? null : new OrganizationAccount(m_oSession, iID);
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Linq;
-using MqDBTools404;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -85,9 +84,8 @@ namespace MqCenCore
         /// <summary>The organization with this name, or null.</summary>
         public OrganizationAccount Get(string sName)
         {
-            object oID = m_oSession.Projects.GetUsersProject().ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE [Category] = ? AND [tTitle] = ?", cenDataStoreType.cenDat,
-                (int)UserAccount.CategoryEnum.Organization, sName).Tables[0].Rows.Cast<DataRow>().Select(r => r[0]).FirstOrDefault();
-            return oID == null ? null : new OrganizationAccount(m_oSession, Convert.ToInt32(oID));
+            UserAccount oFound = m_oSession.UserAccounts.FindFirst(UserAccount.DtsFields.Category.Name, (int)UserAccount.CategoryEnum.Organization, UserAccount.DtsFields.Name.Name, sName);
+            return oFound == null ? null : new OrganizationAccount(m_oSession, oFound.ID);
         }
 
         /// <summary>Creates the organization; its new ID.</summary>

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using Entities.Request;
-using MqDBTools404;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -85,7 +83,7 @@ namespace MqCenCore
         public int AssignBasedOnAllocationRule(int iAssetTypeID, int iUserID, bool bCreateIfNoneFree, out string sMessage)
         {
             sMessage = "";
-            int iID = FirstID("[AssetType] = ? AND [Allocated_To_Person] = ?", iAssetTypeID, iUserID);
+            int iID = m_oProject.Records.FirstID("[AssetType] = ? AND [Allocated_To_Person] = ?", iAssetTypeID, iUserID);
             if (iID > 0)
             {
                 sMessage = "The person holds asset " + iID + " of this type already.";
@@ -94,7 +92,7 @@ namespace MqCenCore
             FieldValueCollection oValues = m_oProject.FieldValuesToSave();
             oValues.Add(Asset.DtsFields.Allocated_To_Person, iUserID);
             UpdatableDtsRecord.UpdateResults oResults;
-            iID = FirstID("[AssetType] = ? AND [Status] = ? AND IFNULL([Allocated_To_Person], 0) = 0", iAssetTypeID, (int)Asset.StatusLifeCycle.CheckedIn);
+            iID = m_oProject.Records.FirstID("[AssetType] = ? AND [Status] = ? AND IFNULL([Allocated_To_Person], 0) = 0", iAssetTypeID, (int)Asset.StatusLifeCycle.CheckedIn);
             if (iID > 0)
             {
                 bool bDone = m_oProject.Records.GetRecord(iID).Update(oValues, true, true, out oResults);
@@ -110,12 +108,6 @@ namespace MqCenCore
             iID = new AssetCreator(m_oProject).Create(iAssetTypeID, oValues, out oResults);
             sMessage = oResults.Message ?? "";
             return iID;
-        }
-
-        private int FirstID(string sWhere, params object[] aValues)
-        {
-            DataTable oRows = m_oProject.ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE " + sWhere + " ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat, aValues).Tables[0];
-            return oRows.Rows.Count == 0 ? 0 : Convert.ToInt32(oRows.Rows[0][0]);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using MqDBTools404;
 using VNDBUtils;
 
 namespace MqCenCore
@@ -36,10 +35,9 @@ namespace MqCenCore
                 return null;
             }
             string sWhere = string.Join(" OR ", aFields.Select(f => "[" + f.Name + "] = ? COLLATE NOCASE"));
-            VNProject oUsers = m_oSession.Projects.GetUsersProject();
-            object oID = oUsers.ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE IFNULL([Category], 0) <> ? AND (" + sWhere + ") ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat,
-                new object[] { (int)UserAccount.CategoryEnum.Organization }.Concat(aFields.Select(f => (object)sKey)).ToArray()).Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0]).FirstOrDefault();
-            return oID == null ? null : new UserAccount(m_oSession, System.Convert.ToInt32(oID));
+            int iID = m_oSession.Projects.GetUsersProject().Records.FirstID("IFNULL([Category], 0) <> ? AND (" + sWhere + ")",
+                new object[] { (int)UserAccount.CategoryEnum.Organization }.Concat(aFields.Select(f => (object)sKey)).ToArray());
+            return iID == 0 ? null : new UserAccount(m_oSession, iID);
         }
     }
 }

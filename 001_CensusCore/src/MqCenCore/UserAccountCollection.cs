@@ -1,7 +1,4 @@
-using System;
-using System.Data;
 using System.Linq;
-using MqDBTools404;
 
 namespace MqCenCore
 {
@@ -28,9 +25,8 @@ namespace MqCenCore
         {
             string sWhere = string.Join(" AND ", Enumerable.Range(0, aColumnValues.Length / 2).Select(i => "[" + aColumnValues[2 * i] + "] = ?"));
             object[] aValues = Enumerable.Range(0, aColumnValues.Length / 2).Select(i => aColumnValues[2 * i + 1]).ToArray();
-            object oID = m_oSession.Projects.GetUsersProject().ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE " + sWhere + " ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat, aValues)
-                .Tables[0].Rows.Cast<DataRow>().Select(r => r[0]).FirstOrDefault();
-            return oID == null ? null : new UserAccount(m_oSession, Convert.ToInt32(oID));
+            int iID = m_oSession.Projects.GetUsersProject().Records.FirstID(sWhere, aValues);
+            return iID == 0 ? null : new UserAccount(m_oSession, iID);
         }
     }
 

@@ -144,6 +144,13 @@ namespace MqCenCore
             return iID;
         }
 
+        /// <summary>The ID of the first record that meets the condition (its values bound to its ? marks), or 0.</summary>
+        public int FirstID(string sWhere, params object[] aValues)
+        {
+            DataTable oRows = m_oProject.ExecuteQuery("SELECT [nID] FROM [tblDts] WHERE " + sWhere + " ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat, aValues).Tables[0];
+            return oRows.Rows.Count == 0 ? 0 : Convert.ToInt32(oRows.Rows[0][0]);
+        }
+
         private DtsRecord First(string sWhere, object oValue)
         {
             DataTable oRows = m_oProject.ExecuteQuery("SELECT * FROM [tblDts] WHERE " + sWhere + " ORDER BY [nID] LIMIT 1", cenDataStoreType.cenDat, oValue).Tables[0];
