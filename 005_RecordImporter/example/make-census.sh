@@ -23,6 +23,7 @@ INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, bCreateChoic
 INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName) VALUES
  (3, 88, 'id'), (3, 80, 'name.first_name'), (3, 81, 'name.last_name'), (3, 82, 'contact_info.email'), (3, 82, 'emails.work_email'),
  (3, 83, 'student_username'), (3, 87, 'school_affiliations.school_affiliation.type'), (3, 70, 'EXT.u_student_ext.locker'),
+ (3, 84, 'school_enrollment.school_id'), (3, 89, 'EXT.u_student_ext.homeroom_teacher'),
  (4, 61, 'sourceId'), (4, 80, 'givenName'), (4, 81, 'familyName'), (4, 82, 'email'), (4, 83, 'username'), (4, 84, 'schoolSourceId');
 INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFieldName) VALUES
  (46, 2, 'name', 'tTitle'), (46, 71, 'orgUnitPath', 'Organizational_Unit'), (46, 70, 'notes', 'Notes');
@@ -48,4 +49,4 @@ INSERT INTO tblGroupMap_ImpRule (nID, tExternalGroup, tInternalGroup) VALUES
  (5, 'Springfield Staff', 'Teachers'), (5, 'Springfield Pupils', 'Students'), (5, 'Former Staff', 'Teachers');
 SQL
 sqlite3 "$census/Project_1.db" "INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval, EntitiesToSynchronize, ServiceURL, Configuration, ExpirationDate)
- VALUES (5, 'Azure', 2, 0, 1, 60, 'Users;Computers;EntraComputers', 'http://127.0.0.1:8089/v1.0', 'stand-in-graph-token', datetime('now', 'localtime', '+1 year'));"
+ VALUES (5, 'Azure', 2, 0, 1, 60, 'Users;Computers;EntraComputers', 'http://127.0.0.1:8089/v1.0', 'stand-in-graph-token', datetime('now', '+1 year'));"

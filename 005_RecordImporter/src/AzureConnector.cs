@@ -10,7 +10,7 @@ namespace RecordImporter
     /// <summary>
     /// The Microsoft Graph connection of an MS-Graph import rule: a client of the rule's ServiceURL (Graph's v1.0 root
     /// when it names none) that sends, as its bearer token, the app-only token that the web app's
-    /// MSAuth/SetupAuthentication stored in the rule's Configuration field, until its ExpirationDate.
+    /// MSAuth/SetupAuthentication stored in the rule's Configuration field, until its ExpirationDate (UTC, as it is stored).
     /// </summary>
     public class AzureConnector
     {
@@ -31,7 +31,7 @@ namespace RecordImporter
         {
             string token = _importRule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Configuration);
             DateTime expires = _importRule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.ExpirationDate);
-            if (token == "" || expires <= DateTime.Now)
+            if (token == "" || expires <= DateTime.UtcNow)
             {
                 _importRule.Logger.LogInformation("The rule has no valid Microsoft Graph token (" + (token == "" ? "none is stored" : "it expired " + expires) + "); MSAuth/SetupAuthentication gets a new one.", MqEventLog.EventLogLevel.Minor);
                 token = "";

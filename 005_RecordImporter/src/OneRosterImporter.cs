@@ -153,7 +153,7 @@ namespace RecordImporter
                         var cityLocation = new VNLocation(_session)
                         {
                             ShortName = school.metadata.city,
-                            Level = VNLocation.LevelEnum.State,
+                            Level = VNLocation.LevelEnum.City,
                             Country = country,
                             Status = Role.Status.Active
                         };

@@ -9,7 +9,8 @@ namespace RecordImporter
     /// <summary>
     /// Imports user rows, mapped by a rule, into the users project: a row updates the account that has its
     /// external ID, PowerSchool ID, e-mail or logon name (in that order), or makes a new one, and puts it in the
-    /// groups named.
+    /// groups named. A Location that is a census location's full name is saved as that location's ID, and each
+    /// account saved gets the import's date as its Last_Imported_Date.
     /// </summary>
     public partial class UserImportRule
     {
@@ -62,6 +63,12 @@ namespace RecordImporter
                     ImpRuleDefinition.Logger.LogInformation("Skipping a user row without a key (external ID, e-mail or logon name)");
                     return null;
                 }
+                VNLocation location = _session.Locations.GetByFullName(values.GetValueS(UserAccount.DtsFields.Location));
+                if (location != null)
+                {
+                    values.Add(UserAccount.DtsFields.Location, location.ID);
+                }
+                values.Add(UserAccount.DtsFields.Last_Imported_Date, DateTime.Now);
                 if (values.GetValueS(UserAccount.DtsFields.Name) == "")
                 {
                     values.Add(UserAccount.DtsFields.Name, (values.GetValueS(UserAccount.DtsFields.First_Name) + " " + values.GetValueS(UserAccount.DtsFields.Last_Name)).Trim());

@@ -87,6 +87,12 @@ namespace RalmeVik.Tests
                 census.Pass();
 
                 Assert.Equal(lastRun, census.Sql("Project_1", "SELECT group_concat(LastRun) FROM tblDts WHERE nID IN (1, 3, 103, 106)"));
+
+                census.Sql("Project_3", "UPDATE tblDts SET Last_Imported_Date = datetime('now', 'localtime', '-40 days') WHERE ExternalID = 'E1'");
+                census.Sql("Project_1", "UPDATE tblDts SET RunNow = 1 WHERE nID = 109");
+                census.Pass();
+
+                Assert.Equal("2,1", census.Sql("Project_3", "SELECT group_concat(State) FROM (SELECT State FROM tblDts WHERE ExternalID IN ('E1', 'X3') ORDER BY ExternalID)"));
             }
         }
     }

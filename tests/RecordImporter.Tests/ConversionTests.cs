@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using MqCenCore;
 using Xunit;
 
@@ -50,7 +51,17 @@ namespace RecordImporter.Tests
         }
 
         [Fact]
-        public void ChromeFiles_UpdateOnlyAssetsWithMatchingExternalID()
+        public void ImportRuleCollection_GetFindsAConfigurationItemWithoutASource()
+        {
+            using (var census = new ImportCensus())
+            {
+                Assert.Equal("MvWSI settings", ImportRuleCollection.Get(101, census.Session).Name);
+                Assert.Null(ImportRuleCollection.Get(999, census.Session));
+            }
+        }
+
+        [Fact]
+        public void ChromeFiles_UpdateOnlyAssetsWithMatchingExternalID_AndKeepAFileThatDoesNotParse()
         {
             using (var census = new ImportCensus())
             {
@@ -59,6 +70,7 @@ namespace RecordImporter.Tests
                 string rowset = "<xml xmlns:rs='urn:schemas-microsoft-com:rowset' xmlns:z='#RowsetSchema'><rs:data>{0}</rs:data></xml>";
                 File.WriteAllText(Path.Combine(folder, "a.xml"), string.Format(rowset, "<z:row ExternalID='D1' name='Lab%201' orgUnitPath='%2FStudents' notes=''/><z:row ExternalID='D9' name='Stranger'/>"));
                 File.WriteAllText(Path.Combine(folder, "b.xml"), string.Format(rowset, "<z:row ExternalID='D2' name='Lab 2' orgUnitPath='/Staff' notes='new%20screen'/>"));
+                File.WriteAllText(Path.Combine(folder, "c.xml"), string.Format(rowset, "<z:row ExternalID='D3' name='Lab 3'>"));
 
                 AssetConverter<object, object>.ImportFromFile(census.Session, 0, 0);
 
@@ -66,7 +78,8 @@ namespace RecordImporter.Tests
                 Assert.Equal("Lab 2|/Staff|new screen", census.Sql("Project_2", "SELECT tTitle || '|' || Organizational_Unit || '|' || Notes FROM tblDts WHERE nID = 2"));
                 Assert.Equal("CB 3", census.Sql("Project_2", "SELECT tTitle FROM tblDts WHERE nID = 3"));
                 Assert.Equal(3L, census.Sql("Project_2", "SELECT COUNT(*) FROM tblDts"));
-                Assert.Empty(Directory.GetFiles(folder));
+                Assert.Equal("c.xml", Path.GetFileName(Directory.GetFiles(folder).Single()));
+                File.Delete(Path.Combine(folder, "c.xml"));
             }
         }
     }

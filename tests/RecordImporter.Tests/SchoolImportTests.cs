@@ -24,7 +24,9 @@ namespace RecordImporter.Tests
 
                 Assert.Equal("Springfield School District", census.Sql("Project_3", "SELECT tTitle FROM tblDts WHERE Category = 9 AND ExternalID_PowerSchool = '6f1d2c3a-8b4e-4d9a-9f0e-1a2b3c4d5e6f'"));
                 Assert.Equal("t9001|Ann Smith|1|Teachers", census.Sql("Project_3", "SELECT ExternalID_PowerSchool || '|' || tTitle || '|' || Category || '|' || Groups FROM tblDts WHERE Email = 'asmith@springfield.example.org'"));
-                Assert.Equal("jdoe|6|1|Students|A12", census.Sql("Project_3", "SELECT LogonName || '|' || Category || '|' || Organization || '|' || Groups || '|' || Notes FROM tblDts WHERE ExternalID_PowerSchool = 's5001'"));
+                Assert.Equal("jdoe|6|1|Students|A12|Ann Smith", census.Sql("Project_3", "SELECT LogonName || '|' || Category || '|' || Organization || '|' || Groups || '|' || Notes || '|' || Homeroom_Teacher FROM tblDts WHERE ExternalID_PowerSchool = 's5001'"));
+                string school = census.Sql("Users", "SELECT nID FROM Location WHERE tName = 'USA\\Springfield\\Lincoln Elementary'").ToString();
+                Assert.Equal(2L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE ExternalID_PowerSchool IN ('t9001', 's5001') AND Location = ?", school));
                 Assert.Equal(3L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Groups = 'Students'"));
                 Assert.Equal(0L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE tTitle = 'Tom Baker'"));
                 Assert.Equal(8L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts"));
@@ -98,10 +100,11 @@ namespace RecordImporter.Tests
                     new OneRosterConnector().ImportUsers(census.Session);
                 }
 
-                Assert.Equal(103L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Groups = 'Students' AND Category = 6 AND Location = 'USA\\Springfield\\Lincoln Elementary'"));
+                string school = census.Sql("Users", "SELECT nID FROM Location WHERE tName = 'USA\\Springfield\\Lincoln Elementary'").ToString();
+                Assert.Equal(103L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Groups = 'Students' AND Category = 6 AND Location = ?", school));
                 Assert.Equal("Ann Smith|1|Teachers", census.Sql("Project_3", "SELECT tTitle || '|' || Category || '|' || Groups FROM tblDts WHERE ExternalID = 'T1'"));
                 Assert.Equal(3L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Groups = 'Teachers'"));
-                Assert.Equal("USA\\Springfield\\Lincoln Elementary", census.Sql("Users", "SELECT tName FROM Location WHERE tShortName = 'Lincoln Elementary'"));
+                Assert.Equal(3, census.Sql("Users", "SELECT nLevel FROM Location WHERE tShortName = 'Shelbyville'"));
             }
         }
     }

@@ -56,7 +56,7 @@ namespace ServiceCensusCore.Tests
         }
 
         [Fact]
-        public void Sync_RunsTheGraphImport_AndSyncAllAnswersAsTheCodeSays()
+        public void Sync_RunsTheGraphImport_AndSyncAllAnswersItsResult()
         {
             int iPort = WebApp.FreePort();
             string sExe = Path.Combine(WebApp.Root, "stubs/GraphServer/bin/Debug/GraphServer.exe");
@@ -68,8 +68,8 @@ namespace ServiceCensusCore.Tests
 
                 Assert.Equal("{\"Result\":true,\"Redirect\":\"/\",\"Message\":\"Sync Done\"}", oClient.Get("MSAuth/Sync"));
                 Assert.Equal(4L, m_oApp.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Email LIKE '%@%springfield.example.org'"));
-                Assert.Contains("set JsonRequestBehavior to AllowGet", oClient.Get("MSAuth/SyncAll"));
-                Assert.Equal(500, oClient.Status);
+                Assert.Equal("{\"Result\":true,\"Redirect\":\"/\",\"Message\":\"Sync Done\"}", oClient.Get("MSAuth/SyncAll"));
+                Assert.Equal(200, oClient.Status);
                 oGraph.Kill();
             }
         }

@@ -251,7 +251,13 @@ namespace MqCenCore
         public VNLocation FirstWithAnyKey(string sKey)
         {
             int iID;
-            return (int.TryParse(sKey, out iID) ? Get(iID) : null) ?? First("[tName] = ? COLLATE NOCASE", sKey) ?? GetByShortName(sKey);
+            return (int.TryParse(sKey, out iID) ? Get(iID) : null) ?? GetByFullName(sKey) ?? GetByShortName(sKey);
+        }
+
+        /// <summary>The location with this full name ("Country\\City\\School"), or null.</summary>
+        public VNLocation GetByFullName(string sFullName)
+        {
+            return First("[tName] = ? COLLATE NOCASE", sFullName);
         }
 
         public VNLocation GetByShortName(string sShortName)

@@ -229,10 +229,10 @@ namespace MqCenCore
             return Load(eEntity, eSource, oSession).FirstOrDefault();
         }
 
-        /// <summary>The rule with this ID, or null.</summary>
+        /// <summary>The configuration item (an import rule, a mail integration, ...) with this ID, whatever its source, or null.</summary>
         public static ImportRule Get(int iID, MqCensusSessionCore oSession)
         {
-            return LoadRules(oSession, "[nID] = ? AND [SourceSystem] IS NOT NULL", iID).FirstOrDefault();
+            return LoadRules(oSession, "[nID] = ?", iID).FirstOrDefault();
         }
 
         internal static List<ImportRule> LoadRules(MqCensusSessionCore oSession, string sWhere, params object[] aValues)

@@ -1,5 +1,3 @@
-using System;
-
 namespace MqUtilsNET
 {
     /// <summary>
@@ -9,21 +7,13 @@ namespace MqUtilsNET
     {
         /// <summary>
         /// Opens a recordset that ADO persisted as XML (rows are z:row elements of the "#RowsetSchema" namespace,
-        /// one attribute per column). Null, after logging, when the file cannot be read.
+        /// one attribute per column). A file that cannot be read throws, for the caller to log.
         /// </summary>
         public static ADODB.Recordset ADOXMLToRecordset(string sPath)
         {
-            try
-            {
-                ADODB.Recordset rs = new ADODB.Recordset();
-                rs.Open(sPath, "Provider=MSPersist;", ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, (int)ADODB.CommandTypeEnum.adCmdFile);
-                return rs;
-            }
-            catch (Exception ex)
-            {
-                MqEventLog.LogError(ex, "XML.ADOXMLToRecordset: cannot read " + sPath);
-                return null;
-            }
+            ADODB.Recordset rs = new ADODB.Recordset();
+            rs.Open(sPath, "Provider=MSPersist;", ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, (int)ADODB.CommandTypeEnum.adCmdFile);
+            return rs;
         }
     }
 }

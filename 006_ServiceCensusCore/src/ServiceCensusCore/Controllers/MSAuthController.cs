@@ -103,7 +103,7 @@ namespace ServiceCensusCore.Controllers
         {
             var res = await Sync();
 
-            return Json(res);
+            return Json(res, JsonRequestBehavior.AllowGet);
         }
 
         public RedirectResult GetIdentity()
