@@ -679,12 +679,12 @@ namespace RecordImporter
                 Field externalIDDef = _projectAssets.Fields.GetField(externalIDField);
 
                 // The lookup uses the converter's external ID field, which subclasses can
-                // override. A null or empty externalID is still queried as a value.
+                // override.
                 sqlBuilder.AddEqualCondition(externalIDDef.Name, externalID);
                 int foundAssetID = _projectAssets.DataStore(VNDataStore.DataStoreType.tAssets).Execute_GetID(sqlBuilder.GetSQL());
                 // Execute_GetID returns -5555 when no row matches. Only a real ID is used to load
-                // a record.
-                if (foundAssetID != -5555)
+                // a record, and a null or empty externalID matches no asset.
+                if (foundAssetID != -5555 && !string.IsNullOrEmpty(externalID))
                 {
                     entity = _projectAssets.Records.GetRecord(foundAssetID, true);
                 }

@@ -336,10 +336,11 @@ namespace RecordImporter
                     foreach (string ext in sourceFileExtensions)
                     {
                         // GetFiles with "*.xls" uses Windows pattern matching, where a
-                        // three-character extension also matches longer ones, so an .xlsx file can
-                        // be listed under both ".xlsx" and ".xls".
+                        // three-character extension also matches longer ones, so an .xlsx file
+                        // listed under ".xls" is skipped there and read once, under ".xlsx".
                         foreach (string filePath in Directory.GetFiles(importFolder, "*" + ext))
                         {
+                            if (!filePath.EndsWith(ext, StringComparison.OrdinalIgnoreCase)) continue;
                             VNAttachment att = new VNAttachment(project)
                             {
                                 Name = filePath,

@@ -28,62 +28,70 @@ namespace RecordImporter
                 {
                     foreach(DataRow rec in records.Rows)
                     {
-                        // Location is resolved before the generic column conversion. By then the
-                        // cell holds a location ID instead of the name from the sheet.
-                        var locationField = rule.MappedFields.Where(
-                            f => f.FieldID == UserAccount.DtsFields.Location.ID
-                        ).FirstOrDefault();
-                        if(locationField != null)
+                        // A row that fails is logged and the next rows are still converted.
+                        try
                         {
-                            MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll Before convert, loc value = " + MqCenUtils.IfNull(rec[locationField.ExternalFieldName]));
-                            // Null cells are read as "", and an empty location is written back as
-                            // "".
-                            string locVal = MqCenUtils.IfNull(rec[locationField.ExternalFieldName]);
-                            if (locVal != "")
+                            // Location is resolved before the generic column conversion. By then the
+                            // cell holds a location ID instead of the name from the sheet.
+                            var locationField = rule.MappedFields.Where(
+                                f => f.FieldID == UserAccount.DtsFields.Location.ID
+                            ).FirstOrDefault();
+                            // A mapped column missing from the sheet is left out, as the import reads it as "".
+                            if(locationField != null && VNDataRow.ColumnExists(rec, locationField.ExternalFieldName))
                             {
-                                var coll = session.Locations;
-                                MqEventLog.LogInformation("Looking by name for " + locVal);
-                                // An exact key lookup is tried first. Only when it fails is alias
-                                // matching used, which can also create the location.
-                                VNLocation loc = coll.FirstWithAnyKey(locVal);
-                                if(loc == null)
+                                MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll Before convert, loc value = " + MqCenUtils.IfNull(rec[locationField.ExternalFieldName]));
+                                // Null cells are read as "", and an empty location is written back as
+                                // "".
+                                string locVal = MqCenUtils.IfNull(rec[locationField.ExternalFieldName]);
+                                if (locVal != "")
                                 {
-                                    //// try it as an alias
-                                    MqEventLog.LogInformation("Looking by alias for " + locVal);
-                                    loc = coll.FindMatchOrCreateInLevel(locVal, null, fldLocationUsers, false);
+                                    var coll = session.Locations;
+                                    MqEventLog.LogInformation("Looking by name for " + locVal);
+                                    // An exact key lookup is tried first. Only when it fails is alias
+                                    // matching used, which can also create the location.
+                                    VNLocation loc = coll.FirstWithAnyKey(locVal);
+                                    if(loc == null)
+                                    {
+                                        //// try it as an alias
+                                        MqEventLog.LogInformation("Looking by alias for " + locVal);
+                                        loc = coll.FindMatchOrCreateInLevel(locVal, null, fldLocationUsers, false);
+                                    }
+                                    if (loc != null)
+                                    {
+                                        // If neither lookup returns a location, the original text is
+                                        // written back unchanged.
+                                        locVal = loc.ID.ToString();
+                                    }
                                 }
-                                if (loc != null)
-                                {
-                                    // If neither lookup returns a location, the original text is
-                                    // written back unchanged.
-                                    locVal = loc.ID.ToString();
-                                }
+                                rec[locationField.ExternalFieldName] = locVal;
+                                MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll, After convert, loc value = " + MqCenUtils.IfNull(rec[locationField.ExternalFieldName]));
                             }
-                            rec[locationField.ExternalFieldName] = locVal;
-                            MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll, After convert, loc value = " + MqCenUtils.IfNull(rec[locationField.ExternalFieldName]));
-                        }
-                        var orgField = rule.MappedFields.Where(
-                            f => f.FieldID == UserAccount.DtsFields.Organization.ID
-                        ).FirstOrDefault();
+                            var orgField = rule.MappedFields.Where(
+                                f => f.FieldID == UserAccount.DtsFields.Organization.ID
+                            ).FirstOrDefault();
 
-                        if (orgField != null)
+                            if (orgField != null)
+                            {
+                                // Organization values are created only when the mapping allows it. See
+                                // ConvertRecordField_Organization.
+                                this.ConvertRecordField_Organization(rec, orgField, rule, session);
+                            }
+
+                            var mappRow = new MappedDataRow(rule.MappedFields, rec);
+
+                            foreach (DataColumn col in records.Columns)
+                            {
+                                var mappedField = rule.MappedFields.FirstOrDefault(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower());
+
+                                // The same converter instance is reused for every row and column.
+                                // Columns without a mapping pass a null field.
+                                converter.ConvertMappedDataRowColumn(col, mappRow, mappedField);
+                            }
+                        }
+                        catch (Exception exc)
                         {
-                            // Organization values are created only when the mapping allows it. See
-                            // ConvertRecordField_Organization.
-                            this.ConvertRecordField_Organization(rec, orgField, rule, session);
+                            MqEventLog.LogError(exc);
                         }
-
-                        var mappRow = new MappedDataRow(rule.MappedFields, rec);
-
-                        foreach (DataColumn col in records.Columns)
-                        {
-                            var mappedField = rule.MappedFields.FirstOrDefault(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower());
-
-                            // The same converter instance is reused for every row and column.
-                            // Columns without a mapping pass a null field.
-                            converter.ConvertMappedDataRowColumn(col, mappRow, mappedField);
-                        }
-
                         
                     }
                     

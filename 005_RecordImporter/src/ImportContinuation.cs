@@ -105,11 +105,11 @@ namespace RecordImporter
                 {
                     if (!string.IsNullOrEmpty(this.LastImportedItemInDB))
                     {
-                        // This is an ordinal-culture string comparison, not a numeric one. It
+                        // This is an ordinal string comparison, not a numeric one. It
                         // relies on the source returning items sorted in the same string order as
                         // their IDs. If the page's last ID sorts at or before the saved ID, the
                         // whole page was already written.
-                        if (lastItemInCurrentPage.CompareTo(this.LastImportedItemInDB) <= 0)
+                        if (string.CompareOrdinal(lastItemInCurrentPage, this.LastImportedItemInDB) <= 0)
                         {
                             stillProcessingTheLastAttemptedImport = true;
                             this._importRule.Logger.LogInformation(
@@ -183,7 +183,7 @@ namespace RecordImporter
             //// partial import didn't complete.
             if (this._lastFullRun == DateTime.MinValue)
             {
-                this._importRule.GetLastCompletedImportTS(this._projectImportedTo, true);
+                this._lastFullRun = this._importRule.GetLastCompletedImportTS(this._projectImportedTo, true);
             }
 
             return this._lastFullRun;

@@ -188,9 +188,10 @@ namespace RecordImporter
                 //User defined converter did not handle it.
                 if (!handledByConverter)
                 {
-                    // Non-string properties are expanded into sub-properties only when flattening
-                    // is on. Otherwise they are treated as one scalar column.
-                    if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels)
+                    // Properties that are neither strings nor value types (such as DateTime) are
+                    // expanded into sub-properties only when flattening is on. Otherwise they are
+                    // treated as one scalar column.
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && this.ConvertPropertiesInLowerLevels)
                     {
                         var subprops = prop.PropertyType.GetProperties();
                         if (subprops != null)
@@ -335,7 +336,7 @@ namespace RecordImporter
                 {
                     MqEventLog.LogInformation("Processing property: " + prop.Name + ", Type: " + prop.PropertyType.ToString(), MqEventLog.EventLogLevel.Medium);
 
-                    if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && this.ConvertPropertiesInLowerLevels)
                     {
                         var subprops = prop.PropertyType.GetProperties();
                         // A nested type with no public properties adds no columns at all.

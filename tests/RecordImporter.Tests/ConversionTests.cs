@@ -16,6 +16,7 @@ namespace RecordImporter.Tests
             public PersonName name { get; set; }
             public string dept { get; set; }
             public string grp { get; set; }
+            public DateTime born { get; set; }
         }
 
         public class PersonName
@@ -35,7 +36,7 @@ namespace RecordImporter.Tests
                 userConverter.GetType().GetProperty("ImportRule").SetValue(userConverter, rule);
                 var people = new List<Person>
                 {
-                    new Person { id = "7", name = new PersonName { first = "Ann", last = "Lee" }, dept = "Science", grp = "pupil" },
+                    new Person { id = "7", name = new PersonName { first = "Ann", last = "Lee" }, dept = "Science", grp = "pupil", born = new DateTime(2010, 5, 1) },
                     new Person { id = "8", name = new PersonName { first = "Bob", last = "Ray" }, dept = "Science", grp = "teacher" }
                 };
 
@@ -43,6 +44,7 @@ namespace RecordImporter.Tests
 
                 Assert.Equal(2, table.Rows.Count);
                 Assert.Equal("Lee", table.Rows[0]["name.last"]);
+                Assert.Equal(new DateTime(2010, 5, 1).ToShortDateString(), table.Rows[0]["born"]);
                 Assert.True(table.Columns.Contains("tSID"));
                 Assert.Equal("Science|Students", table.Rows[0]["dept"] + "|" + table.Rows[0]["grp"]);
                 Assert.Equal("Teachers", table.Rows[1]["grp"]);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using MqCenCore;
 using Xunit;
 
 namespace RecordImporter.Tests
@@ -49,17 +50,19 @@ namespace RecordImporter.Tests
         }
 
         [Fact]
-        public void ExcelUsers_RowWithoutKeyIsAnError_AndARuleNotDueIsNotRun()
+        public void ExcelUsers_RowWithoutKeyIsAnError_AMissingMappedColumnIsSkipped_AndARuleNotDueIsNotRun()
         {
             using (var census = new ImportCensus())
             {
                 string folder = census.RuleFolder(1);
-                ImportCensus.WriteCsv(Path.Combine(folder, "users.csv"), UserHeader,
-                    new[] { "E1", "Ann", "Lee", "ann@x.org", "", "", "", "", "" },
-                    new[] { "", "No", "Key", "", "", "", "", "", "" });
+                // The sheet has no Location column, which the rule maps.
+                ImportCensus.WriteCsv(Path.Combine(folder, "users.csv"), UserHeader.Where(h => h != "Location").ToArray(),
+                    new[] { "E1", "Ann", "Lee", "ann@x.org", "", "", "", "teacher" },
+                    new[] { "", "No", "Key", "", "", "", "", "" });
 
                 new ExcelImporter(census.Session).ImportUsers();
                 Assert.Equal(1L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts"));
+                Assert.Equal("Teachers", census.Sql("Project_3", "SELECT Groups FROM tblDts WHERE ExternalID = 'E1'"));
                 Assert.Equal("2|1|1", census.Sql("Project_1", "SELECT Total_Processed || '|' || Total_Added || '|' || Total_Errors FROM tblDts WHERE nID = 1"));
 
                 ImportCensus.WriteCsv(Path.Combine(folder, "more.csv"), UserHeader, new[] { "E9", "Max", "New", "max@x.org", "", "", "", "", "" });
@@ -73,11 +76,12 @@ namespace RecordImporter.Tests
         {
             using (var census = new ImportCensus())
             {
-                census.Sql("Project_2", "INSERT INTO tblDts (nID, tTitle, Serial_Number, AssetType, ExternalID) VALUES (1, 'Old laptop', 'SN-1', 3, 'A1'), (2, 'Old printer', 'SN-2', 5, NULL), (3, 'Desk', 'SN-3', 7, NULL)");
+                census.Sql("Project_2", "INSERT INTO tblDts (nID, tTitle, Serial_Number, AssetType, ExternalID) VALUES (1, 'Old laptop', 'SN-1', 3, 'A1'), (2, 'Old printer', 'SN-2', 5, NULL), (3, 'Desk', 'SN-3', 7, NULL), (9, 'Tablet', 'SN-9', 3, '')");
                 ImportCensus.WriteCsv(Path.Combine(census.RuleFolder(2), "assets.csv"), AssetHeader,
                     new[] { "A1", "SN-1X", "Laptop", "3", "T1" },
                     new[] { "A2", "SN-2", "Printer", "5", "T2" },
-                    new[] { "A3", "SN-3", "Chair", "8", "T3" });
+                    new[] { "A3", "SN-3", "Chair", "8", "T3" },
+                    new[] { "", "SN-4", "Monitor", "3", "T4" });
 
                 new ExcelImporter(census.Session).ImportAssets(false);
 
@@ -85,7 +89,10 @@ namespace RecordImporter.Tests
                 Assert.Equal("Printer|A2", census.Sql("Project_2", "SELECT tTitle || '|' || ExternalID FROM tblDts WHERE nID = 2"));
                 // SN-3 belongs to an asset of another type, so the chair is a new asset.
                 Assert.Equal("Desk", census.Sql("Project_2", "SELECT tTitle FROM tblDts WHERE nID = 3"));
-                Assert.Equal("Chair|8|2", census.Sql("Project_2", "SELECT tTitle || '|' || AssetType || '|' || IntegrationSource FROM tblDts WHERE nID = 4"));
+                Assert.Equal("Chair|8|2", census.Sql("Project_2", "SELECT tTitle || '|' || AssetType || '|' || IntegrationSource FROM tblDts WHERE Serial_Number = 'SN-3' AND nID <> 3"));
+                // A row without an external ID is not matched to a stored asset whose external ID is empty.
+                Assert.Equal("Tablet", census.Sql("Project_2", "SELECT tTitle FROM tblDts WHERE nID = 9"));
+                Assert.Equal("SN-4", census.Sql("Project_2", "SELECT Serial_Number FROM tblDts WHERE tTitle = 'Monitor'"));
             }
         }
 
@@ -129,6 +136,8 @@ namespace RecordImporter.Tests
                 new ExcelImporter(census.Session).ImportAssets(false);
                 Assert.Equal(50L, census.Sql("Project_2", "SELECT COUNT(*) FROM tblDts"));
                 Assert.Equal("", census.Sql("Project_1", "SELECT LastImportedItem FROM tblDts WHERE nID = 2"));
+                ImportRule rule = ImportRuleCollection.Get(2, census.Session);
+                Assert.Equal(rule.ScheduledTask.LastRun, new ImportContinuation(rule, census.Session.OpenProject(VNProject.ProjTemplate.AdmAllTypes)).GetLastCompletedImportTS());
 
                 census.MakeDue(2);
                 new ExcelImporter(census.Session).ImportAssets(false);
