@@ -105,7 +105,9 @@ namespace RecordImporter
                         // The file is renamed to ".processing" only after the recordset has been
                         // loaded from it, so a file that fails to parse keeps its .xml name and is
                         // picked up again on the next run. Once renamed, it no longer matches
-                        // "*.xml" and is not processed again.
+                        // "*.xml" and is not processed again; a ".processing" file of the same
+                        // name left by an earlier limited run is replaced.
+                        System.IO.File.Delete(destFile);
                         System.IO.File.Move(filePath, destFile);
                         MqEventLog.LogInformation("Recordset loaded from file: " + filePath, EventLogLevel.Information);
                         int compProcessed = 0;
@@ -119,64 +121,70 @@ namespace RecordImporter
                             sqlConfigFields.AddEqualCondition("nID", 46);
                             var results = session.DataStore(VNDataStore.DataStoreType.tCAR).ExecuteQuery_GetRows(sqlConfigFields.GetSQL());
                             _profiler.Start($"Processing computers to import from file {filePath}");
-                            while (!rec.EOF)
+                            try
                             {
-                                // A maxCompPerFile of zero means no limit. Rows past the limit are
-                                // not processed, but the cursor still advances so the loop reaches
-                                // EOF and the recordset is closed.
-                                if (compProcessed <= maxCompPerFile || maxCompPerFile == 0)
+                                while (!rec.EOF)
                                 {
-                                    FieldValueCollection fieldsToSave = projectAssets.FieldValuesToSave();
-                                    foreach (VNDataRow confField in results)
+                                    // A maxCompPerFile of zero means no limit. Rows past the limit are
+                                    // not processed, but the cursor still advances so the loop reaches
+                                    // EOF and the recordset is closed.
+                                    if (compProcessed < maxCompPerFile || maxCompPerFile == 0)
                                     {
-                                        var extName = confField.Get("tExternalFieldName");
-                                        var intName = confField.Get("tInternalFieldName");
-                                        var intTable = confField.Get("tInternalTableName");
-                                        var intDS = confField.GetL("nInternalDSID");
-                                        var fld = projectAssets.Fields.GetFirstField(intName, intTable, intDS);
-                                        // Fields whose caption contains "Marca" are never copied
-                                        // from the file, so their stored values are left unchanged
-                                        // by file imports.
-                                        if (fld != null && fld.Caption.Contains("Marca") == false)
+                                        FieldValueCollection fieldsToSave = projectAssets.FieldValuesToSave();
+                                        foreach (VNDataRow confField in results)
                                         {
-                                            if (MqUtilsNET.MqCenUtils.FieldExistsInRec(rec, extName))
+                                            var extName = confField.Get("tExternalFieldName");
+                                            var intName = confField.Get("tInternalFieldName");
+                                            var intTable = confField.Get("tInternalTableName");
+                                            var intDS = confField.GetL("nInternalDSID");
+                                            var fld = projectAssets.Fields.GetFirstField(intName, intTable, intDS);
+                                            // Fields whose caption contains "Marca" are never copied
+                                            // from the file, so their stored values are left unchanged
+                                            // by file imports.
+                                            if (fld != null && fld.Caption.Contains("Marca") == false)
                                             {
-                                                // Values are URL-decoded before they are saved, so
-                                                // the export is expected to hold URL-encoded text.
-                                                string crossFieldValue = MqUtilsNET.MqCenUtils.URLDecode(MqUtilsNET.MqCenUtils.IfNull(rec.Fields[extName].Value));
-                                                // Blank or whitespace values are not added, so an
-                                                // empty column in the file never overwrites an
-                                                // existing value.
-                                                if (!string.IsNullOrWhiteSpace(crossFieldValue))
+                                                if (MqUtilsNET.MqCenUtils.FieldExistsInRec(rec, extName))
                                                 {
-                                                    fieldsToSave.Add(fld, crossFieldValue);
+                                                    // Values are URL-decoded before they are saved, so
+                                                    // the export is expected to hold URL-encoded text.
+                                                    string crossFieldValue = MqUtilsNET.MqCenUtils.URLDecode(MqUtilsNET.MqCenUtils.IfNull(rec.Fields[extName].Value));
+                                                    // Blank or whitespace values are not added, so an
+                                                    // empty column in the file never overwrites an
+                                                    // existing value.
+                                                    if (!string.IsNullOrWhiteSpace(crossFieldValue))
+                                                    {
+                                                        fieldsToSave.Add(fld, crossFieldValue);
+                                                    }
                                                 }
                                             }
                                         }
+                                        // Matching uses only the external ID column. This throws if
+                                        // the file has no such column, and the error is caught below,
+                                        // which stops the rest of that file.
+                                        string extId = MqUtilsNET.MqCenUtils.IfNull(rec.Fields[MqCenCore.Asset.DtsFields.ExternalID.Name].Value);
+                                        MqEventLog.LogInformation($"Checking asset id: {extId}");
+                                        var pendingAsset = projectAssets.Records.GetRecord(MqCenCore.Asset.DtsFields.ExternalID, extId);
+                                        if (pendingAsset != null)
+                                        {
+                                            MqEventLog.LogInformation($"DtsRecord got for asset id: {extId}");
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Source_Type, (int)MqCenCore.Asset.SourceTypes.ImportFromFile);
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
+                                            _profiler.Start($"Update of asset:{extId}");
+                                            pendingAsset.Update(fieldsToSave);
+                                            _profiler.Stop();
+                                            MqEventLog.LogInformation($"DtsRecord updated for asset id: {extId}");
+                                            processedAssets.Add(extId);
+                                            compProcessed++;
+                                        }
                                     }
-                                    // Matching uses only the external ID column. This throws if
-                                    // the file has no such column, and the error is caught below,
-                                    // which stops the rest of that file.
-                                    string extId = MqUtilsNET.MqCenUtils.IfNull(rec.Fields[MqCenCore.Asset.DtsFields.ExternalID.Name].Value);
-                                    MqEventLog.LogInformation($"Checking asset id: {extId}");
-                                    var pendingAsset = projectAssets.Records.GetRecord(MqCenCore.Asset.DtsFields.ExternalID, extId);
-                                    if (pendingAsset != null)
-                                    {
-                                        MqEventLog.LogInformation($"DtsRecord got for asset id: {extId}");
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Source_Type, (int)MqCenCore.Asset.SourceTypes.ImportFromFile);
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
-                                        _profiler.Start($"Update of asset:{extId}");
-                                        pendingAsset.Update(fieldsToSave);
-                                        _profiler.Stop();
-                                        MqEventLog.LogInformation($"DtsRecord updated for asset id: {extId}");
-                                        processedAssets.Add(extId);
-                                        compProcessed++;
-                                    }
+                                    rec.MoveNext();
                                 }
-                                rec.MoveNext();
                             }
-                            rec.Close();
+                            finally
+                            {
+                                rec.Close();
+                            }
                             _profiler.Stop();
                             var processedAssetIds = processedAssets.ToArray();
                             MqEventLog.LogInformation($"Updated {processedAssets.Count} assets with external ids:\n" + String.Join(", ", processedAssetIds), EventLogLevel.Information);
@@ -253,9 +261,17 @@ namespace RecordImporter
                     profiler.Start("assetToUpdate.Update");
                     // The second argument is passed as false for rule-driven syncs. The file
                     // import path calls Update without it.
-                    if (assetToUpdate.Update(assetToImport.AdditionalData, false))
+                    bool synchronized;
+                    try
+                    {
+                        synchronized = assetToUpdate.Update(assetToImport.AdditionalData, false);
+                    }
+                    finally
                     {
                         profiler.Stop();
+                    }
+                    if (synchronized)
+                    {
                         logText += $" => Asset [{assetToImport.AdditionalData.GetValueS(Asset.DtsFields.Name)}] synchronized with external ID: {assetToImport.ExternalID}";
                         ImpRuleDefinition.TotalSynchronized++;
                         _logAssetsSynced.Append($"{assetToUpdate.ID},{assetToImport.Name},{assetToImport.ExternalID}\n");

@@ -156,8 +156,8 @@ namespace RecordImporter
             }
         }
         /// <summary>
-        /// Picks a reader by file extension; the comparison is case-sensitive, so "FILE.XLSX"
-        /// matches none and returns null. Any reader failure also yields null.
+        /// Picks a reader by file extension, in any case; a file of another extension, or any
+        /// reader failure, yields null.
         /// </summary>
         private DataTable GetSrcData(string filePath, bool trimValues)
         {
@@ -166,15 +166,15 @@ namespace RecordImporter
             {
                 // ".xlsx" is tested before ".xls" but the two suffixes cannot both match, so the
                 // order only matters for readability.
-                if (filePath.EndsWith(EXT_XLSX))
+                if (filePath.EndsWith(EXT_XLSX, StringComparison.OrdinalIgnoreCase))
                 {
                     data = GetSrcData_xlsx(filePath);
                 }
-                else if (filePath.EndsWith(EXT_XLS))
+                else if (filePath.EndsWith(EXT_XLS, StringComparison.OrdinalIgnoreCase))
                 {
                     data = GetSrcData_xls(filePath);
                 }
-                else if (filePath.EndsWith(EXT_CSV))
+                else if (filePath.EndsWith(EXT_CSV, StringComparison.OrdinalIgnoreCase))
                 {
                     data = GetSrcData_csv(filePath);
                 }
@@ -195,27 +195,31 @@ namespace RecordImporter
             DataTable dataTable = null;
             try
             {
-                FileStream fs = File.OpenRead(filePath);
-                if (fs != null)
+                using (FileStream fs = File.OpenRead(filePath))
                 {
-                    IExcelDataReader excelReader = ExcelReaderFactory.CreateReader(fs);
-                    ExcelDataSetConfiguration conf = new ExcelDataSetConfiguration()
+                    if (fs != null)
                     {
-                        ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
+                        using (IExcelDataReader excelReader = ExcelReaderFactory.CreateReader(fs))
                         {
-                            UseHeaderRow = true
+                            ExcelDataSetConfiguration conf = new ExcelDataSetConfiguration()
+                            {
+                                ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
+                                {
+                                    UseHeaderRow = true
+                                }
+                            };
+                            // This Read call advances the reader before AsDataSet is called.
+                            excelReader.Read();
+                            DataSet dataSet = excelReader.AsDataSet(conf);
+                            if (dataSet != null)
+                            {
+                                dataTable = dataSet.Tables[0];
+                            }
+                            // The reader and the stream are closed whether reading succeeds or
+                            // throws.
+                            fs.Close();
                         }
-                    };
-                    // This Read call advances the reader before AsDataSet is called.
-                    excelReader.Read();
-                    DataSet dataSet = excelReader.AsDataSet(conf);
-                    if (dataSet != null)
-                    {
-                        dataTable = dataSet.Tables[0];
                     }
-                    // The stream is closed only on success; if reading throws, the catch runs
-                    // without closing it.
-                    fs.Close();
                 }
             }
             catch (Exception e)
@@ -234,30 +238,32 @@ namespace RecordImporter
             DataTable data;
             try
             {
-                OleDbConnection ExcelConnect = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + filePath + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
-                ExcelConnect.Open();
-                // Get the first sheet name
-                string t = "Sheet1$";
-                DataTable schema = ExcelConnect.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
-                //This line returns all existing worksheets in the workbook.
-                if (schema != null && schema.Rows.Count >= 0)
+                using (OleDbConnection ExcelConnect = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + filePath + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\""))
                 {
-                    // Rows.Count >= 0 is always true, so an empty schema makes Rows[0] throw and
-                    // the method return null.
-                    t = schema.Rows[0]["TABLE_NAME"].ToString();
+                    ExcelConnect.Open();
+                    // Get the first sheet name
+                    string t = "Sheet1$";
+                    DataTable schema = ExcelConnect.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+                    //This line returns all existing worksheets in the workbook.
+                    if (schema != null && schema.Rows.Count >= 0)
+                    {
+                        // Rows.Count >= 0 is always true, so an empty schema makes Rows[0] throw and
+                        // the method return null.
+                        t = schema.Rows[0]["TABLE_NAME"].ToString();
+                    }
+
+                    // The sheet name is bracketed because OLE DB sheet names end in "$" and may
+                    // contain spaces.
+                    OleDbDataAdapter myDataAdapter = new OleDbDataAdapter("SELECT * FROM [" + t + "]", ExcelConnect);
+
+                    data = new DataTable
+                    {
+                        Locale = CultureInfo.CurrentCulture
+                    };
+
+                    myDataAdapter.Fill(data);
+                    ExcelConnect.Close();
                 }
-
-                // The sheet name is bracketed because OLE DB sheet names end in "$" and may
-                // contain spaces.
-                OleDbDataAdapter myDataAdapter = new OleDbDataAdapter("SELECT * FROM [" + t + "]", ExcelConnect);
-
-                data = new DataTable
-                {
-                    Locale = CultureInfo.CurrentCulture
-                };
-
-                myDataAdapter.Fill(data);
-                ExcelConnect.Close();
             }
             catch (Exception e)
             {
