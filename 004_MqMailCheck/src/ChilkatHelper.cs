@@ -55,8 +55,8 @@ namespace MqMailCheck
         }
         
         /// <summary>
-        /// Returns null when the message cannot be fetched. When Load fails it still returns the
-        /// partly loaded object, and outside debug mode the UID is also marked as failed.
+        /// Returns null when the message cannot be fetched or Load fails; outside debug mode a failed
+        /// Load also marks the UID as failed.
         /// </summary>
         private MqEMail GetEmail(String messageUID, Imap imap, MailIntegrationParameters integrParams) {
             MqEMail ret = null;
@@ -72,6 +72,7 @@ namespace MqMailCheck
                         if (_mailIntegration != null && !integrParams.Debug) {
                             _mailIntegration.MarkRecentlySeenEmailAsFailed(messageUID);
                         }
+                        ret = null;
                     }
                 }
             } catch (Exception e) {

@@ -45,12 +45,12 @@ namespace MqMailCheck {
                 if (newEmails != null) {
                     mailboxProcessor.ProcessEmails(newEmails, false, true);
                 }
-
+            } catch (Exception ex) {
+                MqEventLog.LogError(ex);
+            } finally {
                 if (_imap != null) {
                     _imap.Disconnect();
                 }
-            } catch (Exception ex) {
-                MqEventLog.LogError(ex);
             }
         }
         
@@ -64,8 +64,6 @@ namespace MqMailCheck {
 
             try {
                
-                // Initialize reports true even when both connection attempts fail, so a dead
-                // connection surfaces as a login failure further on.
                 bool success = Initialize(_integration, _integration.Project, _session);
                 if(!success) {
                     MqEventLog.LogError("Error on Initialize:" + _imap.LastErrorText);
@@ -104,7 +102,7 @@ namespace MqMailCheck {
                 Int32 uidToProcess = GetUIDToProcess(_integration, _imap);
                 
                 // An explicit starting timestamp overrides the stored last UID. If no message
-                // matches, this yields 0, and the search then starts at UID 0.
+                // matches, the search starts at the mailbox's next UID.
                 if(_integrParams.TimestampFirstEmailToProcess != DateTime.MinValue) {
                     uidToProcess = GetUIDOfTimestamp(_imap, _integrParams.TimestampFirstEmailToProcess);
                 }
@@ -136,8 +134,8 @@ namespace MqMailCheck {
                     
                     // Get the specific uids
                     for (int i = 0; i < messageCount; i++) {
-                        // Sometimes, the email with the UID is returned again.  Don't add it again
-                        if (messages.GetId(i) == (uidToProcess - 1)) {
+                        // Sometimes, a UID below the start is returned again.  Don't add it again
+                        if (messages.GetId(i) < uidToProcess) {
                             continue;
                         }
                         list.Add(messages.GetId(i).ToString());
@@ -151,8 +149,7 @@ namespace MqMailCheck {
         
         /// <summary>
         /// Creates and configures a new Imap and connects, trying SSL on the configured port and
-        /// then STARTTLS. It returns true whenever no exception is thrown, whether or not a connect
-        /// succeeded.
+        /// then STARTTLS. It returns true when a connect succeeded.
         /// </summary>
         private bool Initialize(MqMailIntegration integration, VNProject project, MqCensusSessionCore session) {
             MqEventLog.LogInformation("Starting Initialize");
@@ -240,8 +237,6 @@ namespace MqMailCheck {
                 }
                 MqEventLog.LogInformation("IMAPClient.Initialize IMAP is using a Connect timeout of '" + connectTimeout + 
                         "' as well as a Read timeout of '" + readTimeout + "'.");
-                
-                ret = true;
             } catch (Exception ex) {
                 MqEventLog.LogError(ex);
             }
@@ -250,8 +245,8 @@ namespace MqMailCheck {
         
         /// <summary>
         /// Returns the first UID to search from. Normally that is last processed + 1. On the first
-        /// run it is the first message on or after the integration timestamp, or 1 if none is
-        /// found.
+        /// run it is the first message on or after the integration timestamp, the mailbox's next
+        /// UID if none is, or 1 if the lookup fails.
         /// </summary>
         private Int32 GetUIDToProcess(MqMailIntegration integration, Imap imap) {
             Int32 processUID = MqCenUtils.IfNullL(integration.LastProcessedEmailUID);
@@ -273,8 +268,8 @@ namespace MqMailCheck {
         }
 
         /// <summary>
-        /// Returns the UID of the first message received at or after the timestamp, or 0 if none
-        /// matches or the search fails.
+        /// Returns the UID of the first message received at or after the timestamp, the mailbox's
+        /// next UID if none matches, or 0 if the search fails.
         /// </summary>
         private Int32 GetUIDOfTimestamp(Imap imap, DateTime emailTimestamp) {
 
@@ -289,12 +284,17 @@ namespace MqMailCheck {
                 messages = imap.Search(filter, true);
 
                 if (imap.LastMethodSuccess) {
+                    uid = imap.UidNext;
                     if (messages != null && messages.Count > 0) {
                         for (int x = 0; x < messages.Count; x++) {
                             UInt32 id = messages.GetId(x);
                             // Each candidate's header is fetched one at a time, so a large SINCE
                             // result costs one round trip per message until a match is found.
                             Email email = imap.FetchSingleHeader(id, true);
+                            if (email == null) {
+                                MqEventLog.LogError(imap.LastErrorText);
+                                continue;
+                            }
 
                             DateTime receivedDate = email.EmailDate;
                             CkDateTime ckDt = email.GetDt();
@@ -383,11 +383,12 @@ namespace MqMailCheck {
                         }
                     }
                 }
+            } catch (Exception ex) {
+                MqEventLog.LogError(ex);
+            } finally {
                 if (_imap != null) {
                     _imap.Disconnect();
                 }
-            } catch (Exception ex) {
-                MqEventLog.LogError(ex);
             }
 
             return ret;

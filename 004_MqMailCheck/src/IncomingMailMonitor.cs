@@ -87,39 +87,41 @@ namespace MqMailCheck
                 MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
-                if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile,
-                                                        "<TRUSTED_SESSION_PASSWORD>"
-                                                      )) {
-                    # region Get global mail integration parameters
-                    MailIntegrationParameters globalIntegrParams = GetGlobalMailIntegParams(session);
-                    # endregion
+                try {
+                    if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile,
+                                                            "<TRUSTED_SESSION_PASSWORD>"
+                                                          )) {
+                        # region Get global mail integration parameters
+                        MailIntegrationParameters globalIntegrParams = GetGlobalMailIntegParams(session);
+                        # endregion
 
-                    // For each project
-                    foreach (VNProject project in session.Projects) {
-                        // Sometimes, this object is null during shutdown
-                        if (ParentThread != null && ParentThread.Running == false) {
-                            break;
-                        }
-                        session.OpenProject(project.ID);
+                        // For each project
+                        foreach (VNProject project in session.Projects) {
+                            // Sometimes, this object is null during shutdown
+                            if (ParentThread != null && ParentThread.Running == false) {
+                                break;
+                            }
+                            session.OpenProject(project.ID);
 
-                        // Only projects with the hires feature have their mailboxes checked and
-                        // their temp attachment folder cleared.
-                        if (project.SupportsFeature(VNProject.ProjectFeature.hires)) {
-                            //Process Integrations for the project
-                            ProcessIntegrationsForProject(project, session, globalIntegrParams);
+                            // Only projects with the hires feature have their mailboxes checked and
+                            // their temp attachment folder cleared.
+                            if (project.SupportsFeature(VNProject.ProjectFeature.hires)) {
+                                //Process Integrations for the project
+                                ProcessIntegrationsForProject(project, session, globalIntegrParams);
 
-                            //Delete temp doc download folder
-                            DeleteTempAttachDir(project);
+                                //Delete temp doc download folder
+                                DeleteTempAttachDir(project);
 
+                            }
                         }
                     }
-                }
-
-                // Also runs when the trusted session failed to open.
-                session.CloseSession();
-                if (session is IDisposable) {
-                    (session as IDisposable).Dispose();
-                    session = null;
+                } finally {
+                    // Also runs when the trusted session failed to open or a step threw.
+                    session.CloseSession();
+                    if (session is IDisposable) {
+                        (session as IDisposable).Dispose();
+                        session = null;
+                    }
                 }
 
                 // The double collect with a wait for finalizers in between frees objects only

@@ -96,6 +96,9 @@ namespace Chilkat
         /// <summary>The host of the current connection; empty when not connected.</summary>
         public string ConnectedToHost => _client != null && _client.IsConnected ? _host : "";
 
+        /// <summary>The UIDNEXT of the selected mailbox (the UID its next message will get); 0 when none is selected.</summary>
+        public uint UidNext => _folder != null && _folder.UidNext.HasValue ? _folder.UidNext.Value.Id : 0;
+
         /// <summary>Always refuses: this stand-in cannot be unlocked. Its other members work without it.</summary>
         public bool UnlockComponent(string unlockCode)
         {

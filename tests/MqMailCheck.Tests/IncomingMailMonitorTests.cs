@@ -33,6 +33,20 @@ namespace MqMailCheck.Tests
         }
 
         [Fact]
+        public void MailReceivedBeforeTheIntegrationTimestampIsNotProcessed()
+        {
+            using (var oCensus = new MailCensus())
+            {
+                oCensus.AddIntegration(1, "helpdesk@localhost", MailCensus.PASSWORD, true);
+                oCensus.Deliver("Printer jammed");
+                oCensus.Helpdesk.ExecuteQuery("UPDATE [tblMailIntegrations] SET [dTimeStamp] = ?", DateTime.UtcNow.AddHours(1).ToString("s"));
+
+                new IncomingMailMonitor().Start();
+                Assert.Empty(Records(oCensus));
+            }
+        }
+
+        [Fact]
         public void DisabledIntegrationOrWrongPasswordProcessesNothing()
         {
             using (var oCensus = new MailCensus())
