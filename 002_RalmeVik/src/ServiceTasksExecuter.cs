@@ -39,78 +39,84 @@ namespace RalmeVik
                     MqCensusSessionCore session = new MqCensusSessionCore();
                     var loginInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
-                    // Every step below needs this session; when it fails to open, the pass just
-                    // closes it and ends.
-                    if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                    try
                     {
-                        MqEventLog.LogInformation("Removing Expired Logon Tokens");
-                        RemoveExpiredLogonTokens(session);
+                        // Every step below needs this session; when it fails to open, the pass just
+                        // closes it and ends.
+                        if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                        {
+                            MqEventLog.LogInformation("Removing Expired Logon Tokens");
+                            RemoveExpiredLogonTokens(session);
 
-                        MqEventLog.LogInformation("Importing from JAMF");
-                        ImportJAMF(session);
-                        MqEventLog.LogInformation("Importing from PowerSchool");
-                        ImportPowerSchoolUsers(session);
+                            MqEventLog.LogInformation("Importing from JAMF");
+                            ImportJAMF(session);
+                            MqEventLog.LogInformation("Importing from PowerSchool");
+                            ImportPowerSchoolUsers(session);
 
-                        MqEventLog.LogInformation("Importing users from Excel");
-                        // The Excel imports open their own sessions on worker tasks but wait for
-                        // them, so they still finish before the SCCM import starts.
-                        ImportExcelUsers();
-                        MqEventLog.LogInformation("Importing assets from Excel");
-                        ImportExcelAssets();
+                            MqEventLog.LogInformation("Importing users from Excel");
+                            // The Excel imports open their own sessions on worker tasks but wait for
+                            // them, so they still finish before the SCCM import starts.
+                            ImportExcelUsers();
+                            MqEventLog.LogInformation("Importing assets from Excel");
+                            ImportExcelAssets();
 
-                        MqEventLog.LogInformation("Running the SCCM Imports");
-                        BaseExtConnectorManager.ExecuteImportTasks<SCCMConnectorManager>(session);
+                            MqEventLog.LogInformation("Running the SCCM Imports");
+                            BaseExtConnectorManager.ExecuteImportTasks<SCCMConnectorManager>(session);
 
-                        MqEventLog.LogInformation("Running the Fabrikam Discovery Imports");
-                        BaseExtConnectorManager.ExecuteImportTasks<VecDiscoveryConnectorManager>(session);
+                            MqEventLog.LogInformation("Running the Fabrikam Discovery Imports");
+                            BaseExtConnectorManager.ExecuteImportTasks<VecDiscoveryConnectorManager>(session);
 
-                        MqEventLog.LogInformation("Running the SolarWinds Imports");
-                        BaseExtConnectorManager.ExecuteImportTasks<SolarWindsConnectorManager>(session);                        
+                            MqEventLog.LogInformation("Running the SolarWinds Imports");
+                            BaseExtConnectorManager.ExecuteImportTasks<SolarWindsConnectorManager>(session);                        
 
-                        //Perform GGF sync
-                        MqEventLog.LogInformation("Running the Google Sync");
-                        SyncGoogle(session);
+                            //Perform GGF sync
+                            MqEventLog.LogInformation("Running the Google Sync");
+                            SyncGoogle(session);
 
-                        MqEventLog.LogInformation("Running the Asset Maintenance Tasks");
-                        this.AssetsMaintenance(session);
+                            MqEventLog.LogInformation("Running the Asset Maintenance Tasks");
+                            this.AssetsMaintenance(session);
 
-                        MqEventLog.LogInformation("Running Cross Project Tasks");
-                        CrossProjectTasks(session);
+                            MqEventLog.LogInformation("Running Cross Project Tasks");
+                            CrossProjectTasks(session);
 
-                        MqEventLog.LogInformation("Refreshing Oauth2 Tokens");
-                        this.RefreshOauth2Token(session);
+                            MqEventLog.LogInformation("Refreshing Oauth2 Tokens");
+                            this.RefreshOauth2Token(session);
 
-                        //Perform Azure Sync
-                        MqEventLog.LogInformation("Running the Azure Sync");
-                        SyncAzure(session);
+                            //Perform Azure Sync
+                            MqEventLog.LogInformation("Running the Azure Sync");
+                            SyncAzure(session);
 
-                        MqEventLog.LogInformation("Importing Locations");
-                        session.Locations.Import();
+                            MqEventLog.LogInformation("Importing Locations");
+                            session.Locations.Import();
 
-                        MqEventLog.LogInformation("Removing Sample Data");
-                        RemoveSampleData(session);
+                            MqEventLog.LogInformation("Removing Sample Data");
+                            RemoveSampleData(session);
 
-                        // Software discovery and action execution run only when their own interval
-                        // records say it is time.
-                        var setupProj = session.Projects.Get(VNProject.ProjTemplate.Setup);
-                        ScheduledTask schedTask;
+                            // Software discovery and action execution run only when their own interval
+                            // records say it is time.
+                            var setupProj = session.Projects.Get(VNProject.ProjTemplate.Setup);
+                            ScheduledTask schedTask;
 
-                        schedTask = new ScheduledTask(setupProj, ConfigurationItem.RecordIDs.Software_Discovery_Scanner_Interval);
-                        schedTask.SetEnabledFromInterval();
-                        schedTask.ExecuteIfTimeToRun(ExecuteSWDisc);
+                            schedTask = new ScheduledTask(setupProj, ConfigurationItem.RecordIDs.Software_Discovery_Scanner_Interval);
+                            schedTask.SetEnabledFromInterval();
+                            schedTask.ExecuteIfTimeToRun(ExecuteSWDisc);
 
-                        schedTask = new ScheduledTask(setupProj, ConfigurationItem.RecordIDs.Actions_Execution_Interval);
-                        schedTask.SetEnabledFromInterval();
-                        schedTask.ExecuteIfTimeToRun(ExecuteActions);
+                            schedTask = new ScheduledTask(setupProj, ConfigurationItem.RecordIDs.Actions_Execution_Interval);
+                            schedTask.SetEnabledFromInterval();
+                            schedTask.ExecuteIfTimeToRun(ExecuteActions);
 
-                        MqEventLog.LogInformation("Auto Generating Web Views");
-                        new WebViewGenerator(session).GeneratePending();
+                            MqEventLog.LogInformation("Auto Generating Web Views");
+                            new WebViewGenerator(session).GeneratePending();
 
-                        MqEventLog.LogInformation("Running the User Maintenance Tasks");
-                        this.UserMaintenanceTasks(session);
+                            MqEventLog.LogInformation("Running the User Maintenance Tasks");
+                            this.UserMaintenanceTasks(session);
+                        }
                     }
-                    // Called whether or not the open succeeded.
-                    session.CloseSession();
+                    finally
+                    {
+                        // Called whether or not the open succeeded, and when a step throws.
+                        session.CloseSession();
+                    }
 
                     _isRunning = false;
                     MqEventLog.LogInformation("End RalmeVik.ExecuteAll", MqEventLog.EventLogLevel.Verbose);
@@ -180,12 +186,18 @@ namespace RalmeVik
                     {
                         MqCensusSessionCore session = new MqCensusSessionCore();
                         var loginInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                        if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                        try
                         {
-                            var imp = new ExcelImporter(session);
-                            imp.ImportUsers();
+                            if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                            {
+                                var imp = new ExcelImporter(session);
+                                imp.ImportUsers();
+                            }
                         }
-                        session.CloseSession();
+                        finally
+                        {
+                            session.CloseSession();
+                        }
                     }
                 ).Wait();
             }
@@ -200,14 +212,20 @@ namespace RalmeVik
                     {
                         MqCensusSessionCore session = new MqCensusSessionCore();
                         var loginInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                        if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                        try
                         {
-                            var imp = new ExcelImporter(session);
-                            // The argument false is passed as it stands; its meaning lies inside
-                            // ExcelImporter.
-                            imp.ImportAssets(false);
+                            if (session.OpenTrustedSession(loginInfo.User, loginInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                            {
+                                var imp = new ExcelImporter(session);
+                                // The argument false is passed as it stands; its meaning lies inside
+                                // ExcelImporter.
+                                imp.ImportAssets(false);
+                            }
                         }
-                        session.CloseSession();
+                        finally
+                        {
+                            session.CloseSession();
+                        }
                     }
                 ).Wait();
             }
