@@ -246,73 +246,75 @@ namespace CensusCore
                 sSelectCols = sSelectCols.TrimEnd(',');
             }
 
-                if (request.WhereFilter != "")
+                SELECT.Append("SELECT [nID], ");
+                SELECT.Append(sSelectCols);
+                SELECT.Append(" FROM [tblDts] WHERE (");
+                SELECT.Append(sWhereClause);
+                SELECT.Append(")");
+                if (!string.IsNullOrEmpty(request.WhereFilter))
                 {
-                    SELECT.Append("SELECT [nID], ");
-                    SELECT.Append(sSelectCols);
-                    SELECT.Append(" FROM [tblDts] WHERE (");
-                    SELECT.Append(sWhereClause);
-                    SELECT.Append(") AND NOT (");
+                    SELECT.Append(" AND NOT (");
                     SELECT.Append(request.WhereFilter);
-                    sSQL = SELECT.ToString() + ")";
-                    SELECT.Append(") AND Asset_Location IN (");
-                    SELECT.Append(subLocations);
                     SELECT.Append(")");
-                    MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL:" + SELECT.ToString(), MqEventLog.EventLogLevel.Debug);
+                }
+                sSQL = SELECT.ToString();
+                SELECT.Append(" AND Asset_Location IN (");
+                SELECT.Append(subLocations);
+                SELECT.Append(")");
+                MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL:" + SELECT.ToString(), MqEventLog.EventLogLevel.Debug);
 
-             
-                    using(var ds = _projectManager.ExecuteQuery(SELECT.ToString()))
-                    { 
+         
+                using(var ds = _projectManager.ExecuteQuery(SELECT.ToString()))
+                { 
 
-                    RESULT.Data = new FindIdResponse();
-                        foreach (DataRow r in ds.Tables[0].Rows)
-    { 
-                        if (r[(request.UniqueFieldNames).ElementAt(0)].ToString() != string.Empty) {
-                            RESULT.Data.IdCollection.Add(r["nId"]);
-                            var record = new Asset() {
+                RESULT.Data = new FindIdResponse();
+                    foreach (DataRow r in ds.Tables[0].Rows)
+{ 
+                    if (r[(request.UniqueFieldNames).ElementAt(0)].ToString() != string.Empty) {
+                        RESULT.Data.IdCollection.Add(r["nId"]);
+                        var record = new Asset() {
+                            nId = Convert.ToInt32(r["nId"].ToString()),
+                            SerialNumber = r[(request.UniqueFieldNames).ElementAt(0)].ToString().ToUpper().Trim(),
+                            Tag = r[(request.UniqueFieldNames).ElementAt(1)].ToString().ToUpper().Trim()
+                };
+                        RESULT.Data.ValueCollection.Add(record);
+                        if (idsForValidation.Contains(record.SerialNumber))
+                        { idsForValidation.RemoveAll(v => v == record.SerialNumber); }
+                        if (idsForValidation.Contains(record.Tag))
+                        { idsForValidation.RemoveAll(v => v == record.Tag); }
+                    }
+                }
+                }
+
+                using (var dsFilter = _projectManager.ExecuteQuery(sSQL))
+                {
+                    foreach (DataRow r in dsFilter.Tables[0].Rows)
+                        if (r[(request.UniqueFieldNames).ElementAt(0)].ToString() != string.Empty)
+                        {
+                            response.Add(new Asset()
+                            {
                                 nId = Convert.ToInt32(r["nId"].ToString()),
                                 SerialNumber = r[(request.UniqueFieldNames).ElementAt(0)].ToString().ToUpper().Trim(),
                                 Tag = r[(request.UniqueFieldNames).ElementAt(1)].ToString().ToUpper().Trim()
-                    };
-                            RESULT.Data.ValueCollection.Add(record);
-                            if (idsForValidation.Contains(record.SerialNumber))
-                            { idsForValidation.RemoveAll(v => v == record.SerialNumber); }
-                            if (idsForValidation.Contains(record.Tag))
-                            { idsForValidation.RemoveAll(v => v == record.Tag); }
+                            });
                         }
-                    }
-                    }
-
-                    using (var dsFilter = _projectManager.ExecuteQuery(sSQL))
-                    {
-                        foreach (DataRow r in dsFilter.Tables[0].Rows)
-                            if (r[(request.UniqueFieldNames).ElementAt(0)].ToString() != string.Empty)
-                            {
-                                response.Add(new Asset()
-                                {
-                                    nId = Convert.ToInt32(r["nId"].ToString()),
-                                    SerialNumber = r[(request.UniqueFieldNames).ElementAt(0)].ToString().ToUpper().Trim(),
-                                    Tag = r[(request.UniqueFieldNames).ElementAt(1)].ToString().ToUpper().Trim()
-                                });
-                            }
-                    }
-                    
-
-                    foreach (var value in idsForValidation)
-                    {
-                        if (response.Where(x => x.SerialNumber == value.ToUpper().Trim() || x.Tag == value.ToUpper().Trim()).Count() > 0)
-                        {
-                            RESULT.Data.NotFoundCollection.Add(value);
-                        }
-                        else
-                        {
-                            RESULT.Data.NotAvaliableCollection.Add(value);
-                        }
-                    }
-                    RESULT.Data.NotFoundCollection = RESULT.Data.NotFoundCollection.Distinct().ToList();
-
-                    RESULT.Result = true;
                 }
+                
+
+                foreach (var value in idsForValidation)
+                {
+                    if (response.Where(x => x.SerialNumber == value.ToUpper().Trim() || x.Tag == value.ToUpper().Trim()).Count() > 0)
+                    {
+                        RESULT.Data.NotFoundCollection.Add(value);
+                    }
+                    else
+                    {
+                        RESULT.Data.NotAvaliableCollection.Add(value);
+                    }
+                }
+                RESULT.Data.NotFoundCollection = RESULT.Data.NotFoundCollection.Distinct().ToList();
+
+                RESULT.Result = true;
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ namespace CensusCore
                         oSubRec.Copy(iNewRecordID);
                     }
                 }
-                return true;
+                return oSubRecs != null;
             }
             catch (Exception ex)
             {

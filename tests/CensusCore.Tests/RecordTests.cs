@@ -62,6 +62,12 @@ namespace CensusCore.Tests
                 Assert.Equal("T-2", oResult.Data.ValueCollection[1].Tag);
                 Assert.Equal(new[] { "SN-3" }, oResult.Data.NotFoundCollection);
                 Assert.Equal(new[] { "SN-4", "NOPE" }, oResult.Data.NotAvaliableCollection);
+
+                // Without a filter no record is left out.
+                oResult = oFinder.FindRecordByLocation(new FindIdRequest { UniqueFieldNames = new[] { "Serial_Number", "Asset_Tag" }, UniqueFieldValues = new[] { "SN-3", "SN-4" }, WhereFilter = "", Location = 2, LocationLevel = 2 });
+                Assert.True(oResult.Result);
+                Assert.Equal(new object[] { 4 }, oResult.Data.IdCollection.ToArray());
+                Assert.Equal(new[] { "SN-3" }, oResult.Data.NotFoundCollection);
             }
         }
 
@@ -81,6 +87,10 @@ namespace CensusCore.Tests
 
                 var oRows = oProject.ExecuteQuery("SELECT [nID], [tAttachments], [nSource] FROM [tblAttachments] ORDER BY [nCompositeID]").Tables[0].Rows;
                 Assert.Equal(new[] { "1 a.pdf 1", "2 b.pdf 1", "1 c.pdf 0", "7 a.pdf 1", "7 c.pdf 0" }, oRows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+
+                // Sub-records that cannot be read are not copied.
+                oProject.ExecuteQuery("DROP TABLE [tblAttachments]", cenDataStoreType.cenDat);
+                Assert.False(oMgr.Copy(1, 8));
             }
         }
 
