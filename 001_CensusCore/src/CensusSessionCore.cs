@@ -35,7 +35,10 @@ namespace CensusCore
 
         public CensusSessionCore(string userName)
         {
-            GetSessionAlreadyLoggedOn(userName);
+            if (!GetSessionAlreadyLoggedOn(userName))
+            {
+                throw new InvalidOperationException("The session could not be created for " + userName);
+            }
         }
 
         public CensusSessionCore(string user, string password)
@@ -149,7 +152,10 @@ namespace CensusCore
             MqEventLog.LogInformation("MqCensusSessionCore.OpenSession SessionInfoFile - " + _sSessionInfoFile, MqEventLog.EventLogLevel.DebugHigh);
             MqEventLog.LogInformation("MqCensusSessionCore.OpenSession RegistryProfile - " + _sRegistryProfile, MqEventLog.EventLogLevel.DebugHigh);
             //- Open the session
-            CenSessionApp.OpenSession(ref _sUserName, ref _sPassword, ref oSessionFile, ref _sRegistryProfile);
+            if (!CenSessionApp.OpenSession(ref _sUserName, ref _sPassword, ref oSessionFile, ref _sRegistryProfile))
+            {
+                throw new UnauthorizedAccessException("The session could not be opened for " + UserName);
+            }
             if (!_bStateless)
             {
                 // put it in session cache
@@ -303,7 +309,7 @@ namespace CensusCore
                 oConn.Dispose();
             }
 
-            return result.ToString();
+            return Convert.ToString(result);
         }
 
         /// <summary>

@@ -56,6 +56,7 @@ namespace CensusCore.Tests
 
                 Assert.False(new CensusSessionCore().OpenSession("admin", Convert.ToBase64String(Encoding.UTF8.GetBytes("bad")), true).Result);
                 Assert.Throws<InvalidOperationException>(() => new CensusSessionCore("admin", "bad"));
+                Assert.Throws<InvalidOperationException>(() => new CensusSessionCore("nobody"));
             }
         }
     }
