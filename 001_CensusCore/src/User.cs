@@ -49,40 +49,49 @@ namespace CensusCore
                     MqCensusWeb65.CMqIssueMgr oIssueMgr = new MqCensusWeb65.CMqIssueMgr();
                     if (oPrivCenApp != null)
                     {
-                        oPrivCenApp.OpenProject(USERS_PROJECT);
-
-                        int iUserID = oIssueMgr.DecryptIssueID(sEncUserID, oPrivCenApp.CurrentProject, oPrivCenApp);
-                        if (iUserID > 0)
+                        try
                         {
-                            VNDataStore dsUsers = new VNDataStore(MqCenUtilsNET.MqCenUtils.GetDataStore(oPrivCenApp.DataStores, MqDBTools404.cenDataStoreType.cenUsers));
-                            MqEventLog.LogInformation("ValidatePwdToken - Compare");
-                            string sTokenFromDatabse = GetPwdResetTokenFromUser(iUserID, dsUsers);
-                            if (sTokenFromDatabse == sToken)
-                            {
-                                MqEventLog.LogInformation("ValidatePwdToken - Match!");
+                            oPrivCenApp.OpenProject(USERS_PROJECT);
 
-                                if (TokenManager.Validate(GetTimeTokenPart(sToken), iUserID, oPrivCenApp))
+                            int iUserID = oIssueMgr.DecryptIssueID(sEncUserID, oPrivCenApp.CurrentProject, oPrivCenApp);
+                            if (iUserID > 0)
+                            {
+                                VNDataStore dsUsers = new VNDataStore(MqCenUtilsNET.MqCenUtils.GetDataStore(oPrivCenApp.DataStores, MqDBTools404.cenDataStoreType.cenUsers));
+                                MqEventLog.LogInformation("ValidatePwdToken - Compare");
+                                string sTokenFromDatabse = GetPwdResetTokenFromUser(iUserID, dsUsers);
+                                if (sTokenFromDatabse == sToken)
                                 {
-                                    bTokenMatch = true;
+                                    MqEventLog.LogInformation("ValidatePwdToken - Match!");
+
+                                    if (TokenManager.Validate(GetTimeTokenPart(sToken), iUserID, oPrivCenApp))
+                                    {
+                                        bTokenMatch = true;
+                                    }
+                                    else
+                                    {
+                                        sMsg = "You requested to reset your password too long ago. Please request a new password reset.";
+                                        MqEventLog.LogWarning("Unable to validate the password token for user #" + iUserID + ". The token is expired.");
+                                    }
                                 }
                                 else
                                 {
-                                    sMsg = "You requested to reset your password too long ago. Please request a new password reset.";
-                                    MqEventLog.LogWarning("Unable to validate the password token for user #" + iUserID + ". The token is expired.");
+                                    MqEventLog.LogWarning("Unable to validate the password token for user #" + iUserID + ". The token is not a match.");
                                 }
+
                             }
                             else
                             {
-                                MqEventLog.LogWarning("Unable to validate the password token for user #" + iUserID + ". The token is not a match.");
+                                MqEventLog.LogWarning("Unable to validate the password token for " + sEncUserID + ". We were unable to decrypt the ID.");
                             }
-
                         }
-                        else
+                        finally
                         {
-                            MqEventLog.LogWarning("Unable to validate the password token for " + sEncUserID + ". We were unable to decrypt the ID.");
+                            if (oPrivCenApp.CurrentProject != null)
+                            {
+                                oPrivCenApp.CurrentProject.CloseProject();
+                            }
+                            oPrivCenApp.CloseSession();
                         }
-
-                        oPrivCenApp.CurrentProject.CloseProject();
                     }
                     else
                     {
@@ -300,7 +309,8 @@ namespace CensusCore
 
                 object oSessionFile = sessionFile;
                 string sessionid = string.Empty;
-                instance.OpenSession(ref user, ref password, ref oSessionFile, ref sessionid);
+                if (!instance.OpenSession(ref user, ref password, ref oSessionFile, ref sessionid))
+                    return null;
 
                 return instance;
             }
