@@ -18,9 +18,12 @@ namespace CensusCore
             try
             {
                 // step 1, calculate MD5 hash from input 
-                MD5 md5 = System.Security.Cryptography.MD5.Create();
                 byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
-                byte[] hash = md5.ComputeHash(inputBytes);
+                byte[] hash;
+                using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+                {
+                    hash = md5.ComputeHash(inputBytes);
+                }
 
                 // step 2, convert byte array to hex string 
                 StringBuilder sb = new StringBuilder();
@@ -34,7 +37,7 @@ namespace CensusCore
             catch (Exception e)
             {
                 MqUtilsNET.MqEventLog.LogError(e);
-                return input;
+                return "";
             }
         }
     }
