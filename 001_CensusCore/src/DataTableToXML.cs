@@ -18,7 +18,7 @@ namespace CensusCore
         private const string m_MQ_CLOSING_TAG = "</Mq:FieldVal>";
         public DataTableToXML( string xmlPath, ProjectManager oVNProject )
         {
-            // The reader stays open until the template overload closes it after building the rows.
+            // The reader stays open until the template overload closes it, whether the rows are built or fail.
             m_xmlFile = new StreamReader(xmlPath);
             m_oVNProject = oVNProject;
         }
@@ -34,6 +34,7 @@ namespace CensusCore
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                m_xmlFile.Close();
                 return "";
             }
         }
@@ -66,9 +67,6 @@ namespace CensusCore
                 }
                 //Create the big XML from the generated rows
                 sXML += "</rows>\r\n";
-                // The file reader is closed even when this overload is called directly with a
-                // template string.
-                m_xmlFile.Close();
 
                 return sXML;
             }
@@ -77,6 +75,12 @@ namespace CensusCore
                 MqEventLog.LogError(ex);
                 // Errors are logged and an empty string is returned instead of partial XML.
                 return "";
+            }
+            finally
+            {
+                // The file reader is closed even when this overload is called directly with a
+                // template string.
+                m_xmlFile.Close();
             }
         }
     }

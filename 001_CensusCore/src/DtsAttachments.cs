@@ -156,8 +156,10 @@ namespace CensusCore
                 // Open the XML template
                 if (m_strXMLPath != xmlTemplatePath)
                 {
-                    StreamReader objReader = new StreamReader(xmlTemplatePath);
-                    m_strXMLContent = objReader.ReadToEnd();
+                    using (StreamReader objReader = new StreamReader(xmlTemplatePath))
+                    {
+                        m_strXMLContent = objReader.ReadToEnd();
+                    }
                     m_strXMLPath = xmlTemplatePath;
                 }
 

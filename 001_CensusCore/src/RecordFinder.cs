@@ -122,11 +122,8 @@ namespace CensusCore
                         }
 
                         arrFilterVals = sDupVals.Split(arrDelOutput, StringSplitOptions.RemoveEmptyEntries);
-                       
-                        rs.Close();
-
-
                     }
+                    rs.Close();
                 }
 
                 // Now search for the actual values

@@ -61,6 +61,7 @@ namespace CensusCore
                     //Hash the string to create the token
                     sToken = CensusCore.Cryptography.CalculateMD5Hash(sString);
                 }
+                oRS.Close();
 
                 return sToken;
             }

@@ -33,26 +33,32 @@ namespace CensusCore
             oRs.LockType = LockTypeEnum.adLockOptimistic;
             oRs.CursorType = CursorTypeEnum.adOpenStatic;
             oConn.Open();
-            oRs.Open(strSQL, oConn);
-
-            if (!oRs.EOF)
+            try
             {
-                oRs.Fields["tValue"].Value = Value;
+                oRs.Open(strSQL, oConn);
+
+                if (!oRs.EOF)
+                {
+                    oRs.Fields["tValue"].Value = Value;
+                }
+                else
+                {
+                    oRs.AddNew(System.Type.Missing, System.Type.Missing);
+                    oRs.Fields["tValue"].Value = Value;
+                    oRs.Fields["nSetting"].Value = SettingID;
+                    oRs.Fields["nUserID"].Value = lngUserID;
+                    CMQADOUtilities utl = new CMQADOUtilities();
+                    oRs.Fields["nID"].Value = utl.GetMaxID(ref oConn, "tblOptions", "nID") + 1;
+                }
+
+
+                oRs.Update(System.Type.Missing, System.Type.Missing);
+                oRs.Close();
             }
-            else
+            finally
             {
-                oRs.AddNew(System.Type.Missing, System.Type.Missing);
-                oRs.Fields["tValue"].Value = Value;
-                oRs.Fields["nSetting"].Value = SettingID;
-                oRs.Fields["nUserID"].Value = lngUserID;
-                CMQADOUtilities utl = new CMQADOUtilities();
-                oRs.Fields["nID"].Value = utl.GetMaxID(ref oConn, "tblOptions", "nID") + 1;
+                oConn.Close();
             }
-
-
-            oRs.Update(System.Type.Missing, System.Type.Missing);
-            oRs.Close();
-            oConn.Close();
         }
 
         public string GetSettingValue(int SettingID, long UserID)

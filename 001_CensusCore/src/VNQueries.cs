@@ -89,6 +89,7 @@ namespace CensusCore
 
                     rs.MoveNext();
                 }
+                rs.Close();
 
                 return true;
             }
