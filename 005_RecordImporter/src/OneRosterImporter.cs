@@ -46,8 +46,7 @@ namespace RecordImporter
 
                 int intCurrentOffset = 0;
                 bool boolMoreRecords = true;
-                // Paging stops only when a page has no school list; a page that deserializes to
-                // null leaves the flag set and the next offset is requested.
+                // Paging stops at a page that deserializes to null or has no or an empty school list.
                 while (boolMoreRecords)
                 {
                     strQuery = "ims/oneroster/v1p1/schools?limit=100&offset=" + intCurrentOffset;
@@ -65,7 +64,7 @@ namespace RecordImporter
                         var OR_Schools = JsonConvert.DeserializeObject<OneRosterSchoolContainer>(schoolsString);
                         if (OR_Schools != null)
                         {
-                            if (OR_Schools.orgs.school == null)
+                            if (OR_Schools.orgs.school == null || OR_Schools.orgs.school.Count == 0)
                                 boolMoreRecords = false;
                             else
                             {
@@ -95,6 +94,8 @@ namespace RecordImporter
                                 }
                             }
                         }
+                        else
+                            boolMoreRecords = false;
 
                     }
                     else
@@ -259,7 +260,7 @@ namespace RecordImporter
                         if (OR_Students != null)
                         {
                             var students = OR_Students.users.student;
-                            if (students == null)
+                            if (students == null || students.Count == 0)
                                 boolMoreRecords = false;
                             else
                             {
@@ -284,6 +285,8 @@ namespace RecordImporter
                                 studentCount += students.Count;
                             }
                         }
+                        else
+                            boolMoreRecords = false;
 
                     }
                     else
@@ -347,7 +350,7 @@ namespace RecordImporter
                         if (OR_Staffs != null)
                         {
                             var staffs = OR_Staffs.users.staff;
-                            if (staffs == null)
+                            if (staffs == null || staffs.Count == 0)
                                 boolMoreRecords = false;
                             else
                             {
@@ -370,6 +373,8 @@ namespace RecordImporter
                                 staffCount += staffs.Count;
                             }
                         }
+                        else
+                            boolMoreRecords = false;
                     }
                     else
                     {

@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace OneRosterServer
 {
     /// <summary>
-    /// Answers one request at a time. Lists are always arrays; a page past the end is the wrapper
-    /// without its list key ({"users":{}}), which is how the importer stops paging.
+    /// Answers one request at a time. Lists are always arrays; a page past the end is an empty list
+    /// ({"users":{"student":[]}}), as the rostering service answers it.
     /// </summary>
     internal static class Program
     {
@@ -75,7 +75,7 @@ namespace OneRosterServer
             return 200;
         }
 
-        /// <summary>"limit" items (default 100) from "offset" (default 0): {"wrapper":{"key":[...]}}, or {"wrapper":{}} past the end.</summary>
+        /// <summary>"limit" items (default 100) from "offset" (default 0): {"wrapper":{"key":[...]}}, the list empty past the end.</summary>
         private static JObject Page(string sWrapper, string sKey, IEnumerable<JToken> oAll, Dictionary<string, string> oQuery)
         {
             string sValue;
@@ -83,10 +83,7 @@ namespace OneRosterServer
             int nOffset = oQuery.TryGetValue("offset", out sValue) ? int.Parse(sValue) : 0;
             List<JToken> aAll = oAll.ToList();
             var oInner = new JObject();
-            if (nLimit > 0 && nOffset >= 0 && nOffset < aAll.Count)
-            {
-                oInner[sKey] = new JArray(aAll.Skip(nOffset).Take(nLimit));
-            }
+            oInner[sKey] = new JArray(aAll.Skip(nOffset).Take(nLimit));
             return new JObject { [sWrapper] = oInner };
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using MqCenCore;
 using Newtonsoft.Json.Linq;
 using RecordImporterExample;
@@ -97,7 +98,8 @@ namespace RecordImporter.Tests
                 {
                     census.Sql("Project_1", "UPDATE tblDts SET ServiceURL = ? WHERE nID = 4", server.URL);
 
-                    new OneRosterConnector().ImportUsers(census.Session);
+                    // The server answers the page past the last one with an empty list: paging ends there.
+                    Assert.True(Task.Run(() => new OneRosterConnector().ImportUsers(census.Session)).Wait(TimeSpan.FromMinutes(2)));
                 }
 
                 string school = census.Sql("Users", "SELECT nID FROM Location WHERE tName = 'USA\\Springfield\\Lincoln Elementary'").ToString();
