@@ -81,6 +81,7 @@ namespace RecordImporter
             catch (Exception generalEx)
             {
                 MqEventLog.LogError(generalEx);
+                throw;
             }
         }
     }

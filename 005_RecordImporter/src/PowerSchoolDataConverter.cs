@@ -14,8 +14,8 @@ namespace RecordImporter
     class PowerSchoolDataConverter
     {
         /// <summary>
-        /// Any exception is logged and swallowed, so rows processed before the failure stay
-        /// modified and the caller gets no signal.
+        /// Any exception is logged and thrown on, so the caller does not import a partly converted
+        /// table. Without a rule there is nothing mapped to convert.
         /// </summary>
         public void ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule, VNLocation schoolLocation            )
 			{
@@ -34,7 +34,7 @@ namespace RecordImporter
                     {
 
                         // Throws if the default value is not an integer; the catch below then
-                        // skips every row.
+                        // throws it on before any row is converted.
                         category = (UserAccount.CategoryEnum)int.Parse(defaultCategoryField.DefaultValue);
                         // Category 6 prefixes IDs with "s" and category 4 with "t"; any other
                         // category leaves the prefix empty and IDs untouched.
@@ -46,7 +46,7 @@ namespace RecordImporter
 
                 }
 
-                if (records != null)
+                if (records != null && rule != null)
                 {
                     //it is expected that the PowerSchool ID determines whether a record in PowerSchool is a student, teacher, etc.
                     //Here we get the MappedField that contains that ID
@@ -154,6 +154,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
         }
 

@@ -41,6 +41,22 @@ namespace RecordImporter.Tests
         }
 
         [Fact]
+        public void PowerSchool_MappedColumnMissing_ImportsNoHalfConvertedStudents()
+        {
+            using (var census = new ImportCensus())
+            using (var server = new StandInServer("PowerSchoolServer", PowerSchoolSample))
+            {
+                census.Sql("Project_1", "UPDATE tblDts SET ServiceURL = ? WHERE nID = 3", server.URL);
+                census.Sql("Licenses", "UPDATE tblFieldMap_ImpRule SET tExternalFieldName = 'school_enrollment.school_number' WHERE nID = 3 AND nFieldID = 84");
+
+                new PowerSchoolConnector().ImportUsers(census.Session);
+
+                Assert.Equal(0L, census.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE ExternalID_PowerSchool IN ('5002', '5101')"));
+                Assert.Equal("t9001|Ann Smith", census.Sql("Project_3", "SELECT ExternalID_PowerSchool || '|' || tTitle FROM tblDts WHERE Email = 'asmith@springfield.example.org'"));
+            }
+        }
+
+        [Fact]
         public void PowerSchool_CountAndExtensionTest_OnlyLog()
         {
             using (var census = new ImportCensus())
