@@ -63,7 +63,7 @@ namespace RecordImporter
         {
             try
             {
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 // Before building data tables, InitializeImport must run once so the mapping state
                 // exists.
                 _importRule.ImpRuleDefinition.InitializeImport(true);
@@ -173,7 +173,7 @@ namespace RecordImporter
         {
             string logResults = "";
             int districtCount = 0;
-            HttpClient client = GetHttpClient();
+            using HttpClient client = GetHttpClient();
             string strQuery = "ws/v1/district?";
             MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery, MqEventLog.EventLogLevel.INFO, "GetStudentCount");
             // If the district call fails or returns no container, nothing is counted and no
@@ -313,7 +313,7 @@ namespace RecordImporter
             try
             {
                 MqEventLog.LogInformation("PowerSchoolImporter.Import: Getting schools, students and staff", MqEventLog.EventLogLevel.INFO, "Import");
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 _importRule.ImpRuleDefinition.InitializeImport(true);
                 PowerSchoolDistrictDetail district = null;
                 PowerSchoolDistrictContainer districtContainer;
@@ -560,7 +560,7 @@ namespace RecordImporter
                 // The rule is reset for each school, so counts and defaults from the previous
                 // school or the staff import are cleared.
                 _importRule.Reset();
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery;
                 int studentCount = 0;
                 int intCurrentPage = 0;
@@ -636,7 +636,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff: Getting Staff", MqEventLog.EventLogLevel.INFO, "ImportStaff");
                 _importRule.Reset();
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery;
                 int staffCount = 0;
                 int intCurrentPage = 0;
@@ -838,7 +838,7 @@ namespace RecordImporter
         {
             try
             {
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery = "ws/v1/student/" + studentID + "?extensions=" + extensions;
                 MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery);
                 using (HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false))
