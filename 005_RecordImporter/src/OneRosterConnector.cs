@@ -114,7 +114,7 @@ namespace RecordImporter
                 // becomes "YTpi".
                 string credential = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{strClientID}:{strClientSecret}"));
 
-                var client = new HttpClient
+                using var client = new HttpClient
                 {
                     BaseAddress = new Uri(strURL + "/API/token")
                 };
@@ -122,12 +122,12 @@ namespace RecordImporter
 
                 // The relative path is resolved against the base address, so the trailing
                 // "/API/token" segment is replaced unless the base ends in a slash.
-                var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
+                using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
 
                 string postData = "grant_type=client_credentials";
                 tokenRequest.Content = new StringContent(postData, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                HttpResponseMessage response = await client.SendAsync(tokenRequest).ConfigureAwait(false);
+                using HttpResponseMessage response = await client.SendAsync(tokenRequest).ConfigureAwait(false);
                 // On a non-success status the body stays empty, so deserializing yields null and
                 // reading access_token throws, which ends in the catch and an empty token.
                 if (response.IsSuccessStatusCode)

@@ -38,7 +38,7 @@ namespace RecordImporter
             try
             {
                 MqEventLog.LogInformation("Getting schools, students and staff");
-                var client = GetHttpClient();
+                using var client = GetHttpClient();
                 string strQuery = "";
                 // Import is initialized once here and finalized once after all schools, while each
                 // per-school step resets the rule between them.
@@ -53,7 +53,7 @@ namespace RecordImporter
 
                     MqEventLog.LogInformation("strQuery=" + strQuery);
 
-                    var message = await client.GetAsync(strQuery).ConfigureAwait(false);
+                    using var message = await client.GetAsync(strQuery).ConfigureAwait(false);
 
                     if (message.IsSuccessStatusCode)
                     {
@@ -236,7 +236,7 @@ namespace RecordImporter
                 // not carry over.
                 _importRule.Reset();
 
-                var client = this.GetHttpClient();
+                using var client = this.GetHttpClient();
                 int studentCount = 0;
                 int intCurrentOffset = 0;
 
@@ -248,7 +248,7 @@ namespace RecordImporter
                         "ims/oneroster/v1p1/schools/" + school.sourceId + "/students?limit=100&offset=" + intCurrentOffset;
                     MqEventLog.LogInformation("strQuery=" + strQuery);
 
-                    var message = await client.GetAsync(strQuery).ConfigureAwait(false);
+                    using var message = await client.GetAsync(strQuery).ConfigureAwait(false);
 
                     if (message.IsSuccessStatusCode)
                     {
@@ -317,7 +317,7 @@ namespace RecordImporter
                 MqEventLog.LogInformation("Getting Staff");
                 _importRule.Reset();
 
-                var client = this.GetHttpClient();
+                using var client = this.GetHttpClient();
                 int staffCount = 0;
                 int intCurrentOffset = 0;
 
@@ -339,7 +339,7 @@ namespace RecordImporter
                         "ims/oneroster/v1p1/schools/" + schoolID + "/teachers?limit=100&offset=" + intCurrentOffset;
                     MqEventLog.LogInformation("strQuery=" + strQuery);
 
-                    var message = await client.GetAsync(strQuery).ConfigureAwait(false);
+                    using var message = await client.GetAsync(strQuery).ConfigureAwait(false);
 
                     if (message.IsSuccessStatusCode)
                     {

@@ -226,16 +226,16 @@ namespace RecordImporter
                 // Base 64 encoding
                 var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", strClientID, strClientSecret)));
 
-                var httpClient = new System.Net.Http.HttpClient { BaseAddress = new Uri(strURL) };
+                using var httpClient = new System.Net.Http.HttpClient { BaseAddress = new Uri(strURL) };
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", string.Format("Basic {0}", credentials));
                 // Relative path resolved against BaseAddress; if ServiceURL lacks a trailing
                 // slash, its last path segment is replaced rather than extended.
-                var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "oauth/access_token/");
+                using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "oauth/access_token/");
                 var nvc = "grant_type=client_credentials";
                 request.Content = new System.Net.Http.StringContent(nvc, Encoding.UTF8, "application/x-www-form-urlencoded");
                 // ConfigureAwait(false) keeps the continuation off the calling context, so the
                 // callers blocking on Wait do not deadlock on it.
-                System.Net.Http.HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
+                using System.Net.Http.HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
                     strResponse = await response.Content.ReadAsStringAsync();
