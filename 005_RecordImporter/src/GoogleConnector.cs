@@ -295,8 +295,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Ret means "problem found" and the method returns its negation. Any exception returns
-        /// true (healthy), which suppresses the alert.
+        /// Ret means "problem found" and the method returns its negation. Any exception counts as a
+        /// problem, so the alert is sent.
         /// </summary>
         private static bool AssetSyncIsHealthy(MqCensusSessionCore session, ref string log)
         {
@@ -389,6 +389,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                ret = true; // there is a problem
             }
             return !ret;
         }
