@@ -117,6 +117,10 @@ namespace ServiceCensusCore.Tests
             Assert.Equal("Jane Doe|Students", m_oApp.Sql("Project_3", "SELECT tTitle || '|' || Groups FROM tblDts WHERE Email = 'jdoe@students.springfield.example.org'"));
             Assert.Equal(0L, m_oApp.Sql("Project_3", "SELECT COUNT(*) FROM tblDts WHERE Email LIKE 'cold@%'"));
             Assert.Equal("304|303", m_oApp.Sql("Project_1", "SELECT Total_Processed || '|' || Total_Added FROM tblDts WHERE nID = 7"));
+            m_oApp.Sql("Project_1", "UPDATE tblDts SET MaximumItems = 100 WHERE nID = 7");
+            m_oApp.NewClient().Get("GSuite/SyncUsers/7");
+            m_oApp.Sql("Project_1", "UPDATE tblDts SET MaximumItems = NULL WHERE nID = 7");
+            Assert.Equal("100", Convert.ToString(m_oApp.Sql("Project_1", "SELECT Total_Processed FROM tblDts WHERE nID = 7")));
         }
 
         [Fact]
@@ -148,8 +152,9 @@ namespace ServiceCensusCore.Tests
             Assert.Equal(0L, m_oApp.Sql("Project_2", "SELECT COUNT(*) FROM tblDts WHERE ToDoActions IS NOT NULL"));
             Assert.StartsWith("The action Disable was executed successfully on ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iDisable));
             Assert.StartsWith("The action Reboot was executed successfully on ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iReboot));
-            m_oApp.Sql("Project_2", "UPDATE tblDts SET ToDoActions = 'Enable' WHERE nID = ?", iDisable);
+            m_oApp.Sql("Project_2", "UPDATE tblDts SET ToDoActions = CASE nID WHEN ? THEN 'Enable' ELSE 'Shutdown' END WHERE nID IN (?, ?)", iDisable, iDisable, iReboot);
             m_oApp.NewClient().Get("GSuite/ExecutePendingActions");
+            Assert.Equal(0L, m_oApp.Sql("Project_2", "SELECT COUNT(*) FROM tblDts WHERE ToDoActions IS NOT NULL"));
             Assert.Matches("^The action Disable was executed .*\n.*The action Enable was executed ", (string)m_oApp.Sql("Project_2", "SELECT ActivityLog FROM tblDts WHERE nID = ?", iDisable));
         }
 
@@ -202,6 +207,7 @@ namespace ServiceCensusCore.Tests
             try
             {
                 GSuiteClient.ExecuteForIntegrations(oSession, c => c.ConfigureAuthentication());
+                GSuiteClient.ExecuteForIntegrations(oSession, c => c.LostOU(null));
             }
             finally
             {
@@ -210,6 +216,7 @@ namespace ServiceCensusCore.Tests
 
             Assert.Equal(oSession.ConfigurationItems.GetGoogleIntegrationIDs().Length, oOut.ToString().Split('\n').Count(l => l.Contains("Initializing Authentication in VIZOR via Google")));
             Assert.Equal("google-client-1.apps.googleusercontent.com", GlobalVariables.Get(GSuiteClient.GLOBAL_GOOGLE_CLIENTID));
+            Assert.DoesNotContain("Object reference", oOut.ToString());
             oSession.CloseSession();
         }
     }

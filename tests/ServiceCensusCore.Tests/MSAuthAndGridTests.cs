@@ -41,18 +41,21 @@ namespace ServiceCensusCore.Tests
         [Fact]
         public void Mail_SendsToTheAuthorizeUrlOfTheMailIntegration_OrToNotEnabled()
         {
-            WebApp.Client oClient = m_oApp.NewClient();
+            WebApp.Client oClient = m_oApp.NewClient("admin");
 
             oClient.Get("MSAuth/Mail/6");
             Assert.StartsWith("https://login.microsoftonline.com/contoso.example/oauth2/v2.0//authorize?client_id=mail-client-1&redirect_uri="
                 + Uri.EscapeDataString(m_oApp.URL + "MSAuth/mail_step2/") + "&response_type=code&scope=openid%20profile%20offline_access%20", oClient.Location);
-            Assert.EndsWith("&state=6", oClient.Location);
+            Assert.Matches("&state=6\\.[0-9a-f]{32}$", oClient.Location);
             foreach (string sAction in new[] { "MSAuth/Mail/1", "MSAuth/Mail/99", "MSAuth/Mail_step2?state=6" })
             {
                 oClient.Get(sAction);
                 Assert.Equal("/connect/AzureAD/NotEnabled.htm", oClient.Location);
             }
             Assert.Contains("not enabled", oClient.Get("AzureAD/NotEnabled.htm"));
+            WebApp.Client oNoLogon = m_oApp.NewClient();
+            oNoLogon.Get("MSAuth/Mail/6");
+            Assert.Equal("/connect/AzureAD/NotEnabled.htm", oNoLogon.Location);
         }
 
         [Fact]

@@ -43,6 +43,9 @@ namespace ServiceCensusCore.Tests
             Assert.Equal("[1,2]|[\"SN-4\"]|[\"SN-9\"]", string.Join("|", new[] { "IdCollection", "NotFoundCollection", "NotAvaliableCollection" }.Select(k => oFound["Data"][k].ToString(Newtonsoft.Json.Formatting.None))));
             Assert.NotEqual("", Value(2, "LastAudit"));
             Assert.Equal(4, Post("Resources/FindRecordsByLocation", new { UserName = "admin", ProjectName = "Assets" })["ErrorCodes"].Count());
+            string sNoLogon = m_oApp.NewClient().Post("Resources/FindRecordsByLocation", JObject.FromObject(new { UserName = "admin", ProjectName = "Assets", UniqueFieldValues = new[] { "SN-1" },
+                UniqueFieldNames = new[] { "Serial_Number", "Asset_Tag" }, WhereFilter = "Status = 3", Location = 2, LocationLevel = 2 }).ToString());
+            Assert.Equal("False|", JObject.Parse(sNoLogon)["Result"] + "|" + JObject.Parse(sNoLogon)["Data"]);
         }
 
         [Fact]
@@ -183,8 +186,10 @@ namespace ServiceCensusCore.Tests
         {
             Asset(95, "SN-R1");
 
-            Assert.Equal("true", m_oApp.NewClient().Get("ServiceCore/ExecuteRuleActions/95?project=Assets&ruleID=1"));
-            Assert.Equal("true", m_oApp.NewClient().Get("ServiceCore/ExecuteRuleActions/99?project=Assets&ruleID=1"));
+            m_oApp.NewClient().Get("ServiceCore/ExecuteRuleActions/95?project=Assets&ruleID=1");
+            Assert.Equal("", Value(95, "Notes"));
+            Assert.Equal("true", m_oAdmin.Get("ServiceCore/ExecuteRuleActions/95?project=Assets&ruleID=1"));
+            Assert.Equal("true", m_oAdmin.Get("ServiceCore/ExecuteRuleActions/99?project=Assets&ruleID=1"));
             JObject oInfo = Post("Resources/GetConfigurationSettings", new { ProjectName = "Assets", RecordId = 95, fieldValues = new[] { new { ID = 3 }, new { ID = 70 } } });
 
             Assert.Equal("True|3=SN-R1;70=Checked by rule 1", oInfo["Result"] + "|" + oInfo["Data"]);

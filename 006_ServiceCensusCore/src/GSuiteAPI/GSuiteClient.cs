@@ -264,7 +264,7 @@ namespace GSuiteAPI
             try
             {
 
-                MqEventLog.LogInformation("Getting users for integrationID ID:" + importRule.ID, EventLogSeverity.Information);
+                MqEventLog.LogInformation("Getting users for integrationID ID:" + importRule?.ID, EventLogSeverity.Information);
 
                 if (importRule != null)
                 {
@@ -290,9 +290,9 @@ namespace GSuiteAPI
 
                         ProgressOfItemsProcessed progress = new ProgressOfItemsProcessed();
                         ImportProcessParameters parameters = new ImportProcessParameters();
-                        SyncUsersFromOUsAndChildren(userImpRule,  progress, parameters);
+                        SyncUsersFromOUsAndChildren(userImpRule, maxItems, progress, parameters);
 
-                        SyncUsersFromGroups(userImpRule, progress, parameters);
+                        SyncUsersFromGroups(userImpRule, maxItems, progress, parameters);
                     }
                     else
                     {
@@ -306,7 +306,7 @@ namespace GSuiteAPI
                 MqEventLog.LogError(err);
             }
         }
-        private void SyncUsersFromOUsAndChildren(UserImportRule userImpRule, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
+        private void SyncUsersFromOUsAndChildren(UserImportRule userImpRule, int maxItems, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
         {
             try
             {
@@ -318,7 +318,7 @@ namespace GSuiteAPI
                     foreach (String gOU in gOUs)
                     {
                         userImpRule.ImpRuleDefinition.Logger.LogInformation(DateTime.Now + ": Synchronizing users from OU: " + gOU, MqEventLog.EventLogLevel.Level_1);
-                        SyncUsersFromOUAndChildren(userImpRule, gOU, progress, parameters);
+                        SyncUsersFromOUAndChildren(userImpRule, gOU, maxItems, progress, parameters);
                         // The log is committed after each unit, so a failure in a later unit keeps
                         // the earlier entries.
                         userImpRule.ImpRuleDefinition.CommitLog(1, null, true);
@@ -330,12 +330,12 @@ namespace GSuiteAPI
                 MqEventLog.LogError(ex);
             }
         }
-        private void SyncUsersFromOUAndChildren(UserImportRule userImpRule, String ou, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
+        private void SyncUsersFromOUAndChildren(UserImportRule userImpRule, String ou, int maxItems, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
         {
             try
             {
                 UsersResource.ListRequest request = GetUsersRequest(ou, userImpRule.ImpRuleDefinition, parameters);
-                SyncUsersFromListRequest(userImpRule, request, 0, progress);
+                SyncUsersFromListRequest(userImpRule, request, maxItems, progress);
             }
             catch (Exception ex)
             {
@@ -343,7 +343,7 @@ namespace GSuiteAPI
             }
         }
 
-        private void SyncUsersFromGroups(UserImportRule userImpRule, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
+        private void SyncUsersFromGroups(UserImportRule userImpRule, int maxItems, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
         {
             try
             {
@@ -354,7 +354,7 @@ namespace GSuiteAPI
                     foreach (String gGroup in gGroups)
                     {
                         userImpRule.ImpRuleDefinition.Logger.LogInformation("Starting to import users from group: " + gGroup, EventLogSeverity.Information);
-                        SyncUsersFromGroup(userImpRule, gGroup, progress, parameters);
+                        SyncUsersFromGroup(userImpRule, gGroup, maxItems, progress, parameters);
                         userImpRule.ImpRuleDefinition.CommitLog(1, null, true);
                     }
                 }
@@ -367,7 +367,7 @@ namespace GSuiteAPI
             }
         }
 
-        private void SyncUsersFromGroup(UserImportRule userImpRule, string group, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
+        private void SyncUsersFromGroup(UserImportRule userImpRule, string group, int maxItems, ProgressOfItemsProcessed progress, ImportProcessParameters parameters)
         {
             try
             {
@@ -385,6 +385,10 @@ namespace GSuiteAPI
                 {
                     foreach (String gMemberEmail in members)
                     {
+                        if (maxItems > 0 && userImpRule.ImpRuleDefinition.TotalProcessed >= maxItems)
+                        {
+                            return;
+                        }
                         //The returned pages may repeat the same member, so each member is processed only once
                         if (!membersProcessed.Contains(gMemberEmail))
                         {
@@ -1027,6 +1031,7 @@ namespace GSuiteAPI
                         // null-safely. The line below then logs an empty ID.
                         uploadedFileId = request.ResponseBody?.Id;
                     }
+                    driveService.Dispose();
                     log = log + "Uploaded file.Id" + uploadedFileId;
                     MqEventLog.LogInformation(log, EventLogSeverity.Critical);
                 }
@@ -1068,6 +1073,7 @@ namespace GSuiteAPI
             {
                 log = log + "No files found.";
             }
+            driveService.Dispose();
             MqEventLog.LogInformation(log, EventLogSeverity.Critical);
         }
 
@@ -1155,9 +1161,9 @@ namespace GSuiteAPI
         /// </summary>
         private void Execute(int onlyIntegrationRecID, int[] fieldsToSync, params ImportRule.ImportEntityType[] syncEntities)
         {
+            MqCensusSessionCore session = new MqCensusSessionCore();
             try
             {
-                MqCensusSessionCore session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "CONNECTOR_PASSWORD_PLACEHOLDER"))
                 {
@@ -1178,13 +1184,15 @@ namespace GSuiteAPI
                         }//end of loop through entities
                     }//end of all integration rule records
                 }
-                // The session is closed even when the trusted sign-in fails, but not when an
-                // exception is thrown above.
-                session.CloseSession();
             }
             catch (Exception err)
             {
                 MqEventLog.LogError(err);
+            }
+            finally
+            {
+                // The session is closed even when the trusted sign-in fails or an exception is thrown.
+                session.CloseSession();
             }
         }
         public static void ExecuteForIntegrations(MqCensusSessionCore session, Expression<Action<GSuiteClient>> expression, params object[] parameters)
@@ -1195,7 +1203,7 @@ namespace GSuiteAPI
             {
                 // Only the method is taken from the lambda. Its written arguments and target are
                 // ignored, and the parameters array is passed instead, so it must match the
-                // method's signature.
+                // method's signature (after the import rule, for a method that takes one first).
                 MethodCallExpression outermostExpression = expression.Body as MethodCallExpression;
                 if (outermostExpression != null)
                 {
@@ -1204,14 +1212,20 @@ namespace GSuiteAPI
                     {
                         foreach (int integrationRecID in integrationRecIds)
                         {
-                            // A fresh client is built for each integration ID, but the integration
-                            // ID itself is not passed to the invoked method. Each call depends on
-                            // whatever the parameters supply.
+                            // A fresh client is built for each integration, and a method whose first
+                            // parameter is an import rule gets the integration's rule ahead of the
+                            // parameters.
                             GSuiteClient gClient = new GSuiteClient(session);
-                            // Invoke wraps any exception from the method in a
-                            // TargetInvocationException, and nothing here catches it, so a failure
-                            // stops the remaining integrations.
-                            method.Invoke(gClient, parameters);
+                            object[] args = method.GetParameters().FirstOrDefault()?.ParameterType == typeof(ImportRule) ? new object[] { ImportRuleCollection.Get(integrationRecID, session) }.Concat(parameters).ToArray() : parameters;
+                            // A failure is logged and the remaining integrations still run.
+                            try
+                            {
+                                method.Invoke(gClient, args);
+                            }
+                            catch (Exception ex)
+                            {
+                                MqEventLog.LogError(ex);
+                            }
 
                             count++;
                         }

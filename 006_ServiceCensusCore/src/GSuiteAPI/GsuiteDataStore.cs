@@ -144,9 +144,9 @@ namespace GSuiteAPI
         {
             String result = "";
             ImportRule integrationRecord = null;
+            MqCensusSessionCore map = new MqCensusSessionCore();
             try
             {
-                MqCensusSessionCore map = new MqCensusSessionCore();
                 VNLogonInfoFile vn = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 map.OpenTrustedSession(vn.User, vn.CenSessionFile, ServiceEncryptionKey);
                 if (integrationRecordID != 0)
@@ -155,9 +155,8 @@ namespace GSuiteAPI
                 }
                 else
                 {
-                    // With no record ID, the first GSuite mobile import rule is read.
-                    // SaveTokenToDB always uses _integrationRecID, so with an ID of zero, reads
-                    // and writes may address different records.
+                    // With no record ID, the first GSuite mobile import rule is read, as
+                    // SaveTokenToDB writes it.
                     integrationRecord = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, map);
                 }
                 if (integrationRecord != null)
@@ -165,24 +164,27 @@ namespace GSuiteAPI
                     result = MqCenUtils.IfNull(integrationRecord.DtsRecord.GetFieldValue(ConfigurationItem.DtsFields.Configuration.ID));
                     MqEventLog.LogInformation("GSuiteDataStore.GetTokenFromDB, value read from integration record", EventLogLevel.Trace);
                 }
-                map.CloseSession();
             }
             catch (Exception exc)
             {
                 MqEventLog.LogError(exc);
+            }
+            finally
+            {
+                map.CloseSession();
             }
             return result;
         }
         private bool SaveTokenToDB(string token)
         {
             bool saved = false;
+            MqCensusSessionCore map = new MqCensusSessionCore();
             try
             {
                 MqEventLog.LogInformation("Updating the Google config token", EventLogLevel.Trace);
-                MqCensusSessionCore map = new MqCensusSessionCore();
                 VNLogonInfoFile vn = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 map.OpenTrustedSession(vn.User, vn.CenSessionFile, ServiceEncryptionKey);
-                ImportRule integrationRecord = ImportRuleCollection.Get(_integrationRecID, map);
+                ImportRule integrationRecord = _integrationRecID != 0 ? ImportRuleCollection.Get(_integrationRecID, map) : ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, map);
 
                 if (integrationRecord != null)
                 {
@@ -192,12 +194,15 @@ namespace GSuiteAPI
                     fvc.Add(ConfigurationItem.DtsFields.Configuration, token);
                     saved = integrationRecord.DtsRecord.Update(fvc);
                 }
-                map.CloseSession();
 
             }
             catch (Exception exc)
             {
                 MqEventLog.LogError(exc);
+            }
+            finally
+            {
+                map.CloseSession();
             }
             return saved;
         }

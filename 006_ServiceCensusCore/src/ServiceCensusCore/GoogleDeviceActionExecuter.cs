@@ -232,9 +232,9 @@ namespace ServiceCensusCore
                 int actionID = MqCenUtils.IfNullL(actionNameOrID);
                 if (actionID == 0)
                 {
-                    // An unknown name throws here and is logged; the result stays false and no
-                    // fields are added for saving.
-                    action = (Asset.Action)Enum.Parse(typeof(Asset.Action), actionNameOrID, true);
+                    // An unknown name leaves the action 0, which no case runs: the action fails and
+                    // is cleared like any other.
+                    Enum.TryParse(actionNameOrID, true, out action);
                 }
                 else
                 {

@@ -70,8 +70,7 @@ namespace ServiceCensusCore
                     {
                         sb.AppendFormat("<cell>{0}</cell>\n", VNString.EncodeXMLValueForDataGrid(VNDataRow.Get(row, col.ColumnName)));
                         // Assumes the table columns line up one to one with the layout columns; an
-                        // extra table column overruns the layout and is caught below, truncating
-                        // the rows.
+                        // extra table column overruns the layout, and GetXMLList then gives no list.
                         if (classID == 0 && _project.TemplateID == VNProject.ProjTemplate.Assets && listInfo.Layout.Columns[gridColumnIndex].FieldID == Asset.DtsFields.Asset_Class_ID.ID) {
                             // The class ID is taken only from the first matching column and only
                             // for asset projects; it is passed to the record URL builder.
@@ -87,9 +86,9 @@ namespace ServiceCensusCore
             }catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
             sb.AppendLine("</rows>");
-            // Throws if the table is null, since the loop's catch does not cover this line.
             MqEventLog.LogInformation("List created has " + table.Rows.Count + " rows. Table:" + table.TableName, MqEventLog.EventLogLevel.Information);
             return sb.ToString();
         }

@@ -91,6 +91,8 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Trace);
+                res.Result = false;
+                res.Message = ex.Message;
             }
 
             return res;
@@ -199,9 +201,10 @@ namespace ServiceCensusCore.Controllers
             {
                 var MqSession = new MqCensusSessionCore();
                 var fileinfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (MqSession.OpenTrustedSession(fileinfo.User,
+                if (MqCenCore.WebSessionProxy.Get(Request) != null && MqSession.OpenTrustedSession(fileinfo.User,
                         fileinfo.CenSessionFile, "<trusted-session-key>"))
                 {
+                    MqCenCore.WebSessionProxy.OnEndRequest(Request);
                     var sUrl = MqSession.PublicURL();
                     if (!sUrl.Contains("connect"))
                     {
@@ -235,7 +238,8 @@ namespace ServiceCensusCore.Controllers
                         httpRequest.AddParam("response_type", "code");
                         httpRequest.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All  https://outlook.office.com/SMTP.Send");
                         var state =
-                            $"{id}";
+                            $"{id}.{Guid.NewGuid():N}";
+                        Session["MailState"] = state;
                         httpRequest.AddParam("state", state);
                         var sAuthUrl = $"{string.Format(MICROSOFT_LOGIN, values.GetValueS(ConfigurationItem.DtsFields.TenantID)) }/authorize?{httpRequest.GetUrlEncodedParams()}";
                         MqEventLog.LogInformation($"using auth_url:{sAuthUrl}",
@@ -272,10 +276,10 @@ namespace ServiceCensusCore.Controllers
             {
                 var idMs = 0;
                 var sState = "";
-                if (!string.IsNullOrEmpty(Request["state"]))
+                if (!string.IsNullOrEmpty(Request["state"]) && Request["state"] == (string)Session["MailState"])
                 {
                     sState = Request["state"];
-                    int.TryParse(sState, out idMs);
+                    int.TryParse(sState.Split('.')[0], out idMs);
                     MqEventLog.LogInformation($"State:{sState} id:{idMs}",
                         MqEventLog.EventLogLevel.LogAlways);
 

@@ -38,11 +38,10 @@ namespace ServiceCensusCore.Controllers
             {
                 if (request.Validate().IsOk)
                 {
-                    //Open a session
-                    MqCensusSessionCore objCenSession = new MqCensusSessionCore();
-                    VNLogonInfoFile objCenLogon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                    //Open the session of the signed-in user
+                    MqCensusSessionCore objCenSession = MqCenCore.WebSessionProxy.Get(Request);
 
-                    if (objCenSession.OpenTrustedSession(request.UserName, objCenLogon.CenSessionFile, "<trusted-session-key>"))
+                    if (objCenSession != null)
                     {
                         VNProject objProj = objCenSession.OpenProject(request.ProjectName);
                         FieldValueCollection fieldValues = new FieldValueCollection(objProj);
@@ -63,7 +62,6 @@ namespace ServiceCensusCore.Controllers
                             }
                         }
                     }
-                    objCenSession.CloseSession();
                 }
                 else
                 {
@@ -76,6 +74,10 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogError(ex);
                 oResult.Result = false;
                 oResult.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.Json, ex.Message);
+            }
+            finally
+            {
+                MqCenCore.WebSessionProxy.OnEndRequest(Request);
             }
 
             return Json(oResult, JsonRequestBehavior.AllowGet);
@@ -1012,10 +1014,9 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                MqCensusSessionCore objCenSession = new MqCensusSessionCore();
-                VNLogonInfoFile objCenLogon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                MqCensusSessionCore objCenSession = MqCenCore.WebSessionProxy.Get(Request);
 
-                if (objCenSession.OpenTrustedSession(objCenLogon.User, objCenLogon.CenSessionFile, "<trusted-session-key>"))
+                if (objCenSession != null)
                 {
                     var p = objCenSession.OpenProject(project);
                     var rec = p.Records.GetRecord(id, true);
@@ -1027,7 +1028,7 @@ namespace ServiceCensusCore.Controllers
                     }
                 }
 
-                objCenSession.CloseSession();
+                MqCenCore.WebSessionProxy.OnEndRequest(Request);
 
 
 
