@@ -201,10 +201,11 @@ namespace ServiceCensusCore.Controllers
             {
                 var MqSession = new MqCensusSessionCore();
                 var fileinfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (MqCenCore.WebSessionProxy.Get(Request) != null && MqSession.OpenTrustedSession(fileinfo.User,
+                var bLoggedOn = MqCenCore.WebSessionProxy.Get(Request) != null;
+                MqCenCore.WebSessionProxy.OnEndRequest(Request);
+                if (bLoggedOn && MqSession.OpenTrustedSession(fileinfo.User,
                         fileinfo.CenSessionFile, "<trusted-session-key>"))
                 {
-                    MqCenCore.WebSessionProxy.OnEndRequest(Request);
                     var sUrl = MqSession.PublicURL();
                     if (!sUrl.Contains("connect"))
                     {
