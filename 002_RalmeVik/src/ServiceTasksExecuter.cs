@@ -150,9 +150,9 @@ namespace RalmeVik
             {
                 if (settingsIDs.Length > 0)
                 {
-                    foreach (var ofsettingID in settingsIDs)
+                    foreach (var settingID in settingsIDs)
                     {
-                        var oauth2 = new Oauth2(ofsettingID, session);
+                        var oauth2 = new Oauth2(settingID, session);
                     }
                 }
             }
