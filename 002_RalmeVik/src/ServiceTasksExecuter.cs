@@ -152,7 +152,7 @@ namespace RalmeVik
                 {
                     foreach (var settingID in settingsIDs)
                     {
-                        var oauth2 = new Oauth2(settingID, session);
+                        new Oauth2(settingID, session);
                     }
                 }
             }
