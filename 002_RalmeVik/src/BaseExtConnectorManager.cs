@@ -46,14 +46,14 @@ namespace RalmeVik
             {
                 if (session != null)
                 {
-                    var providerTimeSpan = Activator.CreateInstance(typeof(T), new object[] { session }) as T;
+                    var connector = Activator.CreateInstance(typeof(T), new object[] { session }) as T;
 
                     // Import runs whenever the connector is enabled, even if the exporter did not
                     // run this time, so it may re-import earlier output.
-                    if (providerTimeSpan.Enabled)
+                    if (connector.Enabled)
                     {
-                        providerTimeSpan.GetDataFromSource();
-                        providerTimeSpan.Import();
+                        connector.GetDataFromSource();
+                        connector.Import();
                     }
                 }
             }
