@@ -44,14 +44,14 @@ namespace RalmeVik
             ScheduledTask schTask = this._gIntegr.GetScheduledTask();
             if (schTask != null)
             {
-                bool isTIMETORUN = schTask.IsTimeToRun();
+                bool isTimeToRun = schTask.IsTimeToRun();
                 //Log Continuation if not time to run new Imports
-                if (!isTIMETORUN)
+                if (!isTimeToRun)
                     new ImportContinuation(this._gIntegr, this._session.Projects.Get(VNProject.ProjTemplate.Assets));
 
                 // Both branches start VNConfigUtils.exe from this assembly's folder and pass the
                 // task type as an integer argument.
-                if (isTIMETORUN)
+                if (isTimeToRun)
                     exec.RunCommand(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "VNConfigUtils.exe"), " " + (int)BLProvider.TaskType.GGl_Google_Sync);
                 else
                     exec.RunCommand(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "VNConfigUtils.exe"), " " + (int)BLProvider.TaskType.GGl_Google_ONLY_LICENSE_SYNC);
