@@ -278,8 +278,8 @@ namespace GSuiteAPI
                         //Default Organization name:
                         if (importRule.Organization != null)
                         {
-                            userImpRule.ImpRuleDefinition.AddDefaultValue(MqCenCore.UserAccount.DtsFields.Organization, ((MqCenCore.UserAccount)importRule.Organization).ID.ToString());
-                            MqEventLog.LogInformation("Default value for Organization ID:" + ((MqCenCore.UserAccount)importRule.Organization).ID.ToString(), EventLogSeverity.Information);
+                            userImpRule.ImpRuleDefinition.AddDefaultValue(MqCenCore.UserAccount.DtsFields.Organization, importRule.Organization.ID.ToString());
+                            MqEventLog.LogInformation("Default value for Organization ID:" + importRule.Organization.ID.ToString(), EventLogSeverity.Information);
                         }
 
                         int maxItems = importRule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.MaximumItems);
