@@ -938,8 +938,8 @@ namespace ServiceCensusCore.Controllers
                         }
 
                         //Update co-ordinates if the above distance check is greater than 5 km.
-                        var m_dist = GeoUtilities.CalculateDistanceKm(request.LocationLatitude, request.LocationLongitude, oldLat, oldLong);
-                        if (m_dist > 5)
+                        var distanceKm = GeoUtilities.CalculateDistanceKm(request.LocationLatitude, request.LocationLongitude, oldLat, oldLong);
+                        if (distanceKm > 5)
                         {
                             vData.Add(DtsFields.Location_Latitude, request.LocationLatitude);
                             vData.Add(DtsFields.Location_Longitude, request.LocationLongitude);
