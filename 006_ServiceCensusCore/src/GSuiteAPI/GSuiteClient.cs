@@ -68,9 +68,7 @@ namespace GSuiteAPI
 
         private async Task<IList<MobileDevice>> GetMobileDevices()
         {
-            IList<MobileDevice> md = null;
-
-            return md;
+            return null;
         }
 
         /// <summary>

@@ -199,8 +199,7 @@ namespace ServiceCensusCore
             int integrationID = asset.DtsRecAsset.GetFieldValueL(Asset.DtsFields.IntegrationSource);
             if (!Exists(integrationID))
             {
-                StandardResponse r =  await OpenSession(importRule, controller);
-                response = r;
+                response = await OpenSession(importRule, controller);
             }else
             {
                 response.Result = true;

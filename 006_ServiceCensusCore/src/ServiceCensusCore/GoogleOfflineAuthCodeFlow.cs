@@ -22,16 +22,14 @@ namespace ServiceCensusCore
         {
                 // Offline access type is what makes Google include a refresh token for background
                 // use.
-                var url = new GoogleAuthorizationCodeRequestUrl(new System.Uri(AuthorizationServerUrl))
+                return new GoogleAuthorizationCodeRequestUrl(new System.Uri(AuthorizationServerUrl))
                {
                ClientId = ClientSecrets.ClientId,
                Scope = string.Join(" ", Scopes),
                RedirectUri = redirectUri,
                AccessType = "offline",
                Prompt="consent"
-               }; 
-
-            return url;
+               };
         }
     }
 

@@ -334,8 +334,7 @@ namespace ServiceCensusCore.Controllers
                             {
                                 MqEventLog.LogInformation($"Step3 ok, now starting to save, sendingid:{idMs}",
                                     MqEventLog.EventLogLevel.Trace);
-                                var resultSave = SaveToken(idMs, mToken, project, contentResult);
-                                result = resultSave;
+                                result = SaveToken(idMs, mToken, project, contentResult);
                             }
 
                             var oauth = new MqCenCore.Oauth2();

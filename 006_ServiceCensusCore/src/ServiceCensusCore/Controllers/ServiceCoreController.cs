@@ -810,8 +810,7 @@ namespace ServiceCensusCore.Controllers
                     errList.Add(new ErrorCode() { ErrorId = ErrorId.Json, ErrorMessage = strError });
                 }
 
-                var trimmedErrList = errList.Take(20); 
-                oResult.ErrorCodes = trimmedErrList; //Add errors, front end doesn't have to display them if there are non.
+                oResult.ErrorCodes = errList.Take(20); //Add errors, front end doesn't have to display them if there are non.
                 
                 MqCenCore.WebSessionProxy.OnEndRequest(Request);
             }
@@ -886,8 +885,7 @@ namespace ServiceCensusCore.Controllers
                     errList.Add(new ErrorCode() { ErrorId = ErrorId.Json, ErrorMessage = strError });
                 }
 
-                var trimmedErrList = errList.Take(20);
-                oResult.ErrorCodes = trimmedErrList; //Add errors, front end doesn't have to display them if there are non.
+                oResult.ErrorCodes = errList.Take(20); //Add errors, front end doesn't have to display them if there are non.
 
                 MqCenCore.WebSessionProxy.OnEndRequest(Request);
             }
