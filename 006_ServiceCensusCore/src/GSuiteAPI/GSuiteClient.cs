@@ -1176,7 +1176,7 @@ namespace GSuiteAPI
                     {
                         foreach (ImportRule.ImportEntityType entToSync in syncEntities)
                         {
-                            GSuiteClient gClient = new GSuiteClient(session);
+                            new GSuiteClient(session);
 
                             ImportRule impRule = ImportRuleCollection.Get(integrationRecID, session);
                         }//end of loop through entities

@@ -32,7 +32,6 @@ namespace ServiceCensusCore.Controllers
         public ActionResult FindRecordsByLocation(FindIdRequest request)
         {
             var oResult = new OperationResult<FindIdResponse>();
-            System.Collections.Generic.Dictionary<String, string> result = new System.Collections.Generic.Dictionary<string, string>();
 
             try
             {
@@ -448,8 +447,6 @@ namespace ServiceCensusCore.Controllers
                 Message = "Sorry Something went wrong."
             };
 
-
-            ActionResult actionResult = Redirect(res.Redirect);
 
             try
             {
