@@ -144,20 +144,20 @@ namespace GSuiteAPI
         {
             String result = "";
             ImportRule integrationRecord = null;
-            MqCensusSessionCore map = new MqCensusSessionCore();
+            MqCensusSessionCore session = new MqCensusSessionCore();
             try
             {
-                VNLogonInfoFile vn = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                map.OpenTrustedSession(vn.User, vn.CenSessionFile, ServiceEncryptionKey);
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, ServiceEncryptionKey);
                 if (integrationRecordID != 0)
                 {
-                    integrationRecord =  ImportRuleCollection.Get(integrationRecordID, map);
+                    integrationRecord =  ImportRuleCollection.Get(integrationRecordID, session);
                 }
                 else
                 {
                     // With no record ID, the first GSuite mobile import rule is read, as
                     // SaveTokenToDB writes it.
-                    integrationRecord = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, map);
+                    integrationRecord = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, session);
                 }
                 if (integrationRecord != null)
                 {
@@ -171,24 +171,24 @@ namespace GSuiteAPI
             }
             finally
             {
-                map.CloseSession();
+                session.CloseSession();
             }
             return result;
         }
         private bool SaveTokenToDB(string token)
         {
             bool saved = false;
-            MqCensusSessionCore map = new MqCensusSessionCore();
+            MqCensusSessionCore session = new MqCensusSessionCore();
             try
             {
                 MqEventLog.LogInformation("Updating the Google config token", EventLogLevel.Trace);
-                VNLogonInfoFile vn = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                map.OpenTrustedSession(vn.User, vn.CenSessionFile, ServiceEncryptionKey);
-                ImportRule integrationRecord = _integrationRecID != 0 ? ImportRuleCollection.Get(_integrationRecID, map) : ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, map);
+                VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, ServiceEncryptionKey);
+                ImportRule integrationRecord = _integrationRecID != 0 ? ImportRuleCollection.Get(_integrationRecID, session) : ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Mobile, ImportRule.SourceSystemType.GSuite, session);
 
                 if (integrationRecord != null)
                 {
-                    FieldValueCollection fvc = new FieldValueCollection(map.Projects.Get(VNProject.ProjTemplate.ConfigurationItem));
+                    FieldValueCollection fvc = new FieldValueCollection(session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem));
                     // Only the configuration field is placed in the collection, so the update
                     // writes just that field.
                     fvc.Add(ConfigurationItem.DtsFields.Configuration, token);
@@ -202,7 +202,7 @@ namespace GSuiteAPI
             }
             finally
             {
-                map.CloseSession();
+                session.CloseSession();
             }
             return saved;
         }
