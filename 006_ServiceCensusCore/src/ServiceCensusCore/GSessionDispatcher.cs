@@ -176,9 +176,9 @@ namespace ServiceCensusCore
             int id = asset.ID;
             if (id > 0)
             {
-                DtsRecord integrationRec =  _session.Projects.Get(VNProject.ProjTemplate.Assets).Records.GetRecord(id, false);
-                if (integrationRec!=null) {
-                    int integrationID = integrationRec.GetFieldValueL(Asset.DtsFields.IntegrationSource);
+                DtsRecord assetRec =  _session.Projects.Get(VNProject.ProjTemplate.Assets).Records.GetRecord(id, false);
+                if (assetRec!=null) {
+                    int integrationID = assetRec.GetFieldValueL(Asset.DtsFields.IntegrationSource);
                     ds = Get(integrationID);
                 }
             }
