@@ -176,9 +176,9 @@ namespace ServiceCensusCore.Controllers
 
         public void LogOut()
         {
-            var ownWinCtx = Request.GetOwinContext();
-            var cookies = ownWinCtx.Request.Cookies;
-            ownWinCtx.Authentication.SignOut(HttpContext.GetOwinContext().Authentication
+            var owinCtx = Request.GetOwinContext();
+            var cookies = owinCtx.Request.Cookies;
+            owinCtx.Authentication.SignOut(HttpContext.GetOwinContext().Authentication
                 .GetAuthenticationTypes().Select(o => o.AuthenticationType).ToArray());
         }
 
@@ -226,7 +226,7 @@ namespace ServiceCensusCore.Controllers
                             ConfigurationItem.DtsFields.MailClientID,
                             ConfigurationItem.DtsFields.TenantID,
                         });
-                    var returnrUrl = $"{ sUrl}MSAuth/mail_step2/";
+                    var returnUrl = $"{ sUrl}MSAuth/mail_step2/";
                     var clientId = values.GetValueS(ConfigurationItem.DtsFields.MailClientID);
                     var tennantId = values.GetValueS(ConfigurationItem.DtsFields.TenantID);
                     MqEventLog.LogInformation($"Tennant:{tennantId}\n ClientId:{clientId}",
@@ -235,7 +235,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         var httpRequest = new Chilkat.HttpRequest();
                         httpRequest.AddParam("client_id", clientId);
-                        httpRequest.AddParam("redirect_uri", returnrUrl);
+                        httpRequest.AddParam("redirect_uri", returnUrl);
                         httpRequest.AddParam("response_type", "code");
                         httpRequest.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All  https://outlook.office.com/SMTP.Send");
                         var state =
