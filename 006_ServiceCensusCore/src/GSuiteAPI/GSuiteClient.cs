@@ -758,13 +758,13 @@ namespace GSuiteAPI
                 {
                     // The client ID comes from the first GSuite stored-credentials rule. If there
                     // are several, the others are ignored for sign-in.
-                    ImportRule interationRule = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Stored_Credentials, ImportRule.SourceSystemType.GSuite, _session);
-                    if (interationRule != null)
+                    ImportRule integrationRule = ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Stored_Credentials, ImportRule.SourceSystemType.GSuite, _session);
+                    if (integrationRule != null)
                     {
-                        MqEventLog.LogInformation("GSuiteClient.Startup Initializing Auth with params tenantId:" + interationRule.ClientID, EventLogSeverity.Information);
+                        MqEventLog.LogInformation("GSuiteClient.Startup Initializing Auth with params tenantId:" + integrationRule.ClientID, EventLogSeverity.Information);
                         // This is the audience that IsValidToken checks. When sign-in is disabled,
                         // or no rule exists, it is left as it was.
-                        GlobalVariables.Set(GLOBAL_GOOGLE_CLIENTID, interationRule.ClientID);
+                        GlobalVariables.Set(GLOBAL_GOOGLE_CLIENTID, integrationRule.ClientID);
                     }
 
                 }
@@ -927,13 +927,13 @@ namespace GSuiteAPI
                         {
                             // The update body is built from the incoming request, not from the
                             // stored record. Its DeviceId names the device to update.
-                            Google.Apis.Admin.Directory.directory_v1.Data.ChromeOsDevice gDeviceToMove = GoogleDevice.ConvertToDeviceToUpdateInGoogle(asset, impRule, _session);
-                            Google.Apis.Admin.Directory.directory_v1.ChromeosdevicesResource.UpdateRequest request = SessionDispatcher.Get(importedFromIntegrationInt).Chromeosdevices.Update(gDeviceToMove, impRule.TenantID, gDeviceToMove.DeviceId);
-                            gDeviceToMove = request.Execute();
+                            Google.Apis.Admin.Directory.directory_v1.Data.ChromeOsDevice gDeviceToUpdate = GoogleDevice.ConvertToDeviceToUpdateInGoogle(asset, impRule, _session);
+                            Google.Apis.Admin.Directory.directory_v1.ChromeosdevicesResource.UpdateRequest request = SessionDispatcher.Get(importedFromIntegrationInt).Chromeosdevices.Update(gDeviceToUpdate, impRule.TenantID, gDeviceToUpdate.DeviceId);
+                            gDeviceToUpdate = request.Execute();
                             // A non-null device coming back counts as success. Failures usually
                             // arrive as exceptions, which the catch logs, and the method returns
                             // false.
-                            if (gDeviceToMove != null)
+                            if (gDeviceToUpdate != null)
                             {
                                 result = true;
                             }
