@@ -215,7 +215,6 @@ namespace CensusCore
             string newInfo = string.Empty;
             string newInfoのbackup = string.Empty;
             int buscoCount = 0;
-            string newInfo_Buscando_Diferente = string.Empty;
             // The fallback loop below stops once buscoCount passes this cap, so a name may come
             // back still taken if every numbered variant up to here exists.
             int iLoopCounterMax = 50; //無限ループを防止するため、上限を50回とする
@@ -376,7 +375,6 @@ namespace CensusCore
 
         private Patterns[] GetDefaultPattern(int intSettingPatternID, int intSettingPatternReplaceID)
         {
-            CMqSettingClass strSetting = new CMqSettingClass();
             // Both setting IDs must be non-zero; zero means no default formula was configured.
             if (intSettingPatternID.Equals(0) || intSettingPatternReplaceID.Equals(0))
             {
@@ -390,8 +388,6 @@ namespace CensusCore
             string strQuery = string.Empty;
             ADODB.Recordset oRs = new ADODB.Recordset();
             object iRecords = null;
-            CMqDataStore ObjDS = new CMqDataStore();
-            ObjDS = _dataStoreLicense;
 
             // Settings are read from the license data store, not the users store.
             strQuery = string.Format("SELECT {0} FROM {1} WHERE {2} = {3}", "tValue", "tblSettings", "nID", intSettingID);
@@ -400,7 +396,7 @@ namespace CensusCore
             {
                 try
                 {
-                    oRs = ObjDS.GetConnection(ref refDSCon).Execute(strQuery, out iRecords, (int)ADODB.CommandTypeEnum.adCmdText);
+                    oRs = _dataStoreLicense.GetConnection(ref refDSCon).Execute(strQuery, out iRecords, (int)ADODB.CommandTypeEnum.adCmdText);
                 }
                 catch (Exception ex)
                 {
@@ -437,8 +433,8 @@ namespace CensusCore
                 for (int i = 0; i < arrPattern.Length; i++)
                 {
                     arrReturn[i] = new Patterns();
-                    arrReturn[i].Pattern = (string)(arrPattern[i]);
-                    arrReturn[i].PatternReplace = (string)(arrPatternReplace[i]);
+                    arrReturn[i].Pattern = arrPattern[i];
+                    arrReturn[i].PatternReplace = arrPatternReplace[i];
                 }
             }
             else
