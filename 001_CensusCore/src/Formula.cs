@@ -213,7 +213,7 @@ namespace CensusCore
             //this method will apply the patterns and pattern replace stringss to the passed parameter informations
             Patterns[] toApply = null;
             string newInfo = string.Empty;
-            string newInfoのbackup = string.Empty;
+            string newInfoBackup = string.Empty;
             int buscoCount = 0;
             // The fallback loop below stops once buscoCount passes this cap, so a name may come
             // back still taken if every numbered variant up to here exists.
@@ -246,7 +246,7 @@ namespace CensusCore
 
 
                     //重複データが見つかった際は、文字列のバックアップをとる
-                    newInfoのbackup = newInfo;
+                    newInfoBackup = newInfo;
                     // Clearing newInfo marks this candidate as taken; the code after the loops
                     // treats an empty newInfo as every candidate being taken.
                     newInfo = "";
@@ -276,7 +276,7 @@ namespace CensusCore
                                 }
 
                                 //重複データが見つかった際は、文字列のバックアップをとる
-                                newInfoのbackup = newInfo;
+                                newInfoBackup = newInfo;
                                 newInfo = "";
                                 
                             }
@@ -289,12 +289,12 @@ namespace CensusCore
                 //Aquí, newInfo es Blanco.
                 //-> 適応されるパターンがなかった。
                 //newInfo = ""となる条件は、重複データが見つかることであるため、
-                //newInfooは空文字列、newInfoのbackupにのみ文字列が格納された状態となる。
+                //newInfooは空文字列、newInfoBackupにのみ文字列が格納された状態となる。
                 //つまり、その状態であるなら、有効な置換文字列は確定しているということである。
                 if (newInfo.Equals(""))
                 {
                     // The last taken candidate becomes the base for the numeric suffix.
-                    newInfo = newInfoのbackup; //backupの文字列を当てはめる
+                    newInfo = newInfoBackup; //backupの文字列を当てはめる
                     //ExistsInDatabase によって最後に見つかった行数取得
                     //Como puede volver de la función anterior en -1 lo arreglo para avisar del error.
                     if (buscoCount > 0)
@@ -307,10 +307,10 @@ namespace CensusCore
                     do
                     {
                         buscoCount = buscoCount + 1;
-                        if ((newInfoのbackup.IndexOf('@') > 0) & IsEmail)
-                            newInfo = newInfoのbackup.Replace('@'.ToString(), buscoCount.ToString() + '@');
+                        if ((newInfoBackup.IndexOf('@') > 0) & IsEmail)
+                            newInfo = newInfoBackup.Replace('@'.ToString(), buscoCount.ToString() + '@');
                         else
-                            newInfo = newInfoのbackup + buscoCount.ToString();
+                            newInfo = newInfoBackup + buscoCount.ToString();
                         //Si sigue habiendo conflicto y el valor es menor del último de la tabla, repetimos la búsqueda
                     } while ((ExistsInDatabase(newInfo)) & (buscoCount <= iLoopCounterMax));
                 }
