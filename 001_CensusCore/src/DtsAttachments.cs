@@ -125,9 +125,9 @@ namespace CensusCore
                 // Build the lookup query
                 string sSQL = "SELECT * FROM [" + m_oMainAttachmentsFld.TableName + "] WHERE nID=" + m_iParentID + " AND nCategory=" + GetAttachmentCategory() + " AND tAttachments='" + objAttachment.Name.Replace("'", "''") + "' AND nSource=" + (int)objAttachment.Source;
                 bool bFound = false;
-                object a;
+                object oRecordsAffected;
                 MqEventLog.LogInformation("Check exists with " + sSQL, MqEventLog.EventLogLevel.High);
-                Recordset rs = m_oVNProject.DataStores.GetDatConnection().Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                Recordset rs = m_oVNProject.DataStores.GetDatConnection().Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
 
                 if (!rs.EOF)
                 {

@@ -49,7 +49,7 @@ namespace CensusCore
             {
                 string sResult = "";
                 ADODB.Recordset rs;
-                object a;
+                object oRecordsAffected;
                 MqDBTools404.cenDSConnectionReturnEnum rc = MqDBTools404.cenDSConnectionReturnEnum.cenDSEnsureOpenConnection;
                 string sVals = "";
                 string sIDs = "";
@@ -103,7 +103,7 @@ namespace CensusCore
                     sSQL = "SELECT " + sSelectCols + " FROM [tblDts] WHERE (" + sWhereClause + ") AND NOT (" + sIncludeOnlyFilter + ")";
                     MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL:" + sSQL, MqEventLog.EventLogLevel.Debug);
 
-                    rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                    rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
 
                     if (!rs.EOF)
                     {
@@ -131,7 +131,7 @@ namespace CensusCore
               
                                  MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL2: " + sSQL, MqEventLog.EventLogLevel.Debug);
                 
-                                 rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                                 rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
                 
                                  if (!rs.EOF)
                                 {

@@ -65,8 +65,8 @@ namespace CensusCore
                 // Get the query definitions
                 string sSQL = "SELECT * FROM [tblSystemCustomQueries]";
                 cenDSConnectionReturnEnum rc = cenDSConnectionReturnEnum.cenDSEnsureOpenConnection;
-                object a;
-                Recordset rs = dsDef.GetConnection(ref rc).Execute(sSQL, out a, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                object oRecordsAffected;
+                Recordset rs = dsDef.GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
 
                 while (!rs.EOF)
                 {
@@ -104,8 +104,8 @@ namespace CensusCore
         {
             try
             {
-                object a = ID;
-                return m_innerCollection.Exists(ref a);
+                object oKey = ID;
+                return m_innerCollection.Exists(ref oKey);
             }
             catch (Exception ex)
             {
@@ -117,11 +117,11 @@ namespace CensusCore
         {
             try
             {
-                object a = ID;
+                object oKey = ID;
 
             
 
-                if (m_innerCollection.Exists(ref a))
+                if (m_innerCollection.Exists(ref oKey))
                 {
 
                     return (Query)MqCenUtils.GetObjectFromArray(m_innerCollection.Items(), m_innerCollection.Keys(), ID);
