@@ -103,7 +103,7 @@ namespace CensusCore
                     sSQL = "SELECT " + sSelectCols + " FROM [tblDts] WHERE (" + sWhereClause + ") AND NOT (" + sIncludeOnlyFilter + ")";
                     MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL:" + sSQL, MqEventLog.EventLogLevel.Debug);
 
-                    rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                    rs = MqCenUtils.GetDataStore(m_oCenApp.CurrentProject.DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
 
                     if (!rs.EOF)
                     {
@@ -131,7 +131,7 @@ namespace CensusCore
               
                                  MqEventLog.LogInformation("VNIssueFinder.FindIDs - sSQL2: " + sSQL, MqEventLog.EventLogLevel.Debug);
                 
-                                 rs = MqCenUtils.GetDataStore(((MqCenX20.CMqProject)m_oCenApp.CurrentProject).DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
+                                 rs = MqCenUtils.GetDataStore(m_oCenApp.CurrentProject.DataStores, MqDBTools404.cenDataStoreType.cenDat).GetConnection(ref rc).Execute(sSQL, out oRecordsAffected, (int)cenRecordsetOptionEnum.cenAsyncFetchNonBlocking);
                 
                                  if (!rs.EOF)
                                 {
@@ -212,7 +212,7 @@ namespace CensusCore
 
             try
             {
-                _projectManager = new ProjectManager(m_oCenApp.CurrentProject as MqCenX20.CMqProject, new CensusSessionCore());
+                _projectManager = new ProjectManager(m_oCenApp.CurrentProject, new CensusSessionCore());
                 var subLocations = GetLocations(request);
                 foreach (var vals in request.UniqueFieldValues)
                 {
