@@ -26,13 +26,13 @@ namespace CensusCore
             {
                 string tableName = "";
                 cenTableTypeID tableType = cenTableTypeID.cenTableTypeID_Widget;
-                string tT = "";
+                string sFeatureIDs = "";
 
                 if (securityFeature == SecurityFeature.Widget)
                 {
                     tableName = "tblWidget";
                     tableType = cenTableTypeID.cenTableTypeID_Widget;
-                    tT = "115";
+                    sFeatureIDs = "115";
                 }
 
 
@@ -40,7 +40,7 @@ namespace CensusCore
                 IMqSecurityMgr oMgr = (IMqSecurityMgr)new CMqSecurityMgr ();
                 _mqCensusSessionCore.UseActiveSession();
                 oMgr.Initialize(_mqCensusSessionCore.ActualSession, _mqCensusSessionCore.GetUsersDataStore().MQDataStore);
-                string sAvailableObjectsWhere = oMgr.GetAvailableObjectsWhere(tT, tableType, false, ref sAlias);
+                string sAvailableObjectsWhere = oMgr.GetAvailableObjectsWhere(sFeatureIDs, tableType, false, ref sAlias);
 
                 return string.Format("SELECT * FROM [{0}] AS {1} WHERE {2}", tableName, sAlias, sAvailableObjectsWhere);
             }
