@@ -109,10 +109,10 @@ namespace CensusCore
         {
             try
             {
-                ASPTypeLibrary.IReadCookie cookiCookie = (ASPTypeLibrary.IReadCookie)oRequest.Cookies[sVariable];
+                ASPTypeLibrary.IReadCookie oCookie = (ASPTypeLibrary.IReadCookie)oRequest.Cookies[sVariable];
                 // Missing.Value leaves out the key argument, so this reads the cookie's whole
                 // value and not one sub-key.
-                return cookiCookie[System.Reflection.Missing.Value].ToString();
+                return oCookie[System.Reflection.Missing.Value].ToString();
             }
             catch (Exception ex)
             {
