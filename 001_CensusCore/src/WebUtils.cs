@@ -14,25 +14,25 @@ namespace CensusCore
         /// </summary>
         public static string GetCurrentURL( ASPTypeLibrary.Request oRequest)
         {
-            string URL;
+            string sProtocol;
             int nPort;
             string result;
 
             try
             {
-                URL = "";
+                sProtocol = "";
                 Mqsysutils40.CMqURI oURI = new Mqsysutils40.CMqURI();
 
                 //protocol
                 if (GetServerVariable(Common.Constants.SVR_VAR_HTTPS, oRequest) == Common.Constants.SVR_VAR_HTTPS_ON)
                 {
-                    URL = Common.Constants.PROTOCOL_HTTPS;
+                    sProtocol = Common.Constants.PROTOCOL_HTTPS;
                 }
                 else
                 {
-                    URL = Common.Constants.PROTOCOL_HTTP;
+                    sProtocol = Common.Constants.PROTOCOL_HTTP;
                 }
-                oURI.set_Protocol(ref URL);
+                oURI.set_Protocol(ref sProtocol);
 
 
                 //host
