@@ -56,9 +56,9 @@ namespace CensusCore
         {
 
             string newline = "\r\n";
-            var selectStatement2 = selectStatement.Replace(newline, "");
-            var fieldName = GetFieldFromStatement(selectStatement2);
-            return newline + selectStatement2 + " ," + "COUNT(" + fieldName + ")";
+            var selectOneLine = selectStatement.Replace(newline, "");
+            var fieldName = GetFieldFromStatement(selectOneLine);
+            return newline + selectOneLine + " ," + "COUNT(" + fieldName + ")";
         }
 
         private static string GetFieldFromStatement(string sSelectStatement)
