@@ -65,8 +65,7 @@ namespace CensusCore
         {
             //Returns the first Column name from select statement
             int asIndex = sSelectStatement.IndexOf("AS");
-            var result = sSelectStatement.Substring(0, asIndex).Trim();
-            return result;
+            return sSelectStatement.Substring(0, asIndex).Trim();
         }
         /// <param name="QueryID">ID of the custom query to look up.</param>
         public string GetCustomQuerySQL(int QueryID)
@@ -94,9 +93,7 @@ namespace CensusCore
         /// <param name="FieldIDs">Optinal list of FieldIDs to apply to the Query. Make sure that the array contains the same amount of elements as the original query.</param>
         public DataSet GetQueryDataSet(int QueryID, int[] FieldIDs, QueryStyle queryStyle)
         {
-            string sSQL = this.GetQuerySQL(QueryID, FieldIDs, queryStyle, true);
-
-            return m_oVNProject.ExecuteQuery(sSQL);
+            return m_oVNProject.ExecuteQuery(this.GetQuerySQL(QueryID, FieldIDs, queryStyle, true));
         }
     }
 
