@@ -47,7 +47,7 @@ namespace CensusCore
                 if (oRS.EOF == false)
                 {
                     //Concatenate the user ID and the e-mail address to create a string for the token
-                    string sString = iUserID.ToString() +
+                    string sTokenSource = iUserID.ToString() +
                                      MqCenUtilsNET.MqCenUtils.IfNull(oRS.Fields["tEmailName"]);
                     MqCenUtilsNET.MqCenUtils.IfNull(oRS.Fields["tUserName"]);
                                     
@@ -56,10 +56,10 @@ namespace CensusCore
                     DateTime dt = DateTime.Now;
                     dt = dt.AddHours(iHourDiff);
 
-                    sString += dt.ToString("yyyyMMddHH");
+                    sTokenSource += dt.ToString("yyyyMMddHH");
 
                     //Hash the string to create the token
-                    sToken = CensusCore.Cryptography.CalculateMD5Hash(sString);
+                    sToken = CensusCore.Cryptography.CalculateMD5Hash(sTokenSource);
                 }
                 oRS.Close();
 

@@ -43,9 +43,9 @@ namespace CensusCore
                 dt = dt.AddMinutes(iMinDiff);
 
                 //Concatenate the remote address and the time to create a string for the token
-                string sString = sReqAddress + dt.ToString("yyyyMMddHHmm");
+                string sTokenSource = sReqAddress + dt.ToString("yyyyMMddHHmm");
                 //Hash the string to create the token
-                sToken = CensusCore.Cryptography.CalculateMD5Hash(sString);
+                sToken = CensusCore.Cryptography.CalculateMD5Hash(sTokenSource);
 
                 return sToken;
             }
