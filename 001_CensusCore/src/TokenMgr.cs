@@ -34,7 +34,6 @@ namespace CensusCore
         {
             try
             {
-                string sToken = "";
                 //Get the request details to create a string for the token 
                 string sReqAddress = WebUtils.GetServerVariable("REMOTE_ADDR", oRequest);
 
@@ -45,9 +44,7 @@ namespace CensusCore
                 //Concatenate the remote address and the time to create a string for the token
                 string sTokenSource = sReqAddress + dt.ToString("yyyyMMddHHmm");
                 //Hash the string to create the token
-                sToken = CensusCore.Cryptography.CalculateMD5Hash(sTokenSource);
-
-                return sToken;
+                return CensusCore.Cryptography.CalculateMD5Hash(sTokenSource);
             }
             catch (Exception ex)
             {
