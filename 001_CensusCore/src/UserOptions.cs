@@ -19,10 +19,9 @@ namespace CensusCore
 
         public void SaveSettingValue(int SettingID, long UserID, string Value)
         {
-            long lngUserID = UserID;
             string strSQL = "SELECT * FROM [tblOptions] WHERE [nUserID] = {0} AND [nSetting] = {1}";
 
-            strSQL = string.Format(strSQL, lngUserID, SettingID);
+            strSQL = string.Format(strSQL, UserID, SettingID);
 
             Connection oConn = new Connection();
 
@@ -46,7 +45,7 @@ namespace CensusCore
                     oRs.AddNew(System.Type.Missing, System.Type.Missing);
                     oRs.Fields["tValue"].Value = Value;
                     oRs.Fields["nSetting"].Value = SettingID;
-                    oRs.Fields["nUserID"].Value = lngUserID;
+                    oRs.Fields["nUserID"].Value = UserID;
                     CMQADOUtilities utl = new CMQADOUtilities();
                     oRs.Fields["nID"].Value = utl.GetMaxID(ref oConn, "tblOptions", "nID") + 1;
                 }
