@@ -41,16 +41,16 @@ namespace CensusCore
 
             string sqlCommand = "SELECT [" + oFld.FieldName + "] FROM [" + oFld.TableName + "] WHERE " + sWhereMeetConditions;
             var ds = m_oVITProject.ExecuteQuery(sqlCommand);
-            List<int> arr = new List<int>();
+            List<int> lstIDs = new List<int>();
             using (var dr = ds.CreateDataReader())
             {
                 while (dr.Read())
                 {
-                    arr.Add(dr.GetInt32(0));
+                    lstIDs.Add(dr.GetInt32(0));
                 }
             }
 
-            return arr.ToArray();
+            return lstIDs.ToArray();
         }
     }
 }
