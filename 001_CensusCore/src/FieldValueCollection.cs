@@ -26,7 +26,6 @@ namespace CensusCore
         public string ToStringIDs()
         {
             string[] strArr = new string[m_lstFldValues.Count];
-            VNString oVNString = new VNString();
 
             for (int i = 0; i < m_lstFldValues.Count; i++)
             {
