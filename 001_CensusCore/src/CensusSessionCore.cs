@@ -262,9 +262,9 @@ namespace CensusCore
             if (m_sRealm == "")
             {
                 string sLogin = CenSessionApp.User;
-                VNDataStore om_Users = GetUsersDataStore();
-                string strSQL = "SELECT [" + User.FLD_ACCESSIBLE_TO + "] FROM [" + om_Users.MainDataTable + "] WHERE [" + User.FLD_USER_NAME + "] =" + MqUtils.SingleQuoteStringForSQL(sLogin);
-                m_sRealm = om_Users.ExecuteScalar(strSQL).ToString();
+                VNDataStore oUsers = GetUsersDataStore();
+                string strSQL = "SELECT [" + User.FLD_ACCESSIBLE_TO + "] FROM [" + oUsers.MainDataTable + "] WHERE [" + User.FLD_USER_NAME + "] =" + MqUtils.SingleQuoteStringForSQL(sLogin);
+                m_sRealm = oUsers.ExecuteScalar(strSQL).ToString();
             }
             return m_sRealm;
         }
