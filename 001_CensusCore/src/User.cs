@@ -308,8 +308,8 @@ namespace CensusCore
                 IMqCenApp instance = (IMqCenApp)oCenSess;
 
                 object oSessionFile = sessionFile;
-                string sessionid = string.Empty;
-                if (!instance.OpenSession(ref user, ref password, ref oSessionFile, ref sessionid))
+                string registryProfile = string.Empty;
+                if (!instance.OpenSession(ref user, ref password, ref oSessionFile, ref registryProfile))
                     return null;
 
                 return instance;
