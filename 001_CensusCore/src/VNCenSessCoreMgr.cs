@@ -39,8 +39,8 @@ namespace CensusCore
                             var sProjectName = WebViewURL.GetProjNameFromPath ( oRequest );
                             MqEventLog.LogInformation( "GetAuthorizedSession sProjectName=" + sProjectName, MqEventLog.EventLogLevel.GetAuthorizedSession );
                             object oProjectName = sProjectName;
-                            bool bOpenASSoft = false;
-                            censusSessionCore.CurrentProject = new ProjectManager(cenApp.OpenProject(ref oProjectName, ref bOpenASSoft), censusSessionCore);
+                            bool bServerFiles = false;
+                            censusSessionCore.CurrentProject = new ProjectManager(cenApp.OpenProject(ref oProjectName, ref bServerFiles), censusSessionCore);
                         }
                     }
 
