@@ -72,8 +72,7 @@ namespace CensusCore
 
         public void InitCOM(MqDBTools404.CMqFieldCollection oFlds)
         {
-            VNFieldCollection oCol = new VNFieldCollection(oFlds);
-            Initialize(oCol);
+            Initialize(new VNFieldCollection(oFlds));
         }
 
         private void Initialize(VNFieldCollection oFlds)

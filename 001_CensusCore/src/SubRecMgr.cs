@@ -66,8 +66,7 @@ namespace CensusCore
                 {
                     while (oRS.EOF == false)
                     {
-                        SubRec oSubRec = new SubRec(m_oCenApp, m_oSubRecField, iBaseRecordID, MqCenUtilsNET.MqCenUtils.IfNullL(oRS.Fields[MqCenUtilsNET.Constants.FLD_COMPOSITE_ID]));
-                        oRet.Add(oSubRec);
+                        oRet.Add(new SubRec(m_oCenApp, m_oSubRecField, iBaseRecordID, MqCenUtilsNET.MqCenUtils.IfNullL(oRS.Fields[MqCenUtilsNET.Constants.FLD_COMPOSITE_ID])));
                         oRS.MoveNext();
                     }
                 }
