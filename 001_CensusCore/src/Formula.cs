@@ -266,8 +266,8 @@ namespace CensusCore
                                 Regex campoMatch = new Regex("{\\d}");
                                 // For example, a pattern "^(\w{1})\w*\s(\w+)" becomes
                                 // "^(\w{2})\w*\s(\w+)" on the first pass.
-                                Regex match2 = new Regex(campoMatch.Replace(pattern.Pattern, "{" + i.ToString() + "}"), RegexOptions.IgnoreCase);
-                                newInfo = match2.Replace(strInfo, pattern.PatternReplace).ToLower();
+                                Regex widenedMatch = new Regex(campoMatch.Replace(pattern.Pattern, "{" + i.ToString() + "}"), RegexOptions.IgnoreCase);
+                                newInfo = widenedMatch.Replace(strInfo, pattern.PatternReplace).ToLower();
                                 //Ya se encontró una coincidencia, grabamos lo que proceso.
                                 if (!ExistsInDatabase(newInfo, out buscoCount))
                                 {
