@@ -416,7 +416,7 @@ namespace MqCenCore
         /// <summary>The IDs of the values among the field's choices.</summary>
         public List<int> ValueIDs(Field oField)
         {
-            return Values.Select(v => oField.ChoiceValues.IDFromName(v)).Where(i => i != -5555).ToList();
+            return Values.Select(v => oField.ChoiceValues.IDFromName(v)).Where(i => i != ConfigConstants.NotFoundAsMinus_5555).ToList();
         }
     }
 }
