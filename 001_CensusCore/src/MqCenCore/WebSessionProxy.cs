@@ -261,7 +261,7 @@ namespace MqCenCore
                 get
                 {
                     string sValue = m_fnValue(Convert.ToString(Var));
-                    return m_bCookie ? (object)new Value(sValue ?? "") : new Value(sValue);
+                    return m_bCookie ? new Value(sValue ?? "") : new Value(sValue);
                 }
             }
         }
