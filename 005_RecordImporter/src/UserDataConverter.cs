@@ -148,10 +148,10 @@ namespace RecordImporter
             // rewritten; other fields keep their value.
             if ((col != null) && (record != null))
             {
-                MqCenCore.VNProject prjAssets = _session.Projects.GetUsersProject();
-                if (prjAssets != null)
+                MqCenCore.VNProject prjUsers = _session.Projects.GetUsersProject();
+                if (prjUsers != null)
                 {
-                    VNDBUtils.Field fld = prjAssets.Fields.GetField(mappedField.FieldID);
+                    VNDBUtils.Field fld = prjUsers.Fields.GetField(mappedField.FieldID);
                     if (fld != null)
                     {
                         if ((fld.DataType == VNDBUtils.DataType.Choice) || (fld.DataType == VNDBUtils.DataType.MultiChoice))
