@@ -242,19 +242,19 @@ namespace RecordImporter
                 {
                     ExcelConnect.Open();
                     // Get the first sheet name
-                    string t = "Sheet1$";
+                    string sheetName = "Sheet1$";
                     DataTable schema = ExcelConnect.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
                     //This line returns all existing worksheets in the workbook.
                     if (schema != null && schema.Rows.Count >= 0)
                     {
                         // Rows.Count >= 0 is always true, so an empty schema makes Rows[0] throw and
                         // the method return null.
-                        t = schema.Rows[0]["TABLE_NAME"].ToString();
+                        sheetName = schema.Rows[0]["TABLE_NAME"].ToString();
                     }
 
                     // The sheet name is bracketed because OLE DB sheet names end in "$" and may
                     // contain spaces.
-                    OleDbDataAdapter myDataAdapter = new OleDbDataAdapter("SELECT * FROM [" + t + "]", ExcelConnect);
+                    OleDbDataAdapter myDataAdapter = new OleDbDataAdapter("SELECT * FROM [" + sheetName + "]", ExcelConnect);
 
                     data = new DataTable
                     {
