@@ -217,30 +217,30 @@ namespace RecordImporter
 
                     GoogleConnector gCon = new GoogleConnector(_importRule, _directoryService);
                     ChromeosdevicesResource.ListRequest listRequest = gCon.GetDevicesRequest("", ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL);
-                    ChromeOsDevices more5ksss = listRequest.Execute();
-                    if (more5ksss != null)
+                    ChromeOsDevices devicesPage = listRequest.Execute();
+                    if (devicesPage != null)
                     {
-                        while (more5ksss != null && more5ksss.Chromeosdevices != null)
+                        while (devicesPage != null && devicesPage.Chromeosdevices != null)
                         {
                             itemProcessProgress.CurrentPage++;
-                            UpdateDevicesInGoogle(more5ksss.Chromeosdevices, itemProcessProgress, googleClient);
+                            UpdateDevicesInGoogle(devicesPage.Chromeosdevices, itemProcessProgress, googleClient);
                             itemProcessProgress.OnPageComplete();
-                            if (!string.IsNullOrEmpty(more5ksss.NextPageToken))
+                            if (!string.IsNullOrEmpty(devicesPage.NextPageToken))
                             {
                                 // MaxToProcess 0 means no limit; the check is made per page, so up
                                 // to a page more than the limit can be processed (for example, a
                                 // limit of 150 with pages of 100 processes 200).
                                 if ((itemProcessProgress.TotalProcessed < _importRule.MaxToProcess) || _importRule.MaxToProcess == 0)
                                 {
-                                    listRequest.PageToken = more5ksss.NextPageToken;
-                                    more5ksss = listRequest.Execute();
+                                    listRequest.PageToken = devicesPage.NextPageToken;
+                                    devicesPage = listRequest.Execute();
                                     continue;
                                 }
                             }
                             // This is reached both at the limit and on the last page, so it logs
                             // even when no limit was hit.
                             MqEventLog.LogInformation("Limit of " + _importRule.MaxToProcess + " items to process. 0 means no limit.", MqEventLog.EventLogLevel.LogAlways);
-                            more5ksss = null;
+                            devicesPage = null;
                         }
 
                     }
