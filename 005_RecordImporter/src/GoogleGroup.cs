@@ -61,10 +61,10 @@ namespace RecordImporter
                 if (members != null)
                 {
                     request.PageToken = members.NextPageToken;
-                    var items2 = members.MembersValue;
-                    if (items2 != null && items2.Count > 0)
+                    var items = members.MembersValue;
+                    if (items != null && items.Count > 0)
                     {
-                        foreach (var item in items2)
+                        foreach (var item in items)
                         {
                             userList.Add(item.Email);
                         }
