@@ -90,10 +90,10 @@ namespace RecordImporter
                 {
                     string name = "";
                     if (item.Name != null) name = item.Name;
-                    object value1 = item.GetValue(assetSrc);
-                    string Nvalue = name + "=";
-                    Nvalue += (value1 != null) ? value1.ToString() : "";
-                    sb.Append(Nvalue);
+                    object value = item.GetValue(assetSrc);
+                    string nameValue = name + "=";
+                    nameValue += (value != null) ? value.ToString() : "";
+                    sb.Append(nameValue);
                     sb.Append(";");
                 }
                 data = sb.ToString();
