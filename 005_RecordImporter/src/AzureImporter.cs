@@ -64,9 +64,7 @@ namespace RecordImporter
                 {
                     if (ka.Value == null)
                         continue;
-                    string field = ka.Key;
-                    string val = ka.Value;
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Notes, val);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Notes, ka.Value);
                 }
                 
             }
