@@ -217,8 +217,7 @@ namespace RecordImporter
                     continue;
                 
                 //Sync with new sync
-                var wepClient = new VIZORWebAPIClient(_session);
-                wepClient.syncMS();
+                new VIZORWebAPIClient(_session).syncMS();
                 runInfo.FinishRun();
 
             }
