@@ -577,9 +577,8 @@ namespace RecordImporter
             // whatever AdditionalFieldValues held before.
             FieldValueCollection defaultValuesCollection = new FieldValueCollection(_session.Projects.Get(VNProject.ProjTemplate.tAssets));
             defaultValuesCollection.Add(Asset.DtsFields.IntegrationSource, importProcess.RuleDefinition.ID);
-            FieldValueCollection mixedFields = defaultValuesCollection;
 
-            importProcess.Converter.AdditionalFieldValues = mixedFields;
+            importProcess.Converter.AdditionalFieldValues = defaultValuesCollection;
             Parameters = importProcess.Parameters;
             return true;
         }
