@@ -593,7 +593,7 @@ namespace RecordImporter
             return MqCenCore.Asset.DtsFields.ExternalID.ID;
         }
 
-        public virtual bool AfterPageImport(object param1, ref U param2)
+        public virtual bool AfterPageImport(object request, ref U page)
         {
             return true;
         }
