@@ -699,7 +699,7 @@ namespace RecordImporter
                 int foundAssetID = _projectAssets.DataStore(VNDataStore.DataStoreType.tAssets).Execute_GetID(sqlBuilder.GetSQL());
                 // Execute_GetID returns -5555 when no row matches. Only a real ID is used to load
                 // a record, and a null or empty externalID matches no asset.
-                if (foundAssetID != -5555 && !string.IsNullOrEmpty(externalID))
+                if (foundAssetID != ConfigConstants.NotFoundAsMinus_5555 && !string.IsNullOrEmpty(externalID))
                 {
                     entity = _projectAssets.Records.GetRecord(foundAssetID, true);
                 }

@@ -164,7 +164,7 @@ namespace RecordImporter
                                 chNameFromAlias = fld.ChoiceValues.FirstNameFromAlias(chName, out status);
                                 // The alias result is used only when status is neither 0 nor
                                 // -5555; any other status keeps the original cell text.
-                                if ((status != 0) && (status != -5555))
+                                if ((status != 0) && (status != ConfigConstants.NotFoundAsMinus_5555))
                                 {
                                     chName = chNameFromAlias;
                                 }
