@@ -38,9 +38,9 @@ namespace RecordImporter
                         category = (UserAccount.CategoryEnum)int.Parse(defaultCategoryField.DefaultValue);
                         // Category 6 prefixes IDs with "s" and category 4 with "t"; any other
                         // category leaves the prefix empty and IDs untouched.
-                        if (category == (UserAccount.CategoryEnum)6)
+                        if (category == UserAccount.CategoryEnum.Students)
                             staffTypePrepend = "s";
-                        else if (category == (UserAccount.CategoryEnum)4)
+                        else if (category == UserAccount.CategoryEnum.Staff)
                             staffTypePrepend = "t";
                     }
 
@@ -119,7 +119,7 @@ namespace RecordImporter
                                 {
                                     // Any non-empty staff type other than "1" defaults to category
                                     // 4, so "2", "3" or "4" all map to the same value.
-                                    int mqCenType = 4;
+                                    int mqCenType = (int)UserAccount.CategoryEnum.Staff;
                                     string mqCenTypeStr = mqCenType.ToString();
                                     MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, staff type value = " + psStaffType, MqEventLog.EventLogLevel.Debug_Zero, "ConvertAll");
                                     switch (psStaffType) {
