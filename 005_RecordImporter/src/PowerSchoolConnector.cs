@@ -231,8 +231,7 @@ namespace RecordImporter
                 // Relative path resolved against BaseAddress; if ServiceURL lacks a trailing
                 // slash, its last path segment is replaced rather than extended.
                 using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "oauth/access_token/");
-                var nvc = "grant_type=client_credentials";
-                request.Content = new System.Net.Http.StringContent(nvc, Encoding.UTF8, "application/x-www-form-urlencoded");
+                request.Content = new System.Net.Http.StringContent("grant_type=client_credentials", Encoding.UTF8, "application/x-www-form-urlencoded");
                 // ConfigureAwait(false) keeps the continuation off the calling context, so the
                 // callers blocking on Wait do not deadlock on it.
                 using System.Net.Http.HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
