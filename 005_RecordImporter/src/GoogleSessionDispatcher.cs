@@ -92,8 +92,7 @@ namespace RecordImporter
         /// </summary>
         private void OnAfterOpenSession(DirectoryService directoryService, ImportRule importRule)
         {
-            GoogleConnector gc = new GoogleConnector(importRule, directoryService);
-            gc.LoadOrganization();
+            new GoogleConnector(importRule, directoryService).LoadOrganization();
         }
     }
 }
