@@ -16,7 +16,7 @@ namespace RecordImporter
         /// Country comes from the organization, not from Google; the remaining fields map directly
         /// from the user location.
         /// </summary>
-        public static MqUtilsNET.LocationBase ComvertTo(Google.Apis.Admin.Directory.directory_v1.Data.UserLocation glocation, OrganizationAccount Organization)
+        public static MqUtilsNET.LocationBase ConvertTo(Google.Apis.Admin.Directory.directory_v1.Data.UserLocation glocation, OrganizationAccount Organization)
         {
             MqUtilsNET.LocationBase loc = new MqUtilsNET.LocationBase();
             loc.Country = Organization.ResolveCountry();

@@ -87,7 +87,7 @@ namespace RecordImporter
             {
                 return "";
             }
-            MqUtilsNET.LocationBase location = GoogleLocation.ComvertTo(user.Locations[0], _importRule.Organization);
+            MqUtilsNET.LocationBase location = GoogleLocation.ConvertTo(user.Locations[0], _importRule.Organization);
             VNLocation found = null;
             foreach (string name in new[] { location.Country, location.City, location.Building_School }.Where(n => !string.IsNullOrWhiteSpace(n)))
             {
