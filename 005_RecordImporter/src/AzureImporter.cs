@@ -367,9 +367,9 @@ namespace RecordImporter
                     }
                 }
             }
-            catch (Exception aedexc)
+            catch (Exception ex)
             {
-                MqEventLog.LogError(aedexc, MqEventLog.EventLogLevel.Debug);
+                MqEventLog.LogError(ex, MqEventLog.EventLogLevel.Debug);
             }
 
         }
