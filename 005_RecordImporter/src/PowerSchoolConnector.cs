@@ -109,8 +109,8 @@ namespace RecordImporter
                                 string authToken = TMP_getToken.Result;
                                 MqEventLog.LogInformation("PowerSchoolConnector.TestPowerSchoolExtensions authToken received: " + !string.IsNullOrEmpty(authToken));
 
-                                var connector = new PowerSchoolImporter(userRule, session, authToken);
-                                await connector.TestPowerSchoolExtensions();
+                                var pSchoolImporter = new PowerSchoolImporter(userRule, session, authToken);
+                                await pSchoolImporter.TestPowerSchoolExtensions();
                             }
                         }
                     }
