@@ -10,7 +10,7 @@ root="$(cd "$here/../.." && pwd)"
 [ $# -ge 2 ] || { echo "usage: $0 CENSUSDIR IMAPS_PORT [MAILBOX [PASSWORD]]" >&2; exit 2; }
 census="$1"; port="$2"; mailbox="${3:-mailtest}"; password="${4:-secret}"
 
-mono "$root/001_CensusCore/example/bin/Debug/CensusExample.exe" --new-census "$census" service unused "Configuration Items"
+mono "$root/CensusCore/example/bin/Debug/CensusExample.exe" --new-census "$census" service unused "Configuration Items"
 census="$(cd "$census" && pwd)"
 sqlite3 "$census/Licenses.db" <<SQL
 UPDATE tblProjects SET nTemplateID = 4 WHERE tName = 'Configuration Items';
@@ -18,7 +18,7 @@ INSERT INTO tblProjects (nID, tName, nTemplateID, nBaseProjectID) VALUES (2, 'He
 INSERT INTO tblProjectFeatures (nProjectID, tFeature) VALUES (2, 'hires');
 SQL
 # The Helpdesk store is made from the shipped schema; the integration's values go in as parameters.
-sqlite3 "$census/Project_2.db" < "$root/001_CensusCore/db/Dat.sql"
+sqlite3 "$census/Project_2.db" < "$root/CensusCore/db/Dat.sql"
 sqlite3 "$census/Project_2.db" <<SQL
 .parameter init
 .parameter set @mailbox "'$mailbox'"

@@ -11,7 +11,7 @@ here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(cd "$here/../.." && pwd)"
 [ $# -eq 1 ] || { echo "usage: $0 CENSUSDIR" >&2; exit 2; }
 
-mono "$root/001_CensusCore/example/bin/Debug/CensusExample.exe" --new-census "$1" service unused "Import Rules"
+mono "$root/CensusCore/example/bin/Debug/CensusExample.exe" --new-census "$1" service unused "Import Rules"
 census="$(cd "$1" && pwd)"
 sqlite3 "$census/Licenses.db" <<SQL
 UPDATE tblProjects SET nTemplateID = 4 WHERE nID = 1;
@@ -29,7 +29,7 @@ INSERT INTO tblFieldMap_ImpRule (nID, nFieldID, tExternalFieldName, tInternalFie
  (46, 2, 'name', 'tTitle'), (46, 71, 'orgUnitPath', 'Organizational_Unit'), (46, 70, 'notes', 'Notes');
 SQL
 sqlite3 "$census/Users.db" "INSERT INTO Location (nID, tName, tShortName, nLevel, nParentID, nStatus, tCountry, tCity) VALUES (1, 'USA', 'USA', 1, 0, 1, 'USA', ''), (2, 'USA\\Springfield', 'Springfield', 3, 1, 1, 'USA', 'Springfield');"
-for p in 1 2 3; do [ -s "$census/Project_$p.db" ] || sqlite3 "$census/Project_$p.db" < "$root/001_CensusCore/db/Dat.sql"; done
+for p in 1 2 3; do [ -s "$census/Project_$p.db" ] || sqlite3 "$census/Project_$p.db" < "$root/CensusCore/db/Dat.sql"; done
 sqlite3 "$census/Project_1.db" <<SQL
 INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval) VALUES (1, 'Excel users', 1, 1, 1, 60), (2, 'Excel assets', 1, 0, 1, 60);
 INSERT INTO tblDts (nID, tTitle, SourceSystem, EntityType, Enabled, Interval, ServiceURL, ClientID, SecretKey) VALUES

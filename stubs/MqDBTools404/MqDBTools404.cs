@@ -1,5 +1,5 @@
 // Stand-in for the census engine's MqDBTools404 COM library (data stores and field definitions):
-// each data store is one SQLite file of the census folder, created from 001_CensusCore/db/ when missing.
+// each data store is one SQLite file of the census folder, created from CensusCore/db/ when missing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
