@@ -8,7 +8,7 @@ using Xunit;
 namespace RalmeVik.Tests
 {
     /// <summary>
-    /// A census made by 002_RalmeVik/make-census.sh, with its token URL on a Google stand-in server and its PowerSchool
+    /// A census made by RalmeVik/make-census.sh, with its token URL on a Google stand-in server and its PowerSchool
     /// rule on a PowerSchool stand-in server; the service logon-info file and the exporters beside the tests.
     /// </summary>
     public sealed class PassCensus : IDisposable
@@ -19,13 +19,13 @@ namespace RalmeVik.Tests
 
         public PassCensus()
         {
-            using (Process oScript = Process.Start(new ProcessStartInfo("bash", Path.Combine(ImportCensus.Root, "002_RalmeVik/make-census.sh") + " " + Folder + " " + Google.URL + "/token") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (Process oScript = Process.Start(new ProcessStartInfo("bash", Path.Combine(ImportCensus.Root, "RalmeVik/make-census.sh") + " " + Folder + " " + Google.URL + "/token") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 oScript.StandardOutput.ReadToEnd();
                 oScript.WaitForExit();
             }
             string sBin = AppDomain.CurrentDomain.BaseDirectory;
-            File.Copy(Path.Combine(ImportCensus.Root, "002_RalmeVik/bin/Debug/CenService.xml"), Path.Combine(sBin, "CenService.xml"), true);
+            File.Copy(Path.Combine(ImportCensus.Root, "RalmeVik/bin/Debug/CenService.xml"), Path.Combine(sBin, "CenService.xml"), true);
             foreach (string sFolder in new[] { "SCCM", "VAM", "Solarwinds" })
             {
                 Directory.CreateDirectory(Path.Combine(sBin, "DataExport", sFolder));

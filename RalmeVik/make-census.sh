@@ -30,7 +30,7 @@ sqlite3 "$census/Project_3.db" "INSERT INTO tblDts (nID, tTitle, ExternalID, Las
 sqlite3 "$census/CensusWeb.db" "INSERT INTO tblViewSessions (nID, nUserID, tToken, dExpiration) VALUES
  (1, 1, 'a', '$(date -d '-2 days' '+%F %T')'), (2, 1, 'b', '$(date -d '-1 hour' '+%F %T')'), (3, 1, 'c', '$(date -d '+1 day' '+%F %T')');"
 hex() { printf %s "$1" | od -An -tx1 | tr -d ' \n'; }
-cat > "$root/002_RalmeVik/bin/Debug/CenService.xml" <<XML
+cat > "$root/RalmeVik/bin/Debug/CenService.xml" <<XML
 <xml xmlns:rs='urn:schemas-microsoft-com:rowset' xmlns:z='#RowsetSchema'><rs:data><z:row tUser='$(hex service)' tPsw='' tSessionInfo='$(hex "$census/CenInfoSession.xml")'/></rs:data></xml>
 XML
-echo "Census ready in $census; logon-info file $root/002_RalmeVik/bin/Debug/CenService.xml"
+echo "Census ready in $census; logon-info file $root/RalmeVik/bin/Debug/CenService.xml"
