@@ -16,7 +16,7 @@ using VNDBUtils;
 namespace MqMailCheck.Tests
 {
     /// <summary>
-    /// A local IMAP server (004_MqMailCheck/imap) with the mailbox mailtest/secret, and a census whose project
+    /// A local IMAP server (MqMailCheck/imap) with the mailbox mailtest/secret, and a census whose project
     /// "Helpdesk" has the hires feature, beside a configuration-items project; the service logon-info file names it.
     /// </summary>
     public sealed class MailCensus : IDisposable
@@ -87,7 +87,7 @@ namespace MqMailCheck.Tests
 
         private void Script(string sScript, string sArgs)
         {
-            string sPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_MqMailCheck/imap", sScript));
+            string sPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../MqMailCheck/imap", sScript));
             // The server keeps the output it was started with open, so that output goes to a file, not to a pipe read here.
             string sLog = Path.Combine(Folder, sScript + ".log");
             Directory.CreateDirectory(Folder);

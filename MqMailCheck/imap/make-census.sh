@@ -28,7 +28,7 @@ INSERT INTO tblMailIntegrations (nID, tName, tEMailAddress, tMailbox, tPassword,
 VALUES (1, 'Helpdesk', @mailbox || '@localhost', @mailbox, @password, '127.0.0.1', @port, 1, '2000-01-01T00:00:00');
 SQL
 hex() { printf %s "$1" | od -An -tx1 | tr -d ' \n'; }
-cat > "$root/004_MqMailCheck/bin/Debug/CenService.xml" <<XML
+cat > "$root/MqMailCheck/bin/Debug/CenService.xml" <<XML
 <xml xmlns:rs='urn:schemas-microsoft-com:rowset' xmlns:z='#RowsetSchema'><rs:data><z:row tUser='$(hex service)' tPsw='' tSessionInfo='$(hex "$census/CenInfoSession.xml")'/></rs:data></xml>
 XML
-echo "Census ready in $census; logon-info file $root/004_MqMailCheck/bin/Debug/CenService.xml"
+echo "Census ready in $census; logon-info file $root/MqMailCheck/bin/Debug/CenService.xml"
