@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Makes a census for trying the integration service: the census of 005_RecordImporter/example/make-census.sh
+# Makes a census for trying the integration service: the census of RecordImporter/example/make-census.sh
 # (Excel, PowerSchool, OneRoster and Microsoft Graph rules), plus rule 6 "Google users", the settings
 # records of the pass's schedules (the SCCM exporter with its local connector, software discovery, actions,
 # depreciation, installations: due every 60 minutes; users not seen for 30 days become inactive; sample data to
@@ -12,7 +12,7 @@ set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(cd "$here/.." && pwd)"
 [ $# -ge 1 ] || { echo "usage: $0 CENSUSDIR [TOKENURL [PUBLICURL]]" >&2; exit 2; }
-bash "$root/005_RecordImporter/example/make-census.sh" "$1" > /dev/null
+bash "$root/RecordImporter/example/make-census.sh" "$1" > /dev/null
 census="$(cd "$1" && pwd)"
 sqlite3 "$census/Licenses.db" "INSERT INTO tblSettings (nID, tValue) VALUES (104, '30'), (130, '${3:-http://127.0.0.1:8090/}');"
 sqlite3 "$census/Project_1.db" <<SQL

@@ -18,7 +18,7 @@ set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 root="$(cd "$here/../.." && pwd)"
 [ $# -ge 1 ] || { echo "usage: $0 CENSUSDIR [PORT]" >&2; exit 2; }
-bash "$root/005_RecordImporter/example/make-census.sh" "$1" > /dev/null
+bash "$root/RecordImporter/example/make-census.sh" "$1" > /dev/null
 census="$(cd "$1" && pwd)"; port="${2:-8080}"
 sqlite3 "$census/Users.db" <<SQL
 INSERT INTO tblUser (nID, tUserName, tPassword, Accessible_To, tEmailName) VALUES (2, 'admin', 'YWRtaW4=', 'All', 'admin@example.org'), (3, 'ann', 'YW5u', 'All', 'ann@example.org');

@@ -10,7 +10,7 @@ using MqCenCore;
 namespace RecordImporter.Tests
 {
     /// <summary>
-    /// A census made by 005_RecordImporter/example/make-census.sh (rule 1 "Excel users", rule 2 "Excel assets", projects
+    /// A census made by RecordImporter/example/make-census.sh (rule 1 "Excel users", rule 2 "Excel assets", projects
     /// 1 Import Rules, 2 Assets, 3 Users), with a trusted session on it.
     /// </summary>
     public sealed class ImportCensus : IDisposable
@@ -21,7 +21,7 @@ namespace RecordImporter.Tests
 
         public ImportCensus()
         {
-            var oInfo = new ProcessStartInfo("bash", Path.Combine(Root, "005_RecordImporter/example/make-census.sh") + " " + Folder) { UseShellExecute = false, RedirectStandardOutput = true };
+            var oInfo = new ProcessStartInfo("bash", Path.Combine(Root, "RecordImporter/example/make-census.sh") + " " + Folder) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process oScript = Process.Start(oInfo))
             {
                 oScript.StandardOutput.ReadToEnd();
