@@ -17,7 +17,7 @@ namespace ServiceCensusCore.Tests
     }
 
     /// <summary>
-    /// The web app served by 006_ServiceCensusCore/host/start.sh (nginx + fastcgi-mono-server4) on free ports, on a census
+    /// The web app served by ServiceCensusCore/host/start.sh (nginx + fastcgi-mono-server4) on free ports, on a census
     /// made by host/make-census.sh; stopped by host/stop.sh.
     /// </summary>
     public sealed class WebApp : IDisposable
@@ -95,7 +95,7 @@ namespace ServiceCensusCore.Tests
 
         private void Run(string sScript, string sArgs)
         {
-            var oInfo = new ProcessStartInfo("bash", Path.Combine(Root, "006_ServiceCensusCore/host", sScript) + " " + sArgs) { UseShellExecute = false, RedirectStandardOutput = true };
+            var oInfo = new ProcessStartInfo("bash", Path.Combine(Root, "ServiceCensusCore/host", sScript) + " " + sArgs) { UseShellExecute = false, RedirectStandardOutput = true };
             oInfo.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
             using (Process oScript = Process.Start(oInfo))
             {
